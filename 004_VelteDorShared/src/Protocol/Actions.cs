@@ -1,0 +1,51 @@
+using MessagePack;
+using VelteDor.Shared.Items;
+using VelteDor.Shared.World;
+
+namespace VelteDor.Shared.Protocol
+{
+    /// <summary>
+    /// Values 7 and 10 are skipped; keep numbers fixed because both ends share them.
+    /// </summary>
+    public enum ShipActionType : byte
+    {
+        PrimaryFire   = 1,
+        SecondaryFire = 2,
+        UseSkill      = 3,
+        ScanPulse     = 4,
+
+        WeaponFire    = 5,
+
+        Harvest       = 6,
+
+        Dock          = 8,
+        Undock        = 9,
+
+        SupportActivate = 11,
+    }
+
+    /// <summary>
+    /// Zero means success; every other value is a reason for refusal that the client can show.
+    /// </summary>
+    public enum ShipActionError : byte
+    {
+        None              = 0,
+        NotReady          = 1,
+        InsufficientEnergy = 2,
+        Cooldown          = 3,
+        InvalidAction     = 4,
+        UnknownModule     = 5,
+        NoTarget          = 6,
+        OutOfRange        = 7,
+        NotAligned        = 8,
+        TargetInvalid     = 9,
+        InSafeZone        = 10,
+        NoAmmo            = 11,
+        Overheated        = 12,
+        CargoFull         = 13,
+        Reloading         = 14,
+        AlreadyShielded   = 15,
+
+        SupportCooldown   = 16,
+    }
+}

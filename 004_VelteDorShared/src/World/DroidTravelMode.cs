@@ -1,0 +1,13 @@
+using MessagePack;
+
+namespace VelteDor.Shared.World
+{
+    public enum DroidTravelMode
+    {
+        /// <summary>
+        /// Hover travel ignores the ground, while ground travel follows surfaces.
+        /// </summary>
+        Hover,
+        Ground,
+    }
+}

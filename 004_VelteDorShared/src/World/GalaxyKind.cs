@@ -1,0 +1,12 @@
+namespace VelteDor.Shared.World
+{
+    public enum GalaxyKind
+    {
+        /// <summary>
+        /// The generator picks among these galaxy shapes.
+        /// </summary>
+        Spiral,
+        Elliptical,
+        Irregular,
+    }
+}

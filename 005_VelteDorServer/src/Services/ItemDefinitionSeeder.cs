@@ -1,0 +1,149 @@
+using Microsoft.EntityFrameworkCore;
+using VelteDor.Data;
+using VelteDor.Data.Entities;
+
+namespace VelteDor.Server.Services;
+
+/// <summary>
+/// Seeds the item_definitions table from CSV on server first start.
+/// Runs only if the table is empty.
+/// </summary>
+public static class ItemDefinitionSeeder
+{
+    public static async Task SeedAsync(IDbContextFactory<GameAuthDbContext> dbFactory, string csvPath)
+    {
+        await using var db = await dbFactory.CreateDbContextAsync();
+
+        // Any existing row skips the whole file, so later edits to the CSV are never applied to a
+        // seeded database.
+        if (await db.ItemDefinitions.AnyAsync())
+        {
+            Console.WriteLine("[ItemDefinitionSeeder] Items already seeded, skipping.");
+            return;
+        }
+
+        Console.WriteLine($"[ItemDefinitionSeeder] Seeding from {csvPath}...");
+
+        if (!File.Exists(csvPath))
+        {
+            Console.WriteLine($"[ItemDefinitionSeeder] ERROR: CSV not found at {csvPath}");
+            return;
+        }
+
+        // The whole file is read into memory; rows are split on plain commas, so a quoted name
+        // holding a comma shifts the columns and that row may be skipped or misread.
+        var lines = await File.ReadAllLinesAsync(csvPath);
+        var count = 0;
+
+        // Skip header row
+        foreach (var line in lines.Skip(1))
+        {
+            if (string.IsNullOrWhiteSpace(line)) continue;
+            var cols = line.Split(',');
+            // Name is column 1 and id column 2; column 0 is ignored.
+            if (cols.Length < 3) continue;
+
+            var name     = cols[1].Trim();
+            var idStr    = cols[2].Trim();
+            // A fourth column of "yes", in any case, lets props and blueprints stack to 100
+            // instead of 1.
+            var dflBlue  = cols.Length > 3 && cols[3].Trim().ToLower() == "yes";
+
+            if (string.IsNullOrWhiteSpace(name) || !int.TryParse(idStr, out var definitionId))
+                continue;
+
+            string category;
+            int volumePerUnit;
+            int? maxStackUnits;
+
+            // Category, volume and stack limit come only from the id range, checked in this order;
+            // id 66 is matched before the 17 to 65 and 67 to 266 ranges, and any id outside them,
+            // including zero or negative ones, falls through to Blueprint.
+            if (definitionId == 1)
+            {
+                category       = "Currency";
+                volumePerUnit  = 0;
+                // Null means no stack limit, so currency can grow without bound.
+                maxStackUnits  = null;
+            }
+            else if (definitionId >= 2 && definitionId <= 16)
+            {
+                category       = "Ammunition";
+                volumePerUnit  = 0;
+                maxStackUnits  = 10000;
+            }
+            else if (definitionId == 66)
+            {
+                category       = "Ship Module";
+                volumePerUnit  = 5;
+                maxStackUnits  = 1;
+            }
+            else if (definitionId >= 17 && definitionId <= 65)
+            {
+                category       = "Element";
+                volumePerUnit  = 1;
+                maxStackUnits  = 1000;
+            }
+            else if (definitionId >= 67 && definitionId <= 266)
+            {
+                category       = "Ship Module";
+                volumePerUnit  = 5;
+                maxStackUnits  = 1;
+            }
+            else if (definitionId >= 267 && definitionId <= 466)
+            {
+                category       = "Prop";
+                volumePerUnit  = 2;
+                maxStackUnits  = dflBlue ? 100 : 1;
+            }
+            else
+            {
+                category       = "Blueprint";
+                volumePerUnit  = 1;
+                maxStackUnits  = dflBlue ? 100 : 1;
+            }
+
+            // Duplicate ids in the CSV are all added, so the single save below fails and nothing
+            // is seeded.
+            db.ItemDefinitions.Add(new Data.Entities.ItemDefinition
+            {
+                DefinitionId  = definitionId,
+                Name          = name,
+                VolumePerUnit = volumePerUnit,
+                MaxStackUnits = maxStackUnits,
+                Category      = category,
+                ModuleStatsJson = definitionId == 66
+                    ? "{\"Mass\":1000,\"Thrust\":0,\"MaxSpeedContribution\":0,\"StructureValue\":100,\"ShieldValue\":0,\"EnergyCapacity\":1000,\"EnergyProduction\":3,\"Thermal_Capacity\":1000,\"Heat_Generation_Passive\":0,\"Cooling_Capacity_Rate\":20,\"StorageCapacity\":10}"
+                    : null,
+            });
+            count++;
+        }
+
+        // One save for all rows: either the whole file is stored or none of it.
+        await db.SaveChangesAsync();
+        Console.WriteLine($"[ItemDefinitionSeeder] Seeded {count} item definitions.");
+    }
+
+    /// <summary>
+    /// Inserts a minimal set of item definitions when the currency definition is missing.
+    /// Safe to call on every startup - guarded by an AnyAsync check on definition id 1.
+    /// </summary>
+    public static async Task SeedEssentialsAsync(IDbContextFactory<GameAuthDbContext> dbFactory)
+    {
+        await using var db = await dbFactory.CreateDbContextAsync();
+
+        // Only checks id 1; if currency exists but ids 17, 18 or 67 are missing, they are not
+        // added, and if any of these ids exist without id 1 the insert conflicts.
+        if (!await db.ItemDefinitions.AnyAsync(i => i.DefinitionId == 1))
+        {
+            db.ItemDefinitions.AddRange(
+                new Data.Entities.ItemDefinition { DefinitionId = 1,  Name = "Galactic Credit", VolumePerUnit = 0, Category = "Currency" },
+                new Data.Entities.ItemDefinition { DefinitionId = 17, Name = "Element 1",       VolumePerUnit = 1, MaxStackUnits = 1000, Category = "Element" },
+                new Data.Entities.ItemDefinition { DefinitionId = 18, Name = "Element 2",       VolumePerUnit = 1, MaxStackUnits = 1000, Category = "Element" },
+                new Data.Entities.ItemDefinition { DefinitionId = 67, Name = "Ship Module 1",   VolumePerUnit = 5, MaxStackUnits = 1,    Category = "Ship Module" }
+            );
+            await db.SaveChangesAsync();
+            Console.WriteLine("[ItemDefinitionSeeder] Seeded essential items.");
+        }
+    }
+}
