@@ -2,8 +2,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using VelteDor.Network.Shared;
-using VelteDor.Shared.Modding;
 using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Messages;
 using VelteDor.Server.Services;
@@ -11,13 +9,8 @@ using VelteDor.Shared.World;
 using VelteDor.Data;
 using VelteDor.Data.Entities;
 using VelteDor.Data.Services;
-using VelteDor.Api.Admin;
 using VelteDor.Auth;
 
-using RoleArchetype = VelteDor.Shared.Constants.RoleArchetype;
-using PlayerSessionEntity = VelteDor.Data.Entities.PlayerSession;
-using AccountEntity = VelteDor.Data.Entities.Account;
-using VelteDor.Shared.Database;
 
 namespace VelteDor.Server.Net;
 

@@ -19,11 +19,8 @@ using VelteDor.Data;
 using VelteDor.Data.Entities;
 using VelteDor.Shared.Combat;
 using VelteDor.Shared.World;
-using VelteDor.Server.Admin;
 using VelteDor.Server;
 using VelteDor.Auth.Configuration;
-using VelteDor.Shared.Brain;
-using VelteDor.Shared.Ai;
 
 namespace VelteDor.Server.Net
 {

@@ -4,17 +4,10 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
-using VelteDor.Server.Session;
-using VelteDor.Server.Sim;
-using VelteDor.Server.Storage;
-using VelteDor.Server.Util;
-using VelteDor.Shared.Content;
-using VelteDor.Shared.Generation;
 using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Messages;
 using VelteDor.Shared.Protocol.Serialization;
 using VelteDor.Shared.World;
-using ZNAdeuxServerAPI;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

@@ -12,10 +12,8 @@ using Microsoft.EntityFrameworkCore;
 using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Messages;
 using VelteDor.Shared.Protocol.Serialization;
-using VelteDor.Server.Game;
 using VelteDor.Server.Services;
 using VelteDor.Auth;
-using VelteDor.Shared.Entities;
 using VelteDor.Shared.Gameplay;
 using VelteDor.Shared.Items;
 

@@ -7,27 +7,11 @@ using VelteDor.Auth;
 using VelteDor.Data;
 using VelteDor.Data.Entities;
 using VelteDor.Server.Services;
-using VelteDor.Server.Components;
-using VelteDor.Shared.Authoring;
-using VelteDor.Shared.Authoring.Models;
-using VelteDor.Shared.Components;
-using VelteDor.Shared.Config;
-using VelteDor.Shared.Economy;
 using VelteDor.Shared.Items;
-using VelteDor.Shared.Localization;
-using VelteDor.Shared.Procedural;
-using VelteDor.Shared.Progression;
 using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Messages;
-using VelteDor.Shared.Ships;
-using VelteDor.Shared.Skills;
-using VelteDor.Shared.Territory;
 using VelteDor.Shared.Tutorial;
-using VelteDor.Shared.Services;
-using VelteDor.Shared.Warps;
 using VelteDor.Shared.World;
-using VelteDor.Server.Services.Territory;
-using AsteroidFieldDebrisService = VelteDor.Server.Services.AsteroidFieldDebrisService;
 
 namespace VelteDor.Server.Net;
 

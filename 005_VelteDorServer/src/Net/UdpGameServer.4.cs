@@ -5,8 +5,6 @@ using VelteDor.Shared.Items;
 using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Messages;
 using VelteDor.Shared.Protocol.Serialization;
-using VelteDor.Shared.Simulation;
-using VelteDor.Shared.Venture;
 
 namespace VelteDor.Server.Net
 {
@@ -18,11 +16,9 @@ namespace VelteDor.Server.Net
     using global::VelteDor.Shared.Protocol.Serialization;
     using VelteDor.Shared.Protocol;
 
-    using VelteDor.Shared.Simulation;
     using global::VelteDor.Shared.Protocol.Messages;
     using System;
 
-    using global::VelteDor.Shared.Simulation.Stems;
 
 
     public partial class UdpGameServer : IDisposable

@@ -11,26 +11,15 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Channels;
 using System.Threading.Tasks;
-using VelteDor.Auth.Interface;
 using VelteDor.Data;
-using VelteDor.Data.Repositories;
-using VelteDor.Server.Authentication;
-using VelteDor.Server.Config;
-using VelteDor.Server.Database;
-using VelteDor.Server.Entities;
-using VelteDor.Server.Repositories;
 using VelteDor.Server.Services;
-using VelteDor.Shared.Entities;
 using VelteDor.Server.World;
 using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Messages;
 using VelteDor.Shared.Protocol.Serialization;
-using VelteDor.Shared.Time;
 using VelteDor.Shared.World;
 using VelteDor.Shared.Gameplay;
-using VelteDor.Shared.Constants;
 using Microsoft.EntityFrameworkCore;
-using VelteDor.Shared.Abilities;
 using VelteDor.Shared.Items;
 
 namespace VelteDor.Server.Net

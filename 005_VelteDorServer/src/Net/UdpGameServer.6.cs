@@ -4,9 +4,6 @@ using Microsoft.EntityFrameworkCore;
 using VelteDor.Server.Services;
 using VelteDor.Data;
 using VelteDor.Data.Entities;
-using VelteDor.Server.Authentication;
-using VelteDor.Server.Handlers;
-using VelteDor.Server.Models;
 using VelteDor.Server.Net;
 using VelteDor.Server.Services;
 using VelteDor.Server.World;
@@ -20,13 +17,7 @@ namespace VelteDor.Server.Net;
 using Microsoft.Extensions.DependencyInjection;
 using VelteDor.Data;
 using VelteDor.Data.Entities;
-using VelteDor.Server.Simulation;
-using VelteDor.Shared.Enums;
-using VelteDor.Shared.Formations;
-using VelteDor.Shared.Simulation;
-using VelteDor.Shared.Utilities;
 using VelteDor.Shared.World;
-using MassDriverServerHandler = VelteDor.Server.Simulation.MassDriverServerHandler;
 
 public partial class UdpGameServer : IDisposable
 {

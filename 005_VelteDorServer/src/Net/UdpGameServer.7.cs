@@ -1,8 +1,6 @@
 using System.Net;
 using VelteDor.Auth.Services;
 using VelteDor.Data;
-using VelteDor.Server.Net.Processing;
-using VelteDor.Server.Persistence;
 using VelteDor.Server.Services;
 using VelteDor.Server.World;
 using VelteDor.Shared.Protocol;
@@ -10,11 +8,8 @@ using VelteDor.Shared.Protocol.Messages;
 using VelteDor.Shared.Protocol.Serialization;
 using VelteDor.Shared.Flight;
 using VelteDor.Shared.Gameplay;
-using VelteDor.Shared.Math;
-using RemoteSpawn = VelteDor.Shared.Protocol.Messages.RemoteSpawn;
 using VelteDor.Shared.World;
 using Microsoft.EntityFrameworkCore;
-using VelteDor.Data.Repositories.GameWorld;
 
 namespace VelteDor.Server.Net
 {

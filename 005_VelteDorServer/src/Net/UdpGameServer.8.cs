@@ -15,12 +15,10 @@ using VelteDor.Server.World;
 using VelteDor.Shared;
 using VelteDor.Shared.World;
 using VelteDor.Server.Services;
-using VelteDor.Shared.Projectiles;
 using Microsoft.EntityFrameworkCore;
 using VelteDor.Data;
 using VelteDor.Auth.Security;
 using Npgsql;
-using VelteDor.Data.Repositories;
 using VelteDor.Data.Entities;
 using VelteDor.Auth.Security;
 using VelteDor.Data.Entities;
@@ -28,7 +26,6 @@ using Microsoft.EntityFrameworkCore.ChangeTracking;
 using VelteDor.Data;
 using VelteDor.Shared.Tutorial;
 using VelteDor.Shared.Protocol.Serialization;
-using VelteDor.Shared.Protocol.Entity;
 
 namespace VelteDor.Server.Net
 {

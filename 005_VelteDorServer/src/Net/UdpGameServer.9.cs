@@ -4,26 +4,13 @@ using System.Net.Sockets;
 using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Messages;
 using VelteDor.Shared.Protocol.Serialization;
-using VelteDor.Server.Tools;
 using VelteDor.Server.Services;
-using VelteDor.Infrastructure.Database;
-using VelteDor.Application.Results;
-using VelteDor.Application.Services;
-using VelteDor.Interfaces.Reputation;
-using VelteDor.Server.Maps;
-using VelteDor.Server.Maps.Travel;
 using VelteDor.Shared.Gameplay;
 using VelteDor.Shared.World;
-using VelteDor.Shared.Content;
 using VelteDor.Shared.Combat;
-using VelteDor.Shared.MarketScanner;
-using VelteDor.Shared.Loot;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore;
 using System.Security.Cryptography;
-using VelteDor.Server.Content;
-using VelteDor.Server.Npc;
-using VelteDor.Server.Quests;
 
 namespace VelteDor.Server.Net;
 

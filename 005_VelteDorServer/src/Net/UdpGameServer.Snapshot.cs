@@ -8,7 +8,6 @@ using VelteDor.Server.Zone;
 using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Messages;
 using VelteDor.Shared.Protocol.Serialization;
-using VelteDor.Shared.Telemetry;
 using VelteDor.Shared.World;
 
 namespace VelteDor.Server.Net;

@@ -6,23 +6,16 @@ using Microsoft.EntityFrameworkCore;
 using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Serialization;
 using VelteDor.Shared.Protocol.Messages;
-using VelteDor.Shared.Entity;
-using VelteDor.Shared.Ships;
 using VelteDor.Shared.World;
-using VelteDor.Shared.World.Navigation;
 using VelteDor.Shared.Items;
 using VelteDor.Server.Zone;
 using VelteDor.Server.Services;
 using VelteDor.Server.Services.Events;
 using VelteDor.Server.World;
-using VelteDor.Server.Storage;
 using VelteDor.Data;
 using VelteDor.Data.Entities;
 using VelteDor.Auth.Configuration;
-using VelteDor.Auth.Models;
-using VelteDor.Auth.Persistence;
 using VelteDor.Auth.Security;
-using VelteDor.Auth.Services.Email;
 
 namespace VelteDor.Server.Net;
 
