@@ -141,7 +141,7 @@ public sealed class GameUdpSocket : IDisposable
     {
         // Packets under three bytes have no message id and default to the ordered channel.
         if (packet.Length < 3)
-            return UdpChannel.Ordered;
+            return UdpChannel.ReliableOrdered;
 
         // The message id is a little-endian ushort in bytes 1 and 2; for example bytes 0x34, 0x12
         // give 0x1234.

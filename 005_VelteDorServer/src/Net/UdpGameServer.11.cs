@@ -32,7 +32,7 @@ namespace VelteDor.Server.Net
         /// session for the account, loads saved state and sends ConnectAccept, ship stats and ship
         /// visuals. Each rejection returns before a session is bound.
         /// </summary>
-        private async Task HandleConnect(IPEndPoint remoteEndPoint, ConnectRequest hello)
+        private async Task HandleConnect(IPEndPoint remoteEndPoint, ConnectHello hello)
     {
         // The revision is checked before any token or database work, so an outdated client costs
         // nothing. It gets an explicit disconnect so it can show why it was refused.

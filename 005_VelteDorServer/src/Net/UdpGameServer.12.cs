@@ -33,9 +33,9 @@ public partial class UdpGameServer : IDisposable
         }
 
         // Authorization check: Moderator or higher required
-        if (session.Role < AccountRole.Moderator)
+        if (session.Role < UserRole.Moderator)
         {
-            // Role checks compare enum values, so the order in which AccountRole members are
+            // Role checks compare enum values, so the order in which UserRole members are
             // declared decides who may run what.
             Console.WriteLine($"[Command] REJECTED: {session.PlayerName} (Role={session.Role}, Int={(int)session.Role}) tried to run: {command}");
             SendCommandResponse(sender, false, $"Insufficient permissions. You are Role={(int)session.Role}");
@@ -65,7 +65,7 @@ public partial class UdpGameServer : IDisposable
             if (verb == "/give")
             {
                 // Role permissions check: Admin or higher required for give
-                if (session.Role < AccountRole.Admin)
+                if (session.Role < UserRole.Admin)
                 {
                     SendCommandResponse(sender, false, "Insufficient permissions for /give.");
                     return;

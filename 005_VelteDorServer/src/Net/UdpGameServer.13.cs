@@ -87,7 +87,7 @@ public partial class UdpGameServer : IDisposable
                 case NetMsgId.ConnectHello:
                     // Awaited handlers finish before this method completes, so errors they raise
                     // are logged by the catch below.
-                    await HandleConnectHello((ConnectHello)message, remoteEndPoint);
+                    await HandleConnect(remoteEndPoint, (ConnectHello)message);
                     break;
 
                 case NetMsgId.InputCmd:
@@ -166,53 +166,53 @@ public partial class UdpGameServer : IDisposable
                 case NetMsgId.CraftModuleRequest:
                     await HandleCraftModuleRequest((CraftModuleRequest)message, remoteEndPoint);
                     break;
-                case NetMsgId.GmStoreCatalogGet:
+                case NetMsgId.GmStoreCatalogGetRequest:
                     await HandleGmStoreCatalogGet((GmStoreCatalogGetRequest)message, remoteEndPoint);
                     break;
-                case NetMsgId.GmStoreCatalogAdd:
+                case NetMsgId.GmStoreCatalogAddRequest:
                     await HandleGmStoreCatalogAdd((GmStoreCatalogAddRequest)message, remoteEndPoint);
                     break;
-                case NetMsgId.GmStoreCatalogRemove:
+                case NetMsgId.GmStoreCatalogRemoveRequest:
                     await HandleGmStoreCatalogRemove((GmStoreCatalogRemoveRequest)message, remoteEndPoint);
                     break;
-                case NetMsgId.GmCreativeGiveItem:
+                case NetMsgId.GmCreativeGiveItemRequest:
                     await HandleGmCreativeGiveItem((GmCreativeGiveItemRequest)message, remoteEndPoint);
                     break;
-                case NetMsgId.GmStructureSpawn:
+                case NetMsgId.GmStructureSpawnRequest:
                     await HandleGmStructureSpawn((GmStructureSpawnRequest)message, remoteEndPoint);
                     break;
-                case NetMsgId.GmStructureDespawn:
+                case NetMsgId.GmStructureDespawnRequest:
                     await HandleGmStructureDespawn((GmStructureDespawnRequest)message, remoteEndPoint);
                     break;
-                case NetMsgId.GmCheatsGet:
+                case NetMsgId.GmCheatsGetRequest:
                     await HandleGmCheatsGet((GmCheatsGetRequest)message, remoteEndPoint);
                     break;
-                case NetMsgId.GmCheatsSet:
+                case NetMsgId.GmCheatsSetRequest:
                     await HandleGmCheatsSet((GmCheatsSetRequest)message, remoteEndPoint);
                     break;
-                case NetMsgId.GmUpdateStatus:
+                case NetMsgId.GmUpdateStatusRequest:
                     // GmUpdateStatus and GmResetWorld handlers take only the endpoint; their
                     // decoded message is not used.
                     await HandleGmUpdateStatus(remoteEndPoint);
                     break;
-                case NetMsgId.GmResetWorld:
+                case NetMsgId.GmResetWorldRequest:
                     // This dispatcher applies no permission check of its own for any Gm message;
                     // whatever gating exists is up to each handler.
                     await HandleGmResetWorld(remoteEndPoint);
                     break;
-                case NetMsgId.GmSetSeed:
+                case NetMsgId.GmSetSeedRequest:
                     await HandleGmSetSeed((GmSetSeedRequest)message, remoteEndPoint);
                     break;
-                case NetMsgId.GmServerSettings:
+                case NetMsgId.GmServerSettingsRequest:
                     await HandleGmServerSettings((GmServerSettingsRequest)message, remoteEndPoint);
                     break;
-                case NetMsgId.GmServerMods:
+                case NetMsgId.GmServerModsRequest:
                     await HandleGmServerMods((GmServerModsRequest)message, remoteEndPoint);
                     break;
-                case NetMsgId.GmUserSearch:
+                case NetMsgId.GmUserSearchRequest:
                     await HandleGmUserSearch((GmUserSearchRequest)message, remoteEndPoint);
                     break;
-                case NetMsgId.GmUserAction:
+                case NetMsgId.GmUserActionRequest:
                     await HandleGmUserAction((GmUserActionRequest)message, remoteEndPoint);
                     break;
                 case NetMsgId.WorldCellSubscribe:
@@ -237,7 +237,7 @@ public partial class UdpGameServer : IDisposable
                     break;
                 // Handled inline rather than through a handler method: the packet only triggers a
                 // full inventory resend to the session bound to this endpoint.
-                case NetMsgId.RequestFullInventory:
+                case NetMsgId.RequestInventory:
                     if (_verbose) Console.WriteLine($"[Inventory] Explicit Refresh Requested by {remoteEndPoint}");
                     // Sessions are looked up by remote endpoint, so a client whose address or port
                     // changed is treated as unknown.
@@ -254,13 +254,13 @@ public partial class UdpGameServer : IDisposable
                     }
                     break;
                 case NetMsgId.ConsoleCommand:
-                    await HandleConsoleCommand((ConsoleCommandPacket)message, remoteEndPoint);
+                    await ProcessConsoleCommand(((ConsoleCommandPacket)message).Command, remoteEndPoint);
                     break;
                 case NetMsgId.UpdateShipVisuals:
-                    await HandleUpdateShipVisualsAsync((UpdateShipVisualsPacket)message, remoteEndPoint);
+                    await HandleUpdateShipVisuals((UpdateShipVisualsPacket)message, remoteEndPoint);
                     break;
                 case NetMsgId.ConsumeItem:
-                    await HandleConsumeItem((ConsumeItemPacket)message, remoteEndPoint);
+                    await HandleConsumeItem(remoteEndPoint, (ConsumeItemPacket)message);
                     break;
                 case NetMsgId.RequestItemDefinitions:
                     HandleRequestItemDefinitions((RequestItemDefinitions)message, remoteEndPoint);
@@ -277,7 +277,7 @@ public partial class UdpGameServer : IDisposable
                 case NetMsgId.PlayerReconstructRequest:
                     HandlePlayerReconstructRequest((PlayerReconstructRequest)message, remoteEndPoint);
                     break;
-                case NetMsgId.BarrelExitSync:
+                case NetMsgId.BarrelExitSyncRequest:
                     HandleBarrelExitSyncRequest((BarrelExitSync)message, remoteEndPoint);
                     break;
                 case NetMsgId.SaveBlueprintRequest:
@@ -299,7 +299,7 @@ public partial class UdpGameServer : IDisposable
                     await HandleCreateAccountShipRequest((CreateAccountShipRequestPacket)message, remoteEndPoint);
                     break;
                 case NetMsgId.SwitchActiveShipRequest:
-                    await HandleSwitchActiveShipRequest((SwitchActiveShipRequestPacket)message, remoteEndPoint);
+                    await HandleSwitchActiveShipAsync(remoteEndPoint, (SwitchActiveShipRequestPacket)message);
                     break;
                 case NetMsgId.RecycleAccountShipRequest:
                     await HandleRecycleAccountShipRequest((RecycleAccountShipRequestPacket)message, remoteEndPoint);
@@ -337,31 +337,31 @@ public partial class UdpGameServer : IDisposable
                 case NetMsgId.DropTablesReloadRequest:
                     await HandleDropTablesReloadRequest((DropTablesReloadRequest)message, remoteEndPoint);
                     break;
-                case NetMsgId.GmDropTablesGet:
+                case NetMsgId.GmDropTablesGetRequest:
                     await HandleGmDropTablesGet((GmDropTablesGetRequest)message, remoteEndPoint);
                     break;
-                case NetMsgId.GmDropTableSave:
+                case NetMsgId.GmDropTableSaveRequest:
                     await HandleGmDropTableSave((GmDropTableSaveRequest)message, remoteEndPoint);
                     break;
-                case NetMsgId.GmDropTableDelete:
+                case NetMsgId.GmDropTableDeleteRequest:
                     await HandleGmDropTableDelete((GmDropTableDeleteRequest)message, remoteEndPoint);
                     break;
-                case NetMsgId.GmEntityTemplatesGet:
+                case NetMsgId.GmEntityTemplatesGetRequest:
                     await HandleGmEntityTemplatesGet((GmEntityTemplatesGetRequest)message, remoteEndPoint);
                     break;
-                case NetMsgId.GmEntityTemplateSave:
+                case NetMsgId.GmEntityTemplateSaveRequest:
                     await HandleGmEntityTemplateSave((GmEntityTemplateSaveRequest)message, remoteEndPoint);
                     break;
-                case NetMsgId.GmEntityTemplateDelete:
+                case NetMsgId.GmEntityTemplateDeleteRequest:
                     await HandleGmEntityTemplateDelete((GmEntityTemplateDeleteRequest)message, remoteEndPoint);
                     break;
-                case NetMsgId.GmEntitySpawn:
+                case NetMsgId.GmEntitySpawnRequest:
                     await HandleGmEntitySpawn((GmEntitySpawnRequest)message, remoteEndPoint);
                     break;
-                case NetMsgId.SpawnTriggerFired:
+                case NetMsgId.SpawnTriggerFiredRequest:
                     await HandleSpawnTriggerFired((SpawnTriggerFiredRequest)message, remoteEndPoint);
                     break;
-                case NetMsgId.SpawnTriggerCatalogGet:
+                case NetMsgId.SpawnTriggerCatalogGetRequest:
                     await HandleSpawnTriggerCatalogGet((SpawnTriggerCatalogGetRequest)message, remoteEndPoint);
                     break;
                 case NetMsgId.RequestAction:

@@ -78,7 +78,7 @@ namespace VelteDor.Server.Net
                         continue;
 
                     var visitor = VelteDor.Server.Services.PlayerCityService.ToVisitorResponse(city);
-                    var payload = PacketCodec.Encode(NetMsgId.CityState, visitor);
+                    var payload = PacketCodec.Encode(NetMsgId.NearbyCityState, visitor);
                     // Sends are awaited one at a time, so a slow send holds up the rest of the
                     // tick.
                     await _udpClient.SendAsync(payload, payload.Length, endpoint);

@@ -80,7 +80,7 @@ public partial class UdpGameServer : IDisposable
             Changes = dtos
         };
 
-        byte[] data = PacketCodec.Encode<WorldCellState>(NetMsgId.WorldCellStateMessage, state);
+        byte[] data = PacketCodec.Encode<WorldCellState>(NetMsgId.WorldCellState, state);
         await _udpClient.SendAsync(data, data.Length, endpoint);
     }
 
@@ -96,7 +96,7 @@ public partial class UdpGameServer : IDisposable
             Change = ToDto(change)
         };
 
-        byte[] data = PacketCodec.Encode<WorldChangeEvent>(NetMsgId.WorldChangeEventMessage, evt);
+        byte[] data = PacketCodec.Encode<WorldChangeEvent>(NetMsgId.WorldChangeEvent, evt);
 
         foreach ((IPEndPoint endpoint, PlayerSession session) in _sessions.GetAll())
         {
@@ -173,7 +173,7 @@ public partial class UdpGameServer : IDisposable
             ExpiresUtcMs = new DateTimeOffset(record.ExpiresUtc).ToUnixTimeMilliseconds()
         };
 
-        byte[] data = PacketCodec.Encode(NetMsgId.DynamicAsteroidSpawnedMessage, packet);
+        byte[] data = PacketCodec.Encode(NetMsgId.DynamicAsteroidSpawned, packet);
         await _udpClient.SendAsync(data, data.Length, endpoint);
     }
 
@@ -184,7 +184,7 @@ public partial class UdpGameServer : IDisposable
             AsteroidId = asteroidId
         };
 
-        byte[] data = PacketCodec.Encode(NetMsgId.DynamicAsteroidRemovedMessage, packet);
+        byte[] data = PacketCodec.Encode(NetMsgId.DynamicAsteroidRemoved, packet);
         await _udpClient.SendAsync(data, data.Length, endpoint);
     }
 
@@ -306,7 +306,7 @@ public partial class UdpGameServer : IDisposable
 
     private async Task SendAsteroidSpinStarted(IPEndPoint endpoint, AsteroidSpinStarted spin)
     {
-        byte[] data = PacketCodec.Encode(NetMsgId.AsteroidSpinStartedMessage, spin);
+        byte[] data = PacketCodec.Encode(NetMsgId.AsteroidSpinStarted, spin);
         await _udpClient.SendAsync(data, data.Length, endpoint);
     }
     
@@ -321,7 +321,7 @@ public partial class UdpGameServer : IDisposable
         }
 
         CraftingStatePacket state = await _craftingResearchService.GetStateAsync(session.AccountId);
-        byte[] data = PacketCodec.Encode(NetMsgId.CraftingStateResponse, state);
+        byte[] data = PacketCodec.Encode(NetMsgId.CraftingStatePacket, state);
         await _udpClient.SendAsync(data, data.Length, remoteEndPoint);
     }
 
@@ -504,7 +504,7 @@ public partial class UdpGameServer : IDisposable
                         StorageId = newStorage.StorageId.ToString(),
                         ServerTimeMsUtc = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
                     };
-                    byte[] ackData = PacketCodec.Encode(NetMsgId.StorageIdAssignedMessage, ack);
+                    byte[] ackData = PacketCodec.Encode(NetMsgId.StorageIdAssigned, ack);
                     _udpClient.Send(ackData, ackData.Length, remoteEndPoint);
                 }
                 return;
@@ -573,7 +573,7 @@ public partial class UdpGameServer : IDisposable
                     ServerTimeMsUtc = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
                 };
 
-                byte[] assignedData = PacketCodec.Encode(NetMsgId.StorageIdAssignedMessage, assigned);
+                byte[] assignedData = PacketCodec.Encode(NetMsgId.StorageIdAssigned, assigned);
                 _udpClient.Send(assignedData, assignedData.Length, remoteEndPoint);
             }
         catch (Exception ex)

@@ -532,7 +532,7 @@ namespace VelteDor.Server.Net
                 DefaultStorageId = defaultStorageId
             };
     
-            var bytes = PacketCodec.Encode(NetMsgId.InventoryUpdate, packet);
+            var bytes = PacketCodec.Encode(NetMsgId.Inventory, packet);
             _udpClient.Send(bytes, bytes.Length, remoteEndPoint);
             if (_verbose) Console.WriteLine($"[Inventory] Sent {items.Count} items to {session.PlayerName}, default={defaultStorageId}");
             

@@ -179,7 +179,7 @@ namespace VelteDor.Server.Net
                     // Each datagram is handled on its own task and not awaited, so a slow handler
                     // does not hold up the receive loop. Handlers can therefore run at the same
                     // time as each other and as the tick.
-                    _ = Task.Run(async () => await HandlePacket(result.Buffer, result.RemoteEndPoint));
+                    _ = Task.Run(async () => await ProcessPacketAsync(result.Buffer, result.Buffer.Length, result.RemoteEndPoint));
                 }
                 catch (OperationCanceledException)
                 {
@@ -264,7 +264,7 @@ namespace VelteDor.Server.Net
                         _lastCityProximityUtc = DateTime.UtcNow;
                         // The awaited jobs below run inside the tick, so a slow database call
                         // lengthens this tick and delays the ones after it.
-                        await TickNearbyCities();
+                        await TickNearbyCityPresenceAsync();
                     }
                     tp.Mark("cities");
 
@@ -278,7 +278,7 @@ namespace VelteDor.Server.Net
                     if ((DateTime.UtcNow - _lastDynamicAsteroidTickUtc).TotalSeconds >= 2)
                     {
                         _lastDynamicAsteroidTickUtc = DateTime.UtcNow;
-                        await TickDynamicAsteroids();
+                        await UpdateDynamicAsteroidsAsync();
                         await TickAsteroidSpins();
                     }
                     tp.Mark("asteroids");
@@ -493,7 +493,7 @@ namespace VelteDor.Server.Net
                 }
 
                 var packetObj = new SectorServiceAreasPacket { Areas = dtoList };
-                var bytes = PacketCodec.Encode(NetMsgId.SectorServiceAreas, packetObj);
+                var bytes = PacketCodec.Encode(NetMsgId.SectorServiceAreasResponse, packetObj);
                 await _udpClient.SendAsync(bytes, bytes.Length, remoteEndPoint);
                 if (_verbose) Console.WriteLine($"[ServiceArea] Sent {dtoList.Count} areas to {remoteEndPoint} for Sector {packet.SectorId}");
             }

@@ -595,7 +595,7 @@ namespace VelteDor.Server.Net
 
         private static bool SessionHasIndestructible(PlayerSession session)
         {
-            return session.Role >= ActorRole.Gm
+            return IsGameMasterOrAbove(session)
                 && session.GmCheats.HasFlag(GmCheatFlags.Indestructible);
         }
 

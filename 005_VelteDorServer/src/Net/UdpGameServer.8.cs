@@ -662,7 +662,7 @@ namespace VelteDor.Server.Net
             out string tokenUsername)
         {
             accountId = Guid.Empty;
-            userRole = VelteDor.Shared.Protocol.UserRole.Pilot;
+            userRole = VelteDor.Shared.Protocol.UserRole.Player;
             tokenUsername = string.Empty;
 
             if (_tokenService == null)
@@ -723,7 +723,7 @@ namespace VelteDor.Server.Net
                     CreatedAt = DateTime.UtcNow,
                     UpdatedAt = DateTime.UtcNow,
                     Status = VelteDor.Data.Entities.AccountStatus.Active,
-                    Role = VelteDor.Shared.Protocol.UserRole.Pilot
+                    Role = VelteDor.Shared.Protocol.UserRole.Player
                 };
 
                 db.Accounts.Add(row);

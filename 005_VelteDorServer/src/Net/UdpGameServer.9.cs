@@ -161,7 +161,7 @@ public partial class UdpGameServer : IDisposable
         Console.WriteLine($"[Kick] Player {session.PlayerId} ({session.PlayerName}): {reason}");
 
         // Save player state on kick
-        _ = Task.Run(async () => await PersistSessionEnergyAsync(session, "kick"));
+        _ = Task.Run(async () => await PersistSessionVitalsAsync(session, "kick"));
 
         try
         {

@@ -31,14 +31,14 @@ public partial class UdpGameServer
     }
 
     /// <summary>
-    /// Relies on PlayerRole values rising with privilege, so every role above GameMaster passes as
+    /// Relies on UserRole values rising with privilege, so every role above GameMaster passes as
     /// well.
     /// </summary>
     private static bool IsGameMasterOrAbove(PlayerSession session)
-        => session.Role >= VelteDor.Auth.Entities.PlayerRole.GameMaster;
+        => session.Role >= UserRole.GameMaster;
 
     private static bool IsModeratorOrAbove(PlayerSession session)
-        => session.Role >= VelteDor.Auth.Entities.PlayerRole.Moderator;
+        => session.Role >= UserRole.Moderator;
 
     private async Task HandleGmCreativeGiveItem(GmCreativeGiveItemRequest packet, IPEndPoint remoteEndPoint)
     {
@@ -634,7 +634,7 @@ public partial class UdpGameServer
             return;
         }
 
-        if (session.Role < VelteDor.Auth.Entities.PlayerRole.Admin)
+        if (session.Role < UserRole.Admin)
         {
             await SendGmServerSettingsResponse(remoteEndPoint, new GmServerSettingsResponse
             {

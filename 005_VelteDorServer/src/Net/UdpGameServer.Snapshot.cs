@@ -70,7 +70,7 @@ public partial class UdpGameServer
                 // always sees its own state.
                 if (s.PlayerId != recipientSession.PlayerId &&
                     (s.CurrentStructure <= 0f || s.AwaitingReconstruction ||
-                     s.GmCheats.HasFlag(GmCheatFlags.Invisible)))
+                     s.GmCheats.HasFlag(GmCheatFlags.WorldRegenInvisible)))
                 {
                     continue;
                 }

@@ -240,7 +240,7 @@ public partial class UdpGameServer : IDisposable
         // _sectorSeed is not readonly and can change after construction.
         _movement = new MovementDirector(
             () => RockIdBridge.UniverseSeedFromSectorSeed(_sectorSeed),
-            this.IsGameMasterOrAbove,
+            IsGameMasterOrAbove,
             SendMovementGrant,
             (s, amount) => _shipActionService?.ApplyDamage(s, amount),
             DestroyPlayerNow,
@@ -392,7 +392,7 @@ public partial class UdpGameServer : IDisposable
                 GameEventRegistry.Build(_sessions, _gmSpawnedEntityRegistry, _gmDropDestructionAdminService,
                     _spawnManager, _spawnTriggerService, _playerCityService, _asteroidHarvestService, _entityDeathFeed,
                     (l, entityId, dna) => { BroadcastShipVisualsInSector(l, entityId, dna); return Task.CompletedTask; },
-                    BroadcastDynamicAsteroidSpawn,
+                    BroadcastDynamicAsteroidsInZoneAsync,
                     _achievementReporter));
             _formationPirateSeeder = new VelteDor.Server.Services.FormationPirateSeeder(
                 _gmSpawnedEntityRegistry, _spawnManager, _spawnTriggerService, _gmDropDestructionAdminService,
