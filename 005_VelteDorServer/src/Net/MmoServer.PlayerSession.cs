@@ -54,7 +54,7 @@ public class PlayerSession
     /// <summary>Simulation coordinates of <see cref="WorldPosition"/>.</summary>
     public Vec3f Position { get => WorldPosConvert.ToVec3f(WorldPosition); set => WorldPosition = WorldPosConvert.ToWorld(value); }
     public Quatf Rotation { get; set; }
-    public Vec3f Velocity { get; set; } = Vec3f.Zero;
+    public Vec3f Velocity { get; set; } = new Vec3f(0, 0, 0);
 
     /// <summary>Entity id of the hull the player is docked to, if any.</summary>
     public int? DockedToEntityId { get; set; }

@@ -361,7 +361,7 @@ namespace VelteDor.Server.Net
         session.IsReady = true;
         session.HasKnownPosition = true;
         session.SectorSeed = _sectorSeed;
-        session.TutorialSpawnAnchor = session.WorldPosition.ToVec3f();
+        session.TutorialSpawnAnchor = WorldPosConvert.ToVec3f(session.WorldPosition);
         session.TutorialSpawnForward =
             VelteDor.Shared.Tutorial.TutorialAsteroidPlacement
                 .ForwardFromRotation(session.Rotation);

@@ -127,7 +127,7 @@ public partial class UdpGameServer : IDisposable
                 // second one.
                 if (!claimed && (!string.IsNullOrEmpty(activeStorage) || items.Count > 0))
                 {
-                    claimed = true;
+                    claimed = session.StarterPackageClaimed = true;
                     // Save immediately to persist the 'claimed' status
                     await repo.SaveInventoryAsync(
                         session.AccountId,
@@ -173,10 +173,10 @@ public partial class UdpGameServer : IDisposable
                     }
                     
                     // Persist the newly created default storage so we don't create another next time
-                    claimed = true; // We just did the migration/creation
+                    claimed = session.StarterPackageClaimed = true; // We just did the migration/creation
                     // The immediate save writes the new default storage, so the next login finds
                     // it instead of creating another.
-                    await SavePlayerStateAsync(session, immediate: true);
+                    await SavePlayerStateAsync(session);
                 }
             }
             else
@@ -212,7 +212,8 @@ public partial class UdpGameServer : IDisposable
 
                 // Saving right away creates the state row, so the next login takes the
                 // existing-state path.
-                await SavePlayerStateAsync(session, immediate: true);
+                session.StarterPackageClaimed = true;
+                await SavePlayerStateAsync(session);
             }
 
             // Tutorial-flagged accounts always start inside the tutorial region.
@@ -230,9 +231,9 @@ public partial class UdpGameServer : IDisposable
 
             // Persist a first-time spawn position and a tutorial placement.
             if (!hasStoredPos && state != null)
-                await SavePlayerStateAsync(session, immediate: false);
+                await SavePlayerStateAsync(session);
             if (tutorialSpawnApplied && state != null)
-                await SavePlayerStateAsync(session, immediate: false);
+                await SavePlayerStateAsync(session);
         }
         catch (Exception ex)
         {

@@ -167,7 +167,7 @@ public partial class UdpGameServer : IDisposable
             {
                 // The save is fire-and-forget, so the timeout sweep does not wait on the database.
                 // Any exception from the save is not observed here.
-                _ = Task.Run(() => SavePlayerStateAsync(session, logOffline: false));
+                _ = Task.Run(() => SavePlayerStateAsync(session));
             }
         }
     }

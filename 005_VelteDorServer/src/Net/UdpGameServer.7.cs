@@ -280,7 +280,7 @@ namespace VelteDor.Server.Net
 
                 if (_dbFactory != null && removed.Value.Item2.IsAuthenticated)
                 {
-                    _ = Task.Run(() => SavePlayerStateAsync(removed.Value.Item2, false));
+                    _ = Task.Run(() => SavePlayerStateAsync(removed.Value.Item2));
                 }
             }
             else if (_verbose)
@@ -566,12 +566,12 @@ namespace VelteDor.Server.Net
 
             if (session.CurrentStructure <= 0f)
             {
-                flags |= EntityFlags.IsDestroyed;
+                flags |= EntityFlags.IsDead;
             }
 
             if (DriveProfile.IsDrive(session.MoveMode))
             {
-                flags |= EntityFlags.IsDrive;
+                flags |= EntityFlags.InDrive;
             }
 
             return flags;

@@ -378,7 +378,7 @@ namespace VelteDor.Server.Net
             if (string.IsNullOrWhiteSpace(accessToken)) return;
 
             var verified = _tokenService.ValidateAccessPass(accessToken);
-            if (verified == null || !verified.Value.valid)
+            if (verified == null || !verified.Value.HasAccessPass)
             {
                 // Refused rather than believed. The host's own pass is untouched either way.
                 return;
@@ -386,9 +386,9 @@ namespace VelteDor.Server.Net
 
             // The persona id comes from the validated pass, not from the username the client
             // supplied.
-            Capacity.GrantAccessPass(verified.Value.personaId);
+            Capacity.GrantAccessPass(verified.Value.Username);
             System.Console.WriteLine(
-                $"[Capacity] Access Pass adopted from {username ?? verified.Value.personaId} " +
+                $"[Capacity] Access Pass adopted from {username ?? verified.Value.Username} " +
                 $"(Admin on this server). {Capacity.Describe()}.");
         }
 
@@ -595,7 +595,7 @@ namespace VelteDor.Server.Net
 
                 // Saves start concurrently and are awaited together below. SavePlayerStateAsync
                 // does its own checks and also skips sessions that are not ready.
-                saves.Add(SavePlayerStateAsync(session, starterPackageClaimed: false));
+                saves.Add(SavePlayerStateAsync(session));
             }
 
             Console.WriteLine(
@@ -652,7 +652,7 @@ namespace VelteDor.Server.Net
         }
 
         /// <summary>
-        /// Role is not taken from the token. On success userRole always stays Pilot, and the
+        /// Role is not taken from the token. On success userRole always stays Player, and the
         /// outputs hold their defaults when validation fails.
         /// </summary>
         private bool TryValidateConnectAccessToken(
@@ -676,8 +676,8 @@ namespace VelteDor.Server.Net
                 return false;
             }
 
-            accountId = principal.Value.accountId;
-            tokenUsername = principal.Value.username;
+            accountId = principal.Value.AccountId;
+            tokenUsername = principal.Value.Username;
 
             return true;
         }
@@ -866,7 +866,7 @@ namespace VelteDor.Server.Net
             });
         }
 
-        private async Task SavePlayerStateAsync(PlayerSession session, bool starterPackageClaimed = false)
+        private async Task SavePlayerStateAsync(PlayerSession session)
         {
             // Nothing is saved for guest sessions (empty AccountId), sessions that are not ready,
             // or when no database is configured.
@@ -919,7 +919,7 @@ namespace VelteDor.Server.Net
                     .Where(kvp => session.KnownStorageIds.Contains(kvp.Key))
                     .ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
 
-                await repo.SaveInventoryAsync(session.AccountId, items, activeStorage ?? "", shipStorage, storageNames, starterPackageClaimed);
+                await repo.SaveInventoryAsync(session.AccountId, items, activeStorage ?? "", shipStorage, storageNames, session.StarterPackageClaimed);
             }
             catch (Exception ex)
             {

@@ -126,17 +126,17 @@ namespace VelteDor.Server.Services
 
             // A valid token with nothing behind it is still not an Access Pass: the
             // signature says who issued it, not whether they are entitled to anything.
-            if (!status.Value.Entitled)
+            if (!status.Value.HasAccessPass)
             {
                 Console.WriteLine(
-                    $"[Capacity] {status.Value.Handle} has no Access Pass. " +
+                    $"[Capacity] {status.Value.Username} has no Access Pass. " +
                     $"This server holds {FreeLimit} players.");
                 // The holder is kept for the log even though no Access Pass is granted.
-                return new ServerCapacity(settings, hasAccessPass: false, holder: status.Value.Handle);
+                return new ServerCapacity(settings, hasAccessPass: false, holder: status.Value.Username);
             }
 
-            Console.WriteLine($"[Capacity] Access Pass accepted for {status.Value.Handle}.");
-            return new ServerCapacity(settings, hasAccessPass: true, holder: status.Value.Handle);
+            Console.WriteLine($"[Capacity] Access Pass accepted for {status.Value.Username}.");
+            return new ServerCapacity(settings, hasAccessPass: true, holder: status.Value.Username);
         }
 
         /// <summary>
