@@ -53,6 +53,8 @@ public class PlayerSession
 
     /// <summary>Simulation coordinates of <see cref="WorldPosition"/>.</summary>
     public Vec3f Position { get => WorldPosConvert.ToVec3f(WorldPosition); set => WorldPosition = WorldPosConvert.ToWorld(value); }
+    /// <summary>The horizontal (X, Z) part of <see cref="Position"/>, for flat distance checks.</summary>
+    public System.Numerics.Vector2 Position2D => new(Position.X, Position.Z);
     public Quatf Rotation { get; set; }
     public Vec3f Velocity { get; set; } = new Vec3f(0, 0, 0);
 

@@ -512,4 +512,29 @@ public partial class UdpGameServer : IDisposable
             SendCommandResponse(sender, false, $"Command error: {ex.Message}");
         }
     }
+
+    /// <summary>
+    /// Fills the vital named by <paramref name="stat"/> ("all" fills every one) to its maximum on
+    /// both the stats row and the live session, and returns the chat reply.
+    /// </summary>
+    private static string ApplyStatFullCommand(string stat, VelteDor.Data.Entities.ShipStats stats, PlayerSession session)
+    {
+        bool all = stat == "all";
+        if (all || stat == "energy")
+            session.CurrentEnergy = stats.CurrentEnergy = stats.EnergyCapacity;
+        if (all || stat == "shield")
+            session.CurrentShield = stats.CurrentShield = stats.MaxShield;
+        if (all || stat is "structure" or "hull")
+            session.CurrentStructure = stats.CurrentStructure = stats.MaxStructure;
+        if (all || stat == "radiation")
+            session.CurrentRadiation = stats.CurrentRadiation = stats.RadiationCapacity;
+        if (all || stat == "heat")
+        {
+            session.Current_Heat = stats.Current_Heat = stats.Thermal_Capacity;
+            session.ThermalState = ThermalSimulation.GetState(session.Current_Heat, session.Thermal_Capacity);
+        }
+        return $"{(all ? "All stats" : stat)} set to full: energy {stats.CurrentEnergy:F0}/{stats.EnergyCapacity:F0}, " +
+               $"shield {stats.CurrentShield:F0}/{stats.MaxShield:F0}, structure {stats.CurrentStructure:F0}/{stats.MaxStructure:F0}, " +
+               $"radiation {stats.CurrentRadiation:F0}/{stats.RadiationCapacity:F0}, heat {stats.Current_Heat:F0}/{stats.Thermal_Capacity:F0}.";
+    }
 }

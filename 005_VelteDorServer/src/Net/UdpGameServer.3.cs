@@ -582,14 +582,14 @@ public partial class UdpGameServer : IDisposable
         }
     }
     
-    private async Task SendMoveResultAsync(IPEndPoint remoteEndPoint, InventoryMovePacket packet, int moved, int requested, string message)
+    private async Task SendMoveResultAsync(IPEndPoint remoteEndPoint, InventoryMovePacket packet, int attempted, int transferred, string reason)
     {
         InventoryMoveResult reply = new()
         {
             RequestId = packet.RequestId.ToString(),
-            UnitsMoved = moved,
-            UnitsRequested = requested,
-            Message = message
+            UnitsMoved = attempted,
+            UnitsRequested = transferred,
+            Message = reason
         };
         byte[] data = PacketCodec.Encode(NetMsgId.InventoryMoveResult, reply);
         await _udpClient.SendAsync(data, data.Length, remoteEndPoint);

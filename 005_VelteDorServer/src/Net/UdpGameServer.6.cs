@@ -40,8 +40,8 @@ public partial class UdpGameServer : IDisposable
             var closest = providers
                 .Select(p => {
                     // Disregard Y (height) and use X/Z only for bench distance
-                    var dx = p.PositionX - playerPos.X;
-                    var dz = p.PositionZ - playerPos.Z;
+                    var dx = p.PosX - playerPos.X;
+                    var dz = p.PosZ - playerPos.Z;
                     float dist = MathF.Sqrt(dx * dx + dz * dz);
                     return new { Provider = p, Dist = dist };
                 })

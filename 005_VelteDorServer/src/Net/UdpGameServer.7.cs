@@ -679,5 +679,61 @@ namespace VelteDor.Server.Net
             if (response.Success && response.LootedStacks.Length > 0 && _inventoryService != null)
                 await SendInventoryUpdateNew(session, remoteEndPoint);
         }
+
+        private void HandleLootBoxContentsGetRequest(LootBoxContentsGetRequest request, IPEndPoint remoteEndPoint)
+        {
+            var session = _sessions.GetSession(remoteEndPoint);
+            if (session == null || _lootBoxInteractionService == null)
+                return;
+
+            var response = _lootBoxInteractionService.GetContents(session, request);
+            var data = PacketCodec.Encode(NetMsgId.LootBoxContentsGetResponse, response);
+            _udpClient.Send(data, data.Length, remoteEndPoint);
+        }
+
+        /// <summary>Stores the sender's barrel exit offsets; the service broadcasts them to the zone.</summary>
+        private void HandleBarrelExitSyncRequest(BarrelExitSync request, IPEndPoint remoteEndPoint)
+        {
+            var session = _sessions.GetSession(remoteEndPoint);
+            if (session == null || _barrelExitSyncService == null)
+                return;
+
+            _barrelExitSyncService.TryHandleClientUpload(session, request);
+        }
+
+        /// <summary>
+        /// Recomputes the ship totals from <paramref name="dna"/> and copies them onto the live
+        /// session. Null when there is no stats service or the recalculation failed.
+        /// </summary>
+        private async Task<VelteDor.Data.Entities.ShipStats?> RecalcSessionStatsAsync(PlayerSession session, string dna, bool healToFull)
+        {
+            if (_shipStatsService == null || session.AccountId == Guid.Empty)
+                return null;
+
+            var stats = await _shipStatsService.UpdateStatsAsync(session.AccountId, dna, healToFull);
+            if (stats != null)
+                ShipStatsService.ApplyToSession(session, stats);
+            return stats;
+        }
+
+        private void SendShipStatsUpdate(IPEndPoint remoteEndPoint, VelteDor.Data.Entities.ShipStats stats, PlayerSession session)
+        {
+            var data = PacketCodec.Encode(NetMsgId.ShipStatsUpdate, ShipStatsService.ToSnapshot(stats, session));
+            _udpClient.Send(data, data.Length, remoteEndPoint);
+        }
+
+        /// <summary>
+        /// Recalculates after a fitting change; <paramref name="push"/> sends the new stats and
+        /// <paramref name="sendInventoryUpdate"/> the inventory the change touched.
+        /// </summary>
+        private async Task RecalcAndPushShipStatsAsync(PlayerSession session, string dna, IPEndPoint remoteEndPoint,
+            bool push = true, bool sendInventoryUpdate = true)
+        {
+            var stats = await RecalcSessionStatsAsync(session, dna, healToFull: false);
+            if (push && stats != null)
+                SendShipStatsUpdate(remoteEndPoint, stats, session);
+            if (sendInventoryUpdate && _inventoryService != null)
+                await SendInventoryUpdateNew(session, remoteEndPoint);
+        }
     }
 }

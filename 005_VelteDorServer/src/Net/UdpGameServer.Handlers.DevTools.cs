@@ -819,4 +819,208 @@ public partial class UdpGameServer
         // For example "12 connected - " followed by whatever Capacity.Describe returns.
         return $"{CurrentPlayerCount} connected - {Capacity.Describe()}";
     }
+
+    /// <summary>Re-reads the drop tables so a GM edit takes effect on the next roll.</summary>
+    private async Task ReloadDropTablesCacheAsync()
+    {
+        if (_dropTableManager is not null)
+            await _dropTableManager.HotReloadAsync();
+    }
+
+    private async Task SendGmPacket<T>(IPEndPoint ep, NetMsgId id, T response)
+    {
+        byte[] buffer = PacketCodec.Encode(id, response);
+        await _udpClient.SendAsync(buffer, buffer.Length, ep);
+    }
+
+    private async Task HandleDropTablesReloadRequest(DropTablesReloadRequest packet, IPEndPoint remoteEndPoint)
+    {
+        PlayerSession? session = _sessions.GetSession(remoteEndPoint);
+        if (session is null || !session.IsAuthenticated)
+            return;
+
+        var response = new DropTablesReloadResponse { RequestId = packet.RequestId };
+        if (!IsGameMasterOrAbove(session))
+            response.Message = "Game Master role required.";
+        else if (_dropTableManager is null)
+            response.Message = "Drop tables unavailable.";
+        else
+        {
+            await ReloadDropTablesCacheAsync();
+            response.Success = true;
+            response.TableCount = _dropTableManager.TableCount;
+            response.Message = $"Reloaded {response.TableCount} drop tables.";
+        }
+        await SendGmPacket(remoteEndPoint, NetMsgId.DropTablesReloadResponse, response);
+    }
+
+    private async Task HandleGmDropTablesGet(GmDropTablesGetRequest packet, IPEndPoint remoteEndPoint)
+    {
+        PlayerSession? session = _sessions.GetSession(remoteEndPoint);
+        if (session is null || !session.IsAuthenticated)
+            return;
+
+        GmDropTablesGetResponse response = !IsGameMasterOrAbove(session)
+            ? new GmDropTablesGetResponse { Denied = true, Error = "Game Master role required." }
+            : _gmDropDestructionAdminService is null
+                ? new GmDropTablesGetResponse { Error = "Drop table admin unavailable." }
+                : await _gmDropDestructionAdminService.GetDropTablesAsync();
+        await SendGmPacket(remoteEndPoint, NetMsgId.GmDropTablesGetResponse, response);
+    }
+
+    private async Task HandleGmDropTableSave(GmDropTableSaveRequest packet, IPEndPoint remoteEndPoint)
+    {
+        PlayerSession? session = _sessions.GetSession(remoteEndPoint);
+        if (session is null || !session.IsAuthenticated)
+            return;
+
+        GmDropTableSaveResponse response;
+        if (!IsGameMasterOrAbove(session))
+            response = new GmDropTableSaveResponse { Denied = true, Error = "Game Master role required." };
+        else if (_gmDropDestructionAdminService is null)
+            response = new GmDropTableSaveResponse { Error = "Drop table admin unavailable." };
+        else
+        {
+            response = await _gmDropDestructionAdminService.SaveDropTableAsync(packet.Table);
+            if (response.Success)
+                await ReloadDropTablesCacheAsync();
+        }
+        await SendGmPacket(remoteEndPoint, NetMsgId.GmDropTableSaveResponse, response);
+    }
+
+    private async Task HandleGmDropTableDelete(GmDropTableDeleteRequest packet, IPEndPoint remoteEndPoint)
+    {
+        PlayerSession? session = _sessions.GetSession(remoteEndPoint);
+        if (session is null || !session.IsAuthenticated)
+            return;
+
+        GmDropTableDeleteResponse response;
+        if (!IsGameMasterOrAbove(session))
+            response = new GmDropTableDeleteResponse { Denied = true, Error = "Game Master role required." };
+        else if (_gmDropDestructionAdminService is null)
+            response = new GmDropTableDeleteResponse { Error = "Drop table admin unavailable." };
+        else
+        {
+            response = await _gmDropDestructionAdminService.DeleteDropTableAsync(packet.DropTableId);
+            if (response.Success)
+                await ReloadDropTablesCacheAsync();
+        }
+        await SendGmPacket(remoteEndPoint, NetMsgId.GmDropTableDeleteResponse, response);
+    }
+
+    private async Task HandleGmEntityTemplatesGet(GmEntityTemplatesGetRequest packet, IPEndPoint remoteEndPoint)
+    {
+        PlayerSession? session = _sessions.GetSession(remoteEndPoint);
+        if (session is null || !session.IsAuthenticated)
+            return;
+
+        GmEntityTemplatesGetResponse response = !IsGameMasterOrAbove(session)
+            ? new GmEntityTemplatesGetResponse { Denied = true, Error = "Game Master role required." }
+            : _gmDropDestructionAdminService is null
+                ? new GmEntityTemplatesGetResponse { Error = "Entity template admin unavailable." }
+                : await _gmDropDestructionAdminService.GetEntityTemplatesAsync();
+        await SendGmPacket(remoteEndPoint, NetMsgId.GmEntityTemplatesGetResponse, response);
+    }
+
+    private async Task HandleGmEntityTemplateSave(GmEntityTemplateSaveRequest packet, IPEndPoint remoteEndPoint)
+    {
+        PlayerSession? session = _sessions.GetSession(remoteEndPoint);
+        if (session is null || !session.IsAuthenticated)
+            return;
+
+        GmEntityTemplateSaveResponse response;
+        if (!IsGameMasterOrAbove(session))
+            response = new GmEntityTemplateSaveResponse { Denied = true, Error = "Game Master role required." };
+        else if (_gmDropDestructionAdminService is null)
+            response = new GmEntityTemplateSaveResponse { Error = "Entity template admin unavailable." };
+        else
+        {
+            response = await _gmDropDestructionAdminService.SaveEntityTemplateAsync(packet.Template);
+            if (response.Success)
+                await ReloadDropTablesCacheAsync();
+        }
+        await SendGmPacket(remoteEndPoint, NetMsgId.GmEntityTemplateSaveResponse, response);
+    }
+
+    private async Task HandleGmEntityTemplateDelete(GmEntityTemplateDeleteRequest packet, IPEndPoint remoteEndPoint)
+    {
+        PlayerSession? session = _sessions.GetSession(remoteEndPoint);
+        if (session is null || !session.IsAuthenticated)
+            return;
+
+        GmEntityTemplateDeleteResponse response;
+        if (!IsGameMasterOrAbove(session))
+            response = new GmEntityTemplateDeleteResponse { Denied = true, Error = "Game Master role required." };
+        else if (_gmDropDestructionAdminService is null)
+            response = new GmEntityTemplateDeleteResponse { Error = "Entity template admin unavailable." };
+        else
+        {
+            response = await _gmDropDestructionAdminService.DeleteEntityTemplateAsync(packet.EntityId);
+            if (response.Success)
+                await ReloadDropTablesCacheAsync();
+        }
+        await SendGmPacket(remoteEndPoint, NetMsgId.GmEntityTemplateDeleteResponse, response);
+    }
+
+    private async Task HandleGmEntitySpawn(GmEntitySpawnRequest packet, IPEndPoint remoteEndPoint)
+    {
+        PlayerSession? session = _sessions.GetSession(remoteEndPoint);
+        if (session is null || !session.IsAuthenticated)
+            return;
+
+        var response = new GmEntitySpawnResponse();
+        if (!IsGameMasterOrAbove(session))
+        {
+            response.Denied = true;
+            response.Error = "Game Master role required.";
+        }
+        else if (_gmDropDestructionAdminService is null)
+            response.Error = "Entity template admin unavailable.";
+        else
+        {
+            (EntityTemplateDto? template, string error) =
+                await _gmDropDestructionAdminService.TryGetEntityTemplateAsync(packet.TemplateId);
+            GmSpawnedEntityRecord? record = template is null
+                ? null
+                : _spawnManager.SpawnEntity(packet, template, session.PlayerId, session.CurrentSectorId);
+            if (record is null)
+                response.Error = template is null ? error : "Entity could not be spawned.";
+            else
+            {
+                response.Success = true;
+                response.EntityId = record.EntityId;
+                BroadcastShipVisualsInSector(record.SectorId, record.EntityId, record.ShipDna);
+            }
+        }
+        await SendGmPacket(remoteEndPoint, NetMsgId.GmEntitySpawnResponse, response);
+    }
+
+    private async Task HandleSpawnTriggerFired(SpawnTriggerFiredRequest packet, IPEndPoint remoteEndPoint)
+    {
+        PlayerSession? session = _sessions.GetSession(remoteEndPoint);
+        if (session is null || !session.IsReady || _gameEventService is null)
+            return;
+
+        SpawnTriggerFiredResponse response = await _gameEventService.HandleClientTriggerAsync(session, packet);
+        await SendGmPacket(remoteEndPoint, NetMsgId.SpawnTriggerFiredResponse, response);
+    }
+
+    private async Task HandleSpawnTriggerCatalogGet(SpawnTriggerCatalogGetRequest packet, IPEndPoint remoteEndPoint)
+    {
+        PlayerSession? session = _sessions.GetSession(remoteEndPoint);
+        if (session is null || !session.IsAuthenticated)
+            return;
+
+        var response = new SpawnTriggerCatalogGetResponse();
+        if (!IsGameMasterOrAbove(session))
+        {
+            response.Denied = true;
+            response.Error = "Game Master role required.";
+        }
+        else if (_gameEventService is null)
+            response.Error = "Game events unavailable.";
+        else
+            response.Triggers = _gameEventService.BuildCatalog();
+        await SendGmPacket(remoteEndPoint, NetMsgId.SpawnTriggerCatalogGetResponse, response);
+    }
 }
