@@ -45,7 +45,6 @@ public static class PacketCodec
             WorldPacketResolver.Instance,
             ConsumeItemPacketResolver.Instance,
             UpdateShipVisualsPacketResolver.Instance,
-            GmCheatsPacketResolver.Instance,
             GmDropDestructionPacketResolver.Instance,
             SpawnTriggerPacketResolver.Instance,
             BlueprintPacketResolver.Instance,
