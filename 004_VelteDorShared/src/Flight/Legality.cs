@@ -9,7 +9,7 @@ namespace VelteDor.Shared.Flight
     /// <summary>
     /// The value 1 is unused; transit stays at 2 so stored or sent values keep their meaning.
     /// </summary>
-    public enum MovementMode : byte { Manoeuvre = 0, Transit = 2 }
+    public enum MovementMode : byte { Manoeuvre = 0, Transit = 2, None = 255 }
 
     public struct MovementSample
     {

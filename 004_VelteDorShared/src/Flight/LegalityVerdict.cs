@@ -2,16 +2,6 @@ using VelteDor.Shared.World;
 
 namespace VelteDor.Shared.Flight
 {
-    /// <summary>The server's verdict on one ship change of position.</summary>
-    public enum LegalityVerdict : byte
-    {
-        /// <summary>
-        /// A byte-sized verdict on one change of position.
-        /// </summary>
-        Ok = 0,
-        Violation = 1,
-    }
-
     public struct LegalitySample
     {
         /// <summary>

@@ -80,9 +80,9 @@ public static class ShipVolume {
             // Bits 0, 1 and 2 of k pick the low or high face per axis, so k = 0..7 covers every
             // corner once.
             for (var k = 0; k < 8; k++) {
-                var lx = (k & 1) == 0 ? s.Ox : s.Ox + s.Nx * s.Cell;
-                var ly = (k & 2) == 0 ? s.Oy : s.Oy + s.Ny * s.Cell;
-                var lz = (k & 4) == 0 ? s.Oz : s.Oz + s.Nz * s.Cell;
+                double lx = (k & 1) == 0 ? s.Ox : s.Ox + s.Nx * s.Cell;
+                double ly = (k & 2) == 0 ? s.Oy : s.Oy + s.Ny * s.Cell;
+                double lz = (k & 4) == 0 ? s.Oz : s.Oz + s.Nz * s.Cell;
                 lx *= p.Size;
                 ly *= p.Size;
                 lz *= p.Size;

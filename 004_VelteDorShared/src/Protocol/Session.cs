@@ -8,7 +8,7 @@ namespace VelteDor.Shared.Protocol
     /// </summary>
     public enum UserRole : int
     {
-        User1     = 0,
+        Player    = 0,
         User2     = 1,
         User3     = 2,
         User4     = 3,

@@ -89,8 +89,8 @@ public static class BaseSiteGenerator
     /// </summary>
     public static BaseSiteRecord? BuildForFormation(ulong universeSeed, FormationRecord formation)
     {
-        // Only a HoopLike megahull hosts a city.
-        if (formation is null || formation.Kind != FormationKind.HoopLike)
+        // Only a Hidden megahull hosts a city.
+        if (formation is null || formation.Kind != FormationKind.Hidden)
             return null;
 
         // The site's address must match the one FormationBaseHollowRadiusM derives; both add the

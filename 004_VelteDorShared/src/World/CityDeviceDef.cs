@@ -85,6 +85,18 @@ public sealed class CityDeviceDef
     /// </summary>
     public string ReplacesFloor { get; private set; } = string.Empty;
 
+    /// <summary>
+    /// The catalogue's form: power made and drawn per hour, power stored, water stored, and the water a
+    /// burner takes per hour as its feed.
+    /// </summary>
+    public CityDeviceDef(string name, CityDeviceCategory category, string description, int priority,
+        CityDeviceService service, float powerProduced = 0f, float powerDemand = 0f, float storageCapacity = 0f,
+        float waterStorage = 0f, float fuelPerHour = 0f, KeyValuePair<string, int>[]? cost = null)
+        : this(name, category, description, priority, service, powerProduced, powerDemand, storageCapacity,
+            0f, fuelPerHour, waterStorage, 0, cost ?? Array.Empty<KeyValuePair<string, int>>())
+    {
+    }
+
     /// <summary>The cost is (item key, amount) pairs.</summary>
     public CityDeviceDef(string name, CityDeviceCategory category, string description, int priority,
         CityDeviceService service,

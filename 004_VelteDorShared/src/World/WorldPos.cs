@@ -116,7 +116,7 @@ public readonly struct WorldPos
     }
 
     // Round-half-up to <maxDecimals> fractional digits, trimming trailing zeros.
-    internal static void AppendFixed(StringBuilder sb, double value, int maxDecimals)
+    internal static void AppendFixed(StringBuilder sb, double value, int maxDecimals = 4)
         => AppendFixed(sb, value, maxDecimals, true);
 
     // trimTrailingZeros=false keeps a whole value's decimal point and all its zeros.

@@ -231,7 +231,7 @@ public sealed class ReliableUdpPeer
     /// <summary>Per-tick state and latency probes go unreliable — a lost one is superseded by the next; every other message is reliable and ordered.</summary>
     public static UdpChannel ChannelFor(NetMsgId msgId) => msgId switch
     {
-        NetMsgId.Input or NetMsgId.Snapshot or NetMsgId.Ping or NetMsgId.Pong => UdpChannel.Unreliable,
+        NetMsgId.InputCmd or NetMsgId.WorldSnapshot or NetMsgId.Ping or NetMsgId.Pong => UdpChannel.Unreliable,
         _ => UdpChannel.ReliableOrdered,
     };
 
