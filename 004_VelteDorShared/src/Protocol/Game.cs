@@ -63,6 +63,8 @@ namespace VelteDor.Shared.Protocol
 
         Saitama                = 1 << 3,
         WorldRegenInvisible    = 1 << 4,
+        /// <summary>Set on the admin's own session while a GM seed swap runs.</summary>
+        SeedSwapping           = 1 << 5,
     }
 }
 

@@ -132,9 +132,8 @@ namespace VelteDor.Shared.Protocol
         GmEntityTemplateSaveResponse  = 356,
         GmEntityTemplateDeleteRequest = 357,
         GmEntityTemplateDeleteResponse = 358,
-        /// <summary>
-        /// Ids 359 and 360 are unassigned; reusing them would not collide with any id shown here.
-        /// </summary>
+        LootBoxContentsGetRequest     = 359,
+        LootBoxContentsGetResponse    = 360,
         GmEntitySpawnRequest          = 361,
         GmEntitySpawnResponse         = 362,
         SpawnTriggerFiredRequest       = 363,

@@ -174,7 +174,7 @@ public partial class UdpGameServer
                 return new EntityState
                 {
                     EntityId = c.session.PlayerId,
-                    EntityType = (byte)NetworkEntityKind.Player,
+                    EntityType = EntityTypes.Player,
                     Position = c.session.WorldPosition,
                     Rotation = c.session.Rotation,
                     Velocity = c.session.Velocity,
@@ -222,7 +222,7 @@ public partial class UdpGameServer
                 var stateEntity = new EntityState
                 {
                     EntityId = gm.EntityId,
-                    EntityType = (byte)NetworkEntityKind.Structure,
+                    EntityType = EntityTypes.GmStructure,
                     Position = gm.Position,
                     Rotation = gm.Rotation,
                     Velocity = default,
@@ -326,7 +326,7 @@ public partial class UdpGameServer
                 EntityState entityState = new EntityState
                 {
                     EntityId = spawned.EntityId,
-                    EntityType = (byte)NetworkEntityKind.Npc,
+                    EntityType = EntityTypes.Npc,
                     Position = ProjectNpcBroadcastPosition(spawned),
                     Rotation = spawned.Rotation,
                     Velocity = spawned.Velocity,

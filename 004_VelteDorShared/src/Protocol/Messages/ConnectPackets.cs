@@ -22,6 +22,9 @@ public class ConnectHello
 
     /// <summary>Reserved / legacy field kept for MessagePack layout stability. Do not overload for login.</summary>
     [Key(6)] public bool Reserved6 { get; set; }
+
+    /// <summary>The account is still in the tutorial, so the server keeps it in the tutorial region.</summary>
+    [Key(7)] public bool TutorialInProgress { get; set; }
 }
 
 [MessagePackObject]

@@ -22,6 +22,10 @@ namespace VelteDor.Shared.Protocol.Serialization
                 return (IMessagePackFormatter<T>)(object)LootBoxInteractRequestFormatter.Instance;
             if (typeof(T) == typeof(LootBoxInteractResponse))
                 return (IMessagePackFormatter<T>)(object)LootBoxInteractResponseFormatter.Instance;
+            if (typeof(T) == typeof(LootBoxContentsGetRequest))
+                return (IMessagePackFormatter<T>)(object)LootBoxContentsGetRequestFormatter.Instance;
+            if (typeof(T) == typeof(LootBoxContentsGetResponse))
+                return (IMessagePackFormatter<T>)(object)LootBoxContentsGetResponseFormatter.Instance;
             if (typeof(T) == typeof(WreckAnnounce))
                 return (IMessagePackFormatter<T>)(object)WreckAnnounceFormatter.Instance;
             if (typeof(T) == typeof(LootItemStack))

@@ -273,6 +273,8 @@ public static class PacketCodec
                 NetMsgId.ScavengeState => MessagePackSerializer.Deserialize<ScavengeState>(payload.ToArray(), Options),
                 NetMsgId.LootBoxInteractRequest => MessagePackSerializer.Deserialize<LootBoxInteractRequest>(payload.ToArray(), Options),
                 NetMsgId.LootBoxInteractResponse => MessagePackSerializer.Deserialize<LootBoxInteractResponse>(payload.ToArray(), Options),
+                NetMsgId.LootBoxContentsGetRequest => MessagePackSerializer.Deserialize<LootBoxContentsGetRequest>(payload.ToArray(), Options),
+                NetMsgId.LootBoxContentsGetResponse => MessagePackSerializer.Deserialize<LootBoxContentsGetResponse>(payload.ToArray(), Options),
                 NetMsgId.WreckAnnounce => MessagePackSerializer.Deserialize<WreckAnnounce>(payload.ToArray(), Options),
                 NetMsgId.DropTablesReloadRequest => MessagePackSerializer.Deserialize<DropTablesReloadRequest>(payload.ToArray(), Options),
                 NetMsgId.DropTablesReloadResponse => MessagePackSerializer.Deserialize<DropTablesReloadResponse>(payload.ToArray(), Options),
