@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using VelteDor.Shared.Gameplay;
 using VelteDor.Shared.Items;
 
 namespace VelteDor.Shared.Crafting;
@@ -34,4 +35,10 @@ public static class CraftingConstants
 
         return definition.Type == ItemType.Module;
     }
+
+    /// <summary>Units of the module stack a research consumes: one new sample (<see cref="ResearchSampleRules.NewSamples"/>).</summary>
+    public static int GetResearchSampleUnits(ItemDefinition? definition) => ResearchSampleRules.NewSamples;
+
+    /// <summary>Research takes as long as crafting the module (<see cref="GetCraftDurationMs"/>).</summary>
+    public static long GetResearchDurationMs(ItemDefinition? definition) => GetCraftDurationMs(definition);
 }

@@ -177,7 +177,7 @@ public sealed class AccountShipService
             newActiveSlot = 1;
             newDna = ShipVisualDNA.ResolveStartingDna("~s:S|Shuttle One,0,0,0,0,0,0|Phoenix Wing,-1.5,-0.4,-1.23,1,-15,0|Phoenix Wing,1.5,-0.4,-1.21,1,15,-180|Basic Engine,0,0,-1,0,0,0|Basic Blaster,0,-0.5583064,1.567213,0,0,180|Basic Miner,0,0.6039768,-0.261411,0,0,0|Basic Heat Control Unit,0,0,0,0,0,0|Basic Energy Reactor,0,0,0,0,0,0");
             roster.Add(new AccountShipRecord { ShipSlotId = 1, ShipVisualDna = newDna });
-            await _playerStateRepository.SaveShipRosterAsync(accountId, roster, activeShipSlotId: newActiveSlot);
+            await _playerStateRepository.SaveShipRosterAsync(accountId, roster, activeShipId: newActiveSlot);
             await _inventoryService.EnsureShipCargoAsync(accountId, 1, ShipVisualDNA.GetDisplayName(newDna), DefaultShipCargoCapacity);
         }
         else
@@ -185,7 +185,7 @@ public sealed class AccountShipService
             var next = roster.OrderBy(r => r.ShipSlotId).First();
             newActiveSlot = next.ShipSlotId;
             newDna = ShipVisualDNA.ResolveStartingDna(next.ShipVisualDna);
-            await _playerStateRepository.SaveShipRosterAsync(accountId, roster, activeShipSlotId: newActiveSlot);
+            await _playerStateRepository.SaveShipRosterAsync(accountId, roster, activeShipId: newActiveSlot);
             await _inventoryService.EnsureShipCargoAsync(accountId, newActiveSlot, ShipVisualDNA.GetDisplayName(newDna), DefaultShipCargoCapacity);
         }
 
@@ -237,7 +237,7 @@ public sealed class AccountShipService
         target.ShipVisualDna = newDna;
         UpsertRosterDna(roster, targetShipSlotId, newDna);
 
-        await _playerStateRepository.SaveShipRosterAsync(accountId, roster, activeShipSlotId: targetShipSlotId);
+        await _playerStateRepository.SaveShipRosterAsync(accountId, roster, activeShipId: targetShipSlotId);
         await _playerStateRepository.SaveShipVisualsAsync(accountId, newDna);
         var displayName = ShipVisualDNA.GetDisplayName(newDna);
         await _inventoryService.EnsureShipCargoAsync(accountId, targetShipSlotId, displayName, DefaultShipCargoCapacity);

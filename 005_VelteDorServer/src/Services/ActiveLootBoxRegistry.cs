@@ -100,17 +100,17 @@ public sealed class ActiveLootBoxRegistry
 
     /// <summary>
     /// A lock applies only to other players, and only until OwnershipExpirationTimestampMs. No
-    /// owner, the viewer being the owner, or an expired lock all give Available.
+    /// owner, the viewer being the owner, or an expired lock all give Public.
     /// </summary>
     public LootBoxAccessState ResolveAccessState(ActiveLootBoxRecord box, int viewerPlayerId, long nowMs)
     {
         if (box.CurrentOwnerPlayerId == null || box.CurrentOwnerPlayerId == viewerPlayerId)
-            return LootBoxAccessState.Available;
+            return LootBoxAccessState.Public;
 
         if (nowMs < box.OwnershipExpirationTimestampMs)
-            return LootBoxAccessState.LockedByAnotherPlayer;
+            return LootBoxAccessState.Restricted;
 
-        return LootBoxAccessState.Available;
+        return LootBoxAccessState.Public;
     }
 
     public static string SerializeContents(IEnumerable<LootItemStack> stacks)

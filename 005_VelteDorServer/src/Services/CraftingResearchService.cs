@@ -354,7 +354,7 @@ public class CraftingResearchService
         if (stationStorageId != Guid.Empty)
             return stationStorageId;
 
-        var shipCargoStorageId = await _inventoryService.GetShipCargoStorageIdAsync(accountId);
+        var shipCargoStorageId = await _inventoryService.GetShipCargoStorageIdAsync(accountId, 1);
         return shipCargoStorageId ?? Guid.Empty;
     }
 

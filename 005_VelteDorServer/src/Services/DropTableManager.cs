@@ -1,7 +1,4 @@
 using VelteDor.Data;
-using VelteDor.Data.Abstractions;
-using VelteDor.Server.Auth;
-using VelteDor.Shared.Assets;
 using VelteDor.Shared.DropDestruction;
 using VelteDor.Shared.Items;
 using Microsoft.EntityFrameworkCore;

@@ -95,10 +95,9 @@ public class ShipBlueprintBuildService
         if (modules is null || modules.Count == 0)
             return FailStart("Blueprint contains no modules.");
 
-        // A name that fails normalisation is ignored and the blueprint's own name is kept; the
-        // scale is read from the original DNA so renaming never changes size.
+        // A name that fails normalisation is ignored and the blueprint's own name is kept.
         if (!string.IsNullOrWhiteSpace(shipName) && ShipNameRules.TryNormalize(shipName, out var normalizedName, out _))
-            dna = ShipVisualDNA.Encode(modules, normalizedName, ShipVisualDNA.GetShipScale(dna));
+            dna = ShipVisualDNA.Encode(modules, normalizedName);
 
         var required = BuildRequiredModules(modules);
         var storageIds = await GetPlayerStorageIdsAsync(db, accountId, serviceProviderId);
@@ -346,7 +345,7 @@ public class ShipBlueprintBuildService
             return Fail("Blueprint contains no modules.");
 
         if (!string.IsNullOrWhiteSpace(shipName) && ShipNameRules.TryNormalize(shipName, out var normalizedName, out _))
-            dna = ShipVisualDNA.Encode(modules, normalizedName, ShipVisualDNA.GetShipScale(dna));
+            dna = ShipVisualDNA.Encode(modules, normalizedName);
 
         // Count required modules by prefab/item name.
         var required = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);

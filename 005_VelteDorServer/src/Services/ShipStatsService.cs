@@ -57,10 +57,10 @@ public class ShipStatsService
                     continue;
                 var ms = def.ModuleStats;
                 var subtypes = ItemSubtypeParser.ParseAll(def.Subtype);
-                var structuralSizeMultiplier = ModuleVisualSizeUtility.GetStructuralSizeMultiplier(inst.Size);
-                var isCargo = Array.IndexOf(subtypes, ItemSubtype.Cargo) >= 0;
-                var isFramework = Array.IndexOf(subtypes, ItemSubtype.Framework) >= 0;
-                var isEngine = Array.IndexOf(subtypes, ItemSubtype.Thruster) >= 0;
+                var structuralSizeMultiplier = ModuleVisualSizeUtility.GetCapacityMultiplier(inst.Size);
+                var isCargo = Array.IndexOf(subtypes, ItemSubtype.StorageModule) >= 0;
+                var isFramework = Array.IndexOf(subtypes, ItemSubtype.Structural) >= 0;
+                var isEngine = Array.IndexOf(subtypes, ItemSubtype.Engine) >= 0;
                 // Only cargo and framework mass scale with module size; for example a 2x
                 // multiplier on a framework of mass 10 adds 20, while an engine of mass 10 always
                 // adds 10.

@@ -115,7 +115,7 @@ public sealed class WorldChangeStore
     /// the database write behind any earlier ones. Returns the new revision.
     /// Safe from any thread.</summary>
     public long Apply(string cellKey, string addressKey, WorldChangeKind kind,
-                      string payloadJson, DateTime? expiresUtc)
+                      string payloadJson, DateTime? expiresUtc = null)
     {
         if (string.IsNullOrWhiteSpace(cellKey))
             throw new ArgumentException("cellKey is required", nameof(cellKey));
