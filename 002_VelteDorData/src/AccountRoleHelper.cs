@@ -5,7 +5,7 @@ namespace VelteDor.Data;
 
 public static class AccountRoleHelper
 {
-    public const UserRole LowestRole = UserRole.PLAYER;
+    public const UserRole LowestRole = UserRole.Player;
 
     /// <summary>
     /// A null RoleExpiresAt means the role never expires; at the exact expiry instant it counts as

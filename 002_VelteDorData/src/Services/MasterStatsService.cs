@@ -58,8 +58,8 @@ public sealed class MasterStatsService
     public async Task<MasterStats?> GetByUsernameAsync(string username, bool bypassCache = false, CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(username)) return null;
-        // Matches the stored NormalizedUsername form, so "  nova " looks up "NOVA".
-        var normalized = username.Trim().ToUpperInvariant();
+        // Matches the stored NormalizedUsername form, so "  Nova " looks up "nova".
+        var normalized = username.Trim().ToLowerInvariant();
 
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
         var accountId = await db.Accounts

@@ -1,0 +1,69 @@
+using Microsoft.EntityFrameworkCore;
+using Npgsql;
+using VelteDor.Data;
+using VelteDor.Data.Services;
+
+namespace VelteDor.Tests;
+
+/// <summary>
+/// A uniquely named PostgreSQL database with the schema of <see cref="GameAuthDbContext"/>'s model,
+/// dropped on dispose. The server comes from DB_HOST, DB_PORT, DB_USER and DB_PASS; an unreachable
+/// server fails the test. Use: <c>using var tdb = TestDatabase.Create();</c>.
+/// </summary>
+public sealed class TestDatabase : IDisposable
+{
+    private readonly string _serverConnectionString;
+
+    public string Name { get; }
+    public DbContextOptions<GameAuthDbContext> Options { get; }
+
+    /// <summary>
+    /// Factory in the form the services take (<c>IDbContextFactory&lt;GameAuthDbContext&gt;</c>).
+    /// </summary>
+    public GameAuthDbContextFactory Factory { get; }
+
+    private TestDatabase(string serverConnectionString, string name)
+    {
+        _serverConnectionString = serverConnectionString;
+        Name = name;
+        var connectionString = new NpgsqlConnectionStringBuilder(serverConnectionString) { Database = name }.ConnectionString;
+        Options = new DbContextOptionsBuilder<GameAuthDbContext>().UseNpgsql(connectionString).Options;
+        Factory = new GameAuthDbContextFactory(Options);
+    }
+
+    /// <summary>
+    /// Creates the database and its schema from the model (EnsureCreated).
+    /// </summary>
+    public static TestDatabase Create()
+    {
+        var builder = new NpgsqlConnectionStringBuilder
+        {
+            Host = Environment.GetEnvironmentVariable("DB_HOST") ?? "localhost",
+            Port = int.TryParse(Environment.GetEnvironmentVariable("DB_PORT"), out var port) ? port : 5432,
+            Username = Require("DB_USER"),
+            Password = Require("DB_PASS"),
+            Database = "postgres",
+        };
+        var tdb = new TestDatabase(builder.ConnectionString, "veltedor_test_" + Guid.NewGuid().ToString("N"));
+        using var db = tdb.CreateContext();
+        db.Database.EnsureCreated();
+        return tdb;
+    }
+
+    public GameAuthDbContext CreateContext() => Factory.CreateDbContext();
+
+    public void Dispose()
+    {
+        // FORCE ends connections a test left open; the name is generated above, never user input.
+        NpgsqlConnection.ClearAllPools();
+        using var connection = new NpgsqlConnection(_serverConnectionString);
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = $"DROP DATABASE IF EXISTS \"{Name}\" WITH (FORCE)";
+        command.ExecuteNonQuery();
+    }
+
+    private static string Require(string name) =>
+        Environment.GetEnvironmentVariable(name)
+        ?? throw new InvalidOperationException($"Set {name} (and DB_HOST, DB_PORT, DB_USER, DB_PASS) to reach the test PostgreSQL server.");
+}
