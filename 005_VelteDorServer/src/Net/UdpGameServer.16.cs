@@ -7,27 +7,11 @@ using VelteDor.Auth;
 using VelteDor.Data;
 using VelteDor.Data.Entities;
 using VelteDor.Server.Services;
-using VelteDor.Server.Components;
-using VelteDor.Shared.Authoring;
-using VelteDor.Shared.Authoring.Models;
-using VelteDor.Shared.Components;
-using VelteDor.Shared.Config;
-using VelteDor.Shared.Economy;
 using VelteDor.Shared.Items;
-using VelteDor.Shared.Localization;
-using VelteDor.Shared.Procedural;
-using VelteDor.Shared.Progression;
 using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Messages;
-using VelteDor.Shared.Ships;
-using VelteDor.Shared.Skills;
-using VelteDor.Shared.Territory;
 using VelteDor.Shared.Tutorial;
-using VelteDor.Shared.Services;
-using VelteDor.Shared.Warps;
 using VelteDor.Shared.World;
-using VelteDor.Server.Services.Territory;
-using AsteroidFieldDebrisService = VelteDor.Server.Services.AsteroidFieldDebrisService;
 
 namespace VelteDor.Server.Net;
 
@@ -143,7 +127,7 @@ public partial class UdpGameServer : IDisposable
                 // second one.
                 if (!claimed && (!string.IsNullOrEmpty(activeStorage) || items.Count > 0))
                 {
-                    claimed = true;
+                    claimed = session.StarterPackageClaimed = true;
                     // Save immediately to persist the 'claimed' status
                     await repo.SaveInventoryAsync(
                         session.AccountId,
@@ -189,10 +173,10 @@ public partial class UdpGameServer : IDisposable
                     }
                     
                     // Persist the newly created default storage so we don't create another next time
-                    claimed = true; // We just did the migration/creation
+                    claimed = session.StarterPackageClaimed = true; // We just did the migration/creation
                     // The immediate save writes the new default storage, so the next login finds
                     // it instead of creating another.
-                    await SavePlayerStateAsync(session, immediate: true);
+                    await SavePlayerStateAsync(session);
                 }
             }
             else
@@ -228,7 +212,8 @@ public partial class UdpGameServer : IDisposable
 
                 // Saving right away creates the state row, so the next login takes the
                 // existing-state path.
-                await SavePlayerStateAsync(session, immediate: true);
+                session.StarterPackageClaimed = true;
+                await SavePlayerStateAsync(session);
             }
 
             // Tutorial-flagged accounts always start inside the tutorial region.
@@ -246,9 +231,9 @@ public partial class UdpGameServer : IDisposable
 
             // Persist a first-time spawn position and a tutorial placement.
             if (!hasStoredPos && state != null)
-                await SavePlayerStateAsync(session, immediate: false);
+                await SavePlayerStateAsync(session);
             if (tutorialSpawnApplied && state != null)
-                await SavePlayerStateAsync(session, immediate: false);
+                await SavePlayerStateAsync(session);
         }
         catch (Exception ex)
         {

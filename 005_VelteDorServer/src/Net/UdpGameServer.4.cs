@@ -5,8 +5,6 @@ using VelteDor.Shared.Items;
 using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Messages;
 using VelteDor.Shared.Protocol.Serialization;
-using VelteDor.Shared.Simulation;
-using VelteDor.Shared.Venture;
 
 namespace VelteDor.Server.Net
 {
@@ -18,11 +16,9 @@ namespace VelteDor.Server.Net
     using global::VelteDor.Shared.Protocol.Serialization;
     using VelteDor.Shared.Protocol;
 
-    using VelteDor.Shared.Simulation;
     using global::VelteDor.Shared.Protocol.Messages;
     using System;
 
-    using global::VelteDor.Shared.Simulation.Stems;
 
 
     public partial class UdpGameServer : IDisposable
@@ -536,7 +532,7 @@ namespace VelteDor.Server.Net
                 DefaultStorageId = defaultStorageId
             };
     
-            var bytes = PacketCodec.Encode(NetMsgId.InventoryUpdate, packet);
+            var bytes = PacketCodec.Encode(NetMsgId.Inventory, packet);
             _udpClient.Send(bytes, bytes.Length, remoteEndPoint);
             if (_verbose) Console.WriteLine($"[Inventory] Sent {items.Count} items to {session.PlayerName}, default={defaultStorageId}");
             
