@@ -125,25 +125,54 @@ public static class ItemDefinitionSeeder
     }
 
     /// <summary>
-    /// Inserts a minimal set of item definitions when the currency definition is missing.
-    /// Safe to call on every startup - guarded by an AnyAsync check on definition id 1.
+    /// Inserts the definitions and the home station a fresh database needs: currency, the starter
+    /// kit's items, the store's default listings and the home station "SP0000001" (placed at
+    /// <paramref name="homeStation"/>, the origin when null). Safe to call on every startup: only
+    /// the ids and the station that are missing are added.
     /// </summary>
-    public static async Task SeedEssentialsAsync(IDbContextFactory<GameAuthDbContext> dbFactory)
+    public static async Task SeedEssentialsAsync(IDbContextFactory<GameAuthDbContext> dbFactory, VelteDor.Shared.World.WorldPos? homeStation = null)
     {
         await using var db = await dbFactory.CreateDbContextAsync();
 
-        // Only checks id 1; if currency exists but ids 17, 18 or 67 are missing, they are not
-        // added, and if any of these ids exist without id 1 the insert conflicts.
-        if (!await db.ItemDefinitions.AnyAsync(i => i.DefinitionId == 1))
+        Data.Entities.ItemDefinition[] essentials =
+        [
+            new() { DefinitionId = 1,   Name = "Galactic Credit", VolumePerUnit = 0, Category = "Currency" },
+            new() { DefinitionId = 3,   Name = "Fuel",            VolumePerUnit = 0, MaxStackUnits = 10000, Category = "Ammunition" },
+            new() { DefinitionId = 17,  Name = "Element 1",       VolumePerUnit = 1, MaxStackUnits = 1000, Category = "Element" },
+            new() { DefinitionId = 18,  Name = "Element 2",       VolumePerUnit = 1, MaxStackUnits = 1000, Category = "Element" },
+            new() { DefinitionId = 19,  Name = "Water",           VolumePerUnit = 1, MaxStackUnits = 1000, Category = "Element" },
+            new() { DefinitionId = 67,  Name = "Ship Module 1",   VolumePerUnit = 5, MaxStackUnits = 1,    Category = "Ship Module" },
+            new() { DefinitionId = 68,  Name = "Ship Module 2",   VolumePerUnit = 5, MaxStackUnits = 1,    Category = "Ship Module" },
+            new() { DefinitionId = 69,  Name = "Ship Module 3",   VolumePerUnit = 5, MaxStackUnits = 1,    Category = "Ship Module" },
+            new() { DefinitionId = 70,  Name = "Ship Module 4",   VolumePerUnit = 5, MaxStackUnits = 1,    Category = "Ship Module" },
+            new() { DefinitionId = 71,  Name = "Ship Module 5",   VolumePerUnit = 5, MaxStackUnits = 1,    Category = "Ship Module" },
+            new() { DefinitionId = 267, Name = "M.O.D ER-1",      VolumePerUnit = 2, MaxStackUnits = 1,    Category = "Prop" },
+        ];
+        var essentialIds = essentials.Select(e => e.DefinitionId).ToList();
+        var present = await db.ItemDefinitions.Where(i => essentialIds.Contains(i.DefinitionId)).Select(i => i.DefinitionId).ToListAsync();
+        var missing = essentials.Where(e => !present.Contains(e.DefinitionId)).ToList();
+        db.ItemDefinitions.AddRange(missing);
+
+        bool stationMissing = !await db.ServiceProviders.AnyAsync(p => p.ServiceProviderId == "SP0000001");
+        if (stationMissing)
         {
-            db.ItemDefinitions.AddRange(
-                new Data.Entities.ItemDefinition { DefinitionId = 1,  Name = "Galactic Credit", VolumePerUnit = 0, Category = "Currency" },
-                new Data.Entities.ItemDefinition { DefinitionId = 17, Name = "Element 1",       VolumePerUnit = 1, MaxStackUnits = 1000, Category = "Element" },
-                new Data.Entities.ItemDefinition { DefinitionId = 18, Name = "Element 2",       VolumePerUnit = 1, MaxStackUnits = 1000, Category = "Element" },
-                new Data.Entities.ItemDefinition { DefinitionId = 67, Name = "Ship Module 1",   VolumePerUnit = 5, MaxStackUnits = 1,    Category = "Ship Module" }
-            );
+            var at = homeStation ?? VelteDor.Shared.World.WorldPos.FromMeters(0, 0, 0);
+            db.ServiceProviders.Add(new ServiceProvider
+            {
+                ServiceProviderId = "SP0000001",
+                DisplayName = "Home Station",
+                SectorId = 1,
+                CellX = at.Cx, CellY = at.Cy, CellZ = at.Cz,
+                PosX = at.Ox, PosY = at.Oy, PosZ = at.Oz,
+                ServicesJson = "[\"Crafting\",\"Trading\"]",
+                CreatedAt = DateTime.UtcNow,
+            });
+        }
+
+        if (missing.Count > 0 || stationMissing)
+        {
             await db.SaveChangesAsync();
-            Console.WriteLine("[ItemDefinitionSeeder] Seeded essential items.");
+            Console.WriteLine($"[ItemDefinitionSeeder] Seeded {missing.Count} essential items{(stationMissing ? " and the home station" : "")}.");
         }
     }
 }
