@@ -26,6 +26,8 @@ public readonly struct Vec3f
         Y = y;
         Z = z;
     }
+
+    public static Vec3f Zero => default;
 }
 
 /// <summary>Single-precision structural quaternion, 16 bytes on the wire.</summary>

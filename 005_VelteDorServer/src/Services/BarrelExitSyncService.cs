@@ -65,7 +65,7 @@ public class BarrelExitSyncService
         {
             session.LastBarrelExitZoneBroadcastUtc = now;
             var bcast = BuildBroadcast(session);
-            var bytes = PacketCodec.Encode(NetMsgId.BarrelExitSync, bcast);
+            var bytes = PacketCodec.Encode(NetMsgId.BarrelExitSyncBroadcast, bcast);
             // Fire-and-forget; broadcast failures are not seen here.
             _ = _broadcastToZone(session, bytes);
         }

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using VelteDor.Data.Loot;
 using VelteDor.Server.Net;
-using VelteDor.Server.Routing;
-using VelteDor.Server.Vessels;
 using VelteDor.Shared.Items;
 using VelteDor.Shared.World;
 

@@ -13,7 +13,7 @@ public class ProjectileCongestionTracker
   public TimeSpan LiteFireInterval { get; set; } = TimeSpan.FromSeconds(3);
   public int LiteMaxShots { get; set; } = 1;
   public int VisibleBoltCap { get; set; } = 200;
-  public LiteProjectileControl Control { get; set; } = LiteProjectileControl.Auto;
+  public LiteProjectileControl Control { get; set; } = LiteProjectileControl.Automatic;
   /// <summary>
   /// Replaced whole on each Refresh and never changed in place, so readers on other threads see
   /// either the old set or the new one and never a half-built one.

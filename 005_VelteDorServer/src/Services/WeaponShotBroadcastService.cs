@@ -1,6 +1,5 @@
 using VelteDor.Server.Net;
 using VelteDor.Shared.Protocol;
-using VelteDor.Shared.Protocol.DTOs;
 using VelteDor.Shared.Protocol.Messages;
 using VelteDor.Shared.Protocol.Serialization;
 using VelteDor.Shared.World;
