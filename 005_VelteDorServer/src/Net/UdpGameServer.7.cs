@@ -1,8 +1,6 @@
 using System.Net;
 using VelteDor.Auth.Services;
 using VelteDor.Data;
-using VelteDor.Server.Net.Processing;
-using VelteDor.Server.Persistence;
 using VelteDor.Server.Services;
 using VelteDor.Server.World;
 using VelteDor.Shared.Protocol;
@@ -10,11 +8,8 @@ using VelteDor.Shared.Protocol.Messages;
 using VelteDor.Shared.Protocol.Serialization;
 using VelteDor.Shared.Flight;
 using VelteDor.Shared.Gameplay;
-using VelteDor.Shared.Math;
-using RemoteSpawn = VelteDor.Shared.Protocol.Messages.RemoteSpawn;
 using VelteDor.Shared.World;
 using Microsoft.EntityFrameworkCore;
-using VelteDor.Data.Repositories.GameWorld;
 
 namespace VelteDor.Server.Net
 {
@@ -285,7 +280,7 @@ namespace VelteDor.Server.Net
 
                 if (_dbFactory != null && removed.Value.Item2.IsAuthenticated)
                 {
-                    _ = Task.Run(() => SavePlayerStateAsync(removed.Value.Item2, false));
+                    _ = Task.Run(() => SavePlayerStateAsync(removed.Value.Item2));
                 }
             }
             else if (_verbose)
@@ -571,12 +566,12 @@ namespace VelteDor.Server.Net
 
             if (session.CurrentStructure <= 0f)
             {
-                flags |= EntityFlags.IsDestroyed;
+                flags |= EntityFlags.IsDead;
             }
 
             if (DriveProfile.IsDrive(session.MoveMode))
             {
-                flags |= EntityFlags.IsDrive;
+                flags |= EntityFlags.InDrive;
             }
 
             return flags;
@@ -600,7 +595,7 @@ namespace VelteDor.Server.Net
 
         private static bool SessionHasIndestructible(PlayerSession session)
         {
-            return session.Role >= ActorRole.Gm
+            return IsGameMasterOrAbove(session)
                 && session.GmCheats.HasFlag(GmCheatFlags.Indestructible);
         }
 
@@ -682,6 +677,62 @@ namespace VelteDor.Server.Net
             _udpClient.Send(data, data.Length, remoteEndPoint);
 
             if (response.Success && response.LootedStacks.Length > 0 && _inventoryService != null)
+                await SendInventoryUpdateNew(session, remoteEndPoint);
+        }
+
+        private void HandleLootBoxContentsGetRequest(LootBoxContentsGetRequest request, IPEndPoint remoteEndPoint)
+        {
+            var session = _sessions.GetSession(remoteEndPoint);
+            if (session == null || _lootBoxInteractionService == null)
+                return;
+
+            var response = _lootBoxInteractionService.GetContents(session, request);
+            var data = PacketCodec.Encode(NetMsgId.LootBoxContentsGetResponse, response);
+            _udpClient.Send(data, data.Length, remoteEndPoint);
+        }
+
+        /// <summary>Stores the sender's barrel exit offsets; the service broadcasts them to the zone.</summary>
+        private void HandleBarrelExitSyncRequest(BarrelExitSync request, IPEndPoint remoteEndPoint)
+        {
+            var session = _sessions.GetSession(remoteEndPoint);
+            if (session == null || _barrelExitSyncService == null)
+                return;
+
+            _barrelExitSyncService.TryHandleClientUpload(session, request);
+        }
+
+        /// <summary>
+        /// Recomputes the ship totals from <paramref name="dna"/> and copies them onto the live
+        /// session. Null when there is no stats service or the recalculation failed.
+        /// </summary>
+        private async Task<VelteDor.Data.Entities.ShipStats?> RecalcSessionStatsAsync(PlayerSession session, string dna, bool healToFull)
+        {
+            if (_shipStatsService == null || session.AccountId == Guid.Empty)
+                return null;
+
+            var stats = await _shipStatsService.UpdateStatsAsync(session.AccountId, dna, healToFull);
+            if (stats != null)
+                ShipStatsService.ApplyToSession(session, stats);
+            return stats;
+        }
+
+        private void SendShipStatsUpdate(IPEndPoint remoteEndPoint, VelteDor.Data.Entities.ShipStats stats, PlayerSession session)
+        {
+            var data = PacketCodec.Encode(NetMsgId.ShipStatsUpdate, ShipStatsService.ToSnapshot(stats, session));
+            _udpClient.Send(data, data.Length, remoteEndPoint);
+        }
+
+        /// <summary>
+        /// Recalculates after a fitting change; <paramref name="push"/> sends the new stats and
+        /// <paramref name="sendInventoryUpdate"/> the inventory the change touched.
+        /// </summary>
+        private async Task RecalcAndPushShipStatsAsync(PlayerSession session, string dna, IPEndPoint remoteEndPoint,
+            bool push = true, bool sendInventoryUpdate = true)
+        {
+            var stats = await RecalcSessionStatsAsync(session, dna, healToFull: false);
+            if (push && stats != null)
+                SendShipStatsUpdate(remoteEndPoint, stats, session);
+            if (sendInventoryUpdate && _inventoryService != null)
                 await SendInventoryUpdateNew(session, remoteEndPoint);
         }
     }
