@@ -42,7 +42,7 @@ public class DbInventoryService : IInventoryService
         if (def == null)
             return InventoryResult.Fail("Item definition not found");
 
-        int deltaVolume = units * def.VolumePerUnit;
+        int deltaVolume = (int)Math.Ceiling(units * def.VolumePerUnit);
         // The space check runs against the values loaded before the transaction. Example: capacity
         // 40, used 30, adding 3 units of volume 4 needs 12, which is more than the 10 free, so it
         // fails.
@@ -104,7 +104,7 @@ public class DbInventoryService : IInventoryService
             await db.SaveChangesAsync();
             await transaction.CommitAsync();
 
-            return InventoryResult.Ok(stack.Units, storage.UsedVolume, storage.Capacity);
+            return InventoryResult.Ok(stack.Units, (int)storage.UsedVolume, (int)storage.Capacity);
         }
         catch (DbUpdateException ex) when (ex.InnerException?.Message.Contains("IX_InventoryActions_AccountId_RequestId") == true)
         {
@@ -143,7 +143,7 @@ public class DbInventoryService : IInventoryService
         if (def == null)
             return InventoryResult.Fail("Item definition not found");
 
-        int deltaVolume = units * def.VolumePerUnit;
+        int deltaVolume = (int)Math.Ceiling(units * def.VolumePerUnit);
 
         await using var transaction = await db.Database.BeginTransactionAsync();
         try
@@ -176,7 +176,7 @@ public class DbInventoryService : IInventoryService
             await db.SaveChangesAsync();
             await transaction.CommitAsync();
 
-            return InventoryResult.Ok(stack.Units, storage.UsedVolume, storage.Capacity);
+            return InventoryResult.Ok(stack.Units, (int)storage.UsedVolume, (int)storage.Capacity);
         }
         catch (DbUpdateException ex) when (ex.InnerException?.Message.Contains("IX_InventoryActions_AccountId_RequestId") == true)
         {
@@ -220,7 +220,7 @@ public class DbInventoryService : IInventoryService
         if (def == null)
             return InventoryResult.Fail("Item definition not found");
 
-        int deltaVolume = units * def.VolumePerUnit;
+        int deltaVolume = (int)Math.Ceiling(units * def.VolumePerUnit);
         // Only the destination is checked for space; the source only loses volume.
         if (dest.UsedVolume + deltaVolume > dest.Capacity)
             return InventoryResult.Fail($"Destination full. Need {deltaVolume}m³, have {dest.Capacity - dest.UsedVolume}m³");
@@ -280,7 +280,7 @@ public class DbInventoryService : IInventoryService
             await transaction.CommitAsync();
 
             // The result reports the destination stack and container, not the source.
-            return InventoryResult.Ok(destStack.Units, dest.UsedVolume, dest.Capacity);
+            return InventoryResult.Ok(destStack.Units, (int)dest.UsedVolume, (int)dest.Capacity);
         }
         catch (DbUpdateException ex) when (ex.InnerException?.Message.Contains("IX_InventoryActions_AccountId_RequestId") == true)
         {
@@ -335,8 +335,8 @@ public class DbInventoryService : IInventoryService
                 {
                     StorageId = c.StorageId,
                     DisplayName = c.DisplayName,
-                    Capacity = c.Capacity,
-                    UsedVolume = c.UsedVolume,
+                    Capacity = (int)c.Capacity,
+                    UsedVolume = (int)c.UsedVolume,
                     IsDefault = c.IsDefault,
                     ServiceProviderId = c.ServiceProviderId,
                     ShipSlotId = c.ShipSlotId
@@ -429,14 +429,14 @@ public class DbInventoryService : IInventoryService
         storage.DisplayName = newName;
         await db.SaveChangesAsync();
 
-        return InventoryResult.Ok(storage.UsedVolume, storage.Capacity);
+        return InventoryResult.Ok(null, (int)storage.UsedVolume, (int)storage.Capacity);
     }
 
     /// <summary>
     /// Returns the account's default non-ship container, creating one if none exists; created is
     /// true only when a new container was made.
     /// </summary>
-    public async Task<(Guid storageId, bool created)> EnsureDefaultStorageAsync(Guid accountId, string actionSource)
+    public async Task<(Guid StorageId, bool IsNew)> EnsureDefaultStorageAsync(Guid accountId, string actionSource)
     {
         // 1. Check if any container exists for the account
         await using (var db = await _dbFactory.CreateDbContextAsync())
@@ -641,7 +641,7 @@ public class DbInventoryService : IInventoryService
         if (def == null)
             return InventoryResult.Fail("Item definition not found");
 
-        int deltaVolume = units * def.VolumePerUnit;
+        int deltaVolume = (int)Math.Ceiling(units * def.VolumePerUnit);
         var storage = stack.Storage;
 
         await using var transaction = await db.Database.BeginTransactionAsync();
@@ -675,7 +675,7 @@ public class DbInventoryService : IInventoryService
             await transaction.CommitAsync();
 
             // Reports zero instead of a negative count when the stack was emptied.
-            return InventoryResult.Ok(stack.Units > 0 ? stack.Units : 0, storage.UsedVolume, storage.Capacity);
+            return InventoryResult.Ok(stack.Units > 0 ? stack.Units : 0, (int)storage.UsedVolume, (int)storage.Capacity);
         }
         catch (DbUpdateException ex) when (ex.InnerException?.Message.Contains("IX_InventoryActions_AccountId_RequestId") == true)
         {
@@ -731,7 +731,7 @@ public class DbInventoryService : IInventoryService
 
             await db.SaveChangesAsync();
             await transaction.CommitAsync();
-            return InventoryResult.Ok(stack.Units, stack.Storage.UsedVolume, stack.Storage.Capacity);
+            return InventoryResult.Ok(stack.Units, (int)stack.Storage.UsedVolume, (int)stack.Storage.Capacity);
         }
         catch (DbUpdateException ex) when (ex.InnerException?.Message.Contains("IX_InventoryActions_AccountId_RequestId") == true)
         {
@@ -838,8 +838,8 @@ public class DbInventoryService : IInventoryService
 
         var customDataJson = BlueprintRegistryKeys.BuildCustomDataJson(blueprintRegistryId, shipDna);
         var blueprintMetaTag = BlueprintRegistryKeys.BuildBlueprintMetaTag(blueprintRegistryId);
-        var emptyVolume = emptyDef.VolumePerUnit;
-        var filledVolume = filledDef.VolumePerUnit;
+        var emptyVolume = (int)Math.Ceiling(emptyDef.VolumePerUnit);
+        var filledVolume = (int)Math.Ceiling(filledDef.VolumePerUnit);
         var sourceStorage = emptyStack.Storage;
         var sourceStorageId = sourceStorage.StorageId;
 

@@ -4,17 +4,6 @@ using VelteDor.Data.Entities;
 
 namespace VelteDor.Server.Services;
 
-public enum InventoryGrantOverflowReason
-{
-    /// <summary>
-    /// Zero keeps an unset reason distinct from a real one.
-    /// </summary>
-    Unknown = 0,
-    NoSpaceInTargetStorage,
-    NoStorageContainer,
-    DroppedStackHasNoSpace,
-}
-
 /// <summary>
 /// Post-spawn hooks when an authoritative inventory grant could not fully fit.
 /// Never used for volume checks — only after the grant already failed server-side.
@@ -105,5 +94,5 @@ public static class InventoryGrantOverflowPlaceholder
     /// used 120/20 give 0 + 30 = 30.
     /// </summary>
     public static int SumFreeVolumeM3(IEnumerable<StorageContainer> containers)
-        => containers.Sum(c => Math.Max(0, c.Capacity - c.UsedVolume));
+        => (int)containers.Sum(c => Math.Max(0, c.Capacity - c.UsedVolume));
 }

@@ -5,6 +5,10 @@ namespace VelteDor.Server.Services
     /// </summary>
     public enum InventoryGrantOverflowReason
     {
+        /// <summary>
+        /// Zero keeps an unset reason distinct from a real one.
+        /// </summary>
+        Unknown = 0,
         NoSpaceInTargetStorage,
         NoSpaceAnywhere,
         NoStorageContainers
