@@ -300,9 +300,7 @@ namespace VelteDor.Server.Net
                                         "ShipEditor_Refund",
                                         sourceStorageForGrant,
                                         grantReqId,
-                                        refundStorageIds: null,
-                                        specifiedRefundStorageId: null,
-                                        totalFreeVolumeAcrossCandidateStorages: InventoryGrantOverflowPlaceholder.SumFreeVolumeM3(storages));
+                                        freeVolumeM3: InventoryGrantOverflowPlaceholder.SumFreeVolumeM3(storages));
                                 }
                             }
                         }
