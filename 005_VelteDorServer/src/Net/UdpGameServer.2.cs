@@ -211,8 +211,8 @@ namespace VelteDor.Server.Net
             else
             {
                 // The GM credits-free toggle rides on the player's session.
-                bool noCharge = SessionHasGmCheat(session, GmCheatFlags.NoStoreCost);
-                // The NoStoreCost flag is forwarded to the purchase service as noCharge. When a
+                bool noCharge = SessionHasGmCheat(session, GmCheatFlags.CreditsExempt);
+                // The CreditsExempt flag is forwarded to the purchase service as noCharge. When a
                 // session has flags set but not this one, the log shows the purchase was charged.
                 if (noCharge)
                 {
