@@ -8,7 +8,7 @@ namespace VelteDor.Shared.Protocol
     /// </summary>
     public enum UserRole : int
     {
-        User1     = 0,
+        Player    = 0,
         User2     = 1,
         User3     = 2,
         User4     = 3,
@@ -132,9 +132,8 @@ namespace VelteDor.Shared.Protocol
         GmEntityTemplateSaveResponse  = 356,
         GmEntityTemplateDeleteRequest = 357,
         GmEntityTemplateDeleteResponse = 358,
-        /// <summary>
-        /// Ids 359 and 360 are unassigned; reusing them would not collide with any id shown here.
-        /// </summary>
+        LootBoxContentsGetRequest     = 359,
+        LootBoxContentsGetResponse    = 360,
         GmEntitySpawnRequest          = 361,
         GmEntitySpawnResponse         = 362,
         SpawnTriggerFiredRequest       = 363,

@@ -53,8 +53,10 @@ public class PlayerSession
 
     /// <summary>Simulation coordinates of <see cref="WorldPosition"/>.</summary>
     public Vec3f Position { get => WorldPosConvert.ToVec3f(WorldPosition); set => WorldPosition = WorldPosConvert.ToWorld(value); }
+    /// <summary>The horizontal (X, Z) part of <see cref="Position"/>, for flat distance checks.</summary>
+    public System.Numerics.Vector2 Position2D => new(Position.X, Position.Z);
     public Quatf Rotation { get; set; }
-    public Vec3f Velocity { get; set; } = Vec3f.Zero;
+    public Vec3f Velocity { get; set; } = new Vec3f(0, 0, 0);
 
     /// <summary>Entity id of the hull the player is docked to, if any.</summary>
     public int? DockedToEntityId { get; set; }

@@ -19,11 +19,8 @@ using VelteDor.Data;
 using VelteDor.Data.Entities;
 using VelteDor.Shared.Combat;
 using VelteDor.Shared.World;
-using VelteDor.Server.Admin;
 using VelteDor.Server;
 using VelteDor.Auth.Configuration;
-using VelteDor.Shared.Brain;
-using VelteDor.Shared.Ai;
 
 namespace VelteDor.Server.Net
 {
@@ -35,7 +32,7 @@ namespace VelteDor.Server.Net
         /// session for the account, loads saved state and sends ConnectAccept, ship stats and ship
         /// visuals. Each rejection returns before a session is bound.
         /// </summary>
-        private async Task HandleConnect(IPEndPoint remoteEndPoint, ConnectRequest hello)
+        private async Task HandleConnect(IPEndPoint remoteEndPoint, ConnectHello hello)
     {
         // The revision is checked before any token or database work, so an outdated client costs
         // nothing. It gets an explicit disconnect so it can show why it was refused.
@@ -364,7 +361,7 @@ namespace VelteDor.Server.Net
         session.IsReady = true;
         session.HasKnownPosition = true;
         session.SectorSeed = _sectorSeed;
-        session.TutorialSpawnAnchor = session.WorldPosition.ToVec3f();
+        session.TutorialSpawnAnchor = WorldPosConvert.ToVec3f(session.WorldPosition);
         session.TutorialSpawnForward =
             VelteDor.Shared.Tutorial.TutorialAsteroidPlacement
                 .ForwardFromRotation(session.Rotation);

@@ -33,9 +33,9 @@ public partial class UdpGameServer : IDisposable
         }
 
         // Authorization check: Moderator or higher required
-        if (session.Role < AccountRole.Moderator)
+        if (session.Role < UserRole.Moderator)
         {
-            // Role checks compare enum values, so the order in which AccountRole members are
+            // Role checks compare enum values, so the order in which UserRole members are
             // declared decides who may run what.
             Console.WriteLine($"[Command] REJECTED: {session.PlayerName} (Role={session.Role}, Int={(int)session.Role}) tried to run: {command}");
             SendCommandResponse(sender, false, $"Insufficient permissions. You are Role={(int)session.Role}");
@@ -65,7 +65,7 @@ public partial class UdpGameServer : IDisposable
             if (verb == "/give")
             {
                 // Role permissions check: Admin or higher required for give
-                if (session.Role < AccountRole.Admin)
+                if (session.Role < UserRole.Admin)
                 {
                     SendCommandResponse(sender, false, "Insufficient permissions for /give.");
                     return;
@@ -511,5 +511,30 @@ public partial class UdpGameServer : IDisposable
             Console.WriteLine($"[Command] Error: {ex.Message}");
             SendCommandResponse(sender, false, $"Command error: {ex.Message}");
         }
+    }
+
+    /// <summary>
+    /// Fills the vital named by <paramref name="stat"/> ("all" fills every one) to its maximum on
+    /// both the stats row and the live session, and returns the chat reply.
+    /// </summary>
+    private static string ApplyStatFullCommand(string stat, VelteDor.Data.Entities.ShipStats stats, PlayerSession session)
+    {
+        bool all = stat == "all";
+        if (all || stat == "energy")
+            session.CurrentEnergy = stats.CurrentEnergy = stats.EnergyCapacity;
+        if (all || stat == "shield")
+            session.CurrentShield = stats.CurrentShield = stats.MaxShield;
+        if (all || stat is "structure" or "hull")
+            session.CurrentStructure = stats.CurrentStructure = stats.MaxStructure;
+        if (all || stat == "radiation")
+            session.CurrentRadiation = stats.CurrentRadiation = stats.RadiationCapacity;
+        if (all || stat == "heat")
+        {
+            session.Current_Heat = stats.Current_Heat = stats.Thermal_Capacity;
+            session.ThermalState = ThermalSimulation.GetState(session.Current_Heat, session.Thermal_Capacity);
+        }
+        return $"{(all ? "All stats" : stat)} set to full: energy {stats.CurrentEnergy:F0}/{stats.EnergyCapacity:F0}, " +
+               $"shield {stats.CurrentShield:F0}/{stats.MaxShield:F0}, structure {stats.CurrentStructure:F0}/{stats.MaxStructure:F0}, " +
+               $"radiation {stats.CurrentRadiation:F0}/{stats.RadiationCapacity:F0}, heat {stats.Current_Heat:F0}/{stats.Thermal_Capacity:F0}.";
     }
 }
