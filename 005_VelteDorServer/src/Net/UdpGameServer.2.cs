@@ -95,7 +95,7 @@ namespace VelteDor.Server.Net
                 return;
             }
 
-            if (!AccountRoles.IsAdminOrAbove(session.Role))
+            if (session.Role < UserRole.Admin)
             {
                 await SendGmServerModsResponse(remoteEndPoint, new GmServerModsResponse
                 {
@@ -185,7 +185,7 @@ namespace VelteDor.Server.Net
         {
             // Both the role and the flag are required. A flag left on a session whose role is
             // below GM grants nothing.
-            return AccountRoles.IsGameMasterOrAbove(session.Role)
+            return IsGameMasterOrAbove(session)
                 && (session.GmCheats & flag) == flag;
         }
 
@@ -212,7 +212,7 @@ namespace VelteDor.Server.Net
             {
                 // The GM credits-free toggle rides on the player's session.
                 bool noCharge = SessionHasGmCheat(session, GmCheatFlags.CreditsExempt);
-                // The CreditsExempt flag is forwarded to the purchase service as noCharge. When a
+                // The NoStoreCost flag is forwarded to the purchase service as noCharge. When a
                 // session has flags set but not this one, the log shows the purchase was charged.
                 if (noCharge)
                 {
@@ -452,7 +452,7 @@ namespace VelteDor.Server.Net
                     session.AccountId, session.CurrentSectorId, session.Position, session.Rotation, deployKey);
             }
 
-            byte[] data = PacketCodec.Encode(NetMsgId.CityState, response);
+            byte[] data = PacketCodec.Encode(NetMsgId.CityStateResponse, response);
             await _udpClient.SendAsync(data, data.Length, remoteEndPoint);
 
             // The inventory is resynced only when a city actually exists after deploy, because
@@ -493,7 +493,7 @@ namespace VelteDor.Server.Net
                 response = new CityStateResponse { Success = false, Error = "City service error — contact an admin." };
             }
 
-            byte[] data = PacketCodec.Encode(NetMsgId.CityState, response);
+            byte[] data = PacketCodec.Encode(NetMsgId.CityStateResponse, response);
             await _udpClient.SendAsync(data, data.Length, remoteEndPoint);
         }
 
@@ -515,7 +515,7 @@ namespace VelteDor.Server.Net
                 Console.WriteLine($"[CityBuilder] RenameCity failed for {session.AccountId}: {ex.Message}");
                 response = new CityStateResponse { Success = false, Error = "City service error — contact an admin." };
             }
-            byte[] data = PacketCodec.Encode(NetMsgId.CityState, response);
+            byte[] data = PacketCodec.Encode(NetMsgId.CityStateResponse, response);
             await _udpClient.SendAsync(data, data.Length, remoteEndPoint);
             // Visitors are notified only on success with a city. The owner always receives the
             // direct reply first.
@@ -552,7 +552,7 @@ namespace VelteDor.Server.Net
                 response = new CityStateResponse { Success = false, Error = "City service error — contact an admin." };
             }
 
-            byte[] data = PacketCodec.Encode(NetMsgId.CityState, response);
+            byte[] data = PacketCodec.Encode(NetMsgId.CityStateResponse, response);
             await _udpClient.SendAsync(data, data.Length, remoteEndPoint);
 
             if (response.Success && response.HasCity)
@@ -569,7 +569,7 @@ namespace VelteDor.Server.Net
         private async Task PushCityUpdateToVisitors(CityStateResponse city)
         {
             // The update is encoded once and reused for every recipient.
-            byte[] data = PacketCodec.Encode(NetMsgId.CityUpdate, city);
+            byte[] data = PacketCodec.Encode(NetMsgId.NearbyCityState, city);
             foreach (var kv in _sessions.GetAll())
             {
                 IPEndPoint ep = kv.Item1;
