@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using VelteDor.Server.Net;
 using VelteDor.Shared.Items;
+using VelteDor.Shared.Items.Extensions;
 
 namespace VelteDor.Server.Services
 {
