@@ -193,7 +193,7 @@ public partial class UdpGameServer : IDisposable
                     var givenDef = await itemDb.ItemDefinitions.FindAsync(itemId);
                     // Example: 5 units at VolumePerUnit 2 gives 10. A missing definition counts as
                     // 1 per unit, so 5 units gives 5.
-                    var volumeDelta = amount * (givenDef?.VolumePerUnit ?? 1);
+                    var volumeDelta = (int)Math.Ceiling(amount * (givenDef?.VolumePerUnit ?? 1));
                     // The deliveryId is created once and passed to both the grant and the overflow
                     // path, so both refer to the same delivery.
                     var result = await _inventoryService.AddItemAsync(

@@ -50,8 +50,8 @@ namespace VelteDor.Server.Net
             }
             // The old DNA goes through ResolveStartingDna so an account with no saved layout diffs
             // against its starting ship rather than against nothing.
-            var beforeModules = ShipVisualDNA.Decode(ShipVisualDNA.ResolveStartingDna(beforeDna)).Modules;
-            var afterModules = ShipVisualDNA.Decode(normalizedAfterDna).Modules;
+            var beforeModules = ShipVisualDNA.Decode(ShipVisualDNA.ResolveStartingDna(beforeDna)).modules;
+            var afterModules = ShipVisualDNA.Decode(normalizedAfterDna).modules;
 
             // Counts are kept per prefab name, so moving or reordering modules with the same
             // prefab yields no install or refund; only count changes do.
@@ -279,7 +279,7 @@ namespace VelteDor.Server.Net
                                 var defRow = await db.ItemDefinitions.FindAsync(def.Id);
                                 // A missing definition row counts as 1 unit of volume each; the
                                 // total is only passed on for the overflow report.
-                                int volPerUnit = defRow?.VolumePerUnit ?? 1;
+                                int volPerUnit = (int)Math.Ceiling(defRow?.VolumePerUnit ?? 1);
                                 int totalVolumeRequired = toRefundUnits * volPerUnit;
                                 var addRes = await _inventoryService.AddItemAsync(
                                     session.AccountId, sourceStorageForGrant.Value, def.Id, toRefundUnits, grantReqId, "ShipEditor_Refund");

@@ -13,6 +13,7 @@ using VelteDor.Data.Entities;
 using VelteDor.Server.Services;
 using VelteDor.Shared.Gameplay;
 using VelteDor.Shared.Items;
+using VelteDor.Shared.Items.Extensions;
 using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Messages;
 using VelteDor.Shared.Protocol.Serialization;

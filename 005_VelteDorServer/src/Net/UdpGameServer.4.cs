@@ -262,12 +262,11 @@ namespace VelteDor.Server.Net
             
             // Re-encode
             string baseDna = ShipVisualDNA.GetShipName(currentDna);
-            // Name and scale are read from the old DNA so the re-encoded string keeps them and
-            // differs only in the module list.
-            float scale = ShipVisualDNA.GetShipScale(currentDna);
+            // The name is read from the old DNA so the re-encoded string keeps it and differs only
+            // in the module list (the scale entry is retired).
             
             // We can re-encode the whole thing
-            string newDna = ShipVisualDNA.Encode(modules, baseDna, scale);
+            string newDna = ShipVisualDNA.Encode(modules, baseDna);
              
             // Update Session (Tentative)
             var originalDna = session.ShipVisualDNA;
@@ -428,7 +427,7 @@ namespace VelteDor.Server.Net
                  var defForVolume = await db.ItemDefinitions.FindAsync(defId);
                  // With no definition found, the unit volume is taken as 1, so the overflow event
                  // still carries a number.
-                 int volumeNeededM3 = (defForVolume?.VolumePerUnit ?? 1) * quantity;
+                 int volumeNeededM3 = (int)Math.Ceiling((defForVolume?.VolumePerUnit ?? 1) * quantity);
                  // Raised only after every container has refused the item, so the failure is
                  // reported instead of only logged.
                  InventoryGrantOverflowPlaceholder.Raise(new InventoryGrantOverflowEvent

@@ -59,9 +59,14 @@ namespace VelteDor.Server.Net
                 
                 var items = stacks.Select(s => new ItemInstance 
                 { 
-                    Def = ItemDefinitions.Get(s.ItemId), 
-                    Count = s.QuantityWhole,
-                    LastModified = s.LastModified
+                    InstanceId = s.StackId.ToString(),
+                    DefinitionId = s.DefinitionId,
+                    Quantity = s.Units,
+                    StorageId = s.StorageId.ToString(),
+                    MetaTag = s.MetaTag ?? string.Empty,
+                    CustomData = !string.IsNullOrEmpty(s.CustomData)
+                                ? System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(s.CustomData) ?? new Dictionary<string, string>()
+                                : new Dictionary<string, string>()
                 }).ToList();
             session.Inventory = items;
             // The storage marked as default is preferred, and the first one is used otherwise.
@@ -78,7 +83,7 @@ namespace VelteDor.Server.Net
             
             // Only ship-provider storages map to a slot. A null ShipSlotId is sent as 0.
             var shipSlotIds = storages
-                .Where(s => s.ServiceProviderId == InventoryService.ShipProviderId)
+                .Where(s => s.ServiceProviderId == "SHIP")
                 .GroupBy(s => s.StorageId)
                 .ToDictionary(g => g.Key.ToString(), g => g.First().ShipSlotId ?? 0);
             
@@ -88,8 +93,8 @@ namespace VelteDor.Server.Net
                 StorageNames = storageNames,
                 StorageProviders = storageProviders,
                 DefaultStorageId = defaultStorage != null ? defaultStorage.StorageId.ToString() : string.Empty,
-                StorageCapacities = storages.ToDictionary(s => s.StorageId.ToString(), s => s.MaxCapacity),
-                StorageUsedVolumes = storages.ToDictionary(s => s.StorageId.ToString(), s => s.UsedVolume),
+                StorageCapacities = storages.ToDictionary(s => s.StorageId.ToString(), s => (float)s.Capacity),
+                StorageUsedVolumes = storages.ToDictionary(s => s.StorageId.ToString(), s => (float)s.UsedVolume),
                 ActiveShipSlotId = activeShipSlotId,
                 ActiveShipCargoStorageId = activeShipCargoId?.ToString() ?? string.Empty,
                 StorageShipSlotIds = shipSlotIds
@@ -313,7 +318,7 @@ namespace VelteDor.Server.Net
                         _lastWorldChangeExpiryUtc = DateTime.UtcNow;
                         // At most 20 changes expire per pass, which keeps a large backlog from
                         // stalling one tick.
-                        var victims = _worldChangeStore.ExpireDue(DateTime.UtcNow, limit: 20);
+                        var victims = _worldChangeStore.ExpireDue(DateTime.UtcNow, maxPerTick: 20);
                         if (victims > 0 && _verbose) Console.WriteLine($"[WorldChangeStore] Expired {victims} change(s)");
                     }
                     // Flush persistent world changes on a slow timer.

@@ -33,15 +33,16 @@ public partial class UdpGameServer : IDisposable
             var providers = await db.ServiceProviders.ToListAsync();
 
             // Calculate distance
-            var playerPos = packet.Pos;
-            uint effectiveUniverseSeedForProviders =
+            var playerPos = WorldPosConvert.ToVec3f(packet.Pos);
+            ulong effectiveUniverseSeedForProviders =
                 RockIdBridge.UniverseSeedFromSectorSeed(_sectorSeed);
 
             var closest = providers
                 .Select(p => {
                     // Disregard Y (height) and use X/Z only for bench distance
-                    var dx = p.PosX - playerPos.X;
-                    var dz = p.PosZ - playerPos.Z;
+                    var providerPos = WorldPosConvert.ToVec3f(WorldPos.FromCell(p.CellX, p.CellY, p.CellZ, p.PosX, p.PosY, p.PosZ));
+                    var dx = providerPos.X - playerPos.X;
+                    var dz = providerPos.Z - playerPos.Z;
                     float dist = MathF.Sqrt(dx * dx + dz * dz);
                     return new { Provider = p, Dist = dist };
                 })

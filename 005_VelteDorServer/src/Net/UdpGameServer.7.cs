@@ -347,7 +347,7 @@ namespace VelteDor.Server.Net
                     session.Thermal_Capacity,
                     heatGenPerSec,
                     session.Cooling_Capacity_Rate,
-                    deltaTime: 1f);
+                    Delta_Time: 1f);
                 session.ThermalState = ThermalSimulation.GetState(session.Current_Heat, session.Thermal_Capacity);
 
                 if (session.ThermalState == ThermalState.Supercritical)
@@ -360,7 +360,7 @@ namespace VelteDor.Server.Net
                 else
                 {
                     session.SupercriticalFailureAtUtc = DateTime.MinValue;
-                    if (session.ThermalState < ThermalState.Hot)
+                    if (session.ThermalState < ThermalState.Warning)
                     {
                         session.ThermalDisabledModuleName = string.Empty;
                         session.ThermalModuleDisabledUntilUtc = DateTime.MinValue;
@@ -522,17 +522,6 @@ namespace VelteDor.Server.Net
                 _shipActionService.TrySecondaryFireFromInput(session, _serverTick, TickRateHz);
             }
 
-            var shieldTogglePressed = WasButtonPressed(previousButtons, currentButtons, InputButtons.ShieldToggle);
-            if (shieldTogglePressed)
-            {
-                var toggleRequest = new ShipActionRequest
-                {
-                    PlayerId = session.PlayerId,
-                    Action = ShipActionType.ShieldToggle
-                };
-                _shipActionService.ProcessRequest(session, toggleRequest, _serverTick, TickRateHz);
-            }
-
             session.PreviousButtons = currentButtons;
         }
 
@@ -615,10 +604,10 @@ namespace VelteDor.Server.Net
                 }
             }
 
-            if (request.Action == ShipActionType.DockRequest
-                || request.Action == ShipActionType.UndockRequest)
+            if (request.Action == ShipActionType.Dock
+                || request.Action == ShipActionType.Undock)
             {
-                if (request.Action == ShipActionType.DockRequest)
+                if (request.Action == ShipActionType.Dock)
                     HandleDock(session, request.TargetEntityId);
                 else
                     HandleUndock(session, "client");
@@ -629,21 +618,12 @@ namespace VelteDor.Server.Net
             var resultData = PacketCodec.Encode(NetMsgId.ShipActionResult, result);
             _udpClient.Send(resultData, resultData.Length, remoteEndPoint);
 
-            if (request.Action == ShipActionType.PurchaseAmmo)
-            {
-                _ = SendRocketMagazinesAsync(session, remoteEndPoint);
-            }
-
             if (!result.Success || _inventoryService == null)
             {
                 return;
             }
 
-            if (request.Action == ShipActionType.PurchaseAmmo && request.AmmoDefinitionId > 0)
-            {
-                _ = SendInventoryUpdateNew(session, remoteEndPoint);
-            }
-            else if (request.Action == ShipActionType.HarvestIce && result.HasHarvestHit)
+            if (request.Action == ShipActionType.Harvest && result.HasHarvestHit)
             {
                 _ = SendInventoryUpdateNew(session, remoteEndPoint);
             }

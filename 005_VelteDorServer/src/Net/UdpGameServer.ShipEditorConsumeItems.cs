@@ -88,7 +88,7 @@ public partial class UdpGameServer
 
                 // Validate ModulePart subtype limit before consuming
                 var consumedItemDef = ItemDatabase.GetItem(packet.DefinitionId);
-                if (consumedItemDef != null && consumedItemDef.Type == ItemType.ModulePart)
+                if (consumedItemDef != null && consumedItemDef.Type == ItemType.Module)
                 {
                     // The subtype limit is checked against the session's current DNA before
                     // anything is consumed. A rejected module then costs the player nothing.
@@ -136,7 +136,7 @@ public partial class UdpGameServer
                 var itemDef = ItemDatabase.GetItem(packet.DefinitionId);
                 Console.WriteLine($"[ConsumeItem] DEBUG: itemDef for {packet.DefinitionId} = {(itemDef != null ? $"'{itemDef.Name}' Type={itemDef.Type}" : "NULL")}");
                 
-                if (itemDef != null && itemDef.Type == ItemType.ModulePart)
+                if (itemDef != null && itemDef.Type == ItemType.Module)
                 {
                     try
                     {
@@ -161,9 +161,9 @@ public partial class UdpGameServer
                         modules.Add(newModule);
                         
                         var shipName = ShipVisualDNA.GetShipName(currentDna);
-                        // Re-encoding keeps the ship name and scale from the current DNA. Only the
-                        // module list changes.
-                        var updatedDna = ShipVisualDNA.Encode(modules, shipName, ShipVisualDNA.GetShipScale(currentDna));
+                        // Re-encoding keeps the ship name from the current DNA (the scale entry is
+                        // retired). Only the module list changes.
+                        var updatedDna = ShipVisualDNA.Encode(modules, shipName);
                         // The session DNA is updated before the database writes. If saving throws,
                         // the session still holds the new module while the database does not.
                         session.ShipVisualDNA = updatedDna;
