@@ -5,7 +5,7 @@ using VelteDor.Shared.World;
 namespace VelteDor.Shared.Protocol
 {
     /// <summary>
-    /// Values 7 and 10 are skipped; keep numbers fixed because both ends share them.
+    /// Keep numbers fixed because both ends share them.
     /// </summary>
     public enum ShipActionType : byte
     {
@@ -18,8 +18,14 @@ namespace VelteDor.Shared.Protocol
 
         Harvest       = 6,
 
+        /// <summary>Tutorial: place the pilot's practice asteroid.</summary>
+        SpawnTutorialAsteroid = 7,
+
         Dock          = 8,
         Undock        = 9,
+
+        /// <summary>Tutorial: place the pilot's practice target.</summary>
+        SpawnTutorialPracticeTarget = 10,
 
         SupportActivate = 11,
     }

@@ -12,8 +12,8 @@ namespace VelteDor.Server.Net;
 /// </summary>
 public class PlayerSession
 {
-    /// <summary>Per-player flight legality state. <c>Null</c> until it is first set.</summary>
-    public VelteDor.Shared.Flight.LegalityState? Legality;
+    /// <summary>Per-player flight legality state; not started until the first sample.</summary>
+    public VelteDor.Shared.Flight.LegalityState Legality;
     /// <summary>
     /// PlayerId and AccountId are separate; only a non-empty AccountId marks the session as
     /// authenticated.

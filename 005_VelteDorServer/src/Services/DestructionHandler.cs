@@ -1,5 +1,4 @@
 using VelteDor.Data;
-using VelteDor.Server.Auth;
 using VelteDor.Server.Net;
 using VelteDor.Server.Services;
 using VelteDor.Server.Services.Events;
@@ -174,7 +173,7 @@ public sealed class DestructionHandler
             if (_dropTables is not null && _dropTables.TryResolveDropTableForEntityName(
                     structure.PrefabName, out var dtId))
             {
-                loot = _dropTables.RollDropTable(dtId, DropExecutionMode.LootPass);
+                loot = _dropTables.RollDropTable(dtId, DropExecutionMode.Loot);
             }
 
             if (loot.Count > 0 && _structures is not null)
@@ -200,7 +199,7 @@ public sealed class DestructionHandler
             var loot = new List<LootItemStack>();
             if (_dropTables is not null && !string.IsNullOrWhiteSpace(entity.DropTableId))
             {
-                loot = _dropTables.RollDropTable(entity.DropTableId, DropExecutionMode.LootPass);
+                loot = _dropTables.RollDropTable(entity.DropTableId, DropExecutionMode.Loot);
             }
 
             if (loot.Count > 0 && _structures is not null)

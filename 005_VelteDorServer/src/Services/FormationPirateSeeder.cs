@@ -287,7 +287,7 @@ public sealed class FormationPirateSeeder
             {
                 return;
             }
-            if (formation.Kind == FormationKind.CentralMass)
+            if (formation.Kind == FormationKind.Cluster)
             {
                 // Central-mass formations get a 400 m exclusion sphere at their centre, in offsets
                 // relative to the centre.
@@ -300,7 +300,7 @@ public sealed class FormationPirateSeeder
             for (int i = 0; i < systemRocks.Count; i++)
             {
                 RockRecord rock = systemRocks[i];
-                Vec3d offset = formation.Center.DeltaTo(ref rock.Position);
+                Vec3d offset = formation.Center.DeltaTo(in rock.Position);
                 if (offset.LengthSquared <= reachSq)
                 {
                     _rocks.Add((offset.X, offset.Y, offset.Z, systemRocks[i].RadiusM));
@@ -361,7 +361,7 @@ public sealed class FormationPirateSeeder
         private Vec3d RandomOffset()
         {
             double outer = _formation.OuterRadiusM;
-            if (_formation.Kind == FormationKind.AsteroidBelt || _formation.Kind == FormationKind.DebrisRing)
+            if (_formation.Kind == FormationKind.Belt || _formation.Kind == FormationKind.Ring)
             {
                 // The radius is uniform between the inner and outer radius, not uniform by area,
                 // so spots are denser toward the inner edge.

@@ -1,4 +1,3 @@
-using VelteDor.Data.Repositories;
 using VelteDor.Shared.Combat;
 using VelteDor.Shared.Protocol.Messages;
 

@@ -133,7 +133,7 @@ public sealed class GmUserAdminService
                 return await BanAsync(actor, request);
             case GmUserActionType.DeleteAccount:
                 return await DeleteAccountAsync(actor, request);
-            case GmUserActionType.SetRole:
+            case GmUserActionType.SetAccountLevel:
                 return await SetAccountLevelAsync(actor, request);
             default:
                 return new GmUserActionResponse { Error = "Unknown action." };

@@ -128,8 +128,7 @@ namespace VelteDor.Server.Services
         /// <summary>Relative gear height: higher ranks engage only, lower ranks are favourable drops.</summary>
         private static int Rank(MovementMode mode) => mode switch
         {
-            MovementMode.DriveCruise => 1,
-            MovementMode.DriveTransit => 2,
+            MovementMode.Transit => 2,
             _ => 0
         };
 
@@ -147,7 +146,7 @@ namespace VelteDor.Server.Services
             if (Rank(mode) < Rank(previous))
             {
                 s.GraceMode = previous;
-                // For example, a drop from DriveTransit at time t is still judged as DriveTransit
+                // For example, a drop from Transit at time t is still judged as Transit
                 // until t + 2.5 s.
                 s.GraceUntilUtc = nowUtc.AddSeconds(2.5);
             }
@@ -393,7 +392,7 @@ namespace VelteDor.Server.Services
             var result = SpeedEnvelope.Evaluate(ref previous, ref current, ref environment);
             s.MeasuredSpeedMps = (float)result.MeasuredMps;
 
-            if (result.Verdict == EnvelopeVerdict.Illegal)
+            if (result.Verdict == EnvelopeVerdict.Violation)
             {
                 // The route exemption is checked before the teleport check, so a long jump along a
                 // granted route never kicks.
@@ -498,17 +497,18 @@ namespace VelteDor.Server.Services
                     Reply(s, "drive_drop", string.Empty, 0.0);
                     return;
                 case "drive_cruise":
-                    TryEngage(s, MovementMode.DriveCruise, null, actionType, nowUtc);
+                    // Cruise is no longer a gear (MovementMode keeps its value 1 unused).
+                    Deny(s, actionType, "retired");
                     return;
                 case "drive_transit":
-                    TryEngage(s, MovementMode.DriveTransit, null, actionType, nowUtc);
+                    TryEngage(s, MovementMode.Transit, null, actionType, nowUtc);
                     return;
                 case "nls_travel":
-                    // A route travel needs the mod and a destination, then engages as DriveTransit
+                    // A route travel needs the mod and a destination, then engages as Transit
                     // with a plotted route.
                     if (!_isModEnabled("einstein_rosen_bridge")) { Deny(s, actionType, "mod_disabled"); return; }
                     if (destination is null)          { Deny(s, actionType, "nodestination"); return; }
-                    TryEngage(s, MovementMode.DriveTransit, destination, actionType, nowUtc);
+                    TryEngage(s, MovementMode.Transit, destination, actionType, nowUtc);
                     return;
                 case "overdrive":
                     Deny(s, actionType, "retired");

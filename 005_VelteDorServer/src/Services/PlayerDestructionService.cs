@@ -71,7 +71,7 @@ namespace VelteDor.Server.Services
                 DnaString = session.ShipVisualDNA,
                 Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             };
-            var data = PacketCodec.Encode(NetMsgId.UpdatePlayerVisuals, packet);
+            var data = PacketCodec.Encode(NetMsgId.UpdateShipVisuals, packet);
             _send(endpoint, data);
         }
 
@@ -270,7 +270,7 @@ namespace VelteDor.Server.Services
                         DnaString = session.ShipVisualDNA,
                         Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
                     };
-                    var visualData = PacketCodec.Encode(NetMsgId.UpdatePlayerVisuals, visualPacket);
+                    var visualData = PacketCodec.Encode(NetMsgId.UpdateShipVisuals, visualPacket);
                     BroadcastToSector(session, visualData, session.PlayerId);
                 }
 
@@ -309,7 +309,7 @@ namespace VelteDor.Server.Services
 
             session.CurrentEnergy = 0f;
             session.Current_Heat = 0f;
-            session.ThermalState = Shared.Gameplay.ThermalState.Normal;
+            session.ThermalState = Shared.Gameplay.ThermalState.Nominal;
             session.SupercriticalFailureAtUtc = DateTime.MinValue;
             session.ThermalDisabledModuleName = string.Empty;
             session.ThermalModuleDisabledUntilUtc = DateTime.MinValue;

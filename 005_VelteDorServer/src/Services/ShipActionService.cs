@@ -8,7 +8,6 @@ using VelteDor.Data;
 using VelteDor.Data.Entities;
 using VelteDor.Server.Net;
 using VelteDor.Shared.Combat;
-using VelteDor.Shared.Economy;
 using VelteDor.Shared.Gameplay;
 using VelteDor.Shared.Items;
 using VelteDor.Shared.Protocol;
@@ -123,11 +122,11 @@ namespace VelteDor.Server.Services
         public ShipActionResult ProcessRequest(PlayerSession session, ShipActionRequest request, int serverTick, int tickRateHz)
         {
             if (!session.IsReady || !session.IsAuthenticated)
-                return Fail(request.RequestId, session, ShipActionError.NotInWorld);
+                return Fail(request.RequestId, session, ShipActionError.NotReady);
 
             // Wrecked pilot: no weapons or skills until reconstruction.
             if (session.AwaitingReconstruction || session.CurrentStructure <= 0f)
-                return Fail(request.RequestId, session, ShipActionError.NotInWorld);
+                return Fail(request.RequestId, session, ShipActionError.NotReady);
 
             switch (request.Action)
             {
@@ -148,7 +147,7 @@ namespace VelteDor.Server.Services
                 case ShipActionType.SpawnTutorialPracticeTarget:
                     return TrySpawnTutorialPracticeTarget(session, request);
                 default:
-                    return Fail(request.RequestId, session, ShipActionError.UnknownAction);
+                    return Fail(request.RequestId, session, ShipActionError.InvalidAction);
             }
         }
 
@@ -191,7 +190,7 @@ namespace VelteDor.Server.Services
             if (session.CurrentStructure <= 0f)
             {
                 if (_destructionHandler != null)
-                    _destructionHandler.OnPlayerDeath(session);
+                    _destructionHandler.OnPlayerDeath(session, null);
                 else
                     _destruction?.TryHandleDestruction(session);
             }
@@ -202,10 +201,10 @@ namespace VelteDor.Server.Services
         private ShipActionResult TryPrimaryFire(PlayerSession session, uint requestId, int serverTick, int tickRateHz)
         {
             if (!CanFire(session, session.LastPrimaryFireTick, PrimaryFireCooldownSec, serverTick, tickRateHz))
-                return Fail(requestId, session, ShipActionError.OnCooldown);
+                return Fail(requestId, session, ShipActionError.Cooldown);
 
             if (!TrySpendEnergy(session, PrimaryFireEnergyMj))
-                return Fail(requestId, session, ShipActionError.NotEnoughEnergy);
+                return Fail(requestId, session, ShipActionError.InsufficientEnergy);
 
             session.LastPrimaryFireTick = serverTick;
             return Success(requestId, session);
@@ -214,10 +213,10 @@ namespace VelteDor.Server.Services
         private ShipActionResult TrySecondaryFire(PlayerSession session, uint requestId, int serverTick, int tickRateHz)
         {
             if (!CanFire(session, session.LastSecondaryFireTick, SecondaryFireCooldownSec, serverTick, tickRateHz))
-                return Fail(requestId, session, ShipActionError.OnCooldown);
+                return Fail(requestId, session, ShipActionError.Cooldown);
 
             if (!TrySpendEnergy(session, SecondaryFireEnergyMj))
-                return Fail(requestId, session, ShipActionError.NotEnoughEnergy);
+                return Fail(requestId, session, ShipActionError.InsufficientEnergy);
 
             session.LastSecondaryFireTick = serverTick;
             return Success(requestId, session);
@@ -226,10 +225,10 @@ namespace VelteDor.Server.Services
         private ShipActionResult TryScanPulse(PlayerSession session, uint requestId, int serverTick, int tickRateHz)
         {
             if (!CanFire(session, session.LastScanPulseTick, SkillCooldownSec, serverTick, tickRateHz))
-                return Fail(requestId, session, ShipActionError.OnCooldown);
+                return Fail(requestId, session, ShipActionError.Cooldown);
 
             if (!TrySpendEnergy(session, ScanPulseEnergyMj))
-                return Fail(requestId, session, ShipActionError.NotEnoughEnergy);
+                return Fail(requestId, session, ShipActionError.InsufficientEnergy);
 
             session.LastScanPulseTick = serverTick;
             return Success(requestId, session);
@@ -238,7 +237,7 @@ namespace VelteDor.Server.Services
         private async Task<ShipActionResult> TryUseSkillAsync(PlayerSession session, ShipActionRequest request, int serverTick, int tickRateHz)
         {
             if (!CanFire(session, session.LastSkillTick, SkillCooldownSec, serverTick, tickRateHz))
-                return Fail(request.RequestId, session, ShipActionError.OnCooldown);
+                return Fail(request.RequestId, session, ShipActionError.Cooldown);
 
             float cost = DefaultSkillEnergyMj;
             if (!string.IsNullOrEmpty(request.ModuleName))
@@ -250,7 +249,7 @@ namespace VelteDor.Server.Services
             }
 
             if (!TrySpendEnergy(session, cost))
-                return Fail(request.RequestId, session, ShipActionError.NotEnoughEnergy);
+                return Fail(request.RequestId, session, ShipActionError.InsufficientEnergy);
 
             session.LastSkillTick = serverTick;
             return Success(request.RequestId, session);
@@ -271,10 +270,10 @@ namespace VelteDor.Server.Services
             float costMj)
         {
             if (!CanFire(session, session.LastSkillTick, SkillCooldownSec, serverTick, tickRateHz))
-                return Fail(request.RequestId, session, ShipActionError.OnCooldown);
+                return Fail(request.RequestId, session, ShipActionError.Cooldown);
 
             if (!TrySpendEnergy(session, costMj))
-                return Fail(request.RequestId, session, ShipActionError.NotEnoughEnergy);
+                return Fail(request.RequestId, session, ShipActionError.InsufficientEnergy);
 
             session.LastSkillTick = serverTick;
             return Success(request.RequestId, session);
@@ -301,15 +300,15 @@ namespace VelteDor.Server.Services
             int tickRateHz)
         {
             if (_sessions == null || (_gmStructures == null && _gmSpawnedEntities == null))
-                return Fail(request.RequestId, session, ShipActionError.UnknownAction);
+                return Fail(request.RequestId, session, ShipActionError.InvalidAction);
 
             if (request.TargetEntityId <= 0)
-                return Fail(request.RequestId, session, ShipActionError.TargetInSafeZone);
+                return Fail(request.RequestId, session, ShipActionError.InSafeZone);
             if (request.TargetEntityId == session.PlayerId)
-                return Fail(request.RequestId, session, ShipActionError.InvalidTarget);
+                return Fail(request.RequestId, session, ShipActionError.TargetInvalid);
 
             if (session.CurrentStructure <= 0f)
-                return Fail(request.RequestId, session, ShipActionError.NotInWorld);
+                return Fail(request.RequestId, session, ShipActionError.NotReady);
             if (string.IsNullOrWhiteSpace(request.ModuleName))
                 return Fail(request.RequestId, session, ShipActionError.UnknownModule);
 
@@ -333,12 +332,12 @@ namespace VelteDor.Server.Services
             float cooldownSec = (1f / Math.Max(weapon.FireRate, 0.01f)) *
                                 ThermalSimulation.WeaponCooldownMultiplier(session.ThermalState);
             if (!CanFire(session, lastFireTick, cooldownSec, serverTick, tickRateHz))
-                return Fail(request.RequestId, session, ShipActionError.OnCooldown);
+                return Fail(request.RequestId, session, ShipActionError.Cooldown);
 
             if (string.Equals(session.ThermalDisabledModuleName, moduleName, StringComparison.OrdinalIgnoreCase) &&
                 session.ThermalModuleDisabledUntilUtc > DateTime.UtcNow)
             {
-                return Fail(request.RequestId, session, ShipActionError.ModuleThermalDisabled);
+                return Fail(request.RequestId, session, ShipActionError.Overheated);
             }
 
             if (!TryResolveTarget(session, request.TargetEntityId,
@@ -366,7 +365,7 @@ namespace VelteDor.Server.Services
 
             int requestedClusterCount = Math.Clamp(firingIndices.Count, 1, Math.Min(99, installedCount));
             if (!MagazineReady(session, weapon, moduleKey, serverTick))
-                return Fail(request.RequestId, session, ShipActionError.MissileReloading);
+                return Fail(request.RequestId, session, ShipActionError.Reloading);
             if (weapon.HasMagazine())
             {
                 int loaded = RocketMagazineService.GetRounds(session, moduleKey);
@@ -376,7 +375,7 @@ namespace VelteDor.Server.Services
             if (energyCost <= 0f)
                 energyCost = DefaultSkillEnergyMj;
             if (!TrySpendEnergy(session, energyCost))
-                return Fail(request.RequestId, session, ShipActionError.NotEnoughEnergy);
+                return Fail(request.RequestId, session, ShipActionError.InsufficientEnergy);
 
             // GM Saitama: every round hits and the target's whole pool is dealt as damage.
             uint hitMask;
@@ -394,15 +393,15 @@ namespace VelteDor.Server.Services
             bool usesMagazine = weapon.HasMagazine();
             int ammoId = RocketMagazineService.GetLoadedAmmo(session, moduleKey);
             if (!ItemDatabase.IsAmmoDefinition(ammoId))
-                return Fail(request.RequestId, session, ShipActionError.NotAtWeaponAmmunition);
+                return Fail(request.RequestId, session, ShipActionError.NoAmmo);
             ModuleStats ammoProjectile = ResolveAmmoModule(ammoId);
             if (ammoProjectile == null)
-                return Fail(request.RequestId, session, ShipActionError.NotAtWeaponAmmunition);
+                return Fail(request.RequestId, session, ShipActionError.NoAmmo);
             string ammoName = ResolveAmmoName(ammoId);
             if (!weapon.AcceptsAmmunitionName(ammoName))
-                return Fail(request.RequestId, session, ShipActionError.NotAtWeaponAmmunition);
+                return Fail(request.RequestId, session, ShipActionError.NoAmmo);
             if (!usesMagazine && !TryConsumeAmmo(session, ammoId, requestedClusterCount, request.RequestId))
-                return Fail(request.RequestId, session, ShipActionError.NotAtWeaponAmmunition);
+                return Fail(request.RequestId, session, ShipActionError.NoAmmo);
             float fireWindow = 1f / Math.Max(weapon.FireRate, 0.01f);
             AddWeaponHeat(session, weapon, fireWindow, requestedClusterCount);
             byte roundsLoaded = SpendMagazineRounds(
@@ -424,7 +423,7 @@ namespace VelteDor.Server.Services
             {
                 damage = ResolveTargetTotalHp(request.TargetEntityId);
                 if (damage <= 0f)
-                    return Fail(request.RequestId, session, ShipActionError.InvalidTarget);
+                    return Fail(request.RequestId, session, ShipActionError.TargetInvalid);
             }
             else if (actualHits <= 0)
             {
@@ -436,7 +435,7 @@ namespace VelteDor.Server.Services
                     ammoProjectile, weapon, armor, shield, resistance);
                 damage = WeaponDamageCalculator.MitigatedDamage(weapon, ammoProjectile, actualHits, resistanceValue);
                 if (damage <= 0f)
-                    return Fail(request.RequestId, session, ShipActionError.UnknownAction);
+                    return Fail(request.RequestId, session, ShipActionError.InvalidAction);
             }
 
             if (useMissile)
@@ -461,7 +460,7 @@ namespace VelteDor.Server.Services
             else if (SessionHasSaitama(session) || actualHits > 0)
             {
                 if (_combatDamage == null)
-                    return Fail(request.RequestId, session, ShipActionError.UnknownAction);
+                    return Fail(request.RequestId, session, ShipActionError.InvalidAction);
 
                 if (!_combatDamage.TryApplyDamage(
                         session,
@@ -469,7 +468,7 @@ namespace VelteDor.Server.Services
                         request.TargetEntityId,
                         damage,
                         out hit))
-                    return Fail(request.RequestId, session, ShipActionError.InvalidTarget);
+                    return Fail(request.RequestId, session, ShipActionError.TargetInvalid);
             }
 
             session.LastWeaponFireTickByModule[moduleKey] = serverTick;
@@ -512,14 +511,14 @@ namespace VelteDor.Server.Services
             int tickRateHz)
         {
             if (_asteroidHarvest == null)
-                return Fail(request.RequestId, session, ShipActionError.UnknownAction);
+                return Fail(request.RequestId, session, ShipActionError.InvalidAction);
 
             if (!AsteroidEntityIds.TryParseEntityId(request.TargetEntityId, out int asteroidId))
-                return Fail(request.RequestId, session, ShipActionError.InvalidTarget);
+                return Fail(request.RequestId, session, ShipActionError.TargetInvalid);
             if (asteroidId == TutorialAsteroidId)
                 return TryHarvestTutorialAsteroid(session, request, serverTick, tickRateHz);
             if (session.CurrentStructure <= 0f)
-                return Fail(request.RequestId, session, ShipActionError.NotInWorld);
+                return Fail(request.RequestId, session, ShipActionError.NotReady);
             if (string.IsNullOrWhiteSpace(request.ModuleName))
                 return Fail(request.RequestId, session, ShipActionError.UnknownModule);
 
@@ -541,17 +540,17 @@ namespace VelteDor.Server.Services
             string moduleKey = BuildModuleFireKey(moduleName, firingIndices);
             int lastHarvestTick = session.LastHarvestTickByModule.GetValueOrDefault(moduleKey);
             if (!CanFire(session, lastHarvestTick, HarvestCycleSeconds, serverTick, tickRateHz))
-                return Fail(request.RequestId, session, ShipActionError.OnCooldown);
+                return Fail(request.RequestId, session, ShipActionError.Cooldown);
 
             if (string.Equals(session.ThermalDisabledModuleName, moduleName, StringComparison.OrdinalIgnoreCase) &&
                 session.ThermalModuleDisabledUntilUtc > DateTime.UtcNow)
             {
-                return Fail(request.RequestId, session, ShipActionError.ModuleThermalDisabled);
+                return Fail(request.RequestId, session, ShipActionError.Overheated);
             }
 
             int sectorSeed = session.SectorSeed;
             if (!_asteroidHarvest.TryGetAsteroidWorldPosition(sectorSeed, asteroidId, out WorldPos targetWorld))
-                return Fail(request.RequestId, session, ShipActionError.InvalidTarget);
+                return Fail(request.RequestId, session, ShipActionError.TargetInvalid);
 
             WorldPos shipWorld = session.WorldPosition;
             WorldPos aimOriginWorld = ResolveAimOriginWorld(request, session);
@@ -570,15 +569,15 @@ namespace VelteDor.Server.Services
             int requestedClusterCount = Math.Clamp(firingIndices.Count, 1, Math.Min(99, installedCount));
             float cycleYield = Math.Max(1, (int)Math.Round(HarvestConstants.ComputeCycleYieldM3(harvester.HarvestSpeed) * requestedClusterCount));
             if (!CanFitHarvestInShipCargo(session, cycleYield, sectorSeed, asteroidId))
-                return Fail(request.RequestId, session, ShipActionError.NoCargoSpace);
+                return Fail(request.RequestId, session, ShipActionError.CargoFull);
             float energyCost = ModuleStatsEnergy.ActiveCostMj(harvester);
             if (energyCost <= 0f)
                 energyCost = DefaultSkillEnergyMj;
             if (!TrySpendEnergy(session, energyCost))
-                return Fail(request.RequestId, session, ShipActionError.NotEnoughEnergy);
+                return Fail(request.RequestId, session, ShipActionError.InsufficientEnergy);
 
             if (!_asteroidHarvest.TryHarvest(sectorSeed, asteroidId, cycleYield, out HarvestTickResult harvest))
-                return Fail(request.RequestId, session, ShipActionError.InvalidTarget);
+                return Fail(request.RequestId, session, ShipActionError.TargetInvalid);
 
             // Grant before committing depletion so a failed grant can revert the harvest.
             if (!TryGrantHarvestLoot(
@@ -610,11 +609,11 @@ namespace VelteDor.Server.Services
         private ShipActionResult TrySpawnTutorialAsteroid(PlayerSession session, ShipActionRequest request)
         {
             if (_asteroidHarvest == null || session.SectorSeed == 0)
-                return Fail(request.RequestId, session, ShipActionError.NotInWorld);
+                return Fail(request.RequestId, session, ShipActionError.NotReady);
 
             session.TutorialInProgress = true;
             if (TryExpireTutorialAsteroid(session))
-                return Fail(request.RequestId, session, ShipActionError.InvalidTarget);
+                return Fail(request.RequestId, session, ShipActionError.TargetInvalid);
 
             if (session.TutorialAsteroidActive
                 && session.TutorialAsteroidExpiresUtc.HasValue
@@ -650,7 +649,7 @@ namespace VelteDor.Server.Services
         private ShipActionResult TrySpawnTutorialPracticeTarget(PlayerSession session, ShipActionRequest request)
         {
             if (_gmStructures == null)
-                return Fail(request.RequestId, session, ShipActionError.NotInWorld);
+                return Fail(request.RequestId, session, ShipActionError.NotReady);
 
             session.TutorialInProgress = true;
 
@@ -665,7 +664,7 @@ namespace VelteDor.Server.Services
                 session.TutorialPracticeTargetExpiresUtc.HasValue &&
                 DateTime.UtcNow < session.TutorialPracticeTargetExpiresUtc.Value)
             {
-                return Fail(request.RequestId, session, ShipActionError.InvalidTarget);
+                return Fail(request.RequestId, session, ShipActionError.TargetInvalid);
             }
 
             var spawnRequest = new GmStructureSpawnRequest
@@ -681,7 +680,7 @@ namespace VelteDor.Server.Services
                 session.PlayerId,
                 session.CurrentSectorId);
             if (record == null)
-                return Fail(request.RequestId, session, ShipActionError.UnknownAction);
+                return Fail(request.RequestId, session, ShipActionError.InvalidAction);
 
             session.TutorialPracticeTargetEntityId = record.EntityId;
             session.TutorialPracticeTargetExpiresUtc = record.DespawnAtUtc;
@@ -727,12 +726,12 @@ namespace VelteDor.Server.Services
             int tickRateHz)
         {
             if (!session.TutorialAsteroidActive)
-                return Fail(request.RequestId, session, ShipActionError.InvalidTarget);
+                return Fail(request.RequestId, session, ShipActionError.TargetInvalid);
 
             if (TryExpireTutorialAsteroid(session))
-                return Fail(request.RequestId, session, ShipActionError.InvalidTarget);
+                return Fail(request.RequestId, session, ShipActionError.TargetInvalid);
             if (session.CurrentStructure <= 0f)
-                return Fail(request.RequestId, session, ShipActionError.NotInWorld);
+                return Fail(request.RequestId, session, ShipActionError.NotReady);
             if (string.IsNullOrWhiteSpace(request.ModuleName))
                 return Fail(request.RequestId, session, ShipActionError.UnknownModule);
 
@@ -754,19 +753,19 @@ namespace VelteDor.Server.Services
             string moduleKey = BuildModuleFireKey(moduleName, firingIndices);
             int lastHarvestTick = session.LastHarvestTickByModule.GetValueOrDefault(moduleKey);
             if (!CanFire(session, lastHarvestTick, HarvestCycleSeconds, serverTick, tickRateHz))
-                return Fail(request.RequestId, session, ShipActionError.OnCooldown);
+                return Fail(request.RequestId, session, ShipActionError.Cooldown);
 
             if (string.Equals(session.ThermalDisabledModuleName, moduleName, StringComparison.OrdinalIgnoreCase) &&
                 session.ThermalModuleDisabledUntilUtc > DateTime.UtcNow)
             {
-                return Fail(request.RequestId, session, ShipActionError.ModuleThermalDisabled);
+                return Fail(request.RequestId, session, ShipActionError.Overheated);
             }
 
             int sectorSeed = session.SectorSeed;
             if (_asteroidHarvest == null ||
                 !_asteroidHarvest.TryGetAsteroidWorldPosition(sectorSeed, TutorialAsteroidId, out WorldPos targetWorld))
             {
-                return Fail(request.RequestId, session, ShipActionError.InvalidTarget);
+                return Fail(request.RequestId, session, ShipActionError.TargetInvalid);
             }
 
             WorldPos shipWorld = session.WorldPosition;
@@ -787,17 +786,17 @@ namespace VelteDor.Server.Services
             float cycleYield = HarvestConstants.ComputeCycleYieldM3(harvester.HarvestSpeed) * requestedClusterCount;
             int remainingStones = TutorialAsteroidCapacityStones - session.TutorialAsteroidStonesGranted;
             if (remainingStones <= 0)
-                return Fail(request.RequestId, session, ShipActionError.InvalidTarget);
+                return Fail(request.RequestId, session, ShipActionError.TargetInvalid);
 
             int grantedUnits = Math.Min(Math.Max(1, (int)Math.Round(cycleYield)), remainingStones);
             if (!CanFitTutorialHarvestInShipCargo(session, grantedUnits))
-                return Fail(request.RequestId, session, ShipActionError.NoCargoSpace);
+                return Fail(request.RequestId, session, ShipActionError.CargoFull);
 
             float energyCost = ModuleStatsEnergy.ActiveCostMj(harvester);
             if (energyCost <= 0f)
                 energyCost = DefaultSkillEnergyMj;
             if (!TrySpendEnergy(session, energyCost))
-                return Fail(request.RequestId, session, ShipActionError.NotEnoughEnergy);
+                return Fail(request.RequestId, session, ShipActionError.InsufficientEnergy);
 
             const int materialDefinitionId = 18; // Stone
             if (!TryGrantHarvestLoot(
@@ -892,7 +891,7 @@ namespace VelteDor.Server.Services
                 Console.WriteLine(
                     $"[Tutorial] Spawn success rejected for {session.PlayerName}: harvest={_asteroidHarvest != null}, " +
                     $"sector={session.SectorSeed}, asteroidId={data.Id}");
-                return Fail(requestId, session, ShipActionError.UnknownAction);
+                return Fail(requestId, session, ShipActionError.InvalidAction);
             }
 
             long expiresMs = session.TutorialAsteroidExpiresUtc.HasValue
@@ -1139,13 +1138,13 @@ namespace VelteDor.Server.Services
 
         private static bool SessionHasIndestructible(PlayerSession session)
         {
-            return session.Role >= AccountRole.Gm &&
+            return session.Role >= UserRole.GameMaster &&
                    (session.GmCheats & GmCheatFlags.Indestructible) != 0;
         }
 
         private static bool SessionHasSaitama(PlayerSession session)
         {
-            return session.Role >= AccountRole.Gm &&
+            return session.Role >= UserRole.GameMaster &&
                    (session.GmCheats & GmCheatFlags.Saitama) != 0;
         }
 
@@ -1274,11 +1273,11 @@ namespace VelteDor.Server.Services
                 return false;
 
             // GM ammunition cheat: fire without consuming while any ammunition is in cargo.
-            if (session.Role >= AccountRole.Gm && (session.GmCheats & GmCheatFlags.Ammunition) != 0)
+            if (session.Role >= UserRole.GameMaster && (session.GmCheats & GmCheatFlags.UnlimitedAmmunition) != 0)
                 return CountAmmoInShipCargo(session, shipCargoId.Value, ammoDefinitionId) >= 1;
 
             Guid consumeId = BuildAmmoConsumeRequestId(session.AccountId, fireRequestId);
-            ConsumeItemResult result = _inventory.ConsumeItemAsync(
+            InventoryResult result = _inventory.ConsumeItemAsync(
                     session.AccountId,
                     shipCargoId.Value,
                     ammoDefinitionId,
@@ -1436,14 +1435,14 @@ namespace VelteDor.Server.Services
         {
             return failure switch
             {
-                WeaponGateFailure.SafeZone => ShipActionError.TargetInSafeZone,
+                WeaponGateFailure.InSafeZone => ShipActionError.InSafeZone,
                 WeaponGateFailure.OutOfRange => ShipActionError.OutOfRange,
-                WeaponGateFailure.FiringArc => ShipActionError.TargetOffAxis,
-                WeaponGateFailure.MiningMustHitAsteroid => ShipActionError.MustTargetAsteroid,
-                WeaponGateFailure.NotEnoughEnergy => ShipActionError.NotEnoughEnergy,
-                WeaponGateFailure.CargoFull => ShipActionError.NoCargoSpace,
-                WeaponGateFailure.ModuleOffline => ShipActionError.UnknownModule,
-                _ => ShipActionError.UnknownAction
+                WeaponGateFailure.NotAligned => ShipActionError.NotAligned,
+                WeaponGateFailure.NoTarget => ShipActionError.TargetInvalid,
+                WeaponGateFailure.InsufficientEnergy => ShipActionError.InsufficientEnergy,
+                WeaponGateFailure.CargoFull => ShipActionError.CargoFull,
+                WeaponGateFailure.InvalidWeapon => ShipActionError.UnknownModule,
+                _ => ShipActionError.InvalidAction
             };
         }
 

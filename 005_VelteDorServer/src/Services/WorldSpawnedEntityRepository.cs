@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using VelteDor.Data;
 using VelteDor.Data.Entities;
-using VelteDor.Shared.Protocol.DTOs;
 using VelteDor.Shared.World;
 using System;
 using System.Collections.Generic;

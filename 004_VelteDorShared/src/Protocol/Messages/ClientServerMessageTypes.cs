@@ -386,13 +386,9 @@ public class ShipActionResult
     [Key(19)] public float Net_Heat_Rate { get; set; }
     [Key(20)] public ThermalState ThermalState { get; set; }
     [Key(21)] public long HarvestRespawnUtcMs { get; set; }
-    /// <summary>
-    /// Reserved22 and Reserved23 hold keys 22 and 23 so that keys 24 to 26 keep their positions;
-    /// removing them would shift nothing, but reusing their numbers for new data would be read
-    /// wrongly by peers that still send these types.
-    /// </summary>
-    [Key(22)] public AsteroidData Reserved22 { get; set; }
-    [Key(23)] public long Reserved23 { get; set; }
+    /// <summary>The tutorial asteroid just spawned for the pilot, and when it expires (Unix ms).</summary>
+    [Key(22)] public AsteroidData TutorialAsteroidSpawn { get; set; }
+    [Key(23)] public long TutorialAsteroidExpiresUtcMs { get; set; }
     [Key(24)] public uint WeaponHitMask { get; set; }
     [Key(25)] public byte WeaponFiredCount { get; set; }
     [Key(26)] public byte RoundsLoaded { get; set; }

@@ -1,3 +1,4 @@
+using VelteDor.Server.Net;
 using VelteDor.Server.Services.Events.Effects;
 using VelteDor.Server.Services.Events.Triggers;
 
@@ -18,6 +19,8 @@ public static class GameEventRegistry
     /// A player can fire the shooting event at most once every three minutes.
     /// </summary>
     private const float ShootingCooldownSeconds = 180f;
+    /// <summary>Achievement unlocked by destroying a pirate NPC.</summary>
+    private const string PirateKillAchievement = "PIRATE_KILL";
 
     public static List<GameEventDefinition> Build(
         SessionRegistry sessions,
@@ -46,7 +49,7 @@ public static class GameEventRegistry
                     patrolHost,
                     broadcastShipVisuals,
                     maxInstances: ShootingMaxNpcInstances,
-                    lifetimeMinutes: ShootingNpcLifeMinutes,
+                    lifeMinutes: ShootingNpcLifeMinutes,
                     null),
                 PlayerCooldownSeconds = ShootingCooldownSeconds
             }
@@ -61,6 +64,18 @@ public static class GameEventRegistry
                 EventId = "CityPresence.SpawnAsteroid",
                 Trigger = new CityPresenceTrigger(sessions, cities),
                 Effect = new SpawnCityAsteroidEffect(spawnManager, harvest, broadcastAsteroidSpawn),
+                PlayerCooldownSeconds = 0f
+            });
+        }
+
+        // Destroying a pirate unlocks an achievement for the killer, when achievements are reported.
+        if (achievements is not null)
+        {
+            list.Add(new GameEventDefinition
+            {
+                EventId = "EntityDeath.UnlockAchievement",
+                Trigger = new EntityDeathTrigger(entityDeaths, sessions, FormationPirateSeeder.PirateTemplateId),
+                Effect = new UnlockAchievementEffect(achievements, PirateKillAchievement),
                 PlayerCooldownSeconds = 0f
             });
         }
