@@ -932,7 +932,7 @@ namespace VelteDor.Server.Services
             if (!shipCargoId.HasValue || shipCargoId.Value == Guid.Empty)
             {
                 string shipName = ShipVisualDNA.GetDisplayName(session.ShipVisualDNA);
-                Guid created = _inventory.EnsureShipCargoAsync(session.AccountId, shipNetId, shipName).GetAwaiter().GetResult();
+                Guid created = _inventory.EnsureShipCargoAsync(session.AccountId, shipNetId, shipName, ResolveShipCargoCapacity(session)).GetAwaiter().GetResult();
                 shipCargoId = created != Guid.Empty ? created : (Guid?)null;
             }
 
@@ -970,7 +970,7 @@ namespace VelteDor.Server.Services
             if (!shipCargoId.HasValue || shipCargoId.Value == Guid.Empty)
             {
                 string shipName = ShipVisualDNA.GetDisplayName(session.ShipVisualDNA);
-                Guid created = _inventory.EnsureShipCargoAsync(session.AccountId, shipNetId, shipName).GetAwaiter().GetResult();
+                Guid created = _inventory.EnsureShipCargoAsync(session.AccountId, shipNetId, shipName, ResolveShipCargoCapacity(session)).GetAwaiter().GetResult();
                 shipCargoId = created != Guid.Empty ? created : (Guid?)null;
             }
 
@@ -1033,6 +1033,111 @@ namespace VelteDor.Server.Services
             {
                 return $"item #{definitionId}";
             }
+        }
+
+        /// <summary>
+        /// Cargo capacity of the pilot's ship from its stats row: 40 without a database or a row,
+        /// otherwise the stored capacity rounded up, at least 1.
+        /// </summary>
+        private int ResolveShipCargoCapacity(PlayerSession session)
+        {
+            if (_dbFactory == null)
+                return 40;
+            using GameAuthDbContext db = _dbFactory.CreateDbContext();
+            var stats = db.ShipStats.AsNoTracking().FirstOrDefault(s => s.AccountId == session.AccountId);
+            return stats != null ? Math.Max(1, (int)Math.Ceiling(stats.StorageCapacity)) : 40;
+        }
+
+        /// <summary>
+        /// Finds a weapon target as <see cref="SnapshotCombatTarget"/> does (GM structures, GM spawns,
+        /// then players) and reports its position and its kinetic, PEM and heat resistances.
+        /// </summary>
+        private bool TryResolveTarget(
+            PlayerSession session,
+            int targetEntityId,
+            out WorldPos position,
+            out float armor,
+            out float shield,
+            out float resistance,
+            out ShipActionError error)
+        {
+            position = default;
+            armor = shield = resistance = 0f;
+            error = ShipActionError.None;
+
+            if (_gmStructures != null && _gmStructures.TryGet(targetEntityId, out GmStructureRecord structure) && structure != null)
+            {
+                if (!structure.IsActive || structure.StructureCurrent <= 0f)
+                {
+                    error = ShipActionError.TargetInvalid;
+                    return false;
+                }
+                position = structure.Position;
+                armor = structure.ResistanceKinetic;
+                shield = structure.ResistancePem;
+                resistance = structure.ResistanceHeat;
+                return true;
+            }
+
+            if (_gmSpawnedEntities != null && _gmSpawnedEntities.TryGet(targetEntityId, out GmSpawnedEntityRecord spawned) && spawned != null)
+            {
+                if (spawned.StructureCurrent <= 0f)
+                {
+                    error = ShipActionError.TargetInvalid;
+                    return false;
+                }
+                position = spawned.Position;
+                return true;
+            }
+
+            PlayerSession target = _sessions?.GetSessionByPlayerId(targetEntityId);
+            if (target == null || target.CurrentStructure <= 0f || target.CurrentSectorId != session.CurrentSectorId)
+            {
+                error = target == null ? ShipActionError.NoTarget : ShipActionError.TargetInvalid;
+                return false;
+            }
+            position = target.WorldPosition;
+            armor = target.ResistanceKinetic;
+            shield = target.ResistancePem;
+            resistance = target.ResistanceHeat;
+            return true;
+        }
+
+        /// <summary>
+        /// Puts mined material into the pilot's ship cargo, idempotent per harvest request. Fractional
+        /// yields round to whole units, at least one.
+        /// </summary>
+        private bool TryGrantHarvestLoot(
+            PlayerSession session,
+            int materialDefinitionId,
+            float units,
+            uint requestId,
+            out ShipActionError error,
+            bool allowWelcomeSuppressed = false)
+        {
+            error = ShipActionError.None;
+            Guid? shipCargoId = ResolveShipCargoId(session);
+            if (_inventory == null || shipCargoId == null || shipCargoId.Value == Guid.Empty || materialDefinitionId <= 0)
+            {
+                error = ShipActionError.CargoFull;
+                return false;
+            }
+
+            int whole = Math.Max(1, (int)Math.Round(units));
+            InventoryResult result = _inventory.AddItemAsync(
+                    session.AccountId,
+                    shipCargoId.Value,
+                    materialDefinitionId,
+                    whole,
+                    BuildHarvestGrantRequestId(session.AccountId, requestId),
+                    allowWelcomeSuppressed ? "TutorialHarvest" : "Harvest")
+                .GetAwaiter().GetResult();
+            if (!result.Success)
+            {
+                error = ShipActionError.CargoFull;
+                return false;
+            }
+            return true;
         }
 
         private static Guid BuildHarvestGrantRequestId(Guid accountId, uint harvestRequestId)
