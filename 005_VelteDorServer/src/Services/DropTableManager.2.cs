@@ -80,7 +80,7 @@ public sealed class DropTableManager
                         Name              = item.Name,
                         CombustiblePower  = item.CombustiblePower,
                         SurvivalChance    = item.SurvivalChance,
-                        VolumePerUnit     = Math.Max(1, item.VolumePerUnit),
+                        VolumePerUnit     = (int)Math.Ceiling(Math.Max(1, item.VolumePerUnit)),
                         MaxStack          = item.MaxStackUnits ?? int.MaxValue
                     };
                     _itemsById[item.DefinitionId] = meta;
