@@ -189,12 +189,3 @@ public static class DeploymentConfig
         }
     }
 }
-
-/// <summary>Thrown when a required deployment setting is absent.</summary>
-public sealed class ConfigurationMissingException : Exception
-{
-    public ConfigurationMissingException(string message)
-        : base(message)
-    {
-    }
-}

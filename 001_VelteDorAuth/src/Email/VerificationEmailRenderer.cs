@@ -204,7 +204,7 @@ public static class VerificationEmailRenderer
     /// </summary>
     /// <param name="siteName">Display name of the application (e.g. "BradaZo Nova Adventure Account").</param>
     /// <param name="greeting">Recipient display name.</param>
-    /// <param name="code">Six-digit verification code.</param>
+    /// <param name="code">Four-digit verification code.</param>
     public static string RenderCodePlainText(string siteName, string greeting, string code)
         => $"""
             Hi {greeting},

@@ -2,7 +2,7 @@ using VelteDor.Data;
 
 namespace VelteDor.Auth.Services;
 
-/// <summary>Per-key sliding window limiter. Up to <c>limit</c> calls per <c>window</c>
+/// <summary>Per-key sliding window limiter. Up to <c>maxAttempts</c> calls per <c>window</c>
 /// for any one key; the rest are refused. Only a record older than the window is
 /// forgotten.</summary>
 public sealed class AddressRateLimiter
@@ -12,9 +12,9 @@ public sealed class AddressRateLimiter
     private readonly object _gate = new();
     private readonly Dictionary<string, List<DateTime>> _seen = new();
 
-    public AddressRateLimiter(int limit, TimeSpan window)
+    public AddressRateLimiter(int maxAttempts, TimeSpan window)
     {
-        _limit = limit;
+        _limit = maxAttempts;
         _window = window;
     }
 
