@@ -67,14 +67,14 @@ public sealed class TransactionalEmailService
             throw new InvalidOperationException("Email is not configured (SMTP_HOST and SMTP_FROM).");
 
         var message = new MimeMessage();
-        message.From.Add(new MailboxAddress(_siteName, _from));
+        message.From.Add(new MailboxAddress(_siteName, _from!));
         message.To.Add(MailboxAddress.Parse(to));
         message.Subject = subject;
         message.Body = new BodyBuilder { TextBody = plain, HtmlBody = html }.ToMessageBody();
 
         using var client = new SmtpClient();
         // Auto: TLS on connect for port 465, STARTTLS where the server offers it.
-        await client.ConnectAsync(_host, _port, SecureSocketOptions.Auto);
+        await client.ConnectAsync(_host!, _port, SecureSocketOptions.Auto);
         if (!string.IsNullOrEmpty(_user))
             await client.AuthenticateAsync(_user, _password ?? string.Empty);
         await client.SendAsync(message);
