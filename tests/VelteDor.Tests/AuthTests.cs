@@ -217,8 +217,10 @@ public sealed class AuthTests : IAsyncLifetime
         steam.Available = false;
         var fallback = await avatars.ResolveAsync(other.AccountId!.Value, CancellationToken.None);
 
-        Assert.Equal(("steam", jpeg), (image.Source, image.Bytes));
-        Assert.Equal(("default", BuiltInPng), (fallback.Source, fallback.Bytes));
+        Assert.Equal("steam", image.Source);
+        Assert.Equal(jpeg, image.Bytes);
+        Assert.Equal("default", fallback.Source);
+        Assert.Equal(BuiltInPng, fallback.Bytes);
     }
 
     [Fact]
