@@ -12,10 +12,8 @@ using Microsoft.EntityFrameworkCore;
 using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Messages;
 using VelteDor.Shared.Protocol.Serialization;
-using VelteDor.Server.Game;
 using VelteDor.Server.Services;
 using VelteDor.Auth;
-using VelteDor.Shared.Entities;
 using VelteDor.Shared.Gameplay;
 using VelteDor.Shared.Items;
 
@@ -300,9 +298,7 @@ namespace VelteDor.Server.Net
                                         "ShipEditor_Refund",
                                         sourceStorageForGrant,
                                         grantReqId,
-                                        refundStorageIds: null,
-                                        specifiedRefundStorageId: null,
-                                        totalFreeVolumeAcrossCandidateStorages: InventoryGrantOverflowPlaceholder.SumFreeVolumeM3(storages));
+                                        freeVolumeM3: InventoryGrantOverflowPlaceholder.SumFreeVolumeM3(storages));
                                 }
                             }
                         }

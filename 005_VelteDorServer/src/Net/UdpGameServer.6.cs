@@ -4,9 +4,6 @@ using Microsoft.EntityFrameworkCore;
 using VelteDor.Server.Services;
 using VelteDor.Data;
 using VelteDor.Data.Entities;
-using VelteDor.Server.Authentication;
-using VelteDor.Server.Handlers;
-using VelteDor.Server.Models;
 using VelteDor.Server.Net;
 using VelteDor.Server.Services;
 using VelteDor.Server.World;
@@ -20,13 +17,7 @@ namespace VelteDor.Server.Net;
 using Microsoft.Extensions.DependencyInjection;
 using VelteDor.Data;
 using VelteDor.Data.Entities;
-using VelteDor.Server.Simulation;
-using VelteDor.Shared.Enums;
-using VelteDor.Shared.Formations;
-using VelteDor.Shared.Simulation;
-using VelteDor.Shared.Utilities;
 using VelteDor.Shared.World;
-using MassDriverServerHandler = VelteDor.Server.Simulation.MassDriverServerHandler;
 
 public partial class UdpGameServer : IDisposable
 {
@@ -49,8 +40,8 @@ public partial class UdpGameServer : IDisposable
             var closest = providers
                 .Select(p => {
                     // Disregard Y (height) and use X/Z only for bench distance
-                    var dx = p.PositionX - playerPos.X;
-                    var dz = p.PositionZ - playerPos.Z;
+                    var dx = p.PosX - playerPos.X;
+                    var dz = p.PosZ - playerPos.Z;
                     float dist = MathF.Sqrt(dx * dx + dz * dz);
                     return new { Provider = p, Dist = dist };
                 })
@@ -176,7 +167,7 @@ public partial class UdpGameServer : IDisposable
             {
                 // The save is fire-and-forget, so the timeout sweep does not wait on the database.
                 // Any exception from the save is not observed here.
-                _ = Task.Run(() => SavePlayerStateAsync(session, logOffline: false));
+                _ = Task.Run(() => SavePlayerStateAsync(session));
             }
         }
     }

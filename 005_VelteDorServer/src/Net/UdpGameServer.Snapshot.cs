@@ -8,7 +8,6 @@ using VelteDor.Server.Zone;
 using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Messages;
 using VelteDor.Shared.Protocol.Serialization;
-using VelteDor.Shared.Telemetry;
 using VelteDor.Shared.World;
 
 namespace VelteDor.Server.Net;
@@ -71,7 +70,7 @@ public partial class UdpGameServer
                 // always sees its own state.
                 if (s.PlayerId != recipientSession.PlayerId &&
                     (s.CurrentStructure <= 0f || s.AwaitingReconstruction ||
-                     s.GmCheats.HasFlag(GmCheatFlags.Invisible)))
+                     s.GmCheats.HasFlag(GmCheatFlags.WorldRegenInvisible)))
                 {
                     continue;
                 }
@@ -175,7 +174,7 @@ public partial class UdpGameServer
                 return new EntityState
                 {
                     EntityId = c.session.PlayerId,
-                    EntityType = (byte)NetworkEntityKind.Player,
+                    EntityType = EntityTypes.Player,
                     Position = c.session.WorldPosition,
                     Rotation = c.session.Rotation,
                     Velocity = c.session.Velocity,
@@ -223,7 +222,7 @@ public partial class UdpGameServer
                 var stateEntity = new EntityState
                 {
                     EntityId = gm.EntityId,
-                    EntityType = (byte)NetworkEntityKind.Structure,
+                    EntityType = EntityTypes.GmStructure,
                     Position = gm.Position,
                     Rotation = gm.Rotation,
                     Velocity = default,
@@ -327,7 +326,7 @@ public partial class UdpGameServer
                 EntityState entityState = new EntityState
                 {
                     EntityId = spawned.EntityId,
-                    EntityType = (byte)NetworkEntityKind.Npc,
+                    EntityType = EntityTypes.Npc,
                     Position = ProjectNpcBroadcastPosition(spawned),
                     Rotation = spawned.Rotation,
                     Velocity = spawned.Velocity,

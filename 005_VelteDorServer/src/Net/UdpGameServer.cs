@@ -6,23 +6,16 @@ using Microsoft.EntityFrameworkCore;
 using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Serialization;
 using VelteDor.Shared.Protocol.Messages;
-using VelteDor.Shared.Entity;
-using VelteDor.Shared.Ships;
 using VelteDor.Shared.World;
-using VelteDor.Shared.World.Navigation;
 using VelteDor.Shared.Items;
 using VelteDor.Server.Zone;
 using VelteDor.Server.Services;
 using VelteDor.Server.Services.Events;
 using VelteDor.Server.World;
-using VelteDor.Server.Storage;
 using VelteDor.Data;
 using VelteDor.Data.Entities;
 using VelteDor.Auth.Configuration;
-using VelteDor.Auth.Models;
-using VelteDor.Auth.Persistence;
 using VelteDor.Auth.Security;
-using VelteDor.Auth.Services.Email;
 
 namespace VelteDor.Server.Net;
 
@@ -247,7 +240,7 @@ public partial class UdpGameServer : IDisposable
         // _sectorSeed is not readonly and can change after construction.
         _movement = new MovementDirector(
             () => RockIdBridge.UniverseSeedFromSectorSeed(_sectorSeed),
-            this.IsGameMasterOrAbove,
+            IsGameMasterOrAbove,
             SendMovementGrant,
             (s, amount) => _shipActionService?.ApplyDamage(s, amount),
             DestroyPlayerNow,
@@ -399,7 +392,7 @@ public partial class UdpGameServer : IDisposable
                 GameEventRegistry.Build(_sessions, _gmSpawnedEntityRegistry, _gmDropDestructionAdminService,
                     _spawnManager, _spawnTriggerService, _playerCityService, _asteroidHarvestService, _entityDeathFeed,
                     (l, entityId, dna) => { BroadcastShipVisualsInSector(l, entityId, dna); return Task.CompletedTask; },
-                    BroadcastDynamicAsteroidSpawn,
+                    BroadcastDynamicAsteroidsInZoneAsync,
                     _achievementReporter));
             _formationPirateSeeder = new VelteDor.Server.Services.FormationPirateSeeder(
                 _gmSpawnedEntityRegistry, _spawnManager, _spawnTriggerService, _gmDropDestructionAdminService,
