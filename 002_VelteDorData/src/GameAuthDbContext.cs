@@ -19,6 +19,7 @@ public partial class GameAuthDbContext : DbContext
     public DbSet<AccountManufactureSession> AccountManufactureSessions => Set<AccountManufactureSession>();
     public DbSet<AccountResearchJob> AccountResearchJobs => Set<AccountResearchJob>();
     public DbSet<AccountShip> AccountShips => Set<AccountShip>();
+    public DbSet<AccountSteamLink> AccountSteamLinks => Set<AccountSteamLink>();
     public DbSet<AccountUnlockedModule> AccountUnlockedModules => Set<AccountUnlockedModule>();
     public DbSet<AuthSession> AuthSessions => Set<AuthSession>();
     public DbSet<BanRecord> BanRecords => Set<BanRecord>();
@@ -69,6 +70,14 @@ public partial class GameAuthDbContext : DbContext
         modelBuilder.Entity<AccountResearchJob>().HasKey(j => j.JobId);
         modelBuilder.Entity<AccountUnlockedModule>().HasKey(m => new { m.AccountId, m.ModuleDefinitionId });
         modelBuilder.Entity<AuthSession>().HasKey(s => s.SessionId);
+
+        // Auth's SteamLinkStore: one row per account; a Steam id links to one account only.
+        modelBuilder.Entity<AccountSteamLink>(e =>
+        {
+            e.HasKey(l => l.AccountId);
+            e.HasIndex(l => l.SteamId).IsUnique();
+            e.HasOne(l => l.Account).WithOne().HasForeignKey<AccountSteamLink>(l => l.AccountId);
+        });
 
         // Ban records and inventory actions are removed by hand before their account.
         modelBuilder.Entity<BanRecord>(e =>

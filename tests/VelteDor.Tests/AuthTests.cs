@@ -31,8 +31,8 @@ public sealed class AuthTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        _database = await TestDatabase.CreateAsync();
-        _factory = new GameAuthDbContextFactory(_database.Options);
+        _database = TestDatabase.Create();
+        _factory = _database.Factory;
         await ItemDefinitionSeeder.SeedEssentialsAsync(_factory);
         _smtp = SmtpReceiver.Start();
         _tokens = TokenService.ForKeyPair(Keys.ExportSubjectPublicKeyInfoPem(), Keys.ExportPkcs8PrivateKeyPem());
@@ -44,7 +44,7 @@ public sealed class AuthTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await _smtp.DisposeAsync();
-        await _database.DisposeAsync();
+        _database.Dispose();
     }
 
     [Fact]
