@@ -342,8 +342,8 @@ public class AsteroidHarvestService
         _changes.Apply(
             cellKey: cellKey,
             addressKey: addressKey,
-            kind: Shared.World.WorldChangeKind.AsteroidDepletion,
-            stateJson: "{}",
+            kind: Shared.World.WorldChangeKind.Depleted,
+            payloadJson: "{}",
             expiresUtc: null);
     }
 
@@ -363,7 +363,7 @@ public class AsteroidHarvestService
         var rows = _changes.GetCell(cellKey);
         foreach (var row in rows)
         {
-            if (row.Kind != (int)Shared.World.WorldChangeKind.AsteroidDepletion)
+            if (row.Kind != (int)Shared.World.WorldChangeKind.Depleted)
                 continue;
             if (!string.Equals(row.AddressKey, addressKey, StringComparison.Ordinal))
                 continue;

@@ -360,9 +360,8 @@ public sealed class DestructionHandler
     {
         _ = ShipVisualDNA.DecodeModules(victim.ShipVisualDNA ?? string.Empty);
         var shipName = ShipVisualDNA.GetShipName(victim.ShipVisualDNA);
-        var scale = ShipVisualDNA.GetShipScale(victim.ShipVisualDNA);
-        // The ship is re-encoded with its name and scale but without the modules cleared earlier.
-        var stripped = ShipVisualDNA.Encode(strippedModules, shipName, scale);
+        // The ship is re-encoded with its name but without the modules cleared earlier.
+        var stripped = ShipVisualDNA.Encode(strippedModules, shipName);
 
         victim.ShipVisualDNA = stripped;
         if (_playerState is not null && victim.AccountId != Guid.Empty)

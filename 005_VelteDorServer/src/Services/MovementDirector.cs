@@ -289,7 +289,7 @@ namespace VelteDor.Server.Services
             // effects read it as a speed floor.
             if (r.Evaluated) s.MeasuredSpeedMps = (float)r.MeasuredMps;
 
-            if (r.Verdict == LegalityVerdict.Illegal)
+            if (r.Verdict == LegalityVerdict.Violation)
             {
                 // A teleport kicks even on the first offence, with no strike counted.
                 if (r.Teleport)

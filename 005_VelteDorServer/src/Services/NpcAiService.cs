@@ -2,6 +2,7 @@ using VelteDor.Server.Net;
 using VelteDor.Shared.Combat;
 using VelteDor.Shared.Gameplay;
 using VelteDor.Shared.Items;
+using VelteDor.Shared.Items.Extensions;
 using VelteDor.Shared.Protocol;
 using VelteDor.Shared.World;
 

@@ -10,6 +10,7 @@ using VelteDor.Server.Net;
 using VelteDor.Shared.Combat;
 using VelteDor.Shared.Gameplay;
 using VelteDor.Shared.Items;
+using VelteDor.Shared.Items.Extensions;
 using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Messages;
 using VelteDor.Shared.Tutorial;
@@ -1004,7 +1005,7 @@ namespace VelteDor.Server.Services
             {
                 using GameAuthDbContext db = _dbFactory.CreateDbContext();
                 var def = db.ItemDefinitions.Find(definitionId);
-                int volume = Math.Max(1, def?.VolumePerUnit ?? 1);
+                int volume = Math.Max(1, (int)Math.Ceiling(def?.VolumePerUnit ?? 1));
                 _volumePerUnitByDefinitionId[definitionId] = volume;
                 return volume;
             }

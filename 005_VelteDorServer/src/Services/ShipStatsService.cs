@@ -25,9 +25,10 @@ public class ShipStatsService
 
     /// <summary>
     /// Recomputes every total from scratch and returns the saved row, or null if anything throws;
-    /// refillEnergy also resets structure, shield, heat and radiation, not only energy.
+    /// refillEnergy also resets structure, shield, heat and radiation, not only energy; persist=false
+    /// computes the row without saving it.
     /// </summary>
-    public async Task<ShipStats?> UpdateStatsAsync(Guid accountId, string dna, bool refillEnergy = false)
+    public async Task<ShipStats?> UpdateStatsAsync(Guid accountId, string dna, bool refillEnergy = false, bool persist = true)
     {
         try
         {
@@ -146,7 +147,8 @@ public class ShipStatsService
                 db.ShipStats.Add(stats);
             }
 
-            await db.SaveChangesAsync();
+            if (persist)
+                await db.SaveChangesAsync();
             Console.WriteLine($"[ShipStats] {accountId} Modules={modules.Count} Cap={stats.EnergyCapacity:F1}MJ Now={stats.CurrentEnergy:F1}MJ Gen={stats.EnergyGen:F2}MJ/s Passive={passiveDrainMjPerSec:F2}MJ/s Thermal={stats.Current_Heat:F0}/{stats.Thermal_Capacity:F0} BTU Net={stats.Net_Heat_Rate:F1} BTU/s");
             return stats;
         }
