@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
-using VelteDor.Auth;
 using VelteDor.Data;
 using VelteDor.Data.Entities;
 using VelteDor.Server.Net;
@@ -544,7 +543,7 @@ public sealed class TradeService
     }
 
     private static async Task<StorageContainer?> FindDestinationContainerAsync(
-        GameAuthDbContext db, Guid accountId, int volumeNeeded)
+        GameAuthDbContext db, Guid accountId, double volumeNeeded)
     {
         // Default containers are tried first, then containers without a ShipSlotId. The first one
         // with room wins.
