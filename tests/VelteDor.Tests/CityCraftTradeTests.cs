@@ -4,6 +4,7 @@ using VelteDor.Data.Entities;
 using VelteDor.Server.Net;
 using VelteDor.Server.Services;
 using VelteDor.Server.World;
+using VelteDor.Shared.DropDestruction;
 using VelteDor.Shared.Gameplay;
 using VelteDor.Shared.Items;
 using VelteDor.Shared.Protocol;
@@ -216,6 +217,40 @@ public class CityCraftTradeTests
         Assert.Equal(5, await UnitsAsync(tdb, boStorage, Iron));
         Assert.Equal(3, await UnitsAsync(tdb, annStorage, Titanium));
         Assert.False(trade.IsPlayerInActiveTrade(301));
+    }
+
+    [Fact]
+    public async Task Loot_DropTableRollsIntoALootBoxThatOnlyItsOwnerMayTake()
+    {
+        using var tdb = await NewDatabaseAsync();
+        await using (var db = tdb.CreateContext())
+        {
+            db.DropTables.Add(new DropTable
+            {
+                DropTableId = "pirate",
+                Meta = new DropTableMeta { DropTableId = "pirate", RollCount = 1 },
+                Entries = { new DropTableEntry { ItemId = Iron, DropChance = 100f, MinQuantity = 3, MaxQuantity = 3 } },
+            });
+            await db.SaveChangesAsync();
+        }
+        var inventory = new DbInventoryService(tdb.Factory);
+        var owner = await NewPilotAsync(tdb, 401, "Kai");
+        var stranger = await NewPilotAsync(tdb, 402, "Lev");
+        var cargo = await inventory.EnsureShipCargoAsync(owner, 1, "Ship", 100);
+        var drops = new DropTableManager(tdb.Factory);
+        await drops.LoadAsync();
+        var spawner = new SpawnManagerService(new GmSpawnedEntityRegistry(), new GmStructureRegistry());
+        var box = spawner.SpawnLootBox(WorldPos.FromMeters(0, 0, 0), 1, 401, drops.RollDropTable("pirate", DropExecutionMode.Loot))!;
+        var looting = new LootBoxInteractionService(spawner.LootBoxes, inventory, new DestructionHandler(tdb.Factory, drops, spawner));
+        var request = new LootBoxInteractRequest { LootBoxEntityId = box.StructureEntityId, LootAll = true };
+
+        var refused = await looting.TryLootAsync(new PlayerSession { PlayerId = 402, AccountId = stranger, IsReady = true }, request);
+        var taken = await looting.TryLootAsync(new PlayerSession { PlayerId = 401, AccountId = owner, IsReady = true }, request);
+
+        Assert.False(refused.Success);
+        Assert.True(taken.Success, taken.Error);
+        Assert.Equal(3, await UnitsAsync(tdb, cargo, Iron));
+        Assert.Null(spawner.LootBoxes.TryGetByStructureEntityId(box.StructureEntityId));
     }
 
     [Fact]
