@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using VelteDor.Data.Entities;
 using VelteDor.Server.Net;
@@ -254,6 +255,21 @@ public class CityCraftTradeTests
     }
 
     [Fact]
+    public async Task ShipStats_SumTheModulesOfTheDna_StructuralPartsScaleWithSize()
+    {
+        using var tdb = await NewDatabaseAsync();
+        var account = await NewPilotAsync(tdb, 206, "Nils");
+
+        var stats = await new ShipStatsService(tdb.Factory).UpdateStatsAsync(account,
+            "Shuttle One,0,0,0,0,0,0,2|Basic Engine,0,0,-1,0,0,0|Basic Engine,0,0,1,0,0,0");
+
+        Assert.NotNull(stats);
+        Assert.Equal(100f, stats.Thrust);
+        Assert.Equal(1000f * (float)ModuleSizeSteps.VolumeFactor(2), stats.Mass, 2);
+        Assert.Equal(stats.MaxStructure, stats.CurrentStructure);
+    }
+
+    [Fact]
     public async Task WorldChange_IsThereAfterTheStoreReloads()
     {
         using var tdb = await NewDatabaseAsync();
@@ -289,6 +305,7 @@ public class CityCraftTradeTests
                 VolumePerUnit = item.VolumePerUnit,
                 Type = item.Type.ToString(),
                 Subtype = item.ModuleStats == null ? null : string.Join(",", item.ModuleStats.Subtypes),
+                ModuleStatsJson = item.ModuleStats == null ? null : JsonSerializer.Serialize(item.ModuleStats),
             });
         }
         await db.SaveChangesAsync();
