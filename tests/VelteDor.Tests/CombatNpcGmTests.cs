@@ -218,12 +218,12 @@ public class CombatNpcGmTests
         var npc = SpawnNpc(entities, WorldPos.FromMeters(0, 0, 0), "Aggressive", "Test Laser,0,0,0,0,0,0");
         ai.AttachBehavior(npc.EntityId, npc.Behavior, npc.CombatStyle);
 
+        // Ticks at the game loop's rate: decisions are paced by the wall clock.
         var deadline = DateTime.UtcNow.AddSeconds(10);
         while (npc.WeaponFireSeq == 0 && DateTime.UtcNow < deadline)
         {
-            for (int i = 0; i < 10; i++)
-                ai.Tick(1f / 30f);
-            Thread.Sleep(30);
+            ai.Tick(1f / 30f);
+            Thread.Sleep(33);
         }
 
         Assert.True(npc.WeaponFireSeq > 0);
