@@ -106,7 +106,7 @@ public sealed class TestServer : IDisposable
     private TestServer(int port, IDictionary<string, string> environment, string[] args)
     {
         Port = port;
-        var start = new ProcessStartInfo("dotnet")
+        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,
@@ -149,8 +149,8 @@ public sealed class TestServer : IDisposable
     /// <summary>Asks the server to stop as a service manager does (SIGTERM) and returns its exit code.</summary>
     public int Stop()
     {
-        using (Process kill = Process.Start("kill", $"-TERM {_process.Id}")!)
-            kill.WaitForExit();
+        if (SendSignal(_process.Id, 15) != 0)
+            throw new InvalidOperationException("SIGTERM could not be sent to the server.");
         if (!_process.WaitForExit(30_000))
             throw new TimeoutException("The server did not stop after SIGTERM.");
         return _process.ExitCode;
@@ -168,6 +168,9 @@ public sealed class TestServer : IDisposable
         if (!_process.HasExited) Kill();
         _process.Dispose();
     }
+
+    [System.Runtime.InteropServices.DllImport("libc", EntryPoint = "kill", SetLastError = true)]
+    private static extern int SendSignal(int pid, int signal);
 
     private static int FreeUdpPort()
     {
