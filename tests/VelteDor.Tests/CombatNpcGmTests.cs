@@ -121,6 +121,10 @@ public class CombatNpcGmTests
             TargetEntityId = npc.EntityId, AmmoDefinitionId = CellId,
         }, tick, 30);
 
+        CombatSafeZone.AddCenter(npc.Position, 10.0);
+        Assert.Equal(ShipActionError.InSafeZone, Fire(100, 5).Error);
+        CombatSafeZone.ClearCenters();
+
         var first = Fire(1, 10);
         Assert.True(first.Success, first.Error.ToString());
         Assert.Equal(0f, first.TargetShieldCurrent);

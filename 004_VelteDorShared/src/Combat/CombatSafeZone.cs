@@ -4,33 +4,35 @@ namespace VelteDor.Shared.Combat;
 
 /// <summary>
 /// Safe zones: spheres around stations where no weapon may fire. The server registers each
-/// zone centre once it knows the station positions of its universe.
+/// zone once it knows where its stations are (a station's service area, or
+/// <see cref="RadiusM"/> around it).
 /// </summary>
 public static class CombatSafeZone
 {
-    /// <summary>Radius of a safe zone around its centre, in metres.</summary>
+    /// <summary>Default radius of a safe zone around its centre, in metres.</summary>
     public const double RadiusM = 1000.0;
 
     private static readonly object Lock = new();
-    private static WorldPos[] _centers = [];
+    private static (WorldPos Center, double Radius)[] _zones = [];
 
-    public static void AddCenter(in WorldPos center)
+    public static void AddCenter(in WorldPos center, double radiusM = RadiusM)
     {
+        var zone = (center, radiusM > 0 ? radiusM : RadiusM);
         lock (Lock)
-            _centers = [.. _centers, center];
+            _zones = [.. _zones, zone];
     }
 
     public static void ClearCenters()
     {
         lock (Lock)
-            _centers = [];
+            _zones = [];
     }
 
     public static bool IsInside(in WorldPos position)
     {
-        foreach (var c in _centers)
+        foreach (var (center, radius) in _zones)
         {
-            if (position.DistanceTo(c) <= RadiusM)
+            if (position.DistanceTo(center) <= radius)
                 return true;
         }
         return false;
