@@ -302,6 +302,8 @@ public partial class UdpGameServer : IDisposable
             // Warm deterministic world authority before clients can scan/mine.
             WorldService.For(RockIdBridge.UniverseSeedFromSectorSeed(_sectorSeed));
             GeneratorVersion.Checksum();
+            // The home station is a safe zone: no weapon fires near it.
+            VelteDor.Shared.Combat.CombatSafeZone.AddCenter(UniverseGenerator.GetStationLocation(RockIdBridge.UniverseSeedFromSectorSeed(_sectorSeed)));
             if (_inventoryService != null)
             {
                 _shipActionService.BindInventory(_inventoryService);
