@@ -121,7 +121,7 @@ public static class Program
             Name = row.Name,
             Type = ItemTypeOf(row),
             Subtypes = ItemSubtypeParser.ParseAll(row.Subtype),
-            MaxStack = row.MaxStackUnits ?? 0,
+            MaxStack = row.MaxStackUnits ?? int.MaxValue,
             VolumePerUnit = (int)Math.Ceiling(row.VolumePerUnit),
             Description = row.Description ?? string.Empty,
             ModuleStats = row.ModuleStatsJson is null ? null : row.ModuleStats,
