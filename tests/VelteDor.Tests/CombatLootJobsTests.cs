@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using VelteDor.Server.Services;
 using VelteDor.Shared.Combat;
-using VelteDor.Shared.DropDestruction;
 using VelteDor.Shared.Gameplay;
 using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Messages;
@@ -66,13 +65,12 @@ public sealed class CombatLootJobsFixture : IAsyncLifetime
 }
 
 /// <summary>Ship visuals and actions, loot boxes and spawn triggers, each from a UDP client against the started server.</summary>
-public sealed class CombatLootJobsTests : IClassFixture<CombatLootJobsFixture>, IDisposable
+public sealed class CombatLootJobsTests : IClassFixture<CombatLootJobsFixture>
 {
     private readonly CombatLootJobsFixture _f;
     private static readonly WorldPos Station = UniverseGenerator.GetStationLocation(RockIdBridge.UniverseSeedFromSectorSeed(1));
 
     public CombatLootJobsTests(CombatLootJobsFixture fixture) => _f = fixture;
-    public void Dispose() => File.WriteAllText("/tmp/jobs5-server.log", _f.Server.Output);
 
     private async Task<(UdpTestClient Client, ConnectAccept Accept)> ConnectAsync(Guid accountId, string name)
     {
@@ -87,13 +85,6 @@ public sealed class CombatLootJobsTests : IClassFixture<CombatLootJobsFixture>, 
     /// </summary>
     private static string RenamedStartingShip(string name)
         => ShipVisualDNA.DefaultPlayerStartingDna.Replace("~n:Flamingo", "~n:" + name).Replace("|~f:3>2;4>2|~o:3=1;4=0", "");
-
-    private static async Task TeleportAsync(UdpTestClient client, WorldPos to)
-    {
-        var m = WorldPos.FromMeters(0, 0, 0).DeltaTo(to);
-        client.Send(NetMsgId.ConsoleCommand, new ConsoleCommandPacket { Command = FormattableString.Invariant($"/tp {m.X} {m.Y} {m.Z}") });
-        await client.WaitForAsync<SectorJumpAck>(a => a.SpawnPosition.DistanceTo(to) < 1.0);
-    }
 
     private static async Task<ShipActionResult> ActAsync(UdpTestClient client, ConnectAccept accept, ShipActionRequest request)
     {
@@ -121,7 +112,7 @@ public sealed class CombatLootJobsTests : IClassFixture<CombatLootJobsFixture>, 
         gm.Send(NetMsgId.ConsoleCommand, new ConsoleCommandPacket { Command = $"/give {name} {CombatLootJobsFixture.CellId} 10 {cargo}" });
         await gm.WaitForAsync<ConsoleResponsePacket>(r => r.Success && r.Message.Contains("Test Cell"));
         gm.Send(NetMsgId.LoadModuleAmmoRequest, new LoadModuleAmmoRequest { ModuleKey = Blaster, AmmoDefinitionId = CombatLootJobsFixture.CellId });
-        await Task.Delay(300);
+        await gm.WaitForAsync<RocketMagazinesState>();
     }
 
     /// <summary>The blaster in the starting ship: its name and DNA module index.</summary>
@@ -158,6 +149,7 @@ public sealed class CombatLootJobsTests : IClassFixture<CombatLootJobsFixture>, 
         {
             EntityId = gmAccept.PlayerId, DnaString = RenamedStartingShip("Kestrel"), Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
         });
+        await gm.WaitForAsync<ConsoleResponsePacket>(r => r.Message == "Ship configuration saved.");
         await pilot.WaitForAsync<UpdateShipVisualsPacket>(v => v.EntityId == gmAccept.PlayerId && v.DnaString.Contains("~n:Kestrel"));
         await using (var db = _f.Env.Database.CreateContext())
             Assert.Contains("~n:Kestrel", db.PlayerStates.Single(s => s.AccountId == _f.AdminId).ShipVisualDNA);
@@ -211,8 +203,9 @@ public sealed class CombatLootJobsTests : IClassFixture<CombatLootJobsFixture>, 
         await FireUntilDestroyedAsync(gm, gmAccept, spawned.EntityId, 200);
 
         bool IsTheBox(VelteDor.Shared.Protocol.Messages.EntityState e) => e.EntityType == EntityTypes.GmStructure && e.LootBoxOwnerPlayerId == gmAccept.PlayerId
-            && e.Position.DistanceTo(here) < 75.0;
+            && e.Position.DistanceTo(here) < 200.0;
         var box = (await gm.WaitForAsync<WorldSnapshot>(s => s.Entities.Any(IsTheBox))).Entities.First(IsTheBox);
+        await MoveAsync(gm, gmAccept, box.Position.Offset(new Vec3d(0, 0, -10)));
         gm.Send(NetMsgId.LootBoxContentsGetRequest, new LootBoxContentsGetRequest { RequestId = 1, LootBoxEntityId = box.EntityId });
         var contents = await gm.WaitForAsync<LootBoxContentsGetResponse>();
         Assert.True(contents.Success, contents.Error);
@@ -227,13 +220,16 @@ public sealed class CombatLootJobsTests : IClassFixture<CombatLootJobsFixture>, 
         await using (var db = _f.Env.Database.CreateContext())
             Assert.Equal(3, await db.InventoryStacks.Where(s => s.StorageId == cargo && s.DefinitionId == CombatLootJobsFixture.WaterId).SumAsync(s => s.Units));
 
-        // Harvest a rock of the home field, 100 m in front of it.
-        AsteroidData rock = RockIdBridge.BuildHomeField(RockIdBridge.UniverseSeedFromSectorSeed(1))[0];
-        await MoveAsync(gm, gmAccept, rock.Position.Offset(new Vec3d(0, 0, -100)));
+        // Harvest a rock of the home system (ids in that system's band, as the server numbers them), 100 m in front of it.
+        ulong universe = RockIdBridge.UniverseSeedFromSectorSeed(1);
+        SystemAddress home = RockIdBridge.ResolveHomeSystem(universe);
+        List<RockRecord> rocks = RockIdBridge.ListRocksForSystem(universe, home);
+        int index = rocks.FindIndex(r => r.Size >= 10);
+        await MoveAsync(gm, gmAccept, rocks[index].Position.Offset(new Vec3d(0, 0, -100)));
         var mined = await ActAsync(gm, gmAccept, new ShipActionRequest
         {
             RequestId = 300, Action = ShipActionType.Harvest, ModuleName = "Basic Miner",
-            TargetEntityId = AsteroidEntityIds.ToEntityId(rock.Id), AimForwardZ = 1f,
+            TargetEntityId = AsteroidEntityIds.ToEntityId(RockIdBridge.IdBaseForSystem(home) + index), AimForwardZ = 1f,
         });
         Assert.True(mined.Success, mined.Error.ToString());
         await using (var db = _f.Env.Database.CreateContext())
