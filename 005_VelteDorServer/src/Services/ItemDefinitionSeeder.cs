@@ -126,7 +126,8 @@ public static class ItemDefinitionSeeder
 
     /// <summary>
     /// Inserts the definitions and the home station a fresh database needs: currency, the starter
-    /// kit's items, the store's default listings and the home station "SP0000001" (placed at
+    /// kit's items, the store's default listings, the building materials cities and crafting take,
+    /// the empty and filled blueprints and the home station "SP0000001" (placed at
     /// <paramref name="homeStation"/>, the origin when null). Safe to call on every startup: only
     /// the ids and the station that are missing are added.
     /// </summary>
@@ -141,12 +142,20 @@ public static class ItemDefinitionSeeder
             new() { DefinitionId = 17,  Name = "Element 1",       VolumePerUnit = 1, MaxStackUnits = 1000, Category = "Element" },
             new() { DefinitionId = 18,  Name = "Element 2",       VolumePerUnit = 1, MaxStackUnits = 1000, Category = "Element" },
             new() { DefinitionId = 19,  Name = "Water",           VolumePerUnit = 1, MaxStackUnits = 1000, Category = "Element" },
+            new() { DefinitionId = 20,  Name = "Iron",            VolumePerUnit = 1, MaxStackUnits = 1000, Category = "Element" },
+            new() { DefinitionId = 21,  Name = "Titanium",        VolumePerUnit = 1, MaxStackUnits = 1000, Category = "Element" },
+            new() { DefinitionId = 22,  Name = "Silicon",         VolumePerUnit = 1, MaxStackUnits = 1000, Category = "Element" },
+            new() { DefinitionId = 23,  Name = "Aluminum",        VolumePerUnit = 1, MaxStackUnits = 1000, Category = "Element" },
+            new() { DefinitionId = 24,  Name = "Copper",          VolumePerUnit = 1, MaxStackUnits = 1000, Category = "Element" },
+            new() { DefinitionId = 25,  Name = "Carbon",          VolumePerUnit = 1, MaxStackUnits = 1000, Category = "Element" },
             new() { DefinitionId = 67,  Name = "Ship Module 1",   VolumePerUnit = 5, MaxStackUnits = 1,    Category = "Ship Module" },
             new() { DefinitionId = 68,  Name = "Ship Module 2",   VolumePerUnit = 5, MaxStackUnits = 1,    Category = "Ship Module" },
             new() { DefinitionId = 69,  Name = "Ship Module 3",   VolumePerUnit = 5, MaxStackUnits = 1,    Category = "Ship Module" },
             new() { DefinitionId = 70,  Name = "Ship Module 4",   VolumePerUnit = 5, MaxStackUnits = 1,    Category = "Ship Module" },
             new() { DefinitionId = 71,  Name = "Ship Module 5",   VolumePerUnit = 5, MaxStackUnits = 1,    Category = "Ship Module" },
             new() { DefinitionId = 267, Name = "M.O.D ER-1",      VolumePerUnit = 2, MaxStackUnits = 1,    Category = "Prop" },
+            new() { DefinitionId = 467, Name = "Empty Blueprint", VolumePerUnit = 1, MaxStackUnits = 1,    Category = "Blueprint" },
+            new() { DefinitionId = 468, Name = "Ship Blueprint",  VolumePerUnit = 1, MaxStackUnits = 1,    Category = "Blueprint" },
         ];
         var essentialIds = essentials.Select(e => e.DefinitionId).ToList();
         var present = await db.ItemDefinitions.Where(i => essentialIds.Contains(i.DefinitionId)).Select(i => i.DefinitionId).ToListAsync();
