@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using VelteDor.Server.Services;
 using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Messages;
+using VelteDor.Shared.World;
 using Xunit;
 
 namespace VelteDor.Tests;
@@ -43,7 +44,36 @@ public sealed class CityCraftShipJobsTests : IClassFixture<CityCraftShipServer>
         return (client, accountId);
     }
 
-    /// <summary>Gives items as a GM's creative give does, into the given storage.</summary>
+    /// <summary>A pilot whose last flight ended at the home station, back in the game there.</summary>
+    private async Task<(UdpTestClient Client, Guid AccountId)> ConnectAtStationAsync(string name)
+    {
+        var accountId = Guid.NewGuid();
+        using (var first = new UdpTestClient(_fx.Server.Port))
+        {
+            var accept = Assert.IsType<ConnectAccept>(await first.ConnectAsync(_fx.Env.TokenFor(accountId, name), name));
+            first.Send(NetMsgId.DisconnectNotify, new DisconnectNotify { PlayerId = accept.PlayerId, Reason = "docking" });
+            for (int i = 0; i < 100; i++)
+            {
+                await using var db = _fx.Env.Database.CreateContext();
+                var saved = await db.PlayerStates.SingleOrDefaultAsync(s => s.AccountId == accountId);
+                if (saved != null && WorldPos.FromCell(saved.CellX, saved.CellY, saved.CellZ, saved.PosX, saved.PosY, saved.PosZ)
+                        .DistanceTo(accept.SpawnPosition) < 0.01)
+                    break;
+                await Task.Delay(50);
+            }
+        }
+        await using (var db = _fx.Env.Database.CreateContext())
+        {
+            var station = await db.ServiceProviders.SingleAsync(p => p.ServiceProviderId == Station);
+            var state = await db.PlayerStates.SingleAsync(s => s.AccountId == accountId);
+            (state.CellX, state.CellY, state.CellZ, state.PosX, state.PosY, state.PosZ) =
+                (station.CellX, station.CellY, station.CellZ, station.PosX, station.PosY, station.PosZ);
+            await db.SaveChangesAsync();
+        }
+        return await ConnectAsync(name, accountId);
+    }
+
+    /// <summary>Gives items as a GM's creative give does, into the given storage (the default storage for Guid.Empty).</summary>
     private async Task GiveAsync(Guid accountId, Guid storageId, params (int Definition, int Units)[] items)
     {
         var give = new GmCreativeGiveService(_fx.Env.Database.Factory);
@@ -120,5 +150,48 @@ public sealed class CityCraftShipJobsTests : IClassFixture<CityCraftShipServer>
         var city = await db.PlayerCities.SingleAsync(c => c.AccountId == ownerId);
         Assert.Equal(("Harbor", deployed.CityId), (city.CityName, city.Id));
         Assert.Contains("Workbench", city.CityDna);
+    }
+
+    [Fact]
+    public async Task Crafting_StateResearchAndCraft_AtTheHomeStation()
+    {
+        var (pilot, pilotId) = await ConnectAtStationAsync("Smith");
+        using var _p = pilot;
+        var cargo = await RoomyHoldAsync(pilot, pilotId);
+        await GiveAsync(pilotId, cargo, (Module, 2));
+        // Crafting takes its materials from, and puts the module in, the account's storage at the station.
+        await GiveAsync(pilotId, Guid.Empty, (Iron, 12), (Aluminum, 5), (Silicon, 2));
+        Guid sample, storage;
+        await using (var db = _fx.Env.Database.CreateContext())
+        {
+            sample = await db.InventoryStacks.Where(s => s.StorageId == cargo && s.DefinitionId == Module).Select(s => s.StackId).SingleAsync();
+            storage = await db.StorageContainers.Where(c => c.OwnerAccountId == pilotId && c.IsDefault).Select(c => c.StorageId).SingleAsync();
+        }
+
+        pilot.Send(NetMsgId.CraftingStateRequest, new CraftingStateRequest { RequestId = Guid.NewGuid().ToString() });
+        Assert.Empty((await pilot.WaitForAsync<CraftingStatePacket>()).UnlockedModuleDefinitionIds);
+
+        pilot.Send(NetMsgId.ResearchStartRequest, new ResearchStartRequest
+        {
+            RequestId = Guid.NewGuid().ToString(), StackInstanceId = sample.ToString(), ServiceProviderId = Station,
+        });
+        var research = await pilot.WaitForAsync<ResearchStartResponse>();
+        Assert.True(research.Success, research.ErrorMessage);
+        Assert.Equal(Module, research.State.ActiveResearchModuleDefinitionId);
+        Assert.Equal(1, await UnitsAsync(cargo, Module));
+
+        // The research runs its time (here: its completion moved to now); the next state request settles it.
+        await using (var db = _fx.Env.Database.CreateContext())
+            await db.AccountResearchJobs.Where(j => j.AccountId == pilotId)
+                .ExecuteUpdateAsync(j => j.SetProperty(x => x.CompletionTimestampMs, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()));
+        pilot.Send(NetMsgId.CraftingStateRequest, new CraftingStateRequest { RequestId = Guid.NewGuid().ToString() });
+        await pilot.WaitForAsync<CraftingStatePacket>(s => s.UnlockedModuleDefinitionIds.Contains(Module));
+
+        var craftId = Guid.NewGuid().ToString();
+        pilot.Send(NetMsgId.CraftModuleRequest, new CraftModuleRequest { RequestId = craftId, ModuleDefinitionId = Module, ServiceProviderId = Station });
+        var craft = await pilot.WaitForAsync<CraftModuleResponse>();
+        Assert.True(craft.Success, craft.ErrorMessage);
+        Assert.Equal((12 - 10, 5 - 4, 2 - 1), (await UnitsAsync(storage, Iron), await UnitsAsync(storage, Aluminum), await UnitsAsync(storage, Silicon)));
+        Assert.Equal(1, await UnitsAsync(storage, Module));
     }
 }
