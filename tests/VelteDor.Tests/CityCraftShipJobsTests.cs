@@ -30,7 +30,7 @@ public sealed class CityCraftShipServer : IAsyncLifetime
 /// <summary>Cities, research and crafting, blueprints and account ships, each from a UDP client through the started server.</summary>
 public sealed class CityCraftShipJobsTests : IClassFixture<CityCraftShipServer>
 {
-    private const int Iron = 20, Titanium = 21, Silicon = 22, Aluminum = 23, Copper = 24, Carbon = 25, Module = 67;
+    private const int Iron = 20, Titanium = 21, Silicon = 22, Aluminum = 23, Copper = 24, Carbon = 25, Module = 67, EmptyBlueprint = 467, FilledBlueprint = 468;
     private const string Station = "SP0000001";
     private readonly CityCraftShipServer _fx;
 
@@ -193,5 +193,86 @@ public sealed class CityCraftShipJobsTests : IClassFixture<CityCraftShipServer>
         Assert.True(craft.Success, craft.ErrorMessage);
         Assert.Equal((12 - 10, 5 - 4, 2 - 1), (await UnitsAsync(storage, Iron), await UnitsAsync(storage, Aluminum), await UnitsAsync(storage, Silicon)));
         Assert.Equal(1, await UnitsAsync(storage, Module));
+    }
+
+    [Fact]
+    public async Task Ships_BlueprintSavedAndBuilt_ThenListCreateSwitchRecycleAndEdit()
+    {
+        var (pilot, pilotId) = await ConnectAtStationAsync("Wright");
+        using var _p = pilot;
+        await GiveAsync(pilotId, Guid.Empty, (EmptyBlueprint, 1), (Module, 2));
+
+        const string layout = "~n:Replica|Ship Module 1,0,0,0,0,0,0";
+        pilot.Send(NetMsgId.SaveBlueprintRequest, new SaveBlueprintRequestPacket { RequestId = Guid.NewGuid().ToString(), DnaString = layout });
+        var saved = await pilot.WaitForAsync<SaveBlueprintResponsePacket>();
+        Assert.True(saved.Success, saved.Error);
+        await using (var db = _fx.Env.Database.CreateContext())
+        {
+            var blueprint = await db.InventoryStacks.SingleAsync(s => s.StackId == Guid.Parse(saved.NewStackInstanceId));
+            Assert.Equal((FilledBlueprint, saved.BlueprintRegistryId.ToString()), (blueprint.DefinitionId, blueprint.MetaTag));
+        }
+
+        pilot.Send(NetMsgId.BlueprintDnaRequest, new BlueprintDnaRequestPacket { BlueprintRegistryId = saved.BlueprintRegistryId });
+        Assert.Contains("Ship Module 1", (await pilot.WaitForAsync<BlueprintDnaResponsePacket>(r => r.Success)).DnaString);
+
+        pilot.Send(NetMsgId.BuildShipFromBlueprintRequest, new BuildShipFromBlueprintRequestPacket
+        {
+            StackInstanceId = saved.NewStackInstanceId, RequestId = Guid.NewGuid().ToString(), ServiceProviderId = Station,
+        });
+        var build = await pilot.WaitForAsync<BuildShipFromBlueprintResponsePacket>();
+        Assert.True(build.Success, build.Error);
+        pilot.Send(NetMsgId.GetManufactureSessionRequest, new GetManufactureSessionRequestPacket { RequestId = "building" });
+        Assert.Equal("Building", (await pilot.WaitForAsync<GetManufactureSessionResponsePacket>(r => r.RequestId == "building")).Phase);
+
+        // The build runs its time (here: its ready time moved to now); the next session request delivers the ship.
+        await using (var db = _fx.Env.Database.CreateContext())
+        {
+            Assert.Equal(1, await db.InventoryStacks.Where(s => s.Storage.OwnerAccountId == pilotId && s.DefinitionId == Module).SumAsync(s => s.Units));
+            await db.AccountManufactureSessions.Where(m => m.AccountId == pilotId)
+                .ExecuteUpdateAsync(m => m.SetProperty(x => x.ReadyAtUtcTicks, DateTime.UtcNow.Ticks));
+        }
+        pilot.Send(NetMsgId.GetManufactureSessionRequest, new GetManufactureSessionRequestPacket { RequestId = "ready" });
+        Assert.Equal("None", (await pilot.WaitForAsync<GetManufactureSessionResponsePacket>(r => r.RequestId == "ready")).Phase);
+
+        pilot.Send(NetMsgId.AccountShipListRequest, new AccountShipListRequestPacket { RequestId = "list" });
+        var list = await pilot.WaitForAsync<AccountShipListResponsePacket>(r => r.RequestId == "list");
+        var replica = Assert.Single(list.Ships, s => s.DisplayName == "Replica");
+        Assert.Equal(2, list.Ships.Count);
+
+        pilot.Send(NetMsgId.CreateAccountShipRequest, new CreateAccountShipRequestPacket { RequestId = "create", ShipName = "Spare" });
+        var created = await pilot.WaitForAsync<CreateAccountShipResponsePacket>();
+        Assert.True(created.Success, created.ErrorMessage);
+
+        pilot.Send(NetMsgId.SwitchActiveShipRequest, new SwitchActiveShipRequestPacket { RequestId = "switch", ShipSlotId = replica.ShipSlotId });
+        var switched = await pilot.WaitForAsync<SwitchActiveShipResponsePacket>();
+        Assert.True(switched.Success, switched.ErrorMessage);
+        Assert.Contains("Ship Module 1", switched.ShipVisualDna);
+
+        pilot.Send(NetMsgId.RecycleAccountShipRequest, new RecycleAccountShipRequestPacket
+        {
+            RequestId = "recycle", ShipSlotId = created.CreatedShip.ShipSlotId, ServiceProviderId = Station,
+        });
+        var recycled = await pilot.WaitForAsync<RecycleAccountShipResponsePacket>();
+        Assert.True(recycled.Success, recycled.ErrorMessage);
+
+        const string edited = "~n:Replica|Ship Module 1,0,0,0,0,0,0|Ship Module 1,0,1,0,0,0,0";
+        pilot.Send(NetMsgId.ApplyShipModuleEditRequest, new ApplyShipModuleEditRequestPacket
+        {
+            RequestId = Guid.NewGuid().ToString(), ShipSlotId = replica.ShipSlotId, FinalShipDna = edited,
+            StockDefinitionIds = { Module }, StockQuantities = { 1 }, ServiceProviderId = Station,
+        });
+        var edit = await pilot.WaitForAsync<ApplyShipModuleEditResponsePacket>();
+        Assert.True(edit.Success, edit.ErrorMessage);
+
+        await using (var db = _fx.Env.Database.CreateContext())
+        {
+            Assert.Equal(0, await db.InventoryStacks.Where(s => s.Storage.OwnerAccountId == pilotId && s.DefinitionId == Module).SumAsync(s => s.Units));
+            var state = await db.PlayerStates.SingleAsync(s => s.AccountId == pilotId);
+            Assert.Equal((replica.ShipSlotId, edited), (state.ActiveShipId, state.ShipVisualDNA));
+        }
+        pilot.Send(NetMsgId.AccountShipListRequest, new AccountShipListRequestPacket { RequestId = "after" });
+        var after = await pilot.WaitForAsync<AccountShipListResponsePacket>(r => r.RequestId == "after");
+        Assert.Equal(new[] { 1, replica.ShipSlotId }, after.Ships.Select(s => s.ShipSlotId));
+        Assert.Equal(replica.ShipSlotId, after.ActiveShipSlotId);
     }
 }
