@@ -33,17 +33,14 @@ public partial class UdpGameServer : IDisposable
             var providers = await db.ServiceProviders.ToListAsync();
 
             // Calculate distance
-            var playerPos = WorldPosConvert.ToVec3f(packet.Pos);
             ulong effectiveUniverseSeedForProviders =
                 RockIdBridge.UniverseSeedFromSectorSeed(_sectorSeed);
 
             var closest = providers
                 .Select(p => {
                     // Disregard Y (height) and use X/Z only for bench distance
-                    var providerPos = WorldPosConvert.ToVec3f(WorldPos.FromCell(p.CellX, p.CellY, p.CellZ, p.PosX, p.PosY, p.PosZ));
-                    var dx = providerPos.X - playerPos.X;
-                    var dz = providerPos.Z - playerPos.Z;
-                    float dist = MathF.Sqrt(dx * dx + dz * dz);
+                    var delta = packet.Pos.DeltaTo(WorldPos.FromCell(p.CellX, p.CellY, p.CellZ, p.PosX, p.PosY, p.PosZ));
+                    float dist = (float)Math.Sqrt(delta.X * delta.X + delta.Z * delta.Z);
                     return new { Provider = p, Dist = dist };
                 })
                 .Where(x => x.Dist <= x.Provider.ServiceRadius)
