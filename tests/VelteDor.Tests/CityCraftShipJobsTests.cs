@@ -30,7 +30,7 @@ public sealed class CityCraftShipServer : IAsyncLifetime
 /// <summary>Cities, research and crafting, blueprints and account ships, each from a UDP client through the started server.</summary>
 public sealed class CityCraftShipJobsTests : IClassFixture<CityCraftShipServer>
 {
-    private const int Iron = 20, Titanium = 21, Silicon = 22, Aluminum = 23, Copper = 24, Carbon = 25, Module = 67, EmptyBlueprint = 467, FilledBlueprint = 468;
+    private const int Iron = 20, Titanium = 21, Silicon = 22, Aluminum = 23, Copper = 24, Module = 67, EmptyBlueprint = 467, FilledBlueprint = 468;
     private const string Station = "SP0000001";
     private readonly CityCraftShipServer _fx;
 
