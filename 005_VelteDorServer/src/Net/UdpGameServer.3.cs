@@ -488,9 +488,9 @@ public partial class UdpGameServer : IDisposable
                     return;
                 }
 
-                // Look up the storage to report back to the client.
+                // Look up the storage to report back to the client: the one that was not there before.
                 List<StorageContainerDto> storagesAfter = await _inventoryService.GetStoragesAsync(session.AccountId);
-                StorageContainerDto? newStorage = storagesAfter.OrderByDescending(s => s.StorageId).FirstOrDefault();
+                StorageContainerDto? newStorage = storagesAfter.FirstOrDefault(s => storages.All(b => b.StorageId != s.StorageId));
 
                 if (newStorage != null)
                 {

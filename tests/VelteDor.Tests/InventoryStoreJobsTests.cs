@@ -1,0 +1,131 @@
+using Microsoft.EntityFrameworkCore;
+using VelteDor.Data.Entities;
+using VelteDor.Shared.Gameplay;
+using VelteDor.Shared.Protocol;
+using VelteDor.Shared.Protocol.Messages;
+using Xunit;
+
+namespace VelteDor.Tests;
+
+/// <summary>One started server for <see cref="InventoryStoreJobsTests"/>, with a rocket launcher and its rockets in the catalogue.</summary>
+public sealed class InventoryStoreJobsServer : IAsyncLifetime
+{
+    public const int Launcher = 9001;
+    public const int Rocket = 9002;
+
+    public ServerTestEnvironment Env { get; } = new();
+    public TestServer Server { get; private set; } = null!;
+
+    public async Task InitializeAsync()
+    {
+        if (Directory.Exists(TestServer.DataDirectory)) Directory.Delete(TestServer.DataDirectory, recursive: true);
+        await using (var db = Env.Database.CreateContext())
+        {
+            db.ItemDefinitions.AddRange(
+                new ItemDefinition
+                {
+                    DefinitionId = Launcher, Name = "Test Launcher", VolumePerUnit = 5, MaxStackUnits = 1, Category = "Ship Module",
+                    ModuleStatsJson = "{\"BaseDamage\":5,\"MagazineSize\":4,\"ReloadSeconds\":1,\"AmmunitionNames\":\"Test Rocket\"}",
+                },
+                new ItemDefinition { DefinitionId = Rocket, Name = "Test Rocket", VolumePerUnit = 1, MaxStackUnits = 100, Category = "Ammunition" });
+            await db.SaveChangesAsync();
+        }
+        Server = await TestServer.StartAsync(Env.Environment(), "--require-auth");
+    }
+
+    public Task DisposeAsync()
+    {
+        Server.Dispose();
+        Env.Dispose();
+        return Task.CompletedTask;
+    }
+}
+
+/// <summary>Storage, inventory, store, repair and magazine jobs from a UDP client against the started server.</summary>
+public sealed class InventoryStoreJobsTests : IClassFixture<InventoryStoreJobsServer>
+{
+    private const int Credits = 1;
+    private const int Element = 17;
+    private const int Element2 = 18;
+    private const int Module = 67;
+    private const string Home = "SP0000001";
+    private readonly InventoryStoreJobsServer _fx;
+
+    public InventoryStoreJobsTests(InventoryStoreJobsServer fx) => _fx = fx;
+
+    private async Task<(UdpTestClient Client, Guid AccountId, InventoryPacket Inventory)> ConnectAsync(string name)
+    {
+        var client = new UdpTestClient(_fx.Server.Port);
+        var accountId = Guid.NewGuid();
+        Assert.IsType<ConnectAccept>(await client.ConnectAsync(_fx.Env.TokenFor(accountId, name), name));
+        client.Send(NetMsgId.RequestInventory, new RequestInventoryPacket { RequestId = Guid.NewGuid() });
+        var inventory = await client.WaitForAsync<InventoryPacket>(p => p.DefaultStorageId != string.Empty);
+        return (client, accountId, inventory);
+    }
+
+    private async Task<int> UnitsAsync(Guid storageId, int definitionId)
+    {
+        await using var db = _fx.Env.Database.CreateContext();
+        return await db.InventoryStacks.Where(s => s.StorageId == storageId && s.DefinitionId == definitionId).SumAsync(s => s.Units);
+    }
+
+    private async Task AddStackAsync(Guid storageId, int definitionId, int units)
+    {
+        await using var db = _fx.Env.Database.CreateContext();
+        db.InventoryStacks.Add(new InventoryStack { StackId = Guid.NewGuid(), StorageId = storageId, DefinitionId = definitionId, Units = units });
+        var storage = await db.StorageContainers.SingleAsync(c => c.StorageId == storageId);
+        storage.UsedVolume += units * (await db.ItemDefinitions.FindAsync(definitionId))!.VolumePerUnit;
+        await db.SaveChangesAsync();
+    }
+
+    [Fact]
+    public async Task StorageAndInventoryJobs()
+    {
+        var (client, accountId, first) = await ConnectAsync("keeper");
+        using var _ = client;
+        Guid home = Guid.Parse(first.DefaultStorageId);
+        Guid cargo = Guid.Parse(first.ActiveShipCargoStorageId);
+        Assert.Equal(100, first.Items.Where(i => i.DefinitionId == Credits).Sum(i => i.Quantity));
+
+        client.Send(NetMsgId.RequestStorageId, new RequestStorageId { SlotIndex = 3 });
+        Assert.StartsWith("ST-", (await client.WaitForAsync<StorageIdAssigned>(a => a.SlotIndex == 3)).StorageId);
+
+        client.Send(NetMsgId.RequestItemDefinitions, new RequestItemDefinitions());
+        var definitions = await client.WaitForAsync<ItemDefinitionsList>();
+        await using (var db = _fx.Env.Database.CreateContext())
+            Assert.Equal(await db.ItemDefinitions.CountAsync(), definitions.TotalCount);
+
+        client.Send(NetMsgId.PurchaseStorage, new PurchaseStoragePacket { BoxName = "Vault", RequestId = Guid.NewGuid(), ServiceProviderId = Home });
+        Guid box = Guid.Parse((await client.WaitForAsync<StorageIdAssigned>(a => a.SlotIndex == 999)).StorageId);
+        await using (var db = _fx.Env.Database.CreateContext())
+        {
+            var bought = await db.StorageContainers.SingleAsync(c => c.StorageId == box && c.OwnerAccountId == accountId);
+            Assert.Equal(("Vault", Home), (bought.DisplayName, bought.ServiceProviderId));
+        }
+        Assert.Equal(80, await UnitsAsync(home, Credits));
+
+        client.Send(NetMsgId.StorageRenameRequest, new StorageRenameRequestPacket { StorageId = box.ToString(), NewName = "Depot" });
+        await client.WaitForAsync<InventoryPacket>(p => p.StorageNames.GetValueOrDefault(box.ToString()) == "Depot");
+
+        // An admin drops 30 units of an element into the home storage; the client asks for a full refresh.
+        await AddStackAsync(home, Element, 30);
+        client.Send(NetMsgId.RequestInventory, new RequestInventoryPacket { RequestId = Guid.NewGuid() });
+        var refreshed = await client.WaitForAsync<InventoryPacket>(p => p.Items.Any(i => i.DefinitionId == Element));
+        string elementStack = refreshed.Items.Single(i => i.DefinitionId == Element).InstanceId;
+
+        client.Send(NetMsgId.InventoryMove, new InventoryMovePacket { ItemInstanceId = elementStack, TargetStorageId = box.ToString(), RequestId = Guid.NewGuid(), Units = 20 });
+        await client.WaitForAsync<InventoryPacket>(p => p.Items.Any(i => i.DefinitionId == Element && i.StorageId == box.ToString()));
+        Assert.Equal((10, 20), (await UnitsAsync(home, Element), await UnitsAsync(box, Element)));
+
+        // 45 units do not fit a 40-unit ship hold: refused, nothing moves.
+        await AddStackAsync(box, Element2, 45);
+        client.Send(NetMsgId.RequestInventory, new RequestInventoryPacket { RequestId = Guid.NewGuid() });
+        string bulky = (await client.WaitForAsync<InventoryPacket>(p => p.Items.Any(i => i.DefinitionId == Element2))).Items
+            .Single(i => i.DefinitionId == Element2).InstanceId;
+        client.Send(NetMsgId.InventoryMove, new InventoryMovePacket { ItemInstanceId = bulky, TargetStorageId = cargo.ToString(), RequestId = Guid.NewGuid(), Units = 45 });
+        var refused = await client.WaitForAsync<InventoryMoveResult>();
+        Assert.Equal(0, refused.UnitsMoved);
+        Assert.StartsWith("Couldn't move it", refused.Message);
+        Assert.Equal((45, 0), (await UnitsAsync(box, Element2), await UnitsAsync(cargo, Element2)));
+    }
+}
