@@ -128,4 +128,57 @@ public sealed class InventoryStoreJobsTests : IClassFixture<InventoryStoreJobsSe
         Assert.StartsWith("Couldn't move it", refused.Message);
         Assert.Equal((45, 0), (await UnitsAsync(box, Element2), await UnitsAsync(cargo, Element2)));
     }
+
+    [Fact]
+    public async Task StoreJobs()
+    {
+        var (client, accountId, first) = await ConnectAsync("shopper");
+        using var _ = client;
+        Guid home = Guid.Parse(first.DefaultStorageId);
+
+        client.Send(NetMsgId.StoreCatalogRequest, new StoreCatalogRequest { ServiceProviderId = Home });
+        var catalogue = await client.WaitForAsync<StoreCatalogResponse>();
+        Assert.Null(catalogue.Error);
+        Assert.Contains(catalogue.Listings, l => l.DefinitionId == Module && l.PriceCredits == 1);
+
+        var purchaseId = Guid.NewGuid();
+        client.Send(NetMsgId.PurchaseStoreItem, new PurchaseStoreItemPacket { ServiceProviderId = Home, DefinitionId = Module, Units = 2, RequestId = purchaseId });
+        Assert.True((await client.WaitForAsync<PurchaseStoreItemResult>(r => r.RequestId == purchaseId)).Success);
+        Assert.Equal((98, 2), (await UnitsAsync(home, Credits), await UnitsAsync(home, Module)));
+
+        var bought = (await client.WaitForAsync<InventoryPacket>(p => p.Items.Any(i => i.DefinitionId == Module))).Items.First(i => i.DefinitionId == Module);
+        client.Send(NetMsgId.SellStoreItem, new SellStoreItemPacket
+        {
+            ServiceProviderId = Home, SourceStorageId = home.ToString(), StackInstanceId = bought.InstanceId, Units = 1, RequestId = "sell-one",
+        });
+        var sold = await client.WaitForAsync<SellStoreItemResult>(r => r.RequestId == "sell-one");
+        Assert.True(sold.Success, sold.Error);
+        Assert.Equal((99, 1), (await UnitsAsync(home, Credits), await UnitsAsync(home, Module)));
+
+        // The rest goes in one batch: the remaining module and ten units of an element.
+        await AddStackAsync(home, Element, 10);
+        await using (var db = _fx.Env.Database.CreateContext())
+        {
+            var stacks = await db.InventoryStacks.Where(s => s.StorageId == home && (s.DefinitionId == Module || s.DefinitionId == Element)).ToListAsync();
+            client.Send(NetMsgId.SellStoreItemsBatch, new SellStoreItemsBatchPacket
+            {
+                ServiceProviderId = Home, RequestId = "sell-batch", ExpectedCredits = 11,
+                Items = stacks.Select(s => new SellStoreItemLineDto { SourceStorageId = home.ToString(), StackInstanceId = s.StackId.ToString(), Units = s.Units }).ToList(),
+            });
+        }
+        var batch = await client.WaitForAsync<SellStoreItemsBatchResult>(r => r.RequestId == "sell-batch");
+        Assert.True(batch.Success, batch.Error);
+        Assert.Equal((11, 2), (batch.CreditsGranted, batch.StacksSold));
+        Assert.Equal((110, 0, 0), (await UnitsAsync(home, Credits), await UnitsAsync(home, Module), await UnitsAsync(home, Element)));
+
+        // Without credits the store refuses and nothing changes hands.
+        await using (var db = _fx.Env.Database.CreateContext())
+            await db.InventoryStacks.Where(s => s.StorageId == home && s.DefinitionId == Credits).ExecuteDeleteAsync();
+        var brokeId = Guid.NewGuid();
+        client.Send(NetMsgId.PurchaseStoreItem, new PurchaseStoreItemPacket { ServiceProviderId = Home, DefinitionId = Module, Units = 1, RequestId = brokeId });
+        var broke = await client.WaitForAsync<PurchaseStoreItemResult>(r => r.RequestId == brokeId);
+        Assert.False(broke.Success);
+        Assert.StartsWith("Not enough credits", broke.Error);
+        Assert.Equal(0, await UnitsAsync(home, Module));
+    }
 }
