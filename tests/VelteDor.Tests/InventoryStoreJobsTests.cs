@@ -181,4 +181,64 @@ public sealed class InventoryStoreJobsTests : IClassFixture<InventoryStoreJobsSe
         Assert.StartsWith("Not enough credits", broke.Error);
         Assert.Equal(0, await UnitsAsync(home, Module));
     }
+
+    [Fact]
+    public async Task ShipJobs_InstallLoadRocketsUninstallAndRepair()
+    {
+        const int Launcher = InventoryStoreJobsServer.Launcher, Rocket = InventoryStoreJobsServer.Rocket;
+        const string LauncherKey = "Test Launcher|0";
+        var (client, accountId, first) = await ConnectAsync("fitter");
+        using var _ = client;
+        Guid home = Guid.Parse(first.DefaultStorageId);
+        Guid cargo = Guid.Parse(first.ActiveShipCargoStorageId);
+        await AddStackAsync(home, Launcher, 1);
+        await AddStackAsync(cargo, Rocket, 10);
+        client.Send(NetMsgId.RequestInventory, new RequestInventoryPacket { RequestId = Guid.NewGuid() });
+        await client.WaitForAsync<InventoryPacket>(p => p.Items.Any(i => i.DefinitionId == Rocket));
+
+        static bool HasLauncher(UpdateShipVisualsPacket p) => ShipVisualDNA.DecodeModules(p.DnaString).Any(m => m.PrefabName == "Test Launcher");
+
+        // Consuming the launcher from storage installs it on the ship.
+        client.Send(NetMsgId.ConsumeItem, new ConsumeItemPacket
+        {
+            DefinitionId = Launcher, Quantity = 1, RequestId = Guid.NewGuid().ToString(), TargetPosition = new Vec3f(1, 0, 0), SourceStorageId = home.ToString(),
+        });
+        await client.WaitForAsync<UpdateShipVisualsPacket>(HasLauncher);
+        Assert.Equal(0, await UnitsAsync(home, Launcher));
+        await using (var db = _fx.Env.Database.CreateContext())
+            Assert.Contains("Test Launcher", (await db.PlayerStates.SingleAsync(s => s.AccountId == accountId)).ShipVisualDNA);
+
+        client.Send(NetMsgId.LoadModuleAmmoRequest, new LoadModuleAmmoRequest { ModuleKey = LauncherKey, AmmoDefinitionId = Rocket });
+        var loaded = (await client.WaitForAsync<RocketMagazinesState>(s => s.Magazines.Count > 0)).Magazines.Single();
+        Assert.Equal((LauncherKey, (byte)4, Rocket), (loaded.ModuleKey, loaded.RoundsLoaded, loaded.AmmoDefinitionId));
+        Assert.True(loaded.ReloadEndsUtcMs > 0);
+        Assert.Equal(6, await UnitsAsync(cargo, Rocket));
+
+        // Once the one-second reload is over, the state the client asks for shows the magazine ready.
+        await Task.Delay(1500);
+        client.Send(NetMsgId.RequestRocketMagazines, new RequestRocketMagazines());
+        var ready = (await client.WaitForAsync<RocketMagazinesState>(s => s.Magazines.Count > 0 && s.Magazines[0].ReloadEndsUtcMs == 0)).Magazines.Single();
+        Assert.Equal((LauncherKey, (byte)4), (ready.ModuleKey, ready.RoundsLoaded));
+
+        client.Send(NetMsgId.UninstallModule, new UninstallModulePacket { PrefabName = "Test Launcher", TargetPosition = new Vec3f(1, 0, 0), ServiceProviderId = Home });
+        await client.WaitForAsync<UpdateShipVisualsPacket>(p => !HasLauncher(p));
+        Assert.Equal(1, await UnitsAsync(home, Launcher));
+
+        // Two worn parts (two hours of wear) at a station that repairs: 4 Cr, and the wear is cleared.
+        await using (var db = _fx.Env.Database.CreateContext())
+        {
+            (await db.ServiceProviders.SingleAsync(p => p.ServiceProviderId == Home)).ServicesJson = "[\"Crafting\",\"Trading\",\"Repair\"]";
+            db.ShipPartWear.AddRange(
+                new ShipPartWear { AccountId = accountId, ShipSlotId = 1, PartKey = "hull", WornMinutes = 90 },
+                new ShipPartWear { AccountId = accountId, ShipSlotId = 1, PartKey = "engine", WornMinutes = 30 });
+            await db.SaveChangesAsync();
+        }
+        client.Send(NetMsgId.RepairRequest, new RepairRequestPacket { ServiceProviderId = Home });
+        var repair = await client.WaitForAsync<RepairResponsePacket>();
+        Assert.True(repair.Success, repair.Error);
+        Assert.Equal(4, repair.CreditsCharged);
+        Assert.Equal(96, await UnitsAsync(home, Credits));
+        await using (var db = _fx.Env.Database.CreateContext())
+            Assert.False(await db.ShipPartWear.AnyAsync(w => w.AccountId == accountId));
+    }
 }
