@@ -132,7 +132,7 @@ public sealed class InventoryStoreJobsTests : IClassFixture<InventoryStoreJobsSe
     [Fact]
     public async Task StoreJobs()
     {
-        var (client, accountId, first) = await ConnectAsync("shopper");
+        var (client, _, first) = await ConnectAsync("shopper");
         using var _ = client;
         Guid home = Guid.Parse(first.DefaultStorageId);
 
