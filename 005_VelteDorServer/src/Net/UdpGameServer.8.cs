@@ -773,7 +773,8 @@ namespace VelteDor.Server.Net
             {
                 // Nobody named: the first player to connect to a server without an Admin
                 // claims it, a single time, unless auto-claim is switched off.
-                if (!VelteDor.Auth.Configuration.DeploymentConfig.GetBoolOrDefault("SERVER_AUTO_CLAIM", true))
+                if (!string.IsNullOrWhiteSpace(configuredId) || !string.IsNullOrWhiteSpace(configuredName)
+                    || !VelteDor.Auth.Configuration.DeploymentConfig.GetBoolOrDefault("SERVER_AUTO_CLAIM", true))
                 {
                     return false;
                 }
