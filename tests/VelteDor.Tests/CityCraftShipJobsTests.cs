@@ -85,9 +85,9 @@ public sealed class CityCraftShipJobsTests : IClassFixture<CityCraftShipServer>
     }
 
     /// <summary>
-    /// The active ship's cargo hold, made roomy: on a fresh database the starter ship's modules are not in the
-    /// item catalogue, so its stats give a 1 m³ hold. The stats row is set as a ship with cargo modules has it,
-    /// and an inventory request lets the server size the hold from it.
+    /// The active ship's cargo hold, made roomy: the starting ship holds 40 m³, less than the building materials
+    /// take. The stats row is set as a ship with more cargo modules has it, and an inventory request lets the
+    /// server size the hold from it.
     /// </summary>
     private async Task<Guid> RoomyHoldAsync(UdpTestClient client, Guid accountId)
     {
@@ -157,7 +157,7 @@ public sealed class CityCraftShipJobsTests : IClassFixture<CityCraftShipServer>
     {
         var (pilot, pilotId) = await ConnectAtStationAsync("Smith");
         using var _p = pilot;
-        var cargo = await RoomyHoldAsync(pilot, pilotId);
+        var cargo = (await new DbInventoryService(_fx.Env.Database.Factory).GetShipCargoStorageIdAsync(pilotId, 1))!.Value;
         await GiveAsync(pilotId, cargo, (Module, 2));
         // Crafting takes its materials from, and puts the module in, the account's storage at the station.
         await GiveAsync(pilotId, Guid.Empty, (Iron, 12), (Aluminum, 5), (Silicon, 2));

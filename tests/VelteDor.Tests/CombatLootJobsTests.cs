@@ -11,8 +11,8 @@ using DbItem = VelteDor.Data.Entities.ItemDefinition;
 namespace VelteDor.Tests;
 
 /// <summary>
-/// One server for the ship action, loot and spawn trigger jobs: a database seeded with the blaster, miner and
-/// ammunition the starting ship uses, a loot table and an NPC template, and one account made the server's Admin.
+/// One server for the ship action, loot and spawn trigger jobs: a database seeded with an ammunition for the starting
+/// ship's blaster, a loot table and an NPC template, and one account made the server's Admin.
 /// </summary>
 public sealed class CombatLootJobsFixture : IAsyncLifetime
 {
@@ -27,14 +27,7 @@ public sealed class CombatLootJobsFixture : IAsyncLifetime
         await using (var db = Env.Database.CreateContext())
         {
             db.ItemDefinitions.AddRange(
-                new DbItem { DefinitionId = 900, Name = "Basic Blaster", Type = "Module",
-                    ModuleStatsJson = "{\"BaseDamage\":40,\"FireRate\":10,\"ProjectileSpeed\":500,\"ProjectileLifetime\":1}" },
                 new DbItem { DefinitionId = CellId, Name = "Test Cell", Type = "Ammunition" },
-                new DbItem { DefinitionId = 902, Name = "Basic Miner", Type = "Module", ModuleStatsJson = "{\"HarvestSpeed\":5}" },
-                new DbItem { DefinitionId = 903, Name = "Basic Energy Reactor", Type = "Module",
-                    ModuleStatsJson = "{\"EnergyCapacity\":500,\"EnergyProduction\":100}" },
-                new DbItem { DefinitionId = 904, Name = "Shuttle One", Type = "Module", ModuleStatsJson = "{\"StructureValue\":100}" },
-                new DbItem { DefinitionId = 905, Name = "Kestrel Storage Box", Type = "Module", ModuleStatsJson = "{\"StorageCapacity\":100}" },
                 new DbItem { DefinitionId = WaterId, Name = "Water", Category = "Element" });
             for (int ore = 20; ore <= 65; ore++)
                 db.ItemDefinitions.Add(new DbItem { DefinitionId = ore, Name = $"Element {ore}", Category = "Element" });
@@ -79,12 +72,9 @@ public sealed class CombatLootJobsTests : IClassFixture<CombatLootJobsFixture>
         return (client, accept);
     }
 
-    /// <summary>
-    /// The starting ship renamed: its modules stay, so the edit installs and refunds nothing. Its fitting entries go,
-    /// as this catalogue does not know the fitted parts.
-    /// </summary>
+    /// <summary>The starting ship renamed: its modules stay, so the edit installs and refunds nothing.</summary>
     private static string RenamedStartingShip(string name)
-        => ShipVisualDNA.DefaultPlayerStartingDna.Replace("~n:Flamingo", "~n:" + name).Replace("|~f:3>2;4>2|~o:3=1;4=0", "");
+        => ShipVisualDNA.DefaultPlayerStartingDna.Replace("~n:Flamingo", "~n:" + name);
 
     private static async Task<ShipActionResult> ActAsync(UdpTestClient client, ConnectAccept accept, ShipActionRequest request)
     {

@@ -136,21 +136,14 @@ public sealed class WorldTradeJobsTests : IClassFixture<WorldTradeJobsServer>
         var jump = await admin.WaitForAsync<SectorJumpAck>();
         Assert.True(jump.SpawnPosition.DistanceTo(WorldPos.FromMeters(100, 200, 300)) < 0.01);
 
-        // The starting ship's reactor gets stats, so its energy capacity is above the 0 the admin holds.
+        // The stored energy is spent; /stat_full fills it to the starting ship's capacity (hull 1000 MJ and reactor 500 MJ).
         await using (var db = _fx.Env.Database.CreateContext())
-        {
-            db.ItemDefinitions.Add(new ItemDefinition
-            {
-                DefinitionId = 9001, Name = "Basic Energy Reactor", Category = "Ship Module", VolumePerUnit = 5,
-                ModuleStatsJson = "{\"EnergyCapacity\":500}",
-            });
-            await db.SaveChangesAsync();
-        }
+            await db.ShipStats.Where(s => s.AccountId == adminId).ExecuteUpdateAsync(s => s.SetProperty(x => x.CurrentEnergy, 0f));
         admin.Send(NetMsgId.ConsoleCommand, new ConsoleCommandPacket { Command = "/stat_full energy" });
         Assert.True((await admin.WaitForAsync<ConsoleResponsePacket>(r => r.Message.StartsWith("energy"))).Success);
-        Assert.Equal(500f, (await admin.WaitForAsync<ShipStatsSnapshot>(s => s.EnergyCapacity > 0)).CurrentEnergy);
+        Assert.Equal(1500f, (await admin.WaitForAsync<ShipStatsSnapshot>(s => s.EnergyCapacity > 0)).CurrentEnergy);
         await using (var db = _fx.Env.Database.CreateContext())
-            Assert.Equal(500f, db.ShipStats.Single(s => s.AccountId == adminId).CurrentEnergy);
+            Assert.Equal(1500f, db.ShipStats.Single(s => s.AccountId == adminId).CurrentEnergy);
     }
 
     [Fact]

@@ -126,8 +126,9 @@ public static class ItemDefinitionSeeder
 
     /// <summary>
     /// Inserts the definitions and the home station a fresh database needs: currency, the starter
-    /// kit's items, the store's default listings, the building materials cities and crafting take,
-    /// the empty and filled blueprints and the home station "SP0000001" (placed at
+    /// kit's items, the modules the starting ships are built of, the store's default listings, the
+    /// building materials cities and crafting take, the empty and filled blueprints and the home
+    /// station "SP0000001" (placed at
     /// <paramref name="homeStation"/>, the origin when null). Safe to call on every startup: only
     /// the ids and the station that are missing are added.
     /// </summary>
@@ -148,11 +149,37 @@ public static class ItemDefinitionSeeder
             new() { DefinitionId = 23,  Name = "Aluminum",        VolumePerUnit = 1, MaxStackUnits = 1000, Category = "Element" },
             new() { DefinitionId = 24,  Name = "Copper",          VolumePerUnit = 1, MaxStackUnits = 1000, Category = "Element" },
             new() { DefinitionId = 25,  Name = "Carbon",          VolumePerUnit = 1, MaxStackUnits = 1000, Category = "Element" },
+            new() { DefinitionId = 66,  Name = "Shuttle One", VolumePerUnit = 5, MaxStackUnits = 1, Category = "Ship Module", Type = "Module", Subtype = "Cockpit",
+                ModuleStatsJson = "{\"Mass\":1000,\"Thrust\":0,\"MaxSpeedContribution\":0,\"StructureValue\":100,\"ShieldValue\":0,\"EnergyCapacity\":1000,\"EnergyProduction\":3,\"Thermal_Capacity\":1000,\"Heat_Generation_Passive\":0,\"Cooling_Capacity_Rate\":20,\"StorageCapacity\":10}" },
             new() { DefinitionId = 67,  Name = "Ship Module 1",   VolumePerUnit = 5, MaxStackUnits = 1,    Category = "Ship Module" },
             new() { DefinitionId = 68,  Name = "Ship Module 2",   VolumePerUnit = 5, MaxStackUnits = 1,    Category = "Ship Module" },
             new() { DefinitionId = 69,  Name = "Ship Module 3",   VolumePerUnit = 5, MaxStackUnits = 1,    Category = "Ship Module" },
             new() { DefinitionId = 70,  Name = "Ship Module 4",   VolumePerUnit = 5, MaxStackUnits = 1,    Category = "Ship Module" },
             new() { DefinitionId = 71,  Name = "Ship Module 5",   VolumePerUnit = 5, MaxStackUnits = 1,    Category = "Ship Module" },
+            new() { DefinitionId = 72,  Name = "Landing Gear", VolumePerUnit = 5, MaxStackUnits = 1, Category = "Ship Module", Type = "Module", Subtype = "Structural",
+                ModuleStatsJson = "{\"Mass\":10}" },
+            new() { DefinitionId = 73,  Name = "Kestrel Engine", VolumePerUnit = 5, MaxStackUnits = 1, Category = "Ship Module", Type = "Module", Subtype = "Engine",
+                ModuleStatsJson = "{\"Mass\":100,\"Thrust\":20000}" },
+            new() { DefinitionId = 74,  Name = "Micro Arc Ionizer", VolumePerUnit = 5, MaxStackUnits = 1, Category = "Ship Module", Type = "Module",
+                ModuleStatsJson = "{\"Mass\":20,\"ShipSlot\":\"Engine\",\"EnginePartRole\":\"Feed\",\"EngineFamily\":\"Arc\"}" },
+            new() { DefinitionId = 75,  Name = "Constriction Stator Ring", VolumePerUnit = 5, MaxStackUnits = 1, Category = "Ship Module", Type = "Module",
+                ModuleStatsJson = "{\"Mass\":20,\"Thrust\":20000,\"ShipSlot\":\"Engine\",\"EnginePartRole\":\"Thrust\",\"EngineFamily\":\"Arc\"}" },
+            new() { DefinitionId = 76,  Name = "Basic Heat Control Unit", VolumePerUnit = 5, MaxStackUnits = 1, Category = "Ship Module", Type = "Module",
+                ModuleStatsJson = "{\"Mass\":20,\"Cooling_Capacity_Rate\":20}" },
+            new() { DefinitionId = 77,  Name = "Basic Energy Reactor", VolumePerUnit = 5, MaxStackUnits = 1, Category = "Ship Module", Type = "Module",
+                ModuleStatsJson = "{\"Mass\":50,\"EnergyCapacity\":500,\"EnergyProduction\":5}" },
+            new() { DefinitionId = 78,  Name = "Basic Blaster", VolumePerUnit = 5, MaxStackUnits = 1, Category = "Ship Module", Type = "Module", Subtype = "DirectionalWeapon",
+                ModuleStatsJson = "{\"Mass\":30,\"BaseDamage\":20,\"FireRate\":4,\"ProjectileSpeed\":500,\"ProjectileLifetime\":2}" },
+            new() { DefinitionId = 79,  Name = "Kestrel Storage Box", VolumePerUnit = 5, MaxStackUnits = 1, Category = "Ship Module", Type = "Module", Subtype = "StorageModule",
+                ModuleStatsJson = "{\"Mass\":50,\"StorageCapacity\":30}" },
+            new() { DefinitionId = 80,  Name = "Basic Miner", VolumePerUnit = 5, MaxStackUnits = 1, Category = "Ship Module", Type = "Module", Subtype = "Miner",
+                ModuleStatsJson = "{\"Mass\":30,\"HarvestSpeed\":1}" },
+            new() { DefinitionId = 81,  Name = "Kestrel Phoenix Wing", VolumePerUnit = 5, MaxStackUnits = 1, Category = "Ship Module", Type = "Module", Subtype = "Structural",
+                ModuleStatsJson = "{\"Mass\":20}" },
+            new() { DefinitionId = 82,  Name = "Phoenix Wing", VolumePerUnit = 5, MaxStackUnits = 1, Category = "Ship Module", Type = "Module", Subtype = "Structural",
+                ModuleStatsJson = "{\"Mass\":20}" },
+            new() { DefinitionId = 83,  Name = "Basic Engine", VolumePerUnit = 5, MaxStackUnits = 1, Category = "Ship Module", Type = "Module", Subtype = "Engine",
+                ModuleStatsJson = "{\"Mass\":100,\"Thrust\":20000}" },
             new() { DefinitionId = 267, Name = "M.O.D ER-1",      VolumePerUnit = 2, MaxStackUnits = 1,    Category = "Prop" },
             new() { DefinitionId = 467, Name = "Empty Blueprint", VolumePerUnit = 1, MaxStackUnits = 1,    Category = "Blueprint" },
             new() { DefinitionId = 468, Name = "Ship Blueprint",  VolumePerUnit = 1, MaxStackUnits = 1,    Category = "Blueprint" },
