@@ -21,6 +21,19 @@ namespace VelteDor.Server.Net
 {
     public partial class UdpGameServer : IDisposable
     {
+        /// <summary>A stored stack as the session's inventory item (the wire form the client reads).</summary>
+        private static ItemInstance ToItemInstance(InventoryStackDto s) => new ItemInstance
+        {
+            InstanceId = s.StackId.ToString(),
+            DefinitionId = s.DefinitionId,
+            Quantity = s.Units,
+            StorageId = s.StorageId.ToString(),
+            MetaTag = s.MetaTag ?? string.Empty,
+            CustomData = !string.IsNullOrEmpty(s.CustomData)
+                        ? System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(s.CustomData) ?? new Dictionary<string, string>()
+                        : new Dictionary<string, string>()
+        };
+
         /// <summary>Serialise install → update packet → response so cargo shrink and the next equip can't interleave.</summary>
         private async Task HandleUpdateShipVisuals(UpdateShipVisualsPacket packet, IPEndPoint remoteEndPoint)
         {
@@ -307,17 +320,7 @@ namespace VelteDor.Server.Net
                         var freshInventoryForDna = await _inventoryService.GetInventoryAsync(session.AccountId);
                         // The session copy is rebuilt from storage after the installs and refunds,
                         // so it matches what was actually consumed and granted.
-                        session.Inventory = freshInventoryForDna.Select(s => new ItemInstance
-                        {
-                            InstanceId = s.StackId.ToString(),
-                            DefinitionId = s.DefinitionId,
-                            Quantity = s.Units,
-                            StorageId = s.StorageId.ToString(),
-                            MetaTag = s.MetaTag ?? string.Empty,
-                            CustomData = !string.IsNullOrEmpty(s.CustomData)
-                                        ? System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(s.CustomData) ?? new Dictionary<string, string>()
-                                        : new Dictionary<string, string>()
-                        }).ToList();
+                        session.Inventory = freshInventoryForDna.Select(ToItemInstance).ToList();
                     }
 
                     // The session gets the new DNA even if the database save below reports false;

@@ -57,17 +57,7 @@ namespace VelteDor.Server.Net
             var stacks = await _inventoryService.GetInventoryAsync(session.AccountId);
                 var storages = await _inventoryService.GetStoragesAsync(session.AccountId);
                 
-                var items = stacks.Select(s => new ItemInstance 
-                { 
-                    InstanceId = s.StackId.ToString(),
-                    DefinitionId = s.DefinitionId,
-                    Quantity = s.Units,
-                    StorageId = s.StorageId.ToString(),
-                    MetaTag = s.MetaTag ?? string.Empty,
-                    CustomData = !string.IsNullOrEmpty(s.CustomData)
-                                ? System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(s.CustomData) ?? new Dictionary<string, string>()
-                                : new Dictionary<string, string>()
-                }).ToList();
+                var items = stacks.Select(ToItemInstance).ToList();
             session.Inventory = items;
             // The storage marked as default is preferred, and the first one is used otherwise.
             // When there are no storages, ActiveStorageId keeps its old value and DefaultStorageId

@@ -110,7 +110,7 @@ public sealed class RepairService
 
     /// <summary>
     /// Takes units of a definition from the given storages in order, logging one action per
-    /// storage touched; false (nothing changed) when they hold too few.
+    /// stack touched; false (nothing changed) when they hold too few.
     /// </summary>
     private static async Task<bool> TakeAsync(GameAuthDbContext db, Guid accountId, List<StorageContainer> from, int definitionId, int units)
     {
@@ -122,37 +122,19 @@ public sealed class RepairService
             return false;
 
         var def = await db.ItemDefinitions.FindAsync(definitionId);
-        int remaining = units;
-        foreach (var storage in from)
+        StackDebit.Take(db, from, stacks, units, def?.VolumePerUnit ?? 0, (storage, take, volume) => new InventoryAction
         {
-            foreach (var stack in stacks.Where(s => s.StorageId == storage.StorageId))
-            {
-                if (remaining <= 0)
-                    return true;
-                int take = Math.Min(remaining, stack.Units);
-                stack.Units -= take;
-                if (stack.Units <= 0)
-                    db.InventoryStacks.Remove(stack);
-                remaining -= take;
-
-                int volume = (int)Math.Ceiling(take * (def?.VolumePerUnit ?? 0));
-                storage.UsedVolume = Math.Max(0, storage.UsedVolume - volume);
-                storage.Version += 1;
-                db.InventoryActions.Add(new InventoryAction
-                {
-                    ActionId = Guid.NewGuid(),
-                    AccountId = accountId,
-                    StorageId = storage.StorageId,
-                    DefinitionId = definitionId,
-                    DeltaUnits = -take,
-                    DeltaVolume = -volume,
-                    RequestId = Guid.NewGuid(),
-                    ActionType = "REPAIR_PAYMENT",
-                    Source = "Repair",
-                    CreatedAt = DateTimeOffset.UtcNow
-                });
-            }
-        }
+            ActionId = Guid.NewGuid(),
+            AccountId = accountId,
+            StorageId = storage.StorageId,
+            DefinitionId = definitionId,
+            DeltaUnits = -take,
+            DeltaVolume = -volume,
+            RequestId = Guid.NewGuid(),
+            ActionType = "REPAIR_PAYMENT",
+            Source = "Repair",
+            CreatedAt = DateTimeOffset.UtcNow
+        });
 
         return true;
     }

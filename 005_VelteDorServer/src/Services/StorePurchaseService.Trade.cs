@@ -84,25 +84,9 @@ public partial class StorePurchaseService
         await using var transaction = await db.Database.BeginTransactionAsync();
         try
         {
-            long remaining = price;
-            foreach (var storage in payFrom)
-            {
-                foreach (var stack in creditStacks.Where(s => s.StorageId == storage.StorageId))
-                {
-                    if (remaining <= 0)
-                        break;
-                    int take = (int)Math.Min(remaining, stack.Units);
-                    stack.Units -= take;
-                    if (stack.Units <= 0)
-                        db.InventoryStacks.Remove(stack);
-                    remaining -= take;
-                    int paidVolume = (int)Math.Ceiling(take * (creditDef?.VolumePerUnit ?? 0));
-                    storage.UsedVolume = Math.Max(0, storage.UsedVolume - paidVolume);
-                    storage.Version += 1;
-                    db.InventoryActions.Add(NewAction(accountId, storage.StorageId, CreditDefinitionId, -take, -paidVolume,
-                        Guid.NewGuid(), "STORE_PAYMENT", serviceProviderId));
-                }
-            }
+            StackDebit.Take(db, payFrom, creditStacks, price, creditDef?.VolumePerUnit ?? 0, (storage, take, paidVolume) =>
+                NewAction(accountId, storage.StorageId, CreditDefinitionId, -take, -paidVolume,
+                    Guid.NewGuid(), "STORE_PAYMENT", serviceProviderId));
 
             AddUnits(db, target, await db.InventoryStacks.FirstOrDefaultAsync(s =>
                 s.StorageId == target.StorageId && s.DefinitionId == definitionId && s.MetaTag == string.Empty), definitionId, units, volume);
