@@ -1,4 +1,5 @@
 using VelteDor.Shared.Items;
+using VelteDor.Shared.Items.Extensions;
 
 namespace VelteDor.Shared.Crafting
 {
@@ -6,8 +7,6 @@ namespace VelteDor.Shared.Crafting
     public static class ShipBuildCost
     {
         public static bool IsWeapon(ItemDefinition item) =>
-            item.HasSubtype(ItemSubtype.DirectionalWeapon) || item.HasSubtype(ItemSubtype.RocketLauncher)
-            || item.HasSubtype(ItemSubtype.Ballistic) || item.HasSubtype(ItemSubtype.BeamWeapon)
-            || item.HasSubtype(ItemSubtype.PrecisionWeapon);
+            ModuleStatsExtensions.WeaponSubtypes.Any(item.HasSubtype);
     }
 }

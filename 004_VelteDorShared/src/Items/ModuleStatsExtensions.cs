@@ -3,7 +3,8 @@ namespace VelteDor.Shared.Items.Extensions;
 /// <summary>Questions asked of a module's stats by the weapon, magazine and mining code.</summary>
 public static class ModuleStatsExtensions
 {
-    private static readonly ItemSubtype[] WeaponSubtypes =
+    /// <summary>The subtypes that make a module a weapon.</summary>
+    internal static readonly ItemSubtype[] WeaponSubtypes =
     {
         ItemSubtype.DirectionalWeapon, ItemSubtype.RocketLauncher, ItemSubtype.Ballistic,
         ItemSubtype.BeamWeapon, ItemSubtype.PrecisionWeapon,

@@ -225,7 +225,7 @@ public sealed class NpcAiService
         }
 
         var heading = NpcSteering.SteerDirection(
-            NpcSteering.HeadingFromVelocity(npc.Velocity, ForwardFromQuat(npc.Rotation)),
+            NpcSteering.HeadingFromVelocity(npc.Velocity, VelteDor.Shared.Tutorial.TutorialAsteroidPlacement.ForwardFromRotation(npc.Rotation)),
             desiredDir,
             NpcSteering.CombatMaxTurnRateDegPerSec,
             dt);
@@ -324,14 +324,6 @@ public sealed class NpcAiService
             group.Count++;
         }
         return groups;
-    }
-
-    private static Vec3f ForwardFromQuat(Quatf q)
-    {
-        return new Vec3f(
-            2f * (q.X * q.Z + q.W * q.Y),
-            2f * (q.Y * q.Z - q.W * q.X),
-            1f - 2f * (q.X * q.X + q.Y * q.Y));
     }
 
     /// <summary>Shortest-arc rotation turning the +Z forward onto <paramref name="dir"/>.</summary>
