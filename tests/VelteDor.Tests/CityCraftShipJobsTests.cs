@@ -39,8 +39,7 @@ public sealed class CityCraftShipJobsTests : IClassFixture<CityCraftShipServer>
     private async Task<(UdpTestClient Client, Guid AccountId)> ConnectAsync(string name, Guid? account = null)
     {
         var accountId = account ?? Guid.NewGuid();
-        var client = new UdpTestClient(_fx.Server.Port);
-        Assert.IsType<ConnectAccept>(await client.ConnectAsync(_fx.Env.TokenFor(accountId, name), name));
+        var (client, _) = await _fx.Env.ConnectAsync(_fx.Server.Port, accountId, name);
         return (client, accountId);
     }
 

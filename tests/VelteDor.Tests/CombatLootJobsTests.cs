@@ -65,12 +65,8 @@ public sealed class CombatLootJobsTests : IClassFixture<CombatLootJobsFixture>
 
     public CombatLootJobsTests(CombatLootJobsFixture fixture) => _f = fixture;
 
-    private async Task<(UdpTestClient Client, ConnectAccept Accept)> ConnectAsync(Guid accountId, string name)
-    {
-        var client = new UdpTestClient(_f.Server.Port);
-        var accept = Assert.IsType<ConnectAccept>(await client.ConnectAsync(_f.Env.TokenFor(accountId, name), name));
-        return (client, accept);
-    }
+    private Task<(UdpTestClient Client, ConnectAccept Accept)> ConnectAsync(Guid accountId, string name)
+        => _f.Env.ConnectAsync(_f.Server.Port, accountId, name);
 
     /// <summary>The starting ship renamed: its modules stay, so the edit installs and refunds nothing.</summary>
     private static string RenamedStartingShip(string name)

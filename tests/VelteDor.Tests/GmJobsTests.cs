@@ -61,9 +61,8 @@ public sealed class GmJobsTests : IClassFixture<GmJobsServer>, IDisposable
 
     private async Task<(UdpTestClient Client, ConnectAccept Accept)> ConnectAsync(Guid accountId, string name)
     {
-        var client = new UdpTestClient(_fx.Server.Port);
+        var (client, accept) = await _fx.Env.ConnectAsync(_fx.Server.Port, accountId, name);
         _clients.Add(client);
-        var accept = Assert.IsType<ConnectAccept>(await client.ConnectAsync(_fx.Env.TokenFor(accountId, name), name));
         return (client, accept);
     }
 

@@ -55,9 +55,8 @@ public sealed class InventoryStoreJobsTests : IClassFixture<InventoryStoreJobsSe
 
     private async Task<(UdpTestClient Client, Guid AccountId, InventoryPacket Inventory)> ConnectAsync(string name)
     {
-        var client = new UdpTestClient(_fx.Server.Port);
         var accountId = Guid.NewGuid();
-        Assert.IsType<ConnectAccept>(await client.ConnectAsync(_fx.Env.TokenFor(accountId, name), name));
+        var (client, _) = await _fx.Env.ConnectAsync(_fx.Server.Port, accountId, name);
         client.Send(NetMsgId.RequestInventory, new RequestInventoryPacket { RequestId = Guid.NewGuid() });
         var inventory = await client.WaitForAsync<InventoryPacket>(p => p.DefaultStorageId != string.Empty);
         return (client, accountId, inventory);

@@ -33,6 +33,14 @@ public sealed class ServerTestEnvironment : IDisposable
 
     public string TokenFor(Guid accountId, string name) => Issuer.IssueAccessToken(accountId, name, UserRole.Player, 0L);
 
+    /// <summary>A client on <paramref name="port"/> connected with this account's token, and the server's accept.</summary>
+    public async Task<(UdpTestClient Client, ConnectAccept Accept)> ConnectAsync(int port, Guid accountId, string name)
+    {
+        var client = new UdpTestClient(port);
+        var accept = Assert.IsType<ConnectAccept>(await client.ConnectAsync(TokenFor(accountId, name), name));
+        return (client, accept);
+    }
+
     /// <summary>The settings the server reads for a run against this database and key.</summary>
     public Dictionary<string, string> Environment(params (string Key, string Value)[] extra)
     {

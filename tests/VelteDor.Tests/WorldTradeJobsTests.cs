@@ -26,8 +26,7 @@ public sealed class WorldTradeJobsServer : IAsyncLifetime
     public async Task<(UdpTestClient Client, ConnectAccept Accept, Guid AccountId)> ConnectAsync(string name, Guid? accountId = null)
     {
         Guid id = accountId ?? Guid.NewGuid();
-        var client = new UdpTestClient(Server.Port);
-        var accept = Assert.IsType<ConnectAccept>(await client.ConnectAsync(Env.TokenFor(id, name), name));
+        var (client, accept) = await Env.ConnectAsync(Server.Port, id, name);
         await client.WaitForAsync<InventoryPacket>();
         return (client, accept, id);
     }
