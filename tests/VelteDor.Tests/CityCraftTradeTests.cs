@@ -51,8 +51,8 @@ public class CityCraftTradeTests
         var cities = new PlayerCityService(tdb.Factory, inventory);
 
         var key = Guid.NewGuid();
-        var first = await cities.DeployAnchorAsync(account, 1, new Vec3f(10, 20, 30), new Quatf(0, 0, 0, 1), key);
-        var again = await cities.DeployAnchorAsync(account, 1, new Vec3f(10, 20, 30), new Quatf(0, 0, 0, 1), key);
+        var first = await cities.DeployAnchorAsync(account, 1, WorldPos.FromMeters(10, 20, 30), new Quatf(0, 0, 0, 1), key);
+        var again = await cities.DeployAnchorAsync(account, 1, WorldPos.FromMeters(10, 20, 30), new Quatf(0, 0, 0, 1), key);
         Assert.True(first.Success && first.HasCity, first.Error);
         Assert.Equal(first.CityId, again.CityId);
         Assert.Equal(500 - 100, await UnitsAsync(tdb, cargo, Iron));
@@ -79,7 +79,7 @@ public class CityCraftTradeTests
         await GiveAsync(inventory, account, cargo, (Iron, 500), (Titanium, 10), (Silicon, 100));
         var cities = new PlayerCityService(tdb.Factory, inventory);
 
-        var response = await cities.DeployAnchorAsync(account, 1, new Vec3f(0, 0, 0), new Quatf(0, 0, 0, 1), Guid.NewGuid());
+        var response = await cities.DeployAnchorAsync(account, 1, WorldPos.FromMeters(0, 0, 0), new Quatf(0, 0, 0, 1), Guid.NewGuid());
 
         Assert.False(response.Success);
         Assert.False((await cities.GetCityStateAsync(account)).HasCity);

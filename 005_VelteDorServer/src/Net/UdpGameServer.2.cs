@@ -450,7 +450,7 @@ namespace VelteDor.Server.Net
 
                 // The anchor is placed at the session's current sector and position.
                 response = await _playerCityService.DeployAnchorAsync(
-                    session.AccountId, session.CurrentSectorId, session.Position, session.Rotation, deployKey);
+                    session.AccountId, session.CurrentSectorId, session.WorldPosition, session.Rotation, deployKey);
             }
 
             byte[] data = PacketCodec.Encode(NetMsgId.CityStateResponse, response);

@@ -49,7 +49,7 @@ public sealed class PlayerCityService
     /// rotation. Idempotent on <paramref name="deployKey"/> (the material charges carry ids made from
     /// it), and an account that already has a city gets it back without a charge.
     /// </summary>
-    public async Task<CityStateResponse> DeployAnchorAsync(Guid accountId, int sectorId, Vec3f position,
+    public async Task<CityStateResponse> DeployAnchorAsync(Guid accountId, int sectorId, WorldPos origin,
         Quatf rotation, Guid deployKey)
     {
         if (_dbFactory == null || _inventory == null)
@@ -65,7 +65,6 @@ public sealed class PlayerCityService
         if (charge != null)
             return Fail(charge);
 
-        var origin = WorldPosConvert.ToWorld(position);
         var up = CityGravity.UpFromRotation(rotation.X, rotation.Y, rotation.Z, rotation.W);
         var now = DateTime.UtcNow;
         await using (var db = await _dbFactory.CreateDbContextAsync())
