@@ -128,7 +128,6 @@ public sealed class CombatLootJobsTests : IClassFixture<CombatLootJobsFixture>
         var pilotId = Guid.NewGuid();
         var (pilot, pilotAccept) = await ConnectAsync(pilotId, "heron");
         using var _ = gm;
-        using var __ = pilot;
 
         // Visuals: the renamed ship is saved and reaches the other pilot.
         gm.Send(NetMsgId.UpdateShipVisuals, new UpdateShipVisualsPacket
@@ -154,6 +153,36 @@ public sealed class CombatLootJobsTests : IClassFixture<CombatLootJobsFixture>
         var scan = await ActAsync(gm, gmAccept, new ShipActionRequest { RequestId = 1, Action = ShipActionType.ScanPulse });
         Assert.True(scan.Success, scan.Error.ToString());
 
+        // The pilot's first session flies the starting ship: its blaster and miner answer, but not beside the station
+        // (its safe zone) nor out of a rock's range.
+        await MoveAsync(gm, gmAccept, pilotAccept.SpawnPosition.Offset(new Vec3d(0, 0, 30)));
+        var refused = await ActAsync(pilot, pilotAccept, new ShipActionRequest
+        {
+            RequestId = 2, Action = ShipActionType.WeaponFire, ModuleName = "Basic Blaster", TargetEntityId = gmAccept.PlayerId, AimForwardZ = 1f,
+        });
+        Assert.Equal(ShipActionError.InSafeZone, refused.Error);
+        ulong universe = RockIdBridge.UniverseSeedFromSectorSeed(1);
+        SystemAddress home = RockIdBridge.ResolveHomeSystem(universe);
+        var farRock = await ActAsync(pilot, pilotAccept, new ShipActionRequest
+        {
+            RequestId = 3, Action = ShipActionType.Harvest, ModuleName = "Basic Miner", TargetEntityId = AsteroidEntityIds.ToEntityId(RockIdBridge.IdBaseForSystem(home)),
+        });
+        Assert.Equal(ShipActionError.OutOfRange, farRock.Error);
+
+        // Kicked, the pilot comes back from its saved state; moved out of the safe zone, it can be fired at.
+        gm.Send(NetMsgId.GmUserActionRequest, new GmUserActionRequest { TargetAccountId = pilotId, Action = GmUserActionType.Kick, Reason = "undock" });
+        await pilot.WaitForAsync<DisconnectNotify>(n => n.Reason == "undock");
+        WorldPos outside = Station.Offset(new Vec3d(5000, 0, 0));
+        await using (var db = _f.Env.Database.CreateContext())
+        {
+            var state = db.PlayerStates.Single(s => s.AccountId == pilotId);
+            (state.CellX, state.CellY, state.CellZ, state.PosX, state.PosY, state.PosZ) = (outside.Cx, outside.Cy, outside.Cz, outside.Ox, outside.Oy, outside.Oz);
+            await db.SaveChangesAsync();
+        }
+        pilot.Dispose();
+        (pilot, pilotAccept) = await ConnectAsync(pilotId, "heron");
+        Assert.True(pilotAccept.SpawnPosition.DistanceTo(outside) < 0.01);
+
         // Fire at the other pilot until the ship is destroyed, then reconstruct it at the home station.
         await MoveAsync(gm, gmAccept, pilotAccept.SpawnPosition.Offset(new Vec3d(0, 0, -30)));
         await ArmBlasterAsync(gm, _f.AdminId, "warden");
@@ -169,6 +198,7 @@ public sealed class CombatLootJobsTests : IClassFixture<CombatLootJobsFixture>
             var saved = db.PlayerStates.Single(s => s.AccountId == pilotId);
             Assert.True(WorldPos.FromCell(saved.CellX, saved.CellY, saved.CellZ, saved.PosX, saved.PosY, saved.PosZ).DistanceTo(ack.SpawnPosition) < 1.0);
         }
+        pilot.Dispose();
     }
 
     [Fact]

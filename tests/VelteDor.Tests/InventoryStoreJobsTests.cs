@@ -196,16 +196,22 @@ public sealed class InventoryStoreJobsTests : IClassFixture<InventoryStoreJobsSe
         await client.WaitForAsync<InventoryPacket>(p => p.Items.Any(i => i.DefinitionId == Rocket));
 
         static bool HasLauncher(UpdateShipVisualsPacket p) => ShipVisualDNA.DecodeModules(p.DnaString).Any(m => m.PrefabName == "Test Launcher");
+        int starting = ShipVisualDNA.DecodeModules(ShipVisualDNA.DefaultPlayerStartingDna).Count;
+        async Task<string> SavedDnaAsync()
+        {
+            await using var db = _fx.Env.Database.CreateContext();
+            return (await db.PlayerStates.SingleAsync(s => s.AccountId == accountId)).ShipVisualDNA;
+        }
 
-        // Consuming the launcher from storage installs it on the ship.
+        // Consuming the launcher from storage installs it on the starting ship, whose modules stay (a first session).
         client.Send(NetMsgId.ConsumeItem, new ConsumeItemPacket
         {
             DefinitionId = Launcher, Quantity = 1, RequestId = Guid.NewGuid().ToString(), TargetPosition = new Vec3f(1, 0, 0), SourceStorageId = home.ToString(),
         });
-        await client.WaitForAsync<UpdateShipVisualsPacket>(HasLauncher);
+        var fitted = await client.WaitForAsync<UpdateShipVisualsPacket>(HasLauncher);
+        Assert.Equal(starting + 1, ShipVisualDNA.DecodeModules(fitted.DnaString).Count);
         Assert.Equal(0, await UnitsAsync(home, Launcher));
-        await using (var db = _fx.Env.Database.CreateContext())
-            Assert.Contains("Test Launcher", (await db.PlayerStates.SingleAsync(s => s.AccountId == accountId)).ShipVisualDNA);
+        Assert.Contains("Test Launcher", await SavedDnaAsync());
 
         client.Send(NetMsgId.LoadModuleAmmoRequest, new LoadModuleAmmoRequest { ModuleKey = LauncherKey, AmmoDefinitionId = Rocket });
         var loaded = (await client.WaitForAsync<RocketMagazinesState>(s => s.Magazines.Count > 0)).Magazines.Single();
@@ -219,9 +225,12 @@ public sealed class InventoryStoreJobsTests : IClassFixture<InventoryStoreJobsSe
         var ready = (await client.WaitForAsync<RocketMagazinesState>(s => s.Magazines.Count > 0 && s.Magazines[0].ReloadEndsUtcMs == 0)).Magazines.Single();
         Assert.Equal((LauncherKey, (byte)4), (ready.ModuleKey, ready.RoundsLoaded));
 
+        // Uninstalling returns the launcher to a storage at the station; the starting ship keeps the rest.
         client.Send(NetMsgId.UninstallModule, new UninstallModulePacket { PrefabName = "Test Launcher", TargetPosition = new Vec3f(1, 0, 0), ServiceProviderId = Home });
-        await client.WaitForAsync<UpdateShipVisualsPacket>(p => !HasLauncher(p));
-        Assert.Equal(1, await UnitsAsync(home, Launcher));
+        for (int i = 0; i < 100 && (await SavedDnaAsync()).Contains("Test Launcher"); i++)
+            await Task.Delay(50);
+        Assert.Equal(starting, ShipVisualDNA.DecodeModules(await SavedDnaAsync()).Count);
+        Assert.Equal(1, await UnitsAsync(home, Launcher) + await UnitsAsync(cargo, Launcher));
 
         // Two worn parts (two hours of wear) at a station that repairs: 4 Cr, and the wear is cleared.
         await using (var db = _fx.Env.Database.CreateContext())

@@ -3,6 +3,7 @@ using VelteDor.Auth.Security;
 using VelteDor.Server;
 using VelteDor.Server.Net;
 using VelteDor.Server.Services;
+using VelteDor.Shared.Gameplay;
 using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Messages;
 using VelteDor.Shared.World;
@@ -113,8 +114,17 @@ public sealed class ServerTests : IClassFixture<ServerTestEnvironment>
         using var client = new UdpTestClient(server.Port);
         var accept = Assert.IsType<ConnectAccept>(await client.ConnectAsync(_env.TokenFor(accountId, "acceptme")));
         await using (var db = _env.Database.CreateContext())
+        {
             Assert.Equal(db.Accounts.Single(a => a.AccountId == accountId).PlayerId, accept.PlayerId);
+            // A new player's first session: a saved state row at once, placed by the home station, in the starting ship.
+            var saved = db.PlayerStates.Single(s => s.AccountId == accountId);
+            Assert.Equal(ShipVisualDNA.DefaultPlayerStartingDna, saved.ShipVisualDNA);
+            Assert.True(WorldPos.FromCell(saved.CellX, saved.CellY, saved.CellZ, saved.PosX, saved.PosY, saved.PosZ).DistanceTo(accept.SpawnPosition) < 0.01);
+        }
         Assert.True(accept.PlayerId > 0);
+        Assert.True(accept.SpawnPosition.DistanceTo(UniverseGenerator.GetStationLocation(RockIdBridge.UniverseSeedFromSectorSeed(1))) < 1000.0);
+        Assert.Equal(ShipVisualDNA.DefaultPlayerStartingDna, accept.ShipVisualDNA);
+        Assert.True(accept.ShipStats is { MaxStructure: > 0f, StorageCapacity: 40f });
 
         using var oldClient = new UdpTestClient(server.Port);
         var mismatch = Assert.IsType<DisconnectNotify>(await oldClient.ConnectAsync(_env.TokenFor(Guid.NewGuid(), "old"), protocolVersion: 2));
@@ -126,6 +136,17 @@ public sealed class ServerTests : IClassFixture<ServerTestEnvironment>
         using var forger = new UdpTestClient(server.Port);
         var refused = Assert.IsType<DisconnectNotify>(await forger.ConnectAsync(forged));
         Assert.Equal(UdpGameServer.TokenInvalidReason, refused.Reason);
+
+        // Without --require-auth a guest plays with no token: it moves, pings and is not destroyed.
+        using TestServer open = await TestServer.StartAsync(_env.Environment());
+        using var guest = new UdpTestClient(open.Port);
+        var guestAccept = Assert.IsType<ConnectAccept>(await guest.ConnectAsync(null, "guest"));
+        WorldPos ahead = guestAccept.SpawnPosition.Offset(new Vec3d(3, 0, 0));
+        guest.Send(NetMsgId.InputCmd, new InputCmd { PlayerId = guestAccept.PlayerId, CmdId = 1, Position = ahead, Rotation = new Quatf(0, 0, 0, 1) });
+        await guest.WaitForAsync<WorldSnapshot>(s => s.Entities.Any(e => e.EntityId == guestAccept.PlayerId && e.Position.DistanceTo(ahead) < 0.01));
+        guest.Send(NetMsgId.Ping, new Ping { Seq = 1 });
+        await guest.WaitForAsync<Pong>();
+        await Assert.ThrowsAsync<TimeoutException>(() => guest.WaitForAsync<PlayerDestructionEvent>(timeout: TimeSpan.FromMilliseconds(200)));
     }
 
     [Fact]

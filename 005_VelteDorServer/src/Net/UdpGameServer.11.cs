@@ -398,9 +398,9 @@ namespace VelteDor.Server.Net
             SendShipStatsUpdate(remoteEndPoint, shipStats, session);
 
 
-        // A player who joins at zero structure and is not already awaiting reconstruction has the
-        // destruction handled again, so the client sees its ship as destroyed.
-        if (session.CurrentStructure <= 0f && !session.AwaitingReconstruction)
+        // A player with ship stats who joins at zero structure and is not already awaiting
+        // reconstruction has the destruction handled again, so the client sees its ship as destroyed.
+        if (shipStats != null && session.CurrentStructure <= 0f && !session.AwaitingReconstruction)
         {
             Console.WriteLine($"[Destruction] {session.PlayerName} connected at 0 structure — re-sending destruction event.");
             _playerDestructionService?.TryHandleDestruction(session);

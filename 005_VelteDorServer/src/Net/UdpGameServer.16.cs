@@ -176,7 +176,7 @@ public partial class UdpGameServer : IDisposable
                     claimed = session.StarterPackageClaimed = true; // We just did the migration/creation
                     // The immediate save writes the new default storage, so the next login finds
                     // it instead of creating another.
-                    await SavePlayerStateAsync(session);
+                    await SavePlayerStateAsync(session, immediate: true);
                 }
             }
             else
@@ -184,6 +184,13 @@ public partial class UdpGameServer : IDisposable
                 // No saved state means a new player; the default storage may already exist from
                 // registration.
                 if (_verbose) Console.WriteLine($"[DB] No state found for {session.PlayerName}, checking for existing default storage...");
+
+                // A new player is placed like a saved state without a position, flying the
+                // starting ship.
+                if (!_spawnPoints.TryFindSpawn(out var spawn))
+                    Console.WriteLine($"[Spawn] No clear spawn for {session.PlayerName}; using the last candidate.");
+                session.WorldPosition = spawn;
+                session.ShipVisualDNA = VelteDor.Shared.Gameplay.ShipVisualDNA.ResolveStartingDna("");
 
                 // For new players, check if storage was already pre-created during registration
                 string activeStorage = "";
@@ -210,10 +217,11 @@ public partial class UdpGameServer : IDisposable
 
                 if (_verbose) Console.WriteLine($"[Server] Awarded starter package to new player {session.PlayerName}");
 
-                // Saving right away creates the state row, so the next login takes the
-                // existing-state path.
+                // Saving right away creates the state row with the ship the session flies, so the
+                // next login takes the existing-state path in the same ship.
                 session.StarterPackageClaimed = true;
-                await SavePlayerStateAsync(session);
+                await SavePlayerStateAsync(session, immediate: true);
+                await repo.SaveShipVisualsAsync(session.AccountId, session.ShipVisualDNA);
             }
 
             // Tutorial-flagged accounts always start inside the tutorial region.
@@ -231,9 +239,9 @@ public partial class UdpGameServer : IDisposable
 
             // Persist a first-time spawn position and a tutorial placement.
             if (!hasStoredPos && state != null)
-                await SavePlayerStateAsync(session);
+                await SavePlayerStateAsync(session, immediate: false);
             if (tutorialSpawnApplied && state != null)
-                await SavePlayerStateAsync(session);
+                await SavePlayerStateAsync(session, immediate: false);
         }
         catch (Exception ex)
         {

@@ -867,11 +867,11 @@ namespace VelteDor.Server.Net
             });
         }
 
-        private async Task SavePlayerStateAsync(PlayerSession session)
+        private async Task SavePlayerStateAsync(PlayerSession session, bool immediate = false)
         {
-            // Nothing is saved for guest sessions (empty AccountId), sessions that are not ready,
-            // or when no database is configured.
-            if (_dbFactory == null || session.AccountId == Guid.Empty || !session.IsReady)
+            // Nothing is saved for guest sessions (empty AccountId), sessions that are not ready
+            // (unless the save is immediate, as during the load), or when no database is configured.
+            if (_dbFactory == null || session.AccountId == Guid.Empty || (!session.IsReady && !immediate))
             {
                 return;
             }
