@@ -65,7 +65,7 @@ public static class Program
         if (SeedPersistence.TryLoad(out int savedSeed))
             seed = savedSeed;
 
-        // A fresh database's home station is placed where this universe puts it.
+        // The home station is placed, or moved from an older seed's spot, where this universe puts it.
         await ItemDefinitionSeeder.SeedEssentialsAsync(dbFactory,
             UniverseGenerator.GetStationLocation(RockIdBridge.UniverseSeedFromSectorSeed(seed)));
         await LoadItemDatabaseAsync(dbFactory);

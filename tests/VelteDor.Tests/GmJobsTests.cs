@@ -274,7 +274,13 @@ public sealed class GmJobsTests : IClassFixture<GmJobsServer>, IDisposable
         var station = UniverseGenerator.GetStationLocation(RockIdBridge.UniverseSeedFromSectorSeed(4242));
         Assert.Equal((station.Cx, station.Cy, station.Cz), (seeded.StationCx, seeded.StationCy, seeded.StationCz));
         await using (var db = _fx.Env.Database.CreateContext())
+        {
             Assert.False(db.PlayerStates.Any(s => s.AccountId != _fx.OwnerId));
+            var home = db.ServiceProviders.Single(p => p.ServiceProviderId == Station);
+            Assert.Equal(station, WorldPos.FromCell(home.CellX, home.CellY, home.CellZ, home.PosX, home.PosY, home.PosZ));
+        }
+        var services = await Ask<ServiceProviderRequest, ServiceProviderInfo>(gm, NetMsgId.ServiceProviderRequest, new() { RequestId = "home", Pos = station });
+        Assert.Equal(Station, services.ServiceProviderId);
     }
 
     [Fact]

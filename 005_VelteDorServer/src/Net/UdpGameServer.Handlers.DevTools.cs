@@ -538,6 +538,12 @@ public partial class UdpGameServer
 
             VelteDor.Shared.World.WorldPos station =
                 VelteDor.Shared.World.UniverseGenerator.GetStationLocation(effectiveUniverseSeed);
+            // The home station row and its safe zone move with the seed, so services answer at
+            // the new station and no longer at the old one.
+            if (_dbFactory is not null)
+                await ItemDefinitionSeeder.SeedEssentialsAsync(_dbFactory, station);
+            VelteDor.Shared.Combat.CombatSafeZone.ClearCenters();
+            VelteDor.Shared.Combat.CombatSafeZone.AddCenter(station);
 
             int savesDeleted = 0;
             // The admin's own save is kept; savesDeleted stays 0 when no repository is configured.

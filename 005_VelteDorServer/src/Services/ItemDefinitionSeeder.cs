@@ -130,7 +130,8 @@ public static class ItemDefinitionSeeder
     /// building materials cities and crafting take, the empty and filled blueprints and the home
     /// station "SP0000001" (placed at
     /// <paramref name="homeStation"/>, the origin when null). Safe to call on every startup: only
-    /// the ids and the station that are missing are added.
+    /// the ids and the station that are missing are added; a given <paramref name="homeStation"/>
+    /// moves a station that stands elsewhere.
     /// </summary>
     public static async Task SeedEssentialsAsync(IDbContextFactory<GameAuthDbContext> dbFactory, VelteDor.Shared.World.WorldPos? homeStation = null)
     {
@@ -204,8 +205,14 @@ public static class ItemDefinitionSeeder
                 CreatedAt = DateTime.UtcNow,
             });
         }
+        // A station placed for an older seed moves to where this universe puts it.
+        else if (homeStation is { } at)
+        {
+            var station = await db.ServiceProviders.SingleAsync(p => p.ServiceProviderId == "SP0000001");
+            (station.CellX, station.CellY, station.CellZ, station.PosX, station.PosY, station.PosZ) = (at.Cx, at.Cy, at.Cz, at.Ox, at.Oy, at.Oz);
+        }
 
-        if (missing.Count > 0 || stationMissing)
+        if (db.ChangeTracker.HasChanges())
         {
             await db.SaveChangesAsync();
             Console.WriteLine($"[ItemDefinitionSeeder] Seeded {missing.Count} essential items{(stationMissing ? " and the home station" : "")}.");
