@@ -232,6 +232,9 @@ public sealed class GmJobsTests : IClassFixture<GmJobsServer>, IDisposable
             new() { Apply = true, Name = "GM Test Server", Tags = "pve, test", GatesOpen = true });
         Assert.True(settings is { Denied: false, Available: true, Name: "GM Test Server" }, settings.Error);
         Assert.Equal("GM Test Server", ServerIdentitySettings.Load(TestServer.DataDirectory).Name);
+        var refused = await Ask<GmServerSettingsRequest, GmServerSettingsResponse>(gm, NetMsgId.GmServerSettingsRequest,
+            new() { Apply = true, Name = "GM Test Server", RestartTimeLocal = "25:99" });
+        Assert.StartsWith("Restart time must be", refused.Error);
 
         var mods = await Ask<GmServerModsRequest, GmServerModsResponse>(gm, NetMsgId.GmServerModsRequest, new() { ModId = ServerMods.EinsteinRosenBridge, Enabled = true });
         Assert.True(mods.Mods.Single(m => m.Id == ServerMods.EinsteinRosenBridge).Enabled, mods.Error);

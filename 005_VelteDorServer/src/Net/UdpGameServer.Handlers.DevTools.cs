@@ -752,7 +752,11 @@ public partial class UdpGameServer
             detail = recheckDetail;
         }
 
-        await SendGmServerSettingsResponse(remoteEndPoint, BuildServerSettingsSnapshot(detail));
+        // A refused limit or restart time travels as the error beside the saved message, so the
+        // answer covers the whole request.
+        GmServerSettingsResponse response = BuildServerSettingsSnapshot(detail);
+        response.Error = outcome;
+        await SendGmServerSettingsResponse(remoteEndPoint, response);
     }
 
     private GmServerSettingsResponse BuildServerSettingsSnapshot(string detail)
