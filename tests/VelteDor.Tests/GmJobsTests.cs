@@ -232,6 +232,9 @@ public sealed class GmJobsTests : IClassFixture<GmJobsServer>, IDisposable
             new() { Apply = true, Name = "GM Test Server", Tags = "pve, test", GatesOpen = true });
         Assert.True(settings is { Denied: false, Available: true, Name: "GM Test Server" }, settings.Error);
         Assert.Equal("GM Test Server", ServerIdentitySettings.Load(TestServer.DataDirectory).Name);
+        var refused = await Ask<GmServerSettingsRequest, GmServerSettingsResponse>(gm, NetMsgId.GmServerSettingsRequest,
+            new() { Apply = true, Name = "GM Test Server", RestartTimeLocal = "25:99" });
+        Assert.StartsWith("Restart time must be", refused.Error);
 
         var mods = await Ask<GmServerModsRequest, GmServerModsResponse>(gm, NetMsgId.GmServerModsRequest, new() { ModId = ServerMods.EinsteinRosenBridge, Enabled = true });
         Assert.True(mods.Mods.Single(m => m.Id == ServerMods.EinsteinRosenBridge).Enabled, mods.Error);
@@ -274,7 +277,13 @@ public sealed class GmJobsTests : IClassFixture<GmJobsServer>, IDisposable
         var station = UniverseGenerator.GetStationLocation(RockIdBridge.UniverseSeedFromSectorSeed(4242));
         Assert.Equal((station.Cx, station.Cy, station.Cz), (seeded.StationCx, seeded.StationCy, seeded.StationCz));
         await using (var db = _fx.Env.Database.CreateContext())
+        {
             Assert.False(db.PlayerStates.Any(s => s.AccountId != _fx.OwnerId));
+            var home = db.ServiceProviders.Single(p => p.ServiceProviderId == Station);
+            Assert.Equal(station, WorldPos.FromCell(home.CellX, home.CellY, home.CellZ, home.PosX, home.PosY, home.PosZ));
+        }
+        var services = await Ask<ServiceProviderRequest, ServiceProviderInfo>(gm, NetMsgId.ServiceProviderRequest, new() { RequestId = "home", Pos = station });
+        Assert.Equal(Station, services.ServiceProviderId);
     }
 
     [Fact]
