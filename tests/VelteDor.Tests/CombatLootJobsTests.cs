@@ -24,13 +24,11 @@ public sealed class CombatLootJobsFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        // The catalogue is the one the server seeds at its start, with a test ammunition beside it.
+        await ItemDefinitionSeeder.SeedEssentialsAsync(Env.Database.Factory, UniverseGenerator.GetStationLocation(RockIdBridge.UniverseSeedFromSectorSeed(1)));
         await using (var db = Env.Database.CreateContext())
         {
-            db.ItemDefinitions.AddRange(
-                new DbItem { DefinitionId = CellId, Name = "Test Cell", Type = "Ammunition" },
-                new DbItem { DefinitionId = WaterId, Name = "Water", Category = "Element" });
-            for (int ore = 20; ore <= 65; ore++)
-                db.ItemDefinitions.Add(new DbItem { DefinitionId = ore, Name = $"Element {ore}", Category = "Element" });
+            db.ItemDefinitions.Add(new DbItem { DefinitionId = CellId, Name = "Test Cell", Type = "Ammunition" });
             await db.SaveChangesAsync();
         }
         var admin = new GmDropDestructionAdminService(Env.Database.Factory);
@@ -231,6 +229,8 @@ public sealed class CombatLootJobsTests : IClassFixture<CombatLootJobsFixture>
         gm.Send(NetMsgId.LootBoxInteractRequest, new LootBoxInteractRequest { RequestId = 2, LootBoxEntityId = box.EntityId, LootAll = true });
         var taken = await gm.WaitForAsync<LootBoxInteractResponse>();
         Assert.True(taken.Success, taken.Error);
+        var took = Assert.Single(taken.LootedStacks);
+        Assert.Equal((CombatLootJobsFixture.WaterId, 3), (took.DefinitionId, took.Units));
         Assert.Empty(taken.RemainingStacks);
         Guid cargo = (await new DbInventoryService(_f.Env.Database.Factory).GetShipCargoStorageIdAsync(_f.AdminId, 1))!.Value;
         await using (var db = _f.Env.Database.CreateContext())

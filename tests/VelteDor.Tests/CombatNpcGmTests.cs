@@ -222,7 +222,12 @@ public class CombatNpcGmTests
         var npc = SpawnNpc(entities, WorldPos.FromMeters(0, 0, 0), "Aggressive", "Test Laser,0,0,0,0,0,0");
         ai.AttachBehavior(npc.EntityId, npc.Behavior, npc.CombatStyle);
 
-        // Ticks at the game loop's rate: decisions are paced by the wall clock.
+        // Ticks at the game loop's rate: decisions are paced by the wall clock. Inside a safe zone it holds its fire.
+        CombatSafeZone.AddCenter(player.WorldPosition, 500.0);
+        for (var calm = DateTime.UtcNow.AddSeconds(3); DateTime.UtcNow < calm; Thread.Sleep(33))
+            ai.Tick(1f / 30f);
+        CombatSafeZone.ClearCenters();
+        Assert.Equal((0, 100f), (npc.WeaponFireSeq, player.CurrentStructure));
         var deadline = DateTime.UtcNow.AddSeconds(10);
         while (npc.WeaponFireSeq == 0 && DateTime.UtcNow < deadline)
         {

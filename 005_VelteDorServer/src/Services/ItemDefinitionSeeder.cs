@@ -150,6 +150,8 @@ public static class ItemDefinitionSeeder
             new() { DefinitionId = 23,  Name = "Aluminum",        VolumePerUnit = 1, MaxStackUnits = 1000, Category = "Element" },
             new() { DefinitionId = 24,  Name = "Copper",          VolumePerUnit = 1, MaxStackUnits = 1000, Category = "Element" },
             new() { DefinitionId = 25,  Name = "Carbon",          VolumePerUnit = 1, MaxStackUnits = 1000, Category = "Element" },
+            // The rest of the minable ores (HarvestConstants' 17 to 65), numbered as Element 1 and 2 are.
+            .. Enumerable.Range(26, 40).Select(id => new Data.Entities.ItemDefinition { DefinitionId = id, Name = $"Element {id - 16}", VolumePerUnit = 1, MaxStackUnits = 1000, Category = "Element" }),
             new() { DefinitionId = 66,  Name = "Shuttle One", VolumePerUnit = 5, MaxStackUnits = 1, Category = "Ship Module", Type = "Module", Subtype = "Cockpit",
                 ModuleStatsJson = "{\"Mass\":1000,\"Thrust\":0,\"MaxSpeedContribution\":0,\"StructureValue\":100,\"ShieldValue\":0,\"EnergyCapacity\":1000,\"EnergyProduction\":3,\"Thermal_Capacity\":1000,\"Heat_Generation_Passive\":0,\"Cooling_Capacity_Rate\":20,\"StorageCapacity\":10}" },
             new() { DefinitionId = 67,  Name = "Ship Module 1",   VolumePerUnit = 5, MaxStackUnits = 1,    Category = "Ship Module" },

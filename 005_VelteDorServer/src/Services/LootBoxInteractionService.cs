@@ -226,7 +226,8 @@ public sealed class LootBoxInteractionService
                 break;
             }
 
-            looted.Add(stack);
+            // A copy is reported, since the removal below takes the units off the live stack.
+            looted.Add(new LootItemStack { DefinitionId = stack.DefinitionId, Units = stack.Units, MetaTag = stack.MetaTag, CustomData = stack.CustomData });
             // Removal happens only after the grant succeeds, so a failed grant never loses items.
             lock (box.LockObject)
                 RemoveStackFromBox(box, stack);

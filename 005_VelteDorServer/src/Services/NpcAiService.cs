@@ -241,6 +241,9 @@ public sealed class NpcAiService
 
     private void Fire(GmSpawnedEntityRecord npc, NpcAiRuntimeState state, PlayerSession target, DateTime now)
     {
+        // No weapon fires in a safe zone, an NPC's no more than a player's.
+        if (CombatSafeZone.BlocksCombat(npc.Position, target.WorldPosition))
+            return;
         var delta = npc.Position.DeltaTo(target.WorldPosition);
         float distance = (float)delta.Length;
         int ammoId = npc.AmmoInventory.Count > 0 ? npc.AmmoInventory[0] : 0;
