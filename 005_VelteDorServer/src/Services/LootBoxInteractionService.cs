@@ -227,7 +227,7 @@ public sealed class LootBoxInteractionService
             }
 
             // A copy is reported, since the removal below takes the units off the live stack.
-            looted.Add(new LootItemStack { DefinitionId = stack.DefinitionId, Units = stack.Units, MetaTag = stack.MetaTag, CustomData = stack.CustomData });
+            looted.Add(CopyOf(stack));
             // Removal happens only after the grant succeeds, so a failed grant never loses items.
             lock (box.LockObject)
                 RemoveStackFromBox(box, stack);
@@ -317,16 +317,18 @@ public sealed class LootBoxInteractionService
             // Copies are returned so callers can't change box contents outside the lock.
             return box.Contents
                 .Where(s => s.Units > 0)
-                .Select(s => new LootItemStack
-                {
-                    DefinitionId = s.DefinitionId,
-                    Units = s.Units,
-                    MetaTag = s.MetaTag ?? string.Empty,
-                    CustomData = s.CustomData ?? string.Empty,
-                })
+                .Select(CopyOf)
                 .ToArray();
         }
     }
+
+    private static LootItemStack CopyOf(LootItemStack s) => new()
+    {
+        DefinitionId = s.DefinitionId,
+        Units = s.Units,
+        MetaTag = s.MetaTag ?? string.Empty,
+        CustomData = s.CustomData ?? string.Empty,
+    };
 
     private static bool IsWithinProximity(in WorldPos a, in WorldPos b, float maxDistance)
         => a.DistanceTo(in b) <= maxDistance;
