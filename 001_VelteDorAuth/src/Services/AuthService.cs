@@ -1334,6 +1334,7 @@ public class AuthService
         {
             ban.IsActive = false;
         }
+        await db.SaveChangesAsync();
 
         var stillHasActiveBan = await db.BanRecords
             .AnyAsync(b => b.TargetAccountId == account.AccountId && b.IsActive);
