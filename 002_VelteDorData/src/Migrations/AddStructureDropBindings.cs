@@ -20,7 +20,7 @@ namespace VelteDor.Data.Migrations
                 constraints: table =>
                 {
                     // Keying on PrefabName allows one drop table per prefab, which is why the copy
-                    // below needs ON CONFLICT when several template rows share a name.
+                    // below keeps one row per name when several template rows share a name.
                     table.PrimaryKey("PK_structure_drop_bindings", x => x.PrefabName);
                     // Cascade means deleting a drop table also removes every prefab binding that
                     // points at it.
@@ -42,7 +42,7 @@ namespace VelteDor.Data.Migrations
             // Move all structure-to-drop-table mappings out of entity_templates into
             // structure_drop_bindings, then remove those structure rows from entity_templates.
             migrationBuilder.Sql(@"INSERT INTO structure_drop_bindings (""PrefabName"", ""DropTableId"")
-SELECT ""Name"", ""DropTableId""
+SELECT DISTINCT ON (""Name"") ""Name"", ""DropTableId""
 FROM entity_templates
 WHERE ""DropTableId"" IS NOT NULL
   AND TRIM(""DropTableId"") <> ''
@@ -50,6 +50,7 @@ WHERE ""DropTableId"" IS NOT NULL
     ""Description"" LIKE 'Structure:%'
     OR ""Name"" ILIKE 'Practice Target%'
   )
+ORDER BY ""Name""
 ON CONFLICT (""PrefabName"") DO UPDATE
 SET ""DropTableId"" = EXCLUDED.""DropTableId"";", suppressTransaction: false);
 
