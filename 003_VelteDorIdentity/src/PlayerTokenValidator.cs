@@ -145,6 +145,7 @@ public sealed class PlayerTokenValidator
             {
                 return null;
             }
+            Validators.ValidateLifetime(validated.ValidFrom, validated.ValidTo, validated, _parameters);
             return ReadIdentity(principal);
         }
         catch { return null; }
