@@ -231,6 +231,7 @@ namespace VelteDor.Shared.Automation
             foreach (char c in value)
             {
                 if (char.IsControl(c)) return "The name cannot contain line breaks or control characters.";
+                if (c == '"') return "The name cannot contain a double quote.";
             }
             return null;
         }
