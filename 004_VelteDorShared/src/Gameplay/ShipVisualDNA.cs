@@ -39,7 +39,7 @@ namespace VelteDor.Shared.Gameplay
 
             // A module name containing '|' would split into two segments, which is why validation
             // rejects it.
-            var parts = dna.Split('|');
+            var parts = SplitSegments(dna);
             var jsonDataDetected = false;
             string fittingMeta = null;
             string slotMeta = null;
@@ -198,7 +198,7 @@ namespace VelteDor.Shared.Gameplay
         public static string GetShipName(string dna)
         {
             if (string.IsNullOrEmpty(dna)) return string.Empty;
-            var parts = dna.Split('|');
+            var parts = SplitSegments(dna);
             for (int i = 0; i < parts.Length; i++)
             {
                 if (!parts[i].StartsWith(ShipNameMetaPrefix, StringComparison.Ordinal)) continue;
@@ -437,6 +437,29 @@ namespace VelteDor.Shared.Gameplay
                 sb.Append(c);
             }
             return sb.ToString();
+        }
+
+        private static string[] SplitSegments(string dna)
+        {
+            var parts = dna.Split('|');
+            var result = new List<string>(parts.Length);
+            for (int i = 0; i < parts.Length; i++)
+            {
+                var part = parts[i];
+                if (part.StartsWith(ShipNameMetaPrefix, StringComparison.Ordinal))
+                {
+                    while (i + 1 < parts.Length)
+                    {
+                        int slashes = 0;
+                        for (int j = part.Length - 1; j >= ShipNameMetaPrefix.Length && part[j] == '\\'; j--)
+                            slashes++;
+                        if (slashes % 2 == 0) break;
+                        part += "|" + parts[++i];
+                    }
+                }
+                result.Add(part);
+            }
+            return result.ToArray();
         }
 
         private static bool TryUnescapeShipName(string escaped, out string name)
