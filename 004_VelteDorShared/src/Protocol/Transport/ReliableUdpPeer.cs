@@ -165,9 +165,13 @@ public sealed class ReliableUdpPeer
 
         // Ahead of expectation: park it unless that would run past the window — holding every out-of-window frame would be its own leak.
         uint gap = seq - _nextExpectedSeq;
-        // Both a frame beyond the window and a duplicate of a parked frame are dropped without
-        // delivery but are still acked, so the sender stops resending a frame that was never held.
-        if (gap <= ReorderWindow && !_heldForOrder.ContainsKey(seq))
+        // A duplicate of a parked frame is dropped and acked again; a frame beyond the window is
+        // dropped unacked, so the sender keeps resending it until the window reaches it.
+        if (gap > ReorderWindow)
+        {
+            toSend.Clear();
+        }
+        else if (!_heldForOrder.ContainsKey(seq))
         {
             _heldForOrder[seq] = Slice(datagram, ReliableHeader, length - ReliableHeader);
         }
