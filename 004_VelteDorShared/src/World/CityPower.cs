@@ -155,6 +155,7 @@ public static class CityPower
             Name = AnchorName,
             Key = AnchorName + "#0"
         };
+        layout.Assign(layout.Anchor.Key, 0);
         if (counts == null) return layout;
 
         foreach (var device in CityDevices.All)
