@@ -303,8 +303,13 @@ public sealed class GameUdpSocket : IDisposable
         foreach (var pair in _peers)
         {
             var peer = pair.Value;
-            // Only framed peers have anything to resend.
-            if (!peer.IsDirect) continue;
+            // Only framed peers have anything to resend; plain ones are still dropped when idle.
+            if (!peer.IsDirect)
+            {
+                if (now - peer.LastHeard > TimeSpan.FromMinutes(2))
+                    _peers.TryRemove(pair.Key, out _);
+                continue;
+            }
 
             List<byte[]> resend;
             lock (peer.Gate) resend = peer.Reliability.CollectRetransmissions();
