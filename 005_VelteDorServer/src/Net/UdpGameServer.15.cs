@@ -54,56 +54,6 @@ namespace VelteDor.Server.Net
                 return;
             }
 
-            var beforeDna = session.ShipVisualDNA;
-            var afterDna = packet.DnaString;
-            if (!ShipVisualDNA.TryValidateDnaString(afterDna, out var normalizedAfterDna, out var dnaError))
-            {
-                SendCommandResponse(remoteEndPoint, false, string.IsNullOrWhiteSpace(dnaError) ? "Invalid ship configuration." : dnaError);
-                return;
-            }
-            // The old DNA goes through ResolveStartingDna so an account with no saved layout diffs
-            // against its starting ship rather than against nothing.
-            var beforeModules = ShipVisualDNA.Decode(ShipVisualDNA.ResolveStartingDna(beforeDna)).modules;
-            var afterModules = ShipVisualDNA.Decode(normalizedAfterDna).modules;
-
-            // Counts are kept per prefab name, so moving or reordering modules with the same
-            // prefab yields no install or refund; only count changes do.
-            var beforeCountByPrefab = new Dictionary<string, int>();
-            foreach (var mod in beforeModules)
-            {
-                if (!beforeCountByPrefab.ContainsKey(mod.PrefabName)) beforeCountByPrefab[mod.PrefabName] = 0;
-                beforeCountByPrefab[mod.PrefabName]++;
-            }
-
-            var afterCountByPrefab = new Dictionary<string, int>();
-            foreach (var mod in afterModules)
-            {
-                if (!afterCountByPrefab.ContainsKey(mod.PrefabName)) afterCountByPrefab[mod.PrefabName] = 0;
-                afterCountByPrefab[mod.PrefabName]++;
-            }
-
-            // Modules to add: more present in after than before
-            var toInstall = new Dictionary<string, int>();
-            foreach (var kvp in afterCountByPrefab)
-            {
-                int beforeCount = beforeCountByPrefab.ContainsKey(kvp.Key) ? beforeCountByPrefab[kvp.Key] : 0;
-                if (kvp.Value > beforeCount)
-                    toInstall[kvp.Key] = kvp.Value - beforeCount;
-            }
-
-            // Modules to refund: more present in before than after
-            var toRefund = new Dictionary<string, int>();
-            foreach (var kvp in beforeCountByPrefab)
-            {
-                int afterCount = afterCountByPrefab.ContainsKey(kvp.Key) ? afterCountByPrefab[kvp.Key] : 0;
-                if (kvp.Value > afterCount)
-                    toRefund[kvp.Key] = kvp.Value - afterCount;
-            }
-
-            bool paintCalcOk = ShipPaintPricing.TryCountPaintedModules(beforeModules, afterModules, out int paintedCount);
-            // The fee is one credit per painted module; a failed count or a count of zero charges
-            // nothing.
-            int paintCost = (!paintCalcOk || paintedCount <= 0) ? 0 : paintedCount;
             SemaphoreSlim shipSaveLock = GetShipDnaSaveLock(session.AccountId);
             // All reads, charges, installs, refunds and the DNA save below run under one
             // per-account lock, so two edits from the same account cannot both diff against the
@@ -111,8 +61,62 @@ namespace VelteDor.Server.Net
             await shipSaveLock.WaitAsync();
             try
             {
+                var beforeDna = session.ShipVisualDNA;
+                var afterDna = packet.DnaString;
+                if (!ShipVisualDNA.TryValidateDnaString(afterDna, out var normalizedAfterDna, out var dnaError))
+                {
+                    SendCommandResponse(remoteEndPoint, false, string.IsNullOrWhiteSpace(dnaError) ? "Invalid ship configuration." : dnaError);
+                    return;
+                }
+                // The old DNA goes through ResolveStartingDna so an account with no saved layout diffs
+                // against its starting ship rather than against nothing.
+                var beforeModules = ShipVisualDNA.Decode(ShipVisualDNA.ResolveStartingDna(beforeDna)).modules;
+                var afterModules = ShipVisualDNA.Decode(normalizedAfterDna).modules;
+
+                // Counts are kept per prefab name, so moving or reordering modules with the same
+                // prefab yields no install or refund; only count changes do.
+                var beforeCountByPrefab = new Dictionary<string, int>();
+                foreach (var mod in beforeModules)
+                {
+                    if (!beforeCountByPrefab.ContainsKey(mod.PrefabName)) beforeCountByPrefab[mod.PrefabName] = 0;
+                    beforeCountByPrefab[mod.PrefabName]++;
+                }
+
+                var afterCountByPrefab = new Dictionary<string, int>();
+                foreach (var mod in afterModules)
+                {
+                    if (!afterCountByPrefab.ContainsKey(mod.PrefabName)) afterCountByPrefab[mod.PrefabName] = 0;
+                    afterCountByPrefab[mod.PrefabName]++;
+                }
+
+                // Modules to add: more present in after than before
+                var toInstall = new Dictionary<string, int>();
+                foreach (var kvp in afterCountByPrefab)
+                {
+                    int beforeCount = beforeCountByPrefab.ContainsKey(kvp.Key) ? beforeCountByPrefab[kvp.Key] : 0;
+                    if (kvp.Value > beforeCount)
+                        toInstall[kvp.Key] = kvp.Value - beforeCount;
+                }
+
+                // Modules to refund: more present in before than after
+                var toRefund = new Dictionary<string, int>();
+                foreach (var kvp in beforeCountByPrefab)
+                {
+                    int afterCount = afterCountByPrefab.ContainsKey(kvp.Key) ? afterCountByPrefab[kvp.Key] : 0;
+                    if (kvp.Value > afterCount)
+                        toRefund[kvp.Key] = kvp.Value - afterCount;
+                }
+
+                bool paintCalcOk = ShipPaintPricing.TryCountPaintedModules(beforeModules, afterModules, out int paintedCount);
+                // The fee is one credit per painted module; a failed count or a count of zero charges
+                // nothing.
+                int paintCost = (!paintCalcOk || paintedCount <= 0) ? 0 : paintedCount;
+
                 try
                 {
+                    // Grants that give back what this edit has taken so far if it is rejected.
+                    var undoCharges = new List<Func<Task>>();
+
                     // Charge the paint payment before install deltas
                     if (paintCost > 0 && _inventoryService != null)
                     {
@@ -155,6 +159,7 @@ namespace VelteDor.Server.Net
                             return;
                         }
 
+                        undoCharges.Add(() => _inventoryService.AddItemAsync(session.AccountId, paintStorage.StorageId, 1, paintCost, Guid.NewGuid(), "ShipEditor_Refund"));
                         await SendInventoryUpdateNew(session, remoteEndPoint);
                     }
 
@@ -210,6 +215,8 @@ namespace VelteDor.Server.Net
                             {
                                 Console.WriteLine($"[ShipEditor] Unknown module item '{kvp.Key}' in DNA diff — rejecting install.");
                                 SendCommandResponse(remoteEndPoint, false, $"Unknown module '{kvp.Key}'.");
+                                foreach (var undo in undoCharges) await undo();
+                                if (undoCharges.Count > 0) await SendInventoryUpdateNew(session, remoteEndPoint);
                                 return;
                             }
 
@@ -219,6 +226,8 @@ namespace VelteDor.Server.Net
                             if (available < kvp.Value)
                             {
                                 SendCommandResponse(remoteEndPoint, false, $"Not enough {kvp.Key} in inventory. Have {available}, need {kvp.Value}.");
+                                foreach (var undo in undoCharges) await undo();
+                                if (undoCharges.Count > 0) await SendInventoryUpdateNew(session, remoteEndPoint);
                                 return;
                             }
                         }
@@ -246,11 +255,14 @@ namespace VelteDor.Server.Net
                                 if (!consumeResult.Success && !consumeResult.WasAlreadyApplied)
                                 {
                                     SendCommandResponse(remoteEndPoint, false, consumeResult.Error ?? $"Failed to consume {kvp.Key}.");
-                                    // Units already taken by earlier calls in this loop are not
-                                    // given back on this path.
-                                    return; // Abort mid-flight - player loses some modules but client got error
+                                    // Units already taken by earlier calls in this loop, and the
+                                    // paint payment, are given back on this path.
+                                    foreach (var undo in undoCharges) await undo();
+                                    if (undoCharges.Count > 0) await SendInventoryUpdateNew(session, remoteEndPoint);
+                                    return; // Abort mid-flight - earlier charges were given back
                                 }
 
+                                undoCharges.Add(() => _inventoryService.AddItemAsync(session.AccountId, src.StorageId, def.Id, toConsume, Guid.NewGuid(), "ShipEditor_Refund"));
                                 remainingNeeded -= toConsume;
                             }
                             // Reached only if the stock shrank between the snapshot and the
