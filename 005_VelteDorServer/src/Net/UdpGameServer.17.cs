@@ -54,7 +54,10 @@ namespace VelteDor.Server.Net
                         continue;
                     // So sánh sector bằng SectorId.
                     if (pSession.CurrentSectorId != city.SectorId)
+                    {
+                        pSession.NearbyCitiesSent.Remove(city.Id);
                         continue;
+                    }
 
                     var cityPos = WorldPos.FromCell(
                         city.OriginCellX, city.OriginCellY, city.OriginCellZ,
