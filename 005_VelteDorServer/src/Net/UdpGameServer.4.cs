@@ -278,33 +278,40 @@ namespace VelteDor.Server.Net
             bool refundSuccess = false;
             // Without a DB factory or inventory service, refundSuccess stays false and every
             // uninstall is rolled back.
-            if (_dbFactory != null && _inventoryService != null)
+            try
             {
-                 using var db = await _dbFactory.CreateDbContextAsync();
-                 var itemDef = await db.ItemDefinitions.FirstOrDefaultAsync(d => d.Name == packet.PrefabName);
+                if (_dbFactory != null && _inventoryService != null)
+                {
+                     using var db = await _dbFactory.CreateDbContextAsync();
+                     var itemDef = await db.ItemDefinitions.FirstOrDefaultAsync(d => d.Name == packet.PrefabName);
                  
                  
-                 if (itemDef != null)
-                 {
-                     // Retry loop to handle transient DB/Lock issues
-                     int retries = 3;
-                     // Up to three refund attempts with a 50 ms wait after each failure, the last
-                     // one included. Each attempt creates a new request id inside
-                     // RefundItemToStationAsync, so attempts are not deduplicated against each
-                     // other.
-                     while (retries > 0)
+                     if (itemDef != null)
                      {
-                         if (await RefundItemToStationAsync(session.AccountId, packet.ServiceProviderId, itemDef.DefinitionId, 1))
+                         // Retry loop to handle transient DB/Lock issues
+                         int retries = 3;
+                         // Up to three refund attempts with a 50 ms wait after each failure, the last
+                         // one included. Each attempt creates a new request id inside
+                         // RefundItemToStationAsync, so attempts are not deduplicated against each
+                         // other.
+                         while (retries > 0)
                          {
-                             refundSuccess = true;
-                             break;
+                             if (await RefundItemToStationAsync(session.AccountId, packet.ServiceProviderId, itemDef.DefinitionId, 1))
+                             {
+                                 refundSuccess = true;
+                                 break;
+                             }
+                             retries--;
+                             await Task.Delay(50); // Brief delay before retry
                          }
-                         retries--;
-                         await Task.Delay(50); // Brief delay before retry
                      }
-                 }
+                }
             }
-            
+            catch (Exception ex)
+            {
+                 Console.WriteLine($"[Uninstall] ERROR during refund: {ex.Message}");
+            }
+
             if (!refundSuccess)
             {
                  Console.WriteLine($"[Uninstall] Refund FAILED for {packet.PrefabName}. Rolling back.");
