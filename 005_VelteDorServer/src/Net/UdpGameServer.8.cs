@@ -750,8 +750,8 @@ namespace VelteDor.Server.Net
             VelteDor.Data.Entities.Account account,
             string tokenUsername)
         {
-            // An Admin never needs the bootstrap.
-            if (account.Role == VelteDor.Shared.Protocol.UserRole.Admin)
+            // An Admin or higher never needs the bootstrap.
+            if (account.Role >= VelteDor.Shared.Protocol.UserRole.Admin)
             {
                 return false;
             }
