@@ -227,17 +227,18 @@ public class CraftingResearchService
             return fail;
         }
 
+        var materialIndex = 0;
         foreach (var material in materials)
         {
-            // Each material uses a fresh Guid as its request id, so a retry of the whole craft
-            // does not replay these consumptions as already applied.
+            // Each material's request id is derived from the craft's requestId and its position,
+            // so a retry of the whole craft replays these consumptions as already applied.
             var storageId = await ResolveCraftStorageIdAsync(accountId, serviceProviderId);
             var consumeResult = await _inventoryService.ConsumeItemAsync(
                 accountId,
                 storageId,
                 material.DefinitionId,
                 material.Quantity,
-                Guid.NewGuid(),
+                DeriveMaterialRequestId(requestId, materialIndex++),
                 "ModuleCraft");
             if (!consumeResult.Success && !consumeResult.WasAlreadyApplied)
             {
@@ -328,6 +329,13 @@ public class CraftingResearchService
         }
 
         db.AccountResearchJobs.Remove(job);
+    }
+
+    private static Guid DeriveMaterialRequestId(Guid requestId, int index)
+    {
+        byte[] input = [.. requestId.ToByteArray(), .. BitConverter.GetBytes(index)];
+        var hash = System.Security.Cryptography.SHA256.HashData(input);
+        return new Guid(hash.AsSpan(0, 16));
     }
 
     private async Task<ServiceProvider?> ResolveProviderAsync(string? serviceProviderId)
