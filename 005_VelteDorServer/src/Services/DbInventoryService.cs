@@ -889,8 +889,8 @@ public class DbInventoryService : IInventoryService
 
                 sourceStorage.Version += 1;
 
-                // The freed empty volume is passed separately, because placement reads container
-                // volumes as loaded and does not count the change just made to the source.
+                // No freed volume is passed, because placement reads the tracked source container,
+                // whose UsedVolume already counts the change just made.
                 var placement = await FindFilledBlueprintPlacementAsync(
                     db,
                     accountId,
@@ -899,7 +899,7 @@ public class DbInventoryService : IInventoryService
                     blueprintMetaTag,
                     customDataJson,
                     sourceStorageId,
-                    emptyVolume);
+                    0);
 
                 // With nowhere to put the filled item the overflow event is raised and every
                 // change, including the removed unit, is rolled back.
