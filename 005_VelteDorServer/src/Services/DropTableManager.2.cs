@@ -209,7 +209,7 @@ public sealed class DropTableManager
 
             int quantity = picked.MinQuantity;
             if (picked.MaxQuantity > picked.MinQuantity)
-                quantity = _rng.Next(picked.MinQuantity, picked.MaxQuantity + 1);
+                lock (_lock) quantity = _rng.Next(picked.MinQuantity, picked.MaxQuantity + 1);
 
             result.AddRange(EnforceStackLimits(picked.ItemId, quantity));
         }
@@ -224,7 +224,8 @@ public sealed class DropTableManager
 
         // The roll falls in [0, 100) and chances add up in list order, so they act as percentages:
         // with chances 30 and 50, a roll of 85 picks nothing and returns false.
-        var roll      = _rng.NextDouble() * 100.0;
+        double roll;
+        lock (_lock) roll = _rng.NextDouble() * 100.0;
         var running   = 0.0;
 
         foreach (var entry in entries)
@@ -283,25 +284,29 @@ public sealed class DropTableManager
     }
 
     /// <summary>
-    /// Merges stacks of the same item and meta tag, then splits the totals
+    /// Merges stacks of the same item, meta tag and custom data, then splits the totals
     /// again by the item's max stack size.
     /// </summary>
     public List<LootItemStack> MergeStacks(IEnumerable<LootItemStack> stacks)
     {
-        var merged = new Dictionary<(int ItemId, string MetaTag), int>();
+        var merged = new Dictionary<(int ItemId, string MetaTag, string CustomData), int>();
         foreach (var s in stacks)
         {
             // Null or empty stacks are dropped, so they never show up in the result.
             if (s == null || s.Units <= 0) continue;
             // A null MetaTag and an empty one count as the same key and merge together.
-            var key = (s.DefinitionId, s.MetaTag ?? string.Empty);
+            var key = (s.DefinitionId, s.MetaTag ?? string.Empty, s.CustomData ?? string.Empty);
             merged.TryGetValue(key, out int existing);
             merged[key] = existing + s.Units;
         }
 
         var result = new List<LootItemStack>();
         foreach (var kvp in merged)
-            result.AddRange(EnforceStackLimits(kvp.Key.ItemId, kvp.Value));
+        {
+            var split = EnforceStackLimits(kvp.Key.ItemId, kvp.Value);
+            foreach (var stack in split) (stack.MetaTag, stack.CustomData) = (kvp.Key.MetaTag, kvp.Key.CustomData);
+            result.AddRange(split);
+        }
 
         return result;
     }
