@@ -105,7 +105,10 @@ public sealed class GameEventService
 
             // The cooldown is stamped before the effect runs, so an effect that fails or skips
             // still uses up the player's cooldown.
-            _lastFiredUtc[(session.PlayerId, definition.EventId)] = DateTime.UtcNow;
+            lock (_lastFiredUtc)
+            {
+                _lastFiredUtc[(session.PlayerId, definition.EventId)] = DateTime.UtcNow;
+            }
             GameEventContext context = new()
             {
                 Session = session,
@@ -168,7 +171,10 @@ public sealed class GameEventService
 
                 // The stamp uses the tick's nowUtc, but IsOnCooldown compares against
                 // DateTime.UtcNow, so the elapsed time is measured from two different clocks.
-                _lastFiredUtc[(context.Session.PlayerId, definition.EventId)] = nowUtc;
+                lock (_lastFiredUtc)
+                {
+                    _lastFiredUtc[(context.Session.PlayerId, definition.EventId)] = nowUtc;
+                }
                 await ExecuteSafelyAsync(definition, context);
             }
         }
@@ -198,9 +204,13 @@ public sealed class GameEventService
             return false;
         }
 
-        if (!_lastFiredUtc.TryGetValue((playerId, definition.EventId), out DateTime lastUtc))
+        DateTime lastUtc;
+        lock (_lastFiredUtc)
         {
-            return false;
+            if (!_lastFiredUtc.TryGetValue((playerId, definition.EventId), out lastUtc))
+            {
+                return false;
+            }
         }
 
         // Example: with a 60 s cooldown and a last fire 59.5 s ago, the event stays blocked; at 60
