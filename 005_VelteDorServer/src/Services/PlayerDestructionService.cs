@@ -212,27 +212,34 @@ namespace VelteDor.Server.Services
                 session.TeleportTargetWorld = spawnWorld;
 
                 // Vitals and position are saved only for sessions with an account. The in-memory
-                // session is already updated either way, so a failed save is only logged and no
-                // ack is sent.
-                if (_shipStats is not null && session.AccountId != Guid.Empty)
+                // session is already updated either way, so a failed save is only logged and the
+                // ack is still sent.
+                try
                 {
-                    await _shipStats.SaveCurrentVitalsAsync(
-                        session.AccountId,
-                        session.CurrentEnergy,
-                        session.CurrentStructure,
-                        session.CurrentShield,
-                        session.Current_Heat);
-                }
+                    if (_shipStats is not null && session.AccountId != Guid.Empty)
+                    {
+                        await _shipStats.SaveCurrentVitalsAsync(
+                            session.AccountId,
+                            session.CurrentEnergy,
+                            session.CurrentStructure,
+                            session.CurrentShield,
+                            session.Current_Heat);
+                    }
 
-                if (_playerState is not null && session.AccountId != Guid.Empty)
+                    if (_playerState is not null && session.AccountId != Guid.Empty)
+                    {
+                        await _playerState.SaveAsync(
+                            session.AccountId,
+                            session.CurrentSectorId,
+                            session.WorldPosition,
+                            session.Rotation,
+                            session.Velocity,
+                            session.HomeServiceProviderId);
+                    }
+                }
+                catch (Exception ex)
                 {
-                    await _playerState.SaveAsync(
-                        session.AccountId,
-                        session.CurrentSectorId,
-                        session.WorldPosition,
-                        session.Rotation,
-                        session.Velocity,
-                        session.HomeServiceProviderId);
+                    Console.WriteLine($"[Destruction] Error saving state for {session.PlayerName}: {ex.Message}");
                 }
 
                 var ack = new PlayerReconstructAck
