@@ -265,8 +265,9 @@ public sealed class RendezvousRegistrar : IDisposable
   public async Task<bool> ApplySettingsAsync(CancellationToken token = default)
   {
     if (_serverId == null || _secret == null) return false;
+    _listingPushed = false;
     await PublishAsync(token);
-    // Returns whether this push, or an earlier one, got through; after a failed push it is false
+    // Returns whether this push got through; after a failed push it is false
     // until the loop or a later call succeeds.
     return _listingPushed;
   }
