@@ -163,6 +163,13 @@ namespace VelteDor.Server.Services
             // Return whatever this launcher, and any battery sharing it, still
             // holds back into cargo first.
             await RefundSharedLaunchersAsync(session, moduleKey, shipCargoId);
+            foreach (string key in KeysSharingALauncher(session, moduleKey))
+            {
+                if (GetRounds(session, key) > 0)
+                {
+                    return 0; // A refund failed; the kept rounds stay in the magazine.
+                }
+            }
 
             // The refund runs first, so rounds just put back into cargo are counted again below
             // and a reload loses none.
