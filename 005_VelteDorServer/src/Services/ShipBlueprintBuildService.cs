@@ -70,6 +70,10 @@ public class ShipBlueprintBuildService
             };
         }
 
+        if (existingSession is not null &&
+            string.Equals(existingSession.Phase, "Building", StringComparison.OrdinalIgnoreCase))
+            return FailStart("A ship build is already in progress.");
+
         await using var db = await _dbFactory.CreateDbContextAsync();
 
         var blueprint = await db.InventoryStacks
@@ -157,35 +161,36 @@ public class ShipBlueprintBuildService
 
             var remaining = countNeeded;
             // Storages are drained in the order GetPlayerStorageIdsAsync returns, default storage
-            // first. Only the first stack per storage and definition is read, so units split over
-            // several stacks in one storage may go unused and end in the "Failed to consume all"
-            // error.
+            // first, and within a storage every stack of the definition in turn.
             foreach (var storageId in storageIds)
             {
                 if (remaining <= 0)
                     break;
 
-                var row = await db.InventoryStacks.AsNoTracking()
-                    .FirstOrDefaultAsync(s => s.StorageId == storageId && s.DefinitionId == itemDef.Id);
+                var rows = await db.InventoryStacks.AsNoTracking()
+                    .Where(s => s.StorageId == storageId && s.DefinitionId == itemDef.Id && s.Units > 0)
+                    .ToListAsync();
 
-                if (row is null || row.Units <= 0)
-                    continue;
+                foreach (var row in rows)
+                {
+                    if (remaining <= 0)
+                        break;
 
-                var take = Math.Min(remaining, row.Units);
-                // Each consume uses a new id, so a failure partway through leaves earlier modules
-                // already consumed and a retry consumes again.
-                var consume = await _inventoryService.ConsumeItemAsync(
-                    accountId,
-                    storageId,
-                    itemDef.Id,
-                    take,
-                    Guid.NewGuid(),
-                    "BlueprintBuild");
+                    var take = Math.Min(remaining, row.Units);
+                    // Each consume uses a new id, so a failure partway through leaves earlier modules
+                    // already consumed and a retry consumes again.
+                    var consume = await _inventoryService.ConsumeStackByIdAsync(
+                        accountId,
+                        row.StackId,
+                        take,
+                        Guid.NewGuid(),
+                        "BlueprintBuild");
 
-                if (!consume.Success && !consume.WasAlreadyApplied)
-                    return FailStart($"Failed to consume {moduleName}: {consume.Error}");
+                    if (!consume.Success && !consume.WasAlreadyApplied)
+                        return FailStart($"Failed to consume {moduleName}: {consume.Error}");
 
-                remaining -= take;
+                    remaining -= take;
+                }
             }
 
             if (remaining > 0)
@@ -218,7 +223,7 @@ public class ShipBlueprintBuildService
             ShipDna = dna
         };
 
-        // Any earlier session for this account is overwritten by this one.
+        // Only reached when no build is in progress for this account; a failed one is overwritten.
         await _playerStateRepository.SaveManufactureSessionAsync(accountId, session);
 
         return new ShipBlueprintStartResult
@@ -385,25 +390,28 @@ public class ShipBlueprintBuildService
                 if (remaining <= 0)
                     break;
 
-                var row = await db.InventoryStacks.AsNoTracking()
-                    .FirstOrDefaultAsync(s => s.StorageId == storageId && s.DefinitionId == itemDef.Id);
+                var rows = await db.InventoryStacks.AsNoTracking()
+                    .Where(s => s.StorageId == storageId && s.DefinitionId == itemDef.Id && s.Units > 0)
+                    .ToListAsync();
 
-                if (row is null || row.Units <= 0)
-                    continue;
+                foreach (var row in rows)
+                {
+                    if (remaining <= 0)
+                        break;
 
-                var take = Math.Min(remaining, row.Units);
-                var consume = await _inventoryService.ConsumeItemAsync(
-                    accountId,
-                    storageId,
-                    itemDef.Id,
-                    take,
-                    Guid.NewGuid(),
-                    "BlueprintBuild");
+                    var take = Math.Min(remaining, row.Units);
+                    var consume = await _inventoryService.ConsumeStackByIdAsync(
+                        accountId,
+                        row.StackId,
+                        take,
+                        Guid.NewGuid(),
+                        "BlueprintBuild");
 
-                if (!consume.Success && !consume.WasAlreadyApplied)
-                    return Fail($"Failed to consume {moduleName}: {consume.Error}");
+                    if (!consume.Success && !consume.WasAlreadyApplied)
+                        return Fail($"Failed to consume {moduleName}: {consume.Error}");
 
-                remaining -= take;
+                    remaining -= take;
+                }
             }
 
             if (remaining > 0)
@@ -506,7 +514,7 @@ public class ShipBlueprintBuildService
     {
         var counts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
-        var stacks = await db.InventoryStacks
+        var stacks = await db.InventoryStacks.AsNoTracking()
             .Where(s => storageIds.Contains(s.StorageId) && s.StackId != excludeStackId)
             .ToListAsync();
 
