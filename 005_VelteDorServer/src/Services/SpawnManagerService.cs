@@ -401,9 +401,9 @@ public sealed class SpawnManagerService
             if (len >= OrbitMinRadius)
             {
                 radius = len;
-                // The normal is the unit vector from center to spawn, and radius is its length.
-                // Note that u and v are then built perpendicular to this vector, so the orbit
-                // plane does not contain the spawn point.
+                // The unit vector from center to spawn is held in normal for now, and radius is
+                // its length. Once u is built perpendicular to it, the two are swapped so the
+                // orbit plane contains the spawn point.
                 normal = new Vec3d(rel.X / len, rel.Y / len, rel.Z / len);
                 fitRadiusAndNormalFromSpawn = true;
             }
@@ -434,6 +434,12 @@ public sealed class SpawnManagerService
                 break;
             }
         } while (true);
+
+        if (fitRadiusAndNormalFromSpawn)
+        {
+            // u now points at the spawn, so waypoint 0 lies on the spawn point.
+            (normal, u) = (u, normal);
+        }
 
         // Both normal and u are unit vectors and perpendicular, so v is a unit vector without
         // normalising. Together u and v span the orbit plane.
