@@ -498,7 +498,8 @@ public sealed class TradeService
 
         // Volume comes from the stored units, not the offer snapshot. For example, 12 units at 5
         // per unit need 60 of free capacity.
-        var deltaVolume = stack.Units * def.VolumePerUnit;
+        var units = db.Entry(stack).Property(s => s.Units).OriginalValue;
+        var deltaVolume = units * def.VolumePerUnit;
 
         // The whole stack must fit in one container; it is never split across containers.
         var dest = await FindDestinationContainerAsync(db, toAccountId, deltaVolume);
@@ -510,17 +511,19 @@ public sealed class TradeService
         if (src.UsedVolume < 0) src.UsedVolume = 0;
         // Both containers bump Version on every move.
         src.Version++;
-        db.InventoryStacks.Remove(stack);
+        if (stack.Units > units) stack.Units -= units;
+        else db.InventoryStacks.Remove(stack);
 
         // An existing stack with the same definition and MetaTag in the destination absorbs the
         // units. That stack keeps its own CustomData.
-        var destStack = await db.InventoryStacks.FirstOrDefaultAsync(s =>
+        var destStack = (await db.InventoryStacks.Where(s =>
             s.StorageId == dest.StorageId &&
             s.DefinitionId == stack.DefinitionId &&
-            s.MetaTag == stack.MetaTag);
+            s.MetaTag == stack.MetaTag).ToListAsync())
+            .FirstOrDefault(s => db.Entry(s).State != Microsoft.EntityFrameworkCore.EntityState.Deleted);
 
         if (destStack != null)
-            destStack.Units += stack.Units;
+            destStack.Units += units;
         else
         {
             // A new stack gets a fresh StackId, so the traded stack's id does not carry over to
@@ -530,7 +533,7 @@ public sealed class TradeService
                 StackId = Guid.NewGuid(),
                 StorageId = dest.StorageId,
                 DefinitionId = stack.DefinitionId,
-                Units = stack.Units,
+                Units = units,
                 MetaTag = stack.MetaTag,
                 CustomData = stack.CustomData
             });
