@@ -31,7 +31,7 @@ public sealed class PlayerDestructionSnapshot
 /// </summary>
 public sealed class DestructionHandler
 {
-    private readonly System.Random _rng = new();
+    private readonly System.Random _rng = System.Random.Shared;
     private readonly IDbContextFactory<GameAuthDbContext> _dbFactory;
     private readonly DropTableManager _dropTables;
     private readonly SpawnManagerService _spawnManager;
