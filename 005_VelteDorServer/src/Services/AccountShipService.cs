@@ -481,7 +481,7 @@ public sealed class AccountShipService
                             var take = Math.Min(remaining, stack.Units);
                             using var stackMd5 = MD5.Create();
                             var stackCommandId = new Guid(stackMd5.ComputeHash(System.Text.Encoding.UTF8.GetBytes($"{requestRoot}:stock:{i}:cs:{consumeIndex++}")));
-                            var stackConsume = await inventoryService.ConsumeItemAsync(accountId, stack.StorageId, defId, take, stackCommandId, "ShipModuleEdit");
+                            var stackConsume = await inventoryService.ConsumeStackByIdAsync(accountId, stack.StackId, take, stackCommandId, "ShipModuleEdit");
                             if (stackConsume.Success || stackConsume.WasAlreadyApplied)
                             {
                                 remaining -= take;
