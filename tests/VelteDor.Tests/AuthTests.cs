@@ -252,6 +252,27 @@ public sealed class AuthTests : IAsyncLifetime
         Assert.False(_tokens.IsExpiredButAuthentic(forged));
     }
 
+    [Fact]
+    public async Task A_ban_that_has_run_out_is_lifted_at_the_next_login()
+    {
+        var (name, confirmed) = await RegisterAsync();
+        var accountId = confirmed.AccountId!.Value;
+        await using (var db = _factory.CreateDbContext())
+        {
+            (await db.Accounts.SingleAsync(a => a.AccountId == accountId)).Status = AccountStatus.Banned;
+            db.BanRecords.Add(new BanRecord
+            {
+                TargetAccountId = accountId, ModeratorAccountId = accountId, CaseNumber = "C1", Reason = "test",
+                BannedAt = DateTime.UtcNow.AddDays(-2), ExpiresAt = DateTime.UtcNow.AddDays(-1), IsActive = true,
+            });
+            await db.SaveChangesAsync();
+        }
+
+        Assert.Equal(AuthResultType.Success, (await _auth.LoginAsync(name, Password)).ResultType);
+        await using var check = _factory.CreateDbContext();
+        Assert.Equal(AccountStatus.Active, (await check.Accounts.SingleAsync(a => a.AccountId == accountId)).Status);
+    }
+
     private static string NewName() => "p" + Guid.NewGuid().ToString("N")[..12];
 
     /// <summary>Registers a new account through the emailed code, as a player would.</summary>

@@ -120,6 +120,54 @@ public class CityCraftTradeTests
     }
 
     [Fact]
+    public async Task Craft_RetriedWithTheSameRequestId_TakesTheMaterialsOnce()
+    {
+        using var tdb = await NewDatabaseAsync();
+        var inventory = new DbInventoryService(tdb.Factory);
+        var account = await NewPilotAsync(tdb, 207, "Greta");
+        await using (var db = tdb.CreateContext())
+        {
+            db.ServiceProviders.Add(new ServiceProvider { ServiceProviderId = "SP0000009", ServicesJson = "[\"Crafting\"]", CreatedAt = DateTime.UtcNow });
+            db.AccountUnlockedModules.Add(new AccountUnlockedModule { AccountId = account, ModuleDefinitionId = Engine, UnlockedAtUtc = DateTimeOffset.UtcNow });
+            await db.SaveChangesAsync();
+        }
+        var cargo = await inventory.EnsureShipCargoAsync(account, 1, "Ship", 5000);
+        await GiveAsync(inventory, account, cargo, (Iron, 20), (Aluminum, 8), (Silicon, 2));
+        var session = new PlayerSession { AccountId = account, WorldPosition = WorldPos.FromMeters(5, 0, 0) };
+        var crafting = new CraftingResearchService(tdb.Factory, inventory);
+
+        var craftId = Guid.NewGuid();
+        Assert.True((await crafting.CraftModuleAsync(account, Engine, 1, craftId, "SP0000009", session)).Success);
+        // The client resends the same request (a lost response): it is the same craft, not a second one.
+        Assert.True((await crafting.CraftModuleAsync(account, Engine, 1, craftId, "SP0000009", session)).Success);
+
+        Assert.Equal(1, await UnitsAsync(tdb, cargo, Engine));
+        Assert.Equal((10, 4, 1), (await UnitsAsync(tdb, cargo, Iron), await UnitsAsync(tdb, cargo, Aluminum), await UnitsAsync(tdb, cargo, Silicon)));
+    }
+
+    [Fact]
+    public async Task Blueprint_ModulesSplitOverTwoStacksInOneStorage_AreAllConsumed()
+    {
+        using var tdb = await NewDatabaseAsync();
+        var inventory = new DbInventoryService(tdb.Factory);
+        var account = await NewPilotAsync(tdb, 206, "Pia");
+        var storage = await NewStationStorageAsync(inventory, account);
+        await GiveAsync(inventory, account, storage, (Hull, 1), (Engine, 1), (BlueprintRegistryKeys.EmptyBlueprintDefinitionId, 1));
+        Assert.True((await inventory.AddItemAsync(account, storage, Engine, 1, Guid.NewGuid(), "Test", null, "size:2")).Success);
+        const string dna = "~n:Twin|Shuttle One,0,0,0,0,0,0|Basic Engine,0,0,-1,0,0,0|Basic Engine,0,0,1,0,0,0";
+        var registry = new BlueprintRegistryService(tdb.Factory);
+        var repository = new PlayerStateRepository(tdb.Factory);
+        var builder = new ShipBlueprintBuildService(tdb.Factory, inventory, registry, repository, new AccountShipService(repository, inventory));
+        var saved = await inventory.SaveEmptyBlueprintAsync(account, await registry.RegisterOrGetAsync(dna), dna, Guid.NewGuid());
+        Assert.True(saved.Success, saved.Error);
+
+        var start = await builder.StartBuildAsync(account, saved.ResultStackId, Station, Guid.NewGuid(), null);
+
+        Assert.True(start.Success, start.Error);
+        Assert.Equal((0, 0), (await UnitsAsync(tdb, storage, Engine), await UnitsAsync(tdb, storage, Hull)));
+    }
+
+    [Fact]
     public async Task Blueprint_RegisteredAndBuilt_AddsTheShipToTheRoster()
     {
         using var tdb = await NewDatabaseAsync();
@@ -221,6 +269,45 @@ public class CityCraftTradeTests
     }
 
     [Fact]
+    public async Task Trade_BothOfferStacksOfTheSameItem_EachKeepsThePartnersUnits()
+    {
+        using var tdb = await NewDatabaseAsync();
+        var inventory = new DbInventoryService(tdb.Factory);
+        var annAccount = await NewPilotAsync(tdb, 303, "Ann");
+        var boAccount = await NewPilotAsync(tdb, 304, "Bo");
+        var annStorage = await NewStationStorageAsync(inventory, annAccount);
+        var boStorage = await NewStationStorageAsync(inventory, boAccount);
+        await GiveAsync(inventory, annAccount, annStorage, (Iron, 5));
+        await GiveAsync(inventory, boAccount, boStorage, (Iron, 3));
+        var sessions = new SessionRegistry();
+        var annEp = new IPEndPoint(IPAddress.Loopback, 40003);
+        var boEp = new IPEndPoint(IPAddress.Loopback, 40004);
+        var ann = sessions.BindOrCreate(annEp, "Ann", 1, annAccount, 303);
+        var bo = sessions.BindOrCreate(boEp, "Bo", 1, boAccount, 304);
+        ann.IsReady = bo.IsReady = true;
+        bo.WorldPosition = WorldPos.FromMeters(10, 0, 0);
+        var sent = new List<object>();
+        var trade = new TradeService(tdb.Factory);
+        trade.BindSessions(sessions);
+        trade.BindSend((_, bytes) => { if (PacketCodec.TryDecode(bytes, out NetMsgId _, out object? m) && m != null) lock (sent) sent.Add(m); });
+
+        await trade.HandleInviteRequest(new TradeInviteRequest { TargetPlayerId = 304 }, ann, annEp);
+        await trade.HandleInviteReply(new TradeInviteReply { InviteId = Assert.Single(sent.OfType<TradeInviteNotify>()).InviteId, Accept = true }, bo, boEp);
+        var sessionId = sent.OfType<TradeSessionStatePacket>().First(s => s.Active).SessionId;
+        var annIron = (await inventory.GetInventoryAsync(annAccount)).Single().StackId;
+        var boIron = (await inventory.GetInventoryAsync(boAccount)).Single().StackId;
+        await trade.HandleOfferUpdate(new TradeOfferUpdatePacket { SessionId = sessionId, StackId = annIron.ToString(), Add = true }, ann, annEp);
+        await trade.HandleOfferUpdate(new TradeOfferUpdatePacket { SessionId = sessionId, StackId = boIron.ToString(), Add = true }, bo, boEp);
+        await trade.HandleLockToggle(new TradeLockTogglePacket { SessionId = sessionId, Locked = true }, ann, annEp);
+        await trade.HandleLockToggle(new TradeLockTogglePacket { SessionId = sessionId, Locked = true }, bo, boEp);
+        await trade.HandleConfirm(new TradeConfirmPacket { SessionId = sessionId }, ann, annEp);
+        await trade.HandleConfirm(new TradeConfirmPacket { SessionId = sessionId }, bo, boEp);
+
+        Assert.Equal(3, await UnitsAsync(tdb, annStorage, Iron));
+        Assert.Equal(5, await UnitsAsync(tdb, boStorage, Iron));
+    }
+
+    [Fact]
     public async Task Loot_DropTableRollsIntoALootBoxThatOnlyItsOwnerMayTake()
     {
         using var tdb = await NewDatabaseAsync();
@@ -252,6 +339,22 @@ public class CityCraftTradeTests
         Assert.True(taken.Success, taken.Error);
         Assert.Equal(3, await UnitsAsync(tdb, cargo, Iron));
         Assert.Null(spawner.LootBoxes.TryGetByStructureEntityId(box.StructureEntityId));
+    }
+
+    [Fact]
+    public void Loot_MergedStacksKeepTheirTagAndCustomData()
+    {
+        var drops = new DropTableManager(null!);
+        const string Data = "{\"BlueprintId\":\"7\"}";
+
+        var merged = drops.MergeStacks(
+        [
+            new LootItemStack { DefinitionId = BlueprintRegistryKeys.FilledBlueprintDefinitionId, Units = 1, MetaTag = "7", CustomData = Data },
+            new LootItemStack { DefinitionId = Iron, Units = 2 },
+        ]);
+
+        var blueprint = Assert.Single(merged, s => s.DefinitionId == BlueprintRegistryKeys.FilledBlueprintDefinitionId);
+        Assert.Equal(("7", Data), (blueprint.MetaTag, blueprint.CustomData));
     }
 
     [Fact]

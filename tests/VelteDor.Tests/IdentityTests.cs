@@ -38,4 +38,19 @@ public class IdentityTests
         Assert.Null(validator.Validate($"{parts[0]}.{tamperedPayload}.{parts[2]}"));
         Assert.Null(validator.Validate(Sign(foreign, accountId)));
     }
+
+    [Fact]
+    public void IssuedWithin_refuses_a_recently_issued_token_that_has_expired()
+    {
+        using RSA key = RSA.Create(2048);
+        var validator = PlayerTokenValidator.FromPublicKeyPem(key.ExportSubjectPublicKeyInfoPem());
+        var handler = new JwtSecurityTokenHandler();
+        string Token(DateTime from, DateTime to) => handler.WriteToken(handler.CreateJwtSecurityToken(
+            PlayerTokenValidator.DefaultIssuer, PlayerTokenValidator.DefaultAudience,
+            new ClaimsIdentity(new[] { new Claim("sub", Guid.NewGuid().ToString()) }), from, to, from,
+            new SigningCredentials(new RsaSecurityKey(key), SecurityAlgorithms.RsaSha256)));
+
+        Assert.NotNull(validator.ValidateIssuedWithin(Token(DateTime.UtcNow.AddMinutes(-5), DateTime.UtcNow.AddMinutes(10)), TimeSpan.FromHours(1)));
+        Assert.Null(validator.ValidateIssuedWithin(Token(DateTime.UtcNow.AddMinutes(-10), DateTime.UtcNow.AddMinutes(-5)), TimeSpan.FromHours(1)));
+    }
 }

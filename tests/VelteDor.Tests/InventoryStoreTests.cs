@@ -2,8 +2,10 @@ using Microsoft.EntityFrameworkCore;
 using VelteDor.Data.Entities;
 using VelteDor.Server.Net;
 using VelteDor.Server.Services;
+using VelteDor.Shared.Items;
 using VelteDor.Shared.Protocol.Messages;
 using Xunit;
+using ItemDefinition = VelteDor.Data.Entities.ItemDefinition;
 
 namespace VelteDor.Tests;
 
@@ -235,5 +237,32 @@ public class InventoryStoreTests
         Assert.Equal(saved.RocketsLoadedByModule, restored.RocketsLoadedByModule);
         Assert.Equal(saved.LoadedAmmoByModule, restored.LoadedAmmoByModule);
         Assert.Equal(110, restored.ReloadReadyTickByModule["Launcher|0,1"]);
+    }
+
+    [Fact]
+    public async Task RocketLoad_RefundRefusedByAFullHold_KeepsTheLoadedRounds()
+    {
+        const int Rocket = 9102;
+        using var tdb = TestDatabase.Create();
+        var me = await AddAccountAsync(tdb, 101);
+        await using (var db = tdb.CreateContext())
+        {
+            db.ItemDefinitions.Add(new ItemDefinition { DefinitionId = Rocket, Name = "Test Rocket", VolumePerUnit = 1 });
+            await db.SaveChangesAsync();
+        }
+        ItemDatabase.Initialize(ItemDatabase.GetAll().Where(i => i.Id != Rocket)
+            .Append(new VelteDor.Shared.Items.ItemDefinition { Id = Rocket, Name = "Test Rocket", Type = ItemType.Ammunition }).ToList());
+        var cargo = await AddStorageAsync(tdb, me, "SHIP", 20, (Rocket, 20));
+        var session = new PlayerSession { AccountId = me, Inventory = [new ItemInstance { DefinitionId = Rocket, Quantity = 20, StorageId = cargo.ToString() }] };
+        session.RocketsLoadedByModule["Launcher"] = 5;
+        session.LoadedAmmoByModule["Launcher"] = Rocket;
+        var launcher = new ModuleStats { MagazineSize = 12, ReloadSeconds = 1, AmmunitionNames = "Test Rocket" };
+
+        var loaded = await new RocketMagazineService(new DbInventoryService(tdb.Factory)).LoadAsync(session, launcher, "Launcher", Rocket, cargo, 0, 30);
+
+        // The 5 rounds cannot go back into the full hold, so the load is refused rather than overwriting them.
+        Assert.Equal(0, loaded);
+        Assert.Equal(5, RocketMagazineService.GetRounds(session, "Launcher"));
+        Assert.Equal(20, await UnitsAsync(tdb, cargo, Rocket));
     }
 }

@@ -210,6 +210,28 @@ public sealed class ServerTests : IClassFixture<ServerTestEnvironment>
     }
 
     [Fact]
+    public async Task TheNamedAdmin_ADeveloperHere_KeepsTheDeveloperRole()
+    {
+        var developerId = Guid.NewGuid();
+        await using (var db = _env.Database.CreateContext())
+        {
+            db.Accounts.Add(new VelteDor.Data.Entities.Account
+            {
+                AccountId = developerId, PlayerId = 7301, Username = "devon", NormalizedUsername = "devon",
+                Email = "7301@example.invalid", NormalizedEmail = "7301@example.invalid",
+                CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow, Role = UserRole.Developer,
+            });
+            await db.SaveChangesAsync();
+        }
+        using TestServer server = await StartServerAsync(("SERVER_ADMIN_ACCOUNT_ID", developerId.ToString()));
+
+        using var client = new UdpTestClient(server.Port);
+        Assert.IsType<ConnectAccept>(await client.ConnectAsync(_env.TokenFor(developerId, "devon")));
+        await using (var db = _env.Database.CreateContext())
+            Assert.Equal(UserRole.Developer, db.Accounts.Single(a => a.AccountId == developerId).Role);
+    }
+
+    [Fact]
     public async Task Stopping_TellsConnectedPlayersTheServerIsRestarting()
     {
         using TestServer server = await StartServerAsync();

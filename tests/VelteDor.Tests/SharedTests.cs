@@ -1,7 +1,9 @@
 using VelteDor.Shared.Flight;
+using VelteDor.Shared.Gameplay;
 using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Messages;
 using VelteDor.Shared.Protocol.Serialization;
+using VelteDor.Shared.Protocol.Transport;
 using VelteDor.Shared.World;
 using Xunit;
 
@@ -70,5 +72,37 @@ public class SharedTests
 
         Assert.Equal(2 * 8f + CityEconomy.AnchorDemandPerHour(radius), report.EnergyDemand, 3);
         Assert.Equal(500f, report.EnergyCapacity, 3);
+    }
+
+    [Fact]
+    public void Ship_dna_keeps_a_ship_name_containing_a_bar()
+    {
+        string dna = ShipVisualDNA.Encode(ShipVisualDNA.DecodeModules(ShipVisualDNA.DefaultPlayerStartingDna), "Alpha|Beta");
+
+        Assert.Equal("Alpha|Beta", ShipVisualDNA.GetShipName(dna));
+        Assert.Equal("Alpha|Beta", ShipVisualDNA.GetShipName(ShipVisualDNA.NormalizeStoredDna(dna)));
+    }
+
+    [Fact]
+    public void Reliable_stream_recovers_frames_sent_past_the_reorder_window()
+    {
+        var sender = new ReliableUdpPeer { ResendInterval = TimeSpan.Zero };
+        var receiver = new ReliableUdpPeer();
+        var frames = Enumerable.Range(1, 300)
+            .Select(i => sender.Frame(BitConverter.GetBytes(i), UdpChannel.ReliableOrdered)).ToList();
+        var got = new List<int>();
+        void Deliver(byte[] datagram)
+        {
+            Assert.True(receiver.TryUnframe(datagram, datagram.Length, out var delivered, out var acks));
+            foreach (var ack in acks) sender.TryUnframe(ack, ack.Length, out _, out _);
+            got.AddRange(delivered.Select(p => BitConverter.ToInt32(p, 0)));
+        }
+
+        foreach (var frame in frames.Skip(1)) Deliver(frame);   // the first frame is lost
+        Deliver(frames[0]);                                      // ...and arrives late
+        foreach (var resent in sender.CollectRetransmissions()) Deliver(resent);
+
+        Assert.Equal(Enumerable.Range(1, 300), got);
+        Assert.Equal(0, sender.UnacknowledgedCount);
     }
 }
