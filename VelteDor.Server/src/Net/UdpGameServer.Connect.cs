@@ -432,14 +432,14 @@ namespace VelteDor.Server.Net
 
             if (!string.IsNullOrEmpty(otherSession.ShipVisualDNA))
             {
-                var docAnimPacket = new UpdateShipVisualsPacket
+                var visualsPacket = new UpdateShipVisualsPacket
                 {
                     EntityId = otherSession.PlayerId,
                     DnaString = otherSession.ShipVisualDNA,
                     Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
                 };
-                var docAnimBytes = PacketCodec.Encode(NetMsgId.UpdateShipVisuals, docAnimPacket);
-                _udpClient.Send(docAnimBytes, docAnimBytes.Length, remoteEndPoint);
+                var visualsBytes = PacketCodec.Encode(NetMsgId.UpdateShipVisuals, visualsPacket);
+                _udpClient.Send(visualsBytes, visualsBytes.Length, remoteEndPoint);
             }
         }
 

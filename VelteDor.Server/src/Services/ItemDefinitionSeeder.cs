@@ -47,7 +47,7 @@ public static class ItemDefinitionSeeder
             var idStr    = cols[2].Trim();
             // A fourth column of "yes", in any case, lets props and blueprints stack to 100
             // instead of 1.
-            var dflBlue  = cols.Length > 3 && cols[3].Trim().ToLower() == "yes";
+            var stacksTo100 = cols.Length > 3 && cols[3].Trim().ToLower() == "yes";
 
             if (string.IsNullOrWhiteSpace(name) || !int.TryParse(idStr, out var definitionId))
                 continue;
@@ -94,13 +94,13 @@ public static class ItemDefinitionSeeder
             {
                 category       = "Prop";
                 volumePerUnit  = 2;
-                maxStackUnits  = dflBlue ? 100 : 1;
+                maxStackUnits  = stacksTo100 ? 100 : 1;
             }
             else
             {
                 category       = "Blueprint";
                 volumePerUnit  = 1;
-                maxStackUnits  = dflBlue ? 100 : 1;
+                maxStackUnits  = stacksTo100 ? 100 : 1;
             }
 
             // Duplicate ids in the CSV are all added, so the single save below fails and nothing

@@ -282,7 +282,7 @@ public static class ShipVolume {
             }
         }
         // Number of modules whose group is not the ship group, that is, the strays.
-        var member = Enumerable.Range(0, modules.Count).Count(m => Find(parent, m) != ship);
+        var looseModules = Enumerable.Range(0, modules.Count).Count(m => Find(parent, m) != ship);
         // The ship cells are thickened by one cell so that the outside flood cannot slip through
         // one-cell gaps or diagonal seams.
         var thick = Grow(inside, gnx, gny, gnz, null);
@@ -336,31 +336,31 @@ public static class ShipVolume {
             }
         }
         var cv = cell * cell * cell;
-        var vm = new double[modules.Count];
+        var volumePerCellByModule = new double[modules.Count];
         for (var m = 0; m < modules.Count; m++) {
             // Each module's true volume is spread evenly over the cells it filled, so the sum
             // matches the declared volumes and does not depend on cell size.
-            vm[m] = modules[m].Shape.VolumeM3 * modules[m].Size * modules[m].Size * modules[m].Size / Math.Max(1, filled[m]);
+            volumePerCellByModule[m] = modules[m].Shape.VolumeM3 * modules[m].Size * modules[m].Size * modules[m].Size / Math.Max(1, filled[m]);
         }
-        var pc = new Dictionary<int, (double, int)>();
+        var sharedCellVolumes = new Dictionary<int, (double, int)>();
         foreach ((var c, var m) in touch) {
             // A cell that several modules share takes the average of their per-cell volumes; the
             // first entry also brings in the cell's owner.
-            pc[c] = pc.TryGetValue(c, out (double, int)v0) ? (v0.Item1 + vm[m], v0.Item2 + 1) : (vm[m] + vm[field[c] - 1], 2);
+            sharedCellVolumes[c] = sharedCellVolumes.TryGetValue(c, out (double, int)v0) ? (v0.Item1 + volumePerCellByModule[m], v0.Item2 + 1) : (volumePerCellByModule[m] + volumePerCellByModule[field[c] - 1], 2);
         }
-        double hull = 0, cargo = 0;
+        double filledM3 = 0, looseM3 = 0;
         for (var i = 0; i < total; i++) {
             if (field[i] == 0) {
                 continue;
             }
-            var bead = pc.TryGetValue(i, out (double, int) p) ? p.Item1 / p.Item2 : vm[field[i] - 1];
+            var cellVolumeM3 = sharedCellVolumes.TryGetValue(i, out (double, int) p) ? p.Item1 / p.Item2 : volumePerCellByModule[field[i] - 1];
             if (inside[i]) {
-                hull += bead;
+                filledM3 += cellVolumeM3;
             } else {
-                cargo += bead;
+                looseM3 += cellVolumeM3;
             }
         }
-        return new ScaleResult(hull, enclosed * cv, hull + settings.EnclosedCredit * enclosed * cv, cargo, member, cell, total, clock.Elapsed.TotalMilliseconds);
+        return new ScaleResult(filledM3, enclosed * cv, filledM3 + settings.EnclosedCredit * enclosed * cv, looseM3, looseModules, cell, total, clock.Elapsed.TotalMilliseconds);
     }
 
     /// <summary>
