@@ -356,7 +356,7 @@ namespace VelteDor.Server.Net
 
                     await RecalcAndPushShipStatsAsync(session, normalizedAfterDna, remoteEndPoint);
 
-                    // Step 3: Broadcast visual update — echo the client's timestamp so the
+                    // Broadcast visual update — echo the client's timestamp so the
                     // local player can drop this broadcast if it arrives after their own
                     // subsequent install (prevents stuck bundle=glass/glass from lag).
                     UpdateShipVisualsPacket vPkt = new UpdateShipVisualsPacket { EntityId = session.PlayerId, DnaString = normalizedAfterDna, Timestamp = packet.Timestamp };

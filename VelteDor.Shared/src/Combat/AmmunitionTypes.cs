@@ -2,7 +2,7 @@ namespace VelteDor.Shared.Combat
 {
     /// <summary>
     /// The ammunition types. Each turret weapon is built with one; the
-    /// type decides what the round does when it hits a city (Phase 191)
+    /// type decides what the round does when it hits a city
     /// and, later, how hard it hits a ship.
     /// Kinetic rounds are a solid slug, PEM an electromagnetic round,
     /// Heat a thermal round, and Radiation a round of radioactive material.

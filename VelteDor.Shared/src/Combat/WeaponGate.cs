@@ -2,7 +2,7 @@ namespace VelteDor.Shared.Combat
 {
     /// <summary>
     /// The checks in order that decide whether a weapon action can
-    /// happen (design P9).
+    /// happen.
     ///
     /// 1. a target exists
     /// 2. the target is in range

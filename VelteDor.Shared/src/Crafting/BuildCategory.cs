@@ -1,7 +1,7 @@
 namespace VelteDor.Shared.Crafting
 {
     /// <summary>
-    /// The build categories (design P2). Like ItemRarity, the enum values
+    /// The build categories. Like ItemRarity, the enum values
     /// are part of the wire format: they are what the catalogue and the
     /// recipe lookups exchange, so they are pinned with explicit ints.
     /// </summary>
@@ -12,11 +12,11 @@ namespace VelteDor.Shared.Crafting
         Structure = 0,
 
         /// <summary>Just the Cockpit component - its recipe's single
-        /// Control System Module (Phase 177).</summary>
+        /// Control System Module.</summary>
         Cockpit = 1,
 
         /// <summary>Just the Impulse Drive component - its recipe's single
-        /// fusion core, zinc, aluminium and carbon steel (Phase 177).
+        /// fusion core, zinc, aluminium and carbon steel.
         /// Engines now sell under this category.</summary>
         Engine = 2,
 
@@ -26,23 +26,23 @@ namespace VelteDor.Shared.Crafting
         /// <summary>Weapons.</summary>
         Weapon = 4,
 
-        // --- Internal modules (Phase 180), one per module category. The
+        // --- Internal modules, one per module category. The
         // App's cosmetic Machinery slot and any future category need nothing
         // here: their modules are in no recipe and are not buildable.
 
         /// <summary>The Impulse Module builds (its one fusion core needs the
-        /// Internal Engine bay). A deep-harvest target (Phase 183).</summary>
+        /// Internal Engine bay). A deep-harvest target.</summary>
         InternalEngine = 5,
 
         /// <summary>The Shield Module builds (its one mana transformer needs
-        /// the Internal Energy bay). A deep-harvest target (Phase 183).</summary>
+        /// the Internal Energy bay). A deep-harvest target.</summary>
         InternalEnergy = 6,
 
-        /// <summary>The Nav Module builds. A deep-harvest target (Phase 183).</summary>
+        /// <summary>The Nav Module builds. A deep-harvest target.</summary>
         InternalGeneral = 7,
 
         /// <summary>The Logic Module builds (its one piece of iron needs the
-        /// Internal Computing bay). A deep-harvest target (Phase 183).</summary>
+        /// Internal Computing bay). A deep-harvest target.</summary>
         InternalComputing = 8,
     }
 }

@@ -1,7 +1,7 @@
 namespace VelteDor.Shared.DropDestruction
 {
     /// <summary>
-    /// Phase 226's cargo lootbox, shared by both ends.
+    /// The cargo lootbox, shared by both ends.
     /// </summary>
     public static class LootBoxConstants
     {
@@ -16,7 +16,7 @@ namespace VelteDor.Shared.DropDestruction
         /// </summary>
         public const float MaxInteractionDistance = 75f;
 
-        /// <summary>Step out of a spawning ship's own hull, in metres (Phase 226).</summary>
+        /// <summary>Step out of a spawning ship's own hull, in metres.</summary>
         public const float SpawnOffsetDistanceMeters = 20f;
 
         /// <summary>The client opens the prompt this close.</summary>

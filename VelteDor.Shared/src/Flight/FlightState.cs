@@ -1,6 +1,6 @@
 namespace VelteDor.Shared.Flight
 {
-    /// <summary>The shared flight model's state (Phase 203).</summary>
+    /// <summary>The shared flight model's state.</summary>
     public struct FlightState
     {
         /// <summary>

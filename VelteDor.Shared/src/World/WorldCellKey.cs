@@ -2,7 +2,7 @@ namespace VelteDor.Shared.World;
 
 /// <summary>
 /// The wire/storage name of the fixed 4096 m cubic world grid — the canonical-address key
-/// space Build B decided this must get before the server grows a spatial grid (spec/networking.md
+/// space this must get before the server grows a spatial grid (spec/networking.md
 /// §4). SHARED with the client, because the server subscribes a connection to cells in N x N x N
 /// frames/radii while the client resolves the same cells from a position every simulated tick; the
 /// two must not disagree about what a cell is called, or the client's cache and the server's

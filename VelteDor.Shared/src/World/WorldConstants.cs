@@ -10,7 +10,7 @@ namespace VelteDor.Shared.World;
 /// </summary>
 public static class WorldConstants
 {
-    /// <summary>Fixed 4096 m Z-order cell edge (decided). Build B's interest/hysteresis unit.</summary>
+    /// <summary>Fixed 4096 m Z-order cell edge (decided). The interest/hysteresis unit.</summary>
     public const int WORLD_CELL_SIZE_M = 4096;
     /// <summary>Migrated 4096 m cubic world cell. Keep the legacy chunk names as cell aliases for existing code/tests.</summary>
     public const int CHUNK_SIZE_M = 4096;
@@ -24,7 +24,7 @@ public static class WorldConstants
     /// </summary>
     public const int CHUNK_UNLOAD_HYSTERESIS = 1;
 
-    /// <summary>Placement sub-cell (Build B): candidates are bucketed by
+    /// <summary>Placement sub-cell: candidates are bucketed by
     /// <c>floor(position / ROCK_SUBCELL_SIZE_M)</c>. Placement-only — the client's 10 m
     /// authoring grid (<c>Region.CELL_M</c>) is unrelated and untouched.</summary>
     public const int ROCK_SUBCELL_SIZE_M = 512;

@@ -5,7 +5,7 @@ namespace VelteDor.Shared.World;
 
 /// <summary>
 /// A world position: an integer cube-cell address per axis plus a float offset in meters
-/// within that cell. Build B derives the grid cell, its local offset and the floating-origin
+/// within that cell. Both ends derive the grid cell, its local offset and the floating-origin
 /// translation from this.
 /// </summary>
 public readonly struct WorldPos
