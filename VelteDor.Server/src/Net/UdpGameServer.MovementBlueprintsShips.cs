@@ -95,7 +95,7 @@ public partial class UdpGameServer : IDisposable
     {
         DateTime now = DateTime.UtcNow;
         foreach (var (_, session) in _sessions.GetAll())
-            _movement.Tick(session, now, 1f / 30f);
+            _movement.Tick(session, now, 1f / TickRateHz);
     }
 
     /// <summary>Pushes a movement grant (drive-mode accepted / rejected) to its owner only.</summary>

@@ -193,7 +193,7 @@ namespace VelteDor.Server.Net
         {
             var sw = Stopwatch.StartNew();
             // The tick period is a fixed 33 ms, which gives about 30.3 ticks per second.
-            long nextTickTime = sw.ElapsedMilliseconds + 33;
+            long nextTickTime = sw.ElapsedMilliseconds + TickIntervalMs;
 
             var tp = _tickProfiler;
 
@@ -204,7 +204,7 @@ namespace VelteDor.Server.Net
                     _serverTick++;
                     // Lag is how late this tick started compared with its scheduled start. For
                     // example, a tick scheduled at 990 ms that starts at 1000 ms has 10 ms of lag.
-                    var lag = sw.ElapsedMilliseconds - (nextTickTime - 33);
+                    var lag = sw.ElapsedMilliseconds - (nextTickTime - TickIntervalMs);
                     tp.Begin(lag);
 
                     SimulateAllMovement();
@@ -235,13 +235,13 @@ namespace VelteDor.Server.Net
 
                     // The fixed step passed here is 1/30 s. It does not depend on how long the
                     // tick actually took.
-                    _spawnTriggerService?.Tick(0.033333335f);
+                    _spawnTriggerService?.Tick(1f / TickRateHz);
                     tp.Mark("spawnTriggers");
 
-                    _npcAiService?.Tick(0.033333335f);
+                    _npcAiService?.Tick(1f / TickRateHz);
                     tp.Mark("npcAi");
 
-                    _rocketProjectileService?.Tick(0.033333335f);
+                    _rocketProjectileService?.Tick(1f / TickRateHz);
                     tp.Mark("rockets");
 
                     // The timed jobs below are gated by wall-clock time, not by tick count. Each
@@ -334,7 +334,7 @@ namespace VelteDor.Server.Net
                     tp.Mark("roles");
 
                     // A snapshot goes out on every second tick, which is about 15 per second.
-                    if (_serverTick % 2 == 0)
+                    if (_serverTick % SnapshotInterval == 0)
                     {
                         BroadcastSnapshot();
                     }
@@ -422,7 +422,7 @@ namespace VelteDor.Server.Net
                         await Task.Delay(delay, _cts.Token);
                     }
 
-                    nextTickTime += 33;
+                    nextTickTime += TickIntervalMs;
                 }
                 catch (OperationCanceledException)
                 {
@@ -446,7 +446,7 @@ namespace VelteDor.Server.Net
                             return;
                         }
                     }
-                    nextTickTime += 33;
+                    nextTickTime += TickIntervalMs;
                 }
             }
         }

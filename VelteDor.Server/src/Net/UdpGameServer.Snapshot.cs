@@ -320,7 +320,7 @@ public partial class UdpGameServer
                 // reappearing, for the first 3 sends, and then once each time the entity's DNA
                 // slot changes.
                 bool sendDna = distToClient <= NpcDnaRangeMeters
-                    && (existing == null || reappeared || existing.DnaSends < 3
+                    && (existing == null || reappeared || existing.DnaSends < NpcDnaSendCount
                         || existing.LastDnaSlot != DnaSlotFor(now, spawned.EntityId));
 
                 EntityState entityState = new EntityState

@@ -822,7 +822,7 @@ public class DbInventoryService : IInventoryService
         var emptyStack = await db.InventoryStacks
             .Include(s => s.Storage)
             .Where(s => s.Storage.OwnerAccountId == accountId
-                        && s.DefinitionId == 467
+                        && s.DefinitionId == BlueprintRegistryKeys.EmptyBlueprintDefinitionId
                         && s.Units >= 1)
             .OrderBy(s => s.StackId)
             .FirstOrDefaultAsync();
@@ -832,7 +832,7 @@ public class DbInventoryService : IInventoryService
 
         var emptyStackId = emptyStack.StackId;
         var emptyDef = await db.ItemDefinitions.FindAsync(emptyStack.DefinitionId);
-        var filledDef = await db.ItemDefinitions.FindAsync(468);
+        var filledDef = await db.ItemDefinitions.FindAsync(BlueprintRegistryKeys.FilledBlueprintDefinitionId);
         if (emptyDef == null || filledDef == null)
             return SaveBlueprintInventoryResult.Fail("Blueprint item definitions are missing.");
 
@@ -860,7 +860,7 @@ public class DbInventoryService : IInventoryService
                 // same tag, so two stacks with the same tag are not created in one container.
                 var sameSlotUsed = await db.InventoryStacks.AnyAsync(s =>
                     s.StorageId == sourceStorage.StorageId
-                    && s.DefinitionId == 468
+                    && s.DefinitionId == BlueprintRegistryKeys.FilledBlueprintDefinitionId
                     && s.MetaTag == blueprintMetaTag
                     && s.StackId != emptyStack.StackId);
 

@@ -386,7 +386,7 @@ public sealed class FormationPirateSeeder
             while (x * x + y * y + z * z > 1.0);
             // Non-ring formations place ships only within the inner 60% of the outer radius,
             // matching SphereCentreShare.
-            double scale = outer * 0.6;
+            double scale = outer * SphereCentreShare;
             return new Vec3d(x * scale, y * scale, z * scale);
         }
         /// <summary>
