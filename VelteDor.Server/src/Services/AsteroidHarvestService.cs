@@ -420,8 +420,7 @@ public class AsteroidHarvestService
             return 0;
 
         var universeSeed = RockIdBridge.UniverseSeedFromSectorSeed(sectorSeed);
-        var service = WorldService.For(universeSeed);
-        return service.PlaceholderMaterialId(asteroidId);
+        return WorldService.For(universeSeed).PlaceholderMaterialId(asteroidId);
     }
 
     private sealed class SectorState

@@ -18,8 +18,7 @@ public static class CargoSurvivalCalculator
         // Clamped to 0..1, e.g. power 30 and volume 120 gives 25% combust and 75% survive.
         var combustRatio = Math.Clamp((float)totalCombustiblePower / totalCargoVolume, 0f, 1f);
         var combustPercent = combustRatio * 100f;
-        var survivalChance = 100f - combustPercent;
-        return survivalChance;
+        return 100f - combustPercent;
     }
 
     public static bool RollSurvives(float survivalChancePercent, Random rng)

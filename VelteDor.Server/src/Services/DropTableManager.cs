@@ -117,8 +117,8 @@ public sealed class DropTableManager
                         {
                             ItemId      = entry.ItemId,
                             DropChance  = entry.DropChance,
-                            MinQuantity = Math.Max(1, (int)entry.MinQuantity),
-                            MaxQuantity = Math.Max((int)entry.MinQuantity, (int)entry.MaxQuantity)
+                            MinQuantity = Math.Max(1, entry.MinQuantity),
+                            MaxQuantity = Math.Max(entry.MinQuantity, entry.MaxQuantity)
                         };
 
                         // Any mode other than Scavenge, including null, counts as loot.

@@ -672,8 +672,7 @@ public static class UniverseGenerator
             attempt++;
         }
         while (gx * gx + gz * gz > 1.0 && attempt < 16);
-        WorldPos flat = galaxy.Center.Offset(new Vec3d(gx * galaxy.RadiusM, gy * galaxy.RadiusM, gz * galaxy.RadiusM));
-        return flat;
+        return galaxy.Center.Offset(new Vec3d(gx * galaxy.RadiusM, gy * galaxy.RadiusM, gz * galaxy.RadiusM));
     }
 
     /// <summary>

@@ -49,10 +49,10 @@ namespace VelteDor.Shared.Protocol.Serialization
             // Keys are integers 0 to 3, and both readers rely on the same numbering for EntityId,
             // DnaString, Timestamp and PlayerDisplayName.
             writer.WriteMapHeader(4);
-            writer.Write((Int32)0); writer.Write(value.EntityId);
-            writer.Write((Int32)1); writer.Write(value.DnaString ?? string.Empty);
-            writer.Write((Int32)2); writer.Write(value.Timestamp);
-            writer.Write((Int32)3); writer.Write(value.PlayerDisplayName ?? string.Empty);
+            writer.Write(0); writer.Write(value.EntityId);
+            writer.Write(1); writer.Write(value.DnaString ?? string.Empty);
+            writer.Write(2); writer.Write(value.Timestamp);
+            writer.Write(3); writer.Write(value.PlayerDisplayName ?? string.Empty);
         }
 
         public UpdateShipVisualsPacket Deserialize(ref MessagePackReader reader, MessagePackSerializerOptions options)
