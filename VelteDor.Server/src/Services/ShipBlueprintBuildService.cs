@@ -153,49 +153,8 @@ public class ShipBlueprintBuildService
                 return FailStart($"Missing modules: need {req.Value}x {req.Key}, have {have}.");
         }
 
-        foreach (var (moduleName, countNeeded) in required)
-        {
-            var itemDef = ItemDatabase.GetItemByName(moduleName);
-            if (itemDef is null)
-                return FailStart($"Unknown module: {moduleName}");
-
-            var remaining = countNeeded;
-            // Storages are drained in the order GetPlayerStorageIdsAsync returns, default storage
-            // first, and within a storage every stack of the definition in turn.
-            foreach (var storageId in storageIds)
-            {
-                if (remaining <= 0)
-                    break;
-
-                var rows = await db.InventoryStacks.AsNoTracking()
-                    .Where(s => s.StorageId == storageId && s.DefinitionId == itemDef.Id && s.Units > 0)
-                    .ToListAsync();
-
-                foreach (var row in rows)
-                {
-                    if (remaining <= 0)
-                        break;
-
-                    var take = Math.Min(remaining, row.Units);
-                    // Each consume uses a new id, so a failure partway through leaves earlier modules
-                    // already consumed and a retry consumes again.
-                    var consume = await _inventoryService.ConsumeStackByIdAsync(
-                        accountId,
-                        row.StackId,
-                        take,
-                        Guid.NewGuid(),
-                        "BlueprintBuild");
-
-                    if (!consume.Success && !consume.WasAlreadyApplied)
-                        return FailStart($"Failed to consume {moduleName}: {consume.Error}");
-
-                    remaining -= take;
-                }
-            }
-
-            if (remaining > 0)
-                return FailStart($"Failed to consume all required {moduleName}.");
-        }
+        if (await ConsumeRequiredModulesAsync(db, accountId, storageIds, required) is { } consumeError)
+            return FailStart(consumeError);
 
         // The blueprint consume uses requestId, so a retry with the same id does not consume the
         // blueprint twice; WasAlreadyApplied is treated as success.
@@ -285,6 +244,63 @@ public class ShipBlueprintBuildService
         }
 
         return total > 0 ? total : 10000;
+    }
+
+    /// <summary>
+    /// Consumes the required modules, storage by storage. Returns the error that stopped it, or
+    /// null once every module is consumed.
+    /// </summary>
+    private async Task<string?> ConsumeRequiredModulesAsync(
+        GameAuthDbContext db,
+        Guid accountId,
+        List<Guid> storageIds,
+        Dictionary<string, int> required)
+    {
+        foreach (var (moduleName, countNeeded) in required)
+        {
+            var itemDef = ItemDatabase.GetItemByName(moduleName);
+            if (itemDef is null)
+                return $"Unknown module: {moduleName}";
+
+            var remaining = countNeeded;
+            // Storages are drained in the order GetPlayerStorageIdsAsync returns, default storage
+            // first, and within a storage every stack of the definition in turn.
+            foreach (var storageId in storageIds)
+            {
+                if (remaining <= 0)
+                    break;
+
+                var rows = await db.InventoryStacks.AsNoTracking()
+                    .Where(s => s.StorageId == storageId && s.DefinitionId == itemDef.Id && s.Units > 0)
+                    .ToListAsync();
+
+                foreach (var row in rows)
+                {
+                    if (remaining <= 0)
+                        break;
+
+                    var take = Math.Min(remaining, row.Units);
+                    // Each consume uses a new id, so a failure partway through leaves earlier modules
+                    // already consumed and a retry consumes again.
+                    var consume = await _inventoryService.ConsumeStackByIdAsync(
+                        accountId,
+                        row.StackId,
+                        take,
+                        Guid.NewGuid(),
+                        "BlueprintBuild");
+
+                    if (!consume.Success && !consume.WasAlreadyApplied)
+                        return $"Failed to consume {moduleName}: {consume.Error}";
+
+                    remaining -= take;
+                }
+            }
+
+            if (remaining > 0)
+                return $"Failed to consume all required {moduleName}.";
+        }
+
+        return null;
     }
 
     /// <summary>
@@ -378,45 +394,8 @@ public class ShipBlueprintBuildService
         }
 
         // Consume modules.
-        foreach (var (moduleName, countNeeded) in required)
-        {
-            var itemDef = ItemDatabase.GetItemByName(moduleName);
-            if (itemDef is null)
-                return Fail($"Unknown module: {moduleName}");
-
-            var remaining = countNeeded;
-            foreach (var storageId in storageIds)
-            {
-                if (remaining <= 0)
-                    break;
-
-                var rows = await db.InventoryStacks.AsNoTracking()
-                    .Where(s => s.StorageId == storageId && s.DefinitionId == itemDef.Id && s.Units > 0)
-                    .ToListAsync();
-
-                foreach (var row in rows)
-                {
-                    if (remaining <= 0)
-                        break;
-
-                    var take = Math.Min(remaining, row.Units);
-                    var consume = await _inventoryService.ConsumeStackByIdAsync(
-                        accountId,
-                        row.StackId,
-                        take,
-                        Guid.NewGuid(),
-                        "BlueprintBuild");
-
-                    if (!consume.Success && !consume.WasAlreadyApplied)
-                        return Fail($"Failed to consume {moduleName}: {consume.Error}");
-
-                    remaining -= take;
-                }
-            }
-
-            if (remaining > 0)
-                return Fail($"Failed to consume all required {moduleName}.");
-        }
+        if (await ConsumeRequiredModulesAsync(db, accountId, storageIds, required) is { } consumeError)
+            return Fail(consumeError);
 
         // Consume the blueprint itself.
         var consumeBp = await _inventoryService.ConsumeStackByIdAsync(
