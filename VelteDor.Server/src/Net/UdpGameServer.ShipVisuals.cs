@@ -116,6 +116,11 @@ namespace VelteDor.Server.Net
                 {
                     // Grants that give back what this edit has taken so far if it is rejected.
                     var undoCharges = new List<Func<Task>>();
+                    async Task UndoChargesAsync()
+                    {
+                        foreach (var undo in undoCharges) await undo();
+                        if (undoCharges.Count > 0) await SendInventoryUpdateNew(session, remoteEndPoint);
+                    }
 
                     // Charge the paint payment before install deltas
                     if (paintCost > 0 && _inventoryService != null)
@@ -215,8 +220,7 @@ namespace VelteDor.Server.Net
                             {
                                 Console.WriteLine($"[ShipEditor] Unknown module item '{kvp.Key}' in DNA diff — rejecting install.");
                                 SendCommandResponse(remoteEndPoint, false, $"Unknown module '{kvp.Key}'.");
-                                foreach (var undo in undoCharges) await undo();
-                                if (undoCharges.Count > 0) await SendInventoryUpdateNew(session, remoteEndPoint);
+                                await UndoChargesAsync();
                                 return;
                             }
 
@@ -226,8 +230,7 @@ namespace VelteDor.Server.Net
                             if (available < kvp.Value)
                             {
                                 SendCommandResponse(remoteEndPoint, false, $"Not enough {kvp.Key} in inventory. Have {available}, need {kvp.Value}.");
-                                foreach (var undo in undoCharges) await undo();
-                                if (undoCharges.Count > 0) await SendInventoryUpdateNew(session, remoteEndPoint);
+                                await UndoChargesAsync();
                                 return;
                             }
                         }
@@ -257,8 +260,7 @@ namespace VelteDor.Server.Net
                                     SendCommandResponse(remoteEndPoint, false, consumeResult.Error ?? $"Failed to consume {kvp.Key}.");
                                     // Units already taken by earlier calls in this loop, and the
                                     // paint payment, are given back on this path.
-                                    foreach (var undo in undoCharges) await undo();
-                                    if (undoCharges.Count > 0) await SendInventoryUpdateNew(session, remoteEndPoint);
+                                    await UndoChargesAsync();
                                     return; // Abort mid-flight - earlier charges were given back
                                 }
 
