@@ -889,8 +889,6 @@ public class DbInventoryService : IInventoryService
 
                 sourceStorage.Version += 1;
 
-                // No freed volume is passed, because placement reads the tracked source container,
-                // whose UsedVolume already counts the change just made.
                 var placement = await FindFilledBlueprintPlacementAsync(
                     db,
                     accountId,
@@ -898,8 +896,7 @@ public class DbInventoryService : IInventoryService
                     filledVolume,
                     blueprintMetaTag,
                     customDataJson,
-                    sourceStorageId,
-                    0);
+                    sourceStorageId);
 
                 // With nowhere to put the filled item the overflow event is raised and every
                 // change, including the removed unit, is rolled back.
@@ -1035,8 +1032,7 @@ public class DbInventoryService : IInventoryService
         int filledVolumePerUnit,
         string metaTag,
         string? customDataJson,
-        Guid sourceStorageId,
-        int emptyVolumeFreed)
+        Guid sourceStorageId)
     {
         var containers = await db.StorageContainers
             .Where(c => c.OwnerAccountId == accountId)
@@ -1058,11 +1054,10 @@ public class DbInventoryService : IInventoryService
                 && s.DefinitionId == filledDefinitionId
                 && s.MetaTag == metaTag);
 
-            // Example: source with used 40, capacity 40 and empty volume 1 counts as 39, so a
-            // filled item of volume 1 fits.
+            // The source container is the tracked one whose UsedVolume already counts the removed
+            // empty unit. Example: source with used 40, capacity 40 and empty volume 1 counts as
+            // 39, so a filled item of volume 1 fits.
             var usedAfterRemove = container.UsedVolume;
-            if (container.StorageId == sourceStorageId)
-                usedAfterRemove -= emptyVolumeFreed;
 
             if (existing == null)
             {
