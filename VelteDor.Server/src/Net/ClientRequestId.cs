@@ -33,7 +33,7 @@ internal static class ClientRequestId
         return true;
     }
 
-    private static Guid DeterministicGuid(string value)
+    internal static Guid DeterministicGuid(string value)
     {
         // The same string always produces the same GUID, so a client that resends an id is matched
         // to its earlier request. The MD5 bytes are used unchanged, not as a versioned name-based

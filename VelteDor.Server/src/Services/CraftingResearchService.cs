@@ -238,7 +238,7 @@ public class CraftingResearchService
                 storageId,
                 material.DefinitionId,
                 material.Quantity,
-                DeriveMaterialRequestId(requestId, materialIndex++),
+                ClientRequestId.DeterministicGuid($"{requestId}:material:{materialIndex++}"),
                 "ModuleCraft");
             if (!consumeResult.Success && !consumeResult.WasAlreadyApplied)
             {
@@ -329,13 +329,6 @@ public class CraftingResearchService
         }
 
         db.AccountResearchJobs.Remove(job);
-    }
-
-    private static Guid DeriveMaterialRequestId(Guid requestId, int index)
-    {
-        byte[] input = [.. requestId.ToByteArray(), .. BitConverter.GetBytes(index)];
-        var hash = System.Security.Cryptography.SHA256.HashData(input);
-        return new Guid(hash.AsSpan(0, 16));
     }
 
     private async Task<ServiceProvider?> ResolveProviderAsync(string? serviceProviderId)
