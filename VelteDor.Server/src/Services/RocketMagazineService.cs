@@ -162,13 +162,9 @@ namespace VelteDor.Server.Services
 
             // Return whatever this launcher, and any battery sharing it, still
             // holds back into cargo first.
-            await RefundSharedLaunchersAsync(session, moduleKey, shipCargoId);
-            foreach (string key in KeysSharingALauncher(session, moduleKey))
+            if (!await RefundSharedLaunchersAsync(session, moduleKey, shipCargoId))
             {
-                if (GetRounds(session, key) > 0)
-                {
-                    return 0; // A refund failed; the kept rounds stay in the magazine.
-                }
+                return 0; // A refund failed; the kept rounds stay in the magazine.
             }
 
             // The refund runs first, so rounds just put back into cargo are counted again below
@@ -205,16 +201,19 @@ namespace VelteDor.Server.Services
 
         /// <summary>
         /// Drains every magazine that is the SAME launcher as this one — its own
-        /// key and any battery key sharing a module — to the player's cargo.
+        /// key and any battery key sharing a module — to the player's cargo. Returns
+        /// false when any of them could not be put back.
         /// </summary>
-        public async System.Threading.Tasks.Task RefundSharedLaunchersAsync(PlayerSession session, string moduleKey, Guid shipCargoId)
+        public async System.Threading.Tasks.Task<bool> RefundSharedLaunchersAsync(PlayerSession session, string moduleKey, Guid shipCargoId)
         {
             // Each shared key is refunded separately, so one failed refund leaves only that
             // magazine full while the others are drained.
+            bool allReturned = true;
             foreach (string key in KeysSharingALauncher(session, moduleKey))
             {
-                await RefundAsync(session, key, shipCargoId);
+                allReturned &= await RefundAsync(session, key, shipCargoId);
             }
+            return allReturned;
         }
 
         /// <summary>
