@@ -226,36 +226,7 @@ public class CityCraftTradeTests
     public async Task Trade_MovesBothOffersOnlyWhenBothConfirm()
     {
         using var tdb = await NewDatabaseAsync();
-        var inventory = new DbInventoryService(tdb.Factory);
-        var annAccount = await NewPilotAsync(tdb, 301, "Ann");
-        var boAccount = await NewPilotAsync(tdb, 302, "Bo");
-        var annStorage = await NewStationStorageAsync(inventory, annAccount);
-        var boStorage = await NewStationStorageAsync(inventory, boAccount);
-        await GiveAsync(inventory, annAccount, annStorage, (Iron, 5));
-        await GiveAsync(inventory, boAccount, boStorage, (Titanium, 3));
-
-        var sessions = new SessionRegistry();
-        var annEp = new IPEndPoint(IPAddress.Loopback, 40001);
-        var boEp = new IPEndPoint(IPAddress.Loopback, 40002);
-        var ann = sessions.BindOrCreate(annEp, "Ann", 1, annAccount, 301);
-        var bo = sessions.BindOrCreate(boEp, "Bo", 1, boAccount, 302);
-        ann.IsReady = bo.IsReady = true;
-        bo.WorldPosition = WorldPos.FromMeters(10, 0, 0);
-        var sent = new List<object>();
-        var trade = new TradeService(tdb.Factory);
-        trade.BindSessions(sessions);
-        trade.BindSend((_, bytes) => { if (PacketCodec.TryDecode(bytes, out NetMsgId _, out object? m) && m != null) lock (sent) sent.Add(m); });
-
-        await trade.HandleInviteRequest(new TradeInviteRequest { TargetPlayerId = 302 }, ann, annEp);
-        var invite = Assert.Single(sent.OfType<TradeInviteNotify>());
-        await trade.HandleInviteReply(new TradeInviteReply { InviteId = invite.InviteId, Accept = true }, bo, boEp);
-        var sessionId = sent.OfType<TradeSessionStatePacket>().First(s => s.Active).SessionId;
-        var annIron = (await inventory.GetInventoryAsync(annAccount)).Single().StackId;
-        var boTitanium = (await inventory.GetInventoryAsync(boAccount)).Single().StackId;
-        await trade.HandleOfferUpdate(new TradeOfferUpdatePacket { SessionId = sessionId, StackId = annIron.ToString(), Add = true }, ann, annEp);
-        await trade.HandleOfferUpdate(new TradeOfferUpdatePacket { SessionId = sessionId, StackId = boTitanium.ToString(), Add = true }, bo, boEp);
-        await trade.HandleLockToggle(new TradeLockTogglePacket { SessionId = sessionId, Locked = true }, ann, annEp);
-        await trade.HandleLockToggle(new TradeLockTogglePacket { SessionId = sessionId, Locked = true }, bo, boEp);
+        var (trade, sessionId, ann, annEp, bo, boEp, annStorage, boStorage) = await OpenLockedTradeAsync(tdb, Titanium);
 
         await trade.HandleConfirm(new TradeConfirmPacket { SessionId = sessionId }, ann, annEp);
         Assert.Equal(5, await UnitsAsync(tdb, annStorage, Iron));
@@ -272,34 +243,8 @@ public class CityCraftTradeTests
     public async Task Trade_BothOfferStacksOfTheSameItem_EachKeepsThePartnersUnits()
     {
         using var tdb = await NewDatabaseAsync();
-        var inventory = new DbInventoryService(tdb.Factory);
-        var annAccount = await NewPilotAsync(tdb, 303, "Ann");
-        var boAccount = await NewPilotAsync(tdb, 304, "Bo");
-        var annStorage = await NewStationStorageAsync(inventory, annAccount);
-        var boStorage = await NewStationStorageAsync(inventory, boAccount);
-        await GiveAsync(inventory, annAccount, annStorage, (Iron, 5));
-        await GiveAsync(inventory, boAccount, boStorage, (Iron, 3));
-        var sessions = new SessionRegistry();
-        var annEp = new IPEndPoint(IPAddress.Loopback, 40003);
-        var boEp = new IPEndPoint(IPAddress.Loopback, 40004);
-        var ann = sessions.BindOrCreate(annEp, "Ann", 1, annAccount, 303);
-        var bo = sessions.BindOrCreate(boEp, "Bo", 1, boAccount, 304);
-        ann.IsReady = bo.IsReady = true;
-        bo.WorldPosition = WorldPos.FromMeters(10, 0, 0);
-        var sent = new List<object>();
-        var trade = new TradeService(tdb.Factory);
-        trade.BindSessions(sessions);
-        trade.BindSend((_, bytes) => { if (PacketCodec.TryDecode(bytes, out NetMsgId _, out object? m) && m != null) lock (sent) sent.Add(m); });
+        var (trade, sessionId, ann, annEp, bo, boEp, annStorage, boStorage) = await OpenLockedTradeAsync(tdb, Iron);
 
-        await trade.HandleInviteRequest(new TradeInviteRequest { TargetPlayerId = 304 }, ann, annEp);
-        await trade.HandleInviteReply(new TradeInviteReply { InviteId = Assert.Single(sent.OfType<TradeInviteNotify>()).InviteId, Accept = true }, bo, boEp);
-        var sessionId = sent.OfType<TradeSessionStatePacket>().First(s => s.Active).SessionId;
-        var annIron = (await inventory.GetInventoryAsync(annAccount)).Single().StackId;
-        var boIron = (await inventory.GetInventoryAsync(boAccount)).Single().StackId;
-        await trade.HandleOfferUpdate(new TradeOfferUpdatePacket { SessionId = sessionId, StackId = annIron.ToString(), Add = true }, ann, annEp);
-        await trade.HandleOfferUpdate(new TradeOfferUpdatePacket { SessionId = sessionId, StackId = boIron.ToString(), Add = true }, bo, boEp);
-        await trade.HandleLockToggle(new TradeLockTogglePacket { SessionId = sessionId, Locked = true }, ann, annEp);
-        await trade.HandleLockToggle(new TradeLockTogglePacket { SessionId = sessionId, Locked = true }, bo, boEp);
         await trade.HandleConfirm(new TradeConfirmPacket { SessionId = sessionId }, ann, annEp);
         await trade.HandleConfirm(new TradeConfirmPacket { SessionId = sessionId }, bo, boEp);
 
@@ -456,6 +401,46 @@ public class CityCraftTradeTests
             var result = await inventory.AddItemAsync(account, storage, definition, units, Guid.NewGuid(), "Test");
             Assert.True(result.Success, result.Error);
         }
+    }
+
+    /// <summary>
+    /// Ann (player 301, 5 Iron) and Bo (player 302, 3 of <paramref name="boItem"/>) stand 10 m
+    /// apart, open a trade, each offer their one stack and lock it.
+    /// </summary>
+    private static async Task<(TradeService Trade, Guid SessionId, PlayerSession Ann, IPEndPoint AnnEp, PlayerSession Bo, IPEndPoint BoEp, Guid AnnStorage, Guid BoStorage)>
+        OpenLockedTradeAsync(TestDatabase tdb, int boItem)
+    {
+        var inventory = new DbInventoryService(tdb.Factory);
+        var annAccount = await NewPilotAsync(tdb, 301, "Ann");
+        var boAccount = await NewPilotAsync(tdb, 302, "Bo");
+        var annStorage = await NewStationStorageAsync(inventory, annAccount);
+        var boStorage = await NewStationStorageAsync(inventory, boAccount);
+        await GiveAsync(inventory, annAccount, annStorage, (Iron, 5));
+        await GiveAsync(inventory, boAccount, boStorage, (boItem, 3));
+
+        var sessions = new SessionRegistry();
+        var annEp = new IPEndPoint(IPAddress.Loopback, 40001);
+        var boEp = new IPEndPoint(IPAddress.Loopback, 40002);
+        var ann = sessions.BindOrCreate(annEp, "Ann", 1, annAccount, 301);
+        var bo = sessions.BindOrCreate(boEp, "Bo", 1, boAccount, 302);
+        ann.IsReady = bo.IsReady = true;
+        bo.WorldPosition = WorldPos.FromMeters(10, 0, 0);
+        var sent = new List<object>();
+        var trade = new TradeService(tdb.Factory);
+        trade.BindSessions(sessions);
+        trade.BindSend((_, bytes) => { if (PacketCodec.TryDecode(bytes, out NetMsgId _, out object? m) && m != null) lock (sent) sent.Add(m); });
+
+        await trade.HandleInviteRequest(new TradeInviteRequest { TargetPlayerId = 302 }, ann, annEp);
+        var invite = Assert.Single(sent.OfType<TradeInviteNotify>());
+        await trade.HandleInviteReply(new TradeInviteReply { InviteId = invite.InviteId, Accept = true }, bo, boEp);
+        var sessionId = sent.OfType<TradeSessionStatePacket>().First(s => s.Active).SessionId;
+        var annStack = (await inventory.GetInventoryAsync(annAccount)).Single().StackId;
+        var boStack = (await inventory.GetInventoryAsync(boAccount)).Single().StackId;
+        await trade.HandleOfferUpdate(new TradeOfferUpdatePacket { SessionId = sessionId, StackId = annStack.ToString(), Add = true }, ann, annEp);
+        await trade.HandleOfferUpdate(new TradeOfferUpdatePacket { SessionId = sessionId, StackId = boStack.ToString(), Add = true }, bo, boEp);
+        await trade.HandleLockToggle(new TradeLockTogglePacket { SessionId = sessionId, Locked = true }, ann, annEp);
+        await trade.HandleLockToggle(new TradeLockTogglePacket { SessionId = sessionId, Locked = true }, bo, boEp);
+        return (trade, sessionId, ann, annEp, bo, boEp, annStorage, boStorage);
     }
 
     private static async Task<int> UnitsAsync(TestDatabase tdb, Guid storage, int definition)
