@@ -50,13 +50,14 @@ public sealed class CityCraftShipJobsTests : IClassFixture<CityCraftShipServer>
         using (var first = new UdpTestClient(_fx.Server.Port))
         {
             var accept = Assert.IsType<ConnectAccept>(await first.ConnectAsync(_fx.Env.TokenFor(accountId, name), name));
+            // The connect's own saves are done before its accept; the disconnect's save is the next one.
+            var sent = DateTime.UtcNow;
             first.Send(NetMsgId.DisconnectNotify, new DisconnectNotify { PlayerId = accept.PlayerId, Reason = "docking" });
             for (int i = 0; i < 100; i++)
             {
                 await using var db = _fx.Env.Database.CreateContext();
                 var saved = await db.PlayerStates.SingleOrDefaultAsync(s => s.AccountId == accountId);
-                if (saved != null && WorldPos.FromCell(saved.CellX, saved.CellY, saved.CellZ, saved.PosX, saved.PosY, saved.PosZ)
-                        .DistanceTo(accept.SpawnPosition) < 0.01)
+                if (saved != null && saved.LastSavedAt > sent)
                     break;
                 await Task.Delay(50);
             }
