@@ -304,17 +304,13 @@ public sealed class GameUdpSocket : IDisposable
         {
             var peer = pair.Value;
             // Only framed peers have anything to resend; plain ones are still dropped when idle.
-            if (!peer.IsDirect)
+            if (peer.IsDirect)
             {
-                if (now - peer.LastHeard > TimeSpan.FromMinutes(2))
-                    _peers.TryRemove(pair.Key, out _);
-                continue;
+                List<byte[]> resend;
+                lock (peer.Gate) resend = peer.Reliability.CollectRetransmissions();
+                foreach (var b in resend)
+                    try { _inner.Send(b, b.Length, pair.Key); } catch { }
             }
-
-            List<byte[]> resend;
-            lock (peer.Gate) resend = peer.Reliability.CollectRetransmissions();
-            foreach (var b in resend)
-                try { _inner.Send(b, b.Length, pair.Key); } catch { }
 
             // Removing while enumerating is allowed on ConcurrentDictionary; a peer dropped here
             // falls back to plain UDP until it frames again.
