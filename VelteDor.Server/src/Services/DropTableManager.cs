@@ -27,7 +27,7 @@ public sealed class DropTableManager
     private readonly Dictionary<string, string> _entityTemplateDropTables =
         new(StringComparer.OrdinalIgnoreCase);
 
-    private Random _rng = new();
+    private Random _rng = Random.Shared;
 
     public DropTableManager(IDbContextFactory<GameAuthDbContext> dbFactory)
     {
@@ -209,7 +209,7 @@ public sealed class DropTableManager
 
             int quantity = picked.MinQuantity;
             if (picked.MaxQuantity > picked.MinQuantity)
-                lock (_lock) quantity = _rng.Next(picked.MinQuantity, picked.MaxQuantity + 1);
+                quantity = _rng.Next(picked.MinQuantity, picked.MaxQuantity + 1);
 
             result.AddRange(EnforceStackLimits(picked.ItemId, quantity));
         }
@@ -224,8 +224,7 @@ public sealed class DropTableManager
 
         // The roll falls in [0, 100) and chances add up in list order, so they act as percentages:
         // with chances 30 and 50, a roll of 85 picks nothing and returns false.
-        double roll;
-        lock (_lock) roll = _rng.NextDouble() * 100.0;
+        var roll      = _rng.NextDouble() * 100.0;
         var running   = 0.0;
 
         foreach (var entry in entries)
