@@ -103,11 +103,7 @@ public sealed class CityCraftShipJobsTests : IClassFixture<CityCraftShipServer>
         return Guid.Parse(inventory.ActiveShipCargoStorageId);
     }
 
-    private async Task<int> UnitsAsync(Guid storageId, int definitionId)
-    {
-        await using var db = _fx.Env.Database.CreateContext();
-        return await db.InventoryStacks.Where(s => s.StorageId == storageId && s.DefinitionId == definitionId).SumAsync(s => s.Units);
-    }
+    private Task<int> UnitsAsync(Guid storageId, int definitionId) => _fx.Env.Database.UnitsAsync(storageId, definitionId);
 
     [Fact]
     public async Task City_DeployStateRenameAndSaveDna_AndAVisitorNearbyReceivesIt()

@@ -55,7 +55,7 @@ public class CityCraftTradeTests
         var again = await cities.DeployAnchorAsync(account, 1, WorldPos.FromMeters(10, 20, 30), new Quatf(0, 0, 0, 1), key);
         Assert.True(first.Success && first.HasCity, first.Error);
         Assert.Equal(first.CityId, again.CityId);
-        Assert.Equal(500 - 100, await UnitsAsync(tdb, cargo, Iron));
+        Assert.Equal(500 - 100, await tdb.UnitsAsync(cargo, Iron));
 
         Assert.True((await cities.RenameCityAsync(account, "Harbor")).Success);
         Assert.Equal("Harbor", (await cities.GetCityStateAsync(account)).CityName);
@@ -66,7 +66,7 @@ public class CityCraftTradeTests
         Assert.True(saved.Success, saved.Error);
         Assert.Equal(500f, saved.EnergyCapacity);
         Assert.Equal(12f + CityEconomy.AnchorDemandPerHour(CityGravity.DefaultRadiusM), saved.EnergyDemand);
-        Assert.Equal(400 - 70 - 40, await UnitsAsync(tdb, cargo, Iron));
+        Assert.Equal(400 - 70 - 40, await tdb.UnitsAsync(cargo, Iron));
     }
 
     [Fact]
@@ -83,7 +83,7 @@ public class CityCraftTradeTests
 
         Assert.False(response.Success);
         Assert.False((await cities.GetCityStateAsync(account)).HasCity);
-        Assert.Equal(500, await UnitsAsync(tdb, cargo, Iron));
+        Assert.Equal(500, await tdb.UnitsAsync(cargo, Iron));
     }
 
     [Fact]
@@ -115,8 +115,8 @@ public class CityCraftTradeTests
 
         var craft = await crafting.CraftModuleAsync(account, Engine, 1, Guid.NewGuid(), "SP0000009", session);
         Assert.True(craft.Success, craft.ErrorMessage);
-        Assert.Equal(1, await UnitsAsync(tdb, cargo, Engine));
-        Assert.Equal(0, await UnitsAsync(tdb, cargo, Iron));
+        Assert.Equal(1, await tdb.UnitsAsync(cargo, Engine));
+        Assert.Equal(0, await tdb.UnitsAsync(cargo, Iron));
     }
 
     [Fact]
@@ -141,8 +141,8 @@ public class CityCraftTradeTests
         // The client resends the same request (a lost response): it is the same craft, not a second one.
         Assert.True((await crafting.CraftModuleAsync(account, Engine, 1, craftId, "SP0000009", session)).Success);
 
-        Assert.Equal(1, await UnitsAsync(tdb, cargo, Engine));
-        Assert.Equal((10, 4, 1), (await UnitsAsync(tdb, cargo, Iron), await UnitsAsync(tdb, cargo, Aluminum), await UnitsAsync(tdb, cargo, Silicon)));
+        Assert.Equal(1, await tdb.UnitsAsync(cargo, Engine));
+        Assert.Equal((10, 4, 1), (await tdb.UnitsAsync(cargo, Iron), await tdb.UnitsAsync(cargo, Aluminum), await tdb.UnitsAsync(cargo, Silicon)));
     }
 
     [Fact]
@@ -164,7 +164,7 @@ public class CityCraftTradeTests
         var start = await builder.StartBuildAsync(account, saved.ResultStackId, Station, Guid.NewGuid(), null);
 
         Assert.True(start.Success, start.Error);
-        Assert.Equal((0, 0), (await UnitsAsync(tdb, storage, Engine), await UnitsAsync(tdb, storage, Hull)));
+        Assert.Equal((0, 0), (await tdb.UnitsAsync(storage, Engine), await tdb.UnitsAsync(storage, Hull)));
     }
 
     [Fact]
@@ -193,7 +193,7 @@ public class CityCraftTradeTests
 
         var (roster, _) = await ships.ListAsync(account);
         Assert.Contains(roster, s => s.ShipSlotId == built.CreatedShipSlotId && s.DisplayName == "Scout");
-        Assert.Equal(0, await UnitsAsync(tdb, storage, Engine));
+        Assert.Equal(0, await tdb.UnitsAsync(storage, Engine));
         Assert.Null(await repository.GetManufactureSessionAsync(account));
     }
 
@@ -219,7 +219,7 @@ public class CityCraftTradeTests
         Assert.True(recycled.Success, recycled.Error);
         Assert.Equal("Heron", Assert.Single((await ships.ListAsync(account)).Ships).DisplayName);
         // The Flamingo's hull came back to the station.
-        Assert.Equal(1, await UnitsAsync(tdb, storage, Hull));
+        Assert.Equal(1, await tdb.UnitsAsync(storage, Hull));
     }
 
     [Fact]
@@ -229,13 +229,13 @@ public class CityCraftTradeTests
         var (trade, sessionId, ann, annEp, bo, boEp, annStorage, boStorage) = await OpenLockedTradeAsync(tdb, Titanium);
 
         await trade.HandleConfirm(new TradeConfirmPacket { SessionId = sessionId }, ann, annEp);
-        Assert.Equal(5, await UnitsAsync(tdb, annStorage, Iron));
+        Assert.Equal(5, await tdb.UnitsAsync(annStorage, Iron));
         Assert.True(trade.IsPlayerInActiveTrade(301));
 
         await trade.HandleConfirm(new TradeConfirmPacket { SessionId = sessionId }, bo, boEp);
-        Assert.Equal(0, await UnitsAsync(tdb, annStorage, Iron));
-        Assert.Equal(5, await UnitsAsync(tdb, boStorage, Iron));
-        Assert.Equal(3, await UnitsAsync(tdb, annStorage, Titanium));
+        Assert.Equal(0, await tdb.UnitsAsync(annStorage, Iron));
+        Assert.Equal(5, await tdb.UnitsAsync(boStorage, Iron));
+        Assert.Equal(3, await tdb.UnitsAsync(annStorage, Titanium));
         Assert.False(trade.IsPlayerInActiveTrade(301));
     }
 
@@ -248,8 +248,8 @@ public class CityCraftTradeTests
         await trade.HandleConfirm(new TradeConfirmPacket { SessionId = sessionId }, ann, annEp);
         await trade.HandleConfirm(new TradeConfirmPacket { SessionId = sessionId }, bo, boEp);
 
-        Assert.Equal(3, await UnitsAsync(tdb, annStorage, Iron));
-        Assert.Equal(5, await UnitsAsync(tdb, boStorage, Iron));
+        Assert.Equal(3, await tdb.UnitsAsync(annStorage, Iron));
+        Assert.Equal(5, await tdb.UnitsAsync(boStorage, Iron));
     }
 
     [Fact]
@@ -282,7 +282,7 @@ public class CityCraftTradeTests
 
         Assert.False(refused.Success);
         Assert.True(taken.Success, taken.Error);
-        Assert.Equal(3, await UnitsAsync(tdb, cargo, Iron));
+        Assert.Equal(3, await tdb.UnitsAsync(cargo, Iron));
         Assert.Null(spawner.LootBoxes.TryGetByStructureEntityId(box.StructureEntityId));
     }
 
@@ -362,22 +362,11 @@ public class CityCraftTradeTests
 
     private static async Task<Guid> NewPilotAsync(TestDatabase tdb, int playerId, string name)
     {
+        var accountId = await tdb.AddAccountAsync(playerId, name);
         await using var db = tdb.CreateContext();
-        var account = new Account
-        {
-            AccountId = Guid.NewGuid(),
-            PlayerId = playerId,
-            Username = name,
-            NormalizedUsername = name.ToLowerInvariant(),
-            Email = $"{playerId}@example.invalid",
-            NormalizedEmail = $"{playerId}@example.invalid",
-            CreatedAt = DateTime.UtcNow,
-            UpdatedAt = DateTime.UtcNow,
-        };
-        db.Accounts.Add(account);
         db.PlayerStates.Add(new PlayerState
         {
-            AccountId = account.AccountId,
+            AccountId = accountId,
             RotW = 1,
             ActiveShipId = 1,
             HomeServiceProviderId = Station,
@@ -385,7 +374,7 @@ public class CityCraftTradeTests
             LastSavedAt = DateTime.UtcNow,
         });
         await db.SaveChangesAsync();
-        return account.AccountId;
+        return accountId;
     }
 
     private static async Task<Guid> NewStationStorageAsync(DbInventoryService inventory, Guid account)
@@ -441,11 +430,5 @@ public class CityCraftTradeTests
         await trade.HandleLockToggle(new TradeLockTogglePacket { SessionId = sessionId, Locked = true }, ann, annEp);
         await trade.HandleLockToggle(new TradeLockTogglePacket { SessionId = sessionId, Locked = true }, bo, boEp);
         return (trade, sessionId, ann, annEp, bo, boEp, annStorage, boStorage);
-    }
-
-    private static async Task<int> UnitsAsync(TestDatabase tdb, Guid storage, int definition)
-    {
-        await using var db = tdb.CreateContext();
-        return await db.InventoryStacks.Where(s => s.StorageId == storage && s.DefinitionId == definition).SumAsync(s => s.Units);
     }
 }

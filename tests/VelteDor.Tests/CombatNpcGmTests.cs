@@ -38,20 +38,6 @@ public class CombatNpcGmTests
         ItemDatabase.Initialize(ItemDatabase.GetAll().Where(i => !ids.Contains(i.Id)).Concat(mine).ToList());
     }
 
-    private static async Task<Guid> AddAccountAsync(TestDatabase tdb, int playerId, string name)
-    {
-        await using var db = tdb.CreateContext();
-        var account = new Account
-        {
-            AccountId = Guid.NewGuid(), PlayerId = playerId, Username = name, NormalizedUsername = name.ToUpperInvariant(),
-            Email = $"{playerId}@example.invalid", NormalizedEmail = $"{playerId}@example.invalid",
-            CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow,
-        };
-        db.Accounts.Add(account);
-        await db.SaveChangesAsync();
-        return account.AccountId;
-    }
-
     private static async Task AddItemRowsAsync(TestDatabase tdb)
     {
         await using var db = tdb.CreateContext();
@@ -89,7 +75,7 @@ public class CombatNpcGmTests
         using var tdb = TestDatabase.Create();
         SeedCatalogue();
         await AddItemRowsAsync(tdb);
-        var accountId = await AddAccountAsync(tdb, 7, "gunner");
+        var accountId = await tdb.AddAccountAsync(7, "gunner");
         var inventory = new DbInventoryService(tdb.Factory);
         var cargo = await inventory.EnsureShipCargoAsync(accountId, 1, "Ship", 100);
         Assert.True((await inventory.AddItemAsync(accountId, cargo, CellId, 10, Guid.NewGuid(), "Test")).Success);
@@ -179,7 +165,7 @@ public class CombatNpcGmTests
         using var tdb = TestDatabase.Create();
         SeedCatalogue();
         await AddItemRowsAsync(tdb);
-        var accountId = await AddAccountAsync(tdb, 9, "miner");
+        var accountId = await tdb.AddAccountAsync(9, "miner");
         var inventory = new DbInventoryService(tdb.Factory);
         var harvest = new AsteroidHarvestService();
         var actions = new ShipActionService(tdb.Factory);
@@ -314,8 +300,8 @@ public class CombatNpcGmTests
     public async Task GmFindsAnAccountByPartOfItsNameAndBanRevokesItsSessions()
     {
         using var tdb = TestDatabase.Create();
-        var target = await AddAccountAsync(tdb, 21, "CaptainNemo");
-        await AddAccountAsync(tdb, 22, "Ishmael");
+        var target = await tdb.AddAccountAsync(21, "CaptainNemo");
+        await tdb.AddAccountAsync(22, "Ishmael");
         await using (var db = tdb.CreateContext())
         {
             db.AuthSessions.Add(new AuthSession { SessionId = Guid.NewGuid(), AccountId = target, RefreshTokenHash = "h",
@@ -326,7 +312,7 @@ public class CombatNpcGmTests
         var online = Pilot(sessions, 21, target, string.Empty, 5007);
         var kicked = new List<PlayerSession>();
         var admin = new GmUserAdminService(tdb.Factory, sessions, (s, _, _) => kicked.Add(s));
-        var gm = new PlayerSession { AccountId = await AddAccountAsync(tdb, 23, "Warden"), PlayerId = 23, Role = UserRole.GameMaster };
+        var gm = new PlayerSession { AccountId = await tdb.AddAccountAsync(23, "Warden"), PlayerId = 23, Role = UserRole.GameMaster };
 
         var found = await admin.SearchAsync(gm, "nem");
         var hit = Assert.Single(found.Results);

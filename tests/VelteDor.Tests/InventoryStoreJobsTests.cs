@@ -62,11 +62,7 @@ public sealed class InventoryStoreJobsTests : IClassFixture<InventoryStoreJobsSe
         return (client, accountId, inventory);
     }
 
-    private async Task<int> UnitsAsync(Guid storageId, int definitionId)
-    {
-        await using var db = _fx.Env.Database.CreateContext();
-        return await db.InventoryStacks.Where(s => s.StorageId == storageId && s.DefinitionId == definitionId).SumAsync(s => s.Units);
-    }
+    private Task<int> UnitsAsync(Guid storageId, int definitionId) => _fx.Env.Database.UnitsAsync(storageId, definitionId);
 
     private async Task AddStackAsync(Guid storageId, int definitionId, int units)
     {

@@ -17,19 +17,8 @@ public class InventoryStoreTests
 
     private static async Task<Guid> AddAccountAsync(TestDatabase tdb, int playerId)
     {
+        var accountId = await tdb.AddAccountAsync(playerId, $"pilot{playerId}");
         await using var db = tdb.CreateContext();
-        var account = new Account
-        {
-            AccountId = Guid.NewGuid(),
-            PlayerId = playerId,
-            Username = $"pilot{playerId}",
-            NormalizedUsername = $"pilot{playerId}",
-            Email = $"{playerId}@example.invalid",
-            NormalizedEmail = $"{playerId}@example.invalid",
-            CreatedAt = DateTime.UtcNow,
-            UpdatedAt = DateTime.UtcNow,
-        };
-        db.Accounts.Add(account);
         if (!await db.ItemDefinitions.AnyAsync())
         {
             db.ItemDefinitions.AddRange(
@@ -38,7 +27,7 @@ public class InventoryStoreTests
                 new ItemDefinition { DefinitionId = Module, Name = "Ship Module 1", VolumePerUnit = 5 });
         }
         await db.SaveChangesAsync();
-        return account.AccountId;
+        return accountId;
     }
 
     private static async Task<Guid> AddStorageAsync(TestDatabase tdb, Guid accountId, string provider, double capacity, params (int Def, int Units)[] stacks)
@@ -66,12 +55,6 @@ public class InventoryStoreTests
         await db.SaveChangesAsync();
     }
 
-    private static async Task<int> UnitsAsync(TestDatabase tdb, Guid storageId, int def)
-    {
-        await using var db = tdb.CreateContext();
-        return await db.InventoryStacks.Where(s => s.StorageId == storageId && s.DefinitionId == def).SumAsync(s => s.Units);
-    }
-
     [Fact]
     public async Task Transfer_MovesUnits_RefusesFullOrForeignDestination()
     {
@@ -91,7 +74,7 @@ public class InventoryStoreTests
         Assert.Equal((4, 4), (moved.NewUnits, moved.UsedVolume));
         Assert.False(full.Success);
         Assert.False(stolen.Success);
-        Assert.Equal((6, 4, 0), (await UnitsAsync(tdb, source, Ore), await UnitsAsync(tdb, dest, Ore), await UnitsAsync(tdb, foreign, Ore)));
+        Assert.Equal((6, 4, 0), (await tdb.UnitsAsync(source, Ore), await tdb.UnitsAsync(dest, Ore), await tdb.UnitsAsync(foreign, Ore)));
     }
 
     [Fact]
@@ -113,7 +96,7 @@ public class InventoryStoreTests
         Assert.Equal(6, first.CreditsSpent);
         Assert.True(repeat.Success);
         Assert.False(broke.Success);
-        Assert.Equal((4, 3), (await UnitsAsync(tdb, storage, Credits), await UnitsAsync(tdb, storage, Module)));
+        Assert.Equal((4, 3), (await tdb.UnitsAsync(storage, Credits), await tdb.UnitsAsync(storage, Module)));
     }
 
     [Fact]
@@ -152,7 +135,7 @@ public class InventoryStoreTests
         Assert.False(mismatch.Success);
         Assert.True(sold.Success);
         Assert.Equal(2, sold.StacksSold);
-        Assert.Equal((0, 0, 7), (await UnitsAsync(tdb, storage, Ore), await UnitsAsync(tdb, storage, Module), await UnitsAsync(tdb, storage, Credits)));
+        Assert.Equal((0, 0, 7), (await tdb.UnitsAsync(storage, Ore), await tdb.UnitsAsync(storage, Module), await tdb.UnitsAsync(storage, Credits)));
     }
 
     [Fact]
@@ -185,7 +168,7 @@ public class InventoryStoreTests
 
         Assert.True(response.Success);
         Assert.Equal(target.ToString(), response.StorageId);
-        Assert.Equal(12, await UnitsAsync(tdb, target, Ore));
+        Assert.Equal(12, await tdb.UnitsAsync(target, Ore));
     }
 
     [Fact]
@@ -216,7 +199,7 @@ public class InventoryStoreTests
         Assert.False(refused.Success);
         Assert.True(repaired.Success);
         Assert.Equal(4, repaired.CreditsCharged);
-        Assert.Equal(6, await UnitsAsync(tdb, storage, Credits));
+        Assert.Equal(6, await tdb.UnitsAsync(storage, Credits));
         await using var check = tdb.CreateContext();
         Assert.False(await check.ShipPartWear.AnyAsync());
     }
@@ -263,6 +246,6 @@ public class InventoryStoreTests
         // The 5 rounds cannot go back into the full hold, so the load is refused rather than overwriting them.
         Assert.Equal(0, loaded);
         Assert.Equal(5, RocketMagazineService.GetRounds(session, "Launcher"));
-        Assert.Equal(20, await UnitsAsync(tdb, cargo, Rocket));
+        Assert.Equal(20, await tdb.UnitsAsync(cargo, Rocket));
     }
 }

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Npgsql;
 using VelteDor.Data;
+using VelteDor.Data.Entities;
 using VelteDor.Data.Services;
 
 namespace VelteDor.Tests;
@@ -51,6 +52,28 @@ public sealed class TestDatabase : IDisposable
     }
 
     public GameAuthDbContext CreateContext() => Factory.CreateDbContext();
+
+    /// <summary>Adds an account with the given player id and name.</summary>
+    public async Task<Guid> AddAccountAsync(int playerId, string name)
+    {
+        await using var db = CreateContext();
+        var account = new Account
+        {
+            AccountId = Guid.NewGuid(), PlayerId = playerId, Username = name, NormalizedUsername = name.ToUpperInvariant(),
+            Email = $"{playerId}@example.invalid", NormalizedEmail = $"{playerId}@example.invalid",
+            CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow,
+        };
+        db.Accounts.Add(account);
+        await db.SaveChangesAsync();
+        return account.AccountId;
+    }
+
+    /// <summary>The units of a definition held in a storage, over all its stacks.</summary>
+    public async Task<int> UnitsAsync(Guid storageId, int definitionId)
+    {
+        await using var db = CreateContext();
+        return await db.InventoryStacks.Where(s => s.StorageId == storageId && s.DefinitionId == definitionId).SumAsync(s => s.Units);
+    }
 
     public void Dispose()
     {
