@@ -103,12 +103,16 @@ public sealed class WorldTradeJobsTests : IClassFixture<WorldTradeJobsServer>
         Assert.Equal(("SP0000001", "Home Station"), (info.ServiceProviderId, info.DisplayName));
         Assert.Equal(["Crafting", "Trading"], info.Services);
 
+        // A sender with no session gets no reply.
+        using var stranger = new UdpTestClient(_fx.Server.Port);
+        stranger.Send(NetMsgId.SectorServiceAreasRequest, new SectorServiceAreasRequest { SectorId = 1 });
         pilot.Send(NetMsgId.SectorServiceAreasRequest, new SectorServiceAreasRequest { SectorId = 1 });
         var areas = (await pilot.WaitForAsync<SectorServiceAreasPacket>()).Areas;
         var home = Assert.Single(areas);
         Assert.Equal("SP0000001", home.ServiceProviderId);
         Assert.True(home.Pos.DistanceTo(station) < 0.01);
         await Assert.ThrowsAsync<TimeoutException>(() => pilot.WaitForAsync<ServiceProviderInfo>(i => i.RequestId == "far", TimeSpan.Zero));
+        await Assert.ThrowsAsync<TimeoutException>(() => stranger.WaitForAsync<SectorServiceAreasPacket>(timeout: TimeSpan.FromSeconds(1)));
     }
 
     [Fact]

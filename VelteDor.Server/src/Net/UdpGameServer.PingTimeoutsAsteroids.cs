@@ -26,6 +26,7 @@ public partial class UdpGameServer : IDisposable
         try
         {
             if (_dbFactory == null) return;
+            if (_sessions.GetSession(remoteEndPoint) == null) return;
             await using var db = await _dbFactory.CreateDbContextAsync();
 
             // Every provider row is loaded and filtered in memory; the distance test below is not

@@ -456,9 +456,11 @@ namespace VelteDor.Server.Net
             try
             {
                 if (_dbFactory == null) return;
+                // Only a connected session is answered, so a stranger's datagram costs no query
+                // and no reply.
+                if (_sessions.GetSession(remoteEndPoint) == null) return;
                 using var db = await _dbFactory.CreateDbContextAsync();
-                // Lists every provider in the requested sector, with no check on the sender's
-                // session.
+                // Lists every provider in the requested sector.
                 var providers = await db.ServiceProviders.Where(p => p.SectorId == packet.SectorId).ToListAsync();
                 
                 // Derive Galaxy Center World Position for station resolution
