@@ -149,10 +149,12 @@ public sealed class WorldChangeStore
                 _byCell[cellKey] = list;
             }
             list.Add(change);
+
+            // Queued under the same lock as the revision, so the single drain writes a cell's
+            // revisions in increasing order.
+            _pending.Add(new PendingWrite { Insert = change, CellKey = cellKey, Revision = revision });
         }
 
-        // Queued outside the lock; the single drain still writes in queue order.
-        _pending.Add(new PendingWrite { Insert = change, CellKey = cellKey, Revision = revision });
         // Raised on the calling thread after the lock is released, so handlers may call back into
         // this store.
         Changed?.Invoke(cellKey, change);
@@ -248,21 +250,22 @@ public sealed class WorldChangeStore
 
                 if (removedIds.Count >= maxPerTick) break;
             }
+
+            if (removedIds.Count == 0) return 0;
+
+            // Bump the cell revisions in the database too, so a client asking
+            // "anything since N" still learns of the removal. Queued under the lock that took
+            // the revisions, as Apply does.
+            // A change whose insert has not been saved yet has no id, so there is
+            // no row to delete for it.
+            var realIds = removedIds.FindAll(id => id != 0);
+
+            foreach (var (cell, revision) in touchedCells)
+                _pending.Add(new PendingWrite { CellKey = cell, Revision = revision });
+            // Queued after the revision writes, so the drain keeps that order.
+            if (realIds.Count > 0)
+                _pending.Add(new PendingWrite { DeleteIds = realIds });
         }
-
-        if (removedIds.Count == 0) return 0;
-
-        // Bump the cell revisions in the database too, so a client asking
-        // "anything since N" still learns of the removal.
-        // A change whose insert has not been saved yet has no id, so there is
-        // no row to delete for it.
-        var realIds = removedIds.FindAll(id => id != 0);
-
-        foreach (var (cell, revision) in touchedCells)
-            _pending.Add(new PendingWrite { CellKey = cell, Revision = revision });
-        // Queued after the revision writes, so the drain keeps that order.
-        if (realIds.Count > 0)
-            _pending.Add(new PendingWrite { DeleteIds = realIds });
 
         // Tell the clients too. Without this the database forgets the change but
         // every connection still holding that cell keeps it.
