@@ -138,9 +138,10 @@ public partial class UdpGameServer
                 
                 if (itemDef != null && itemDef.Type == ItemType.Module)
                 {
+                    var currentDna = session.ShipVisualDNA;
+                    var installSaved = false;
                     try
                     {
-                        var currentDna = session.ShipVisualDNA;
                         var modules = ShipVisualDNA.DecodeModules(currentDna);
                         // A missing or non-positive ModuleSize falls back to 1. So does a size
                         // that TryNormalize rejects.
@@ -164,8 +165,8 @@ public partial class UdpGameServer
                         // Re-encoding keeps the ship name from the current DNA (the scale entry is
                         // retired). Only the module list changes.
                         var updatedDna = ShipVisualDNA.Encode(modules, shipName);
-                        // The session DNA is updated before the database writes. If saving throws,
-                        // the session still holds the new module while the database does not.
+                        // The session DNA is updated before the database writes; if saving throws,
+                        // the catch below puts it back.
                         session.ShipVisualDNA = updatedDna;
 
                         // Save DNA to PostgreSQL for persistence
@@ -189,6 +190,7 @@ public partial class UdpGameServer
                         {
                             Console.WriteLine("[ServerInstall] WARNING: _dbFactory is null, DNA NOT SAVED!");
                         }
+                        installSaved = true;
 
                         // Recalculate stats and push to client (Install module → stats up)
                         await RecalcAndPushShipStatsAsync(session, updatedDna, remoteEndPoint);
@@ -210,9 +212,17 @@ public partial class UdpGameServer
                     }
                     catch (Exception ex)
                     {
-                        // Install failures are only logged. By this point the item has already
-                        // been consumed and the inventory update sent, so it is not refunded here.
                         Console.WriteLine($"[ServerInstall] Error: {ex.Message}");
+                        // A module that did not reach the database is not installed: the session
+                        // DNA goes back and the consumed item is given back. A failure after the
+                        // save (stats push, broadcast) leaves the install standing.
+                        if (!installSaved)
+                        {
+                            session.ShipVisualDNA = currentDna;
+                            await _inventoryService.AddItemAsync(session.AccountId, storageId, packet.DefinitionId, packet.Quantity, Guid.NewGuid(), "ShipEditor_Refund");
+                            await SendInventoryUpdateNew(session, remoteEndPoint);
+                            SendCommandResponse(remoteEndPoint, false, "Module install failed.");
+                        }
                     }
                 }
             }
