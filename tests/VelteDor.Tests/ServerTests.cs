@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using VelteDor.Auth.Security;
+using VelteDor.Data.Entities;
 using VelteDor.Server;
 using VelteDor.Server.Net;
 using VelteDor.Server.Services;
@@ -153,6 +154,19 @@ public sealed class ServerTests : IClassFixture<ServerTestEnvironment>
     public async Task TwoPlayers_SeeEachOtherMove_AndADisconnectEndsTheSessionAndSavesIt()
     {
         using TestServer server = await StartServerAsync();
+        // A pilot whose saved state maps a ship to its storage; another pilot's save must not take that entry.
+        var ownerId = await _env.Database.AddAccountAsync(9301, "shipowner");
+        await using (var setup = _env.Database.CreateContext())
+        {
+            setup.PlayerStates.Add(new PlayerState
+            {
+                AccountId = ownerId, SectorId = 1, LastSavedAt = DateTime.UtcNow,
+                DataJson = """{"ShipStorageMapping":{"ship-of-owner":["ST-OWNER"]}}""",
+            });
+            await setup.SaveChangesAsync();
+        }
+        using var owner = new UdpTestClient(server.Port);
+        Assert.IsType<ConnectAccept>(await owner.ConnectAsync(_env.TokenFor(ownerId, "shipowner"), "shipowner"));
         using var mover = new UdpTestClient(server.Port);
         using var watcher = new UdpTestClient(server.Port);
         var moverId = Guid.NewGuid();
@@ -183,6 +197,7 @@ public sealed class ServerTests : IClassFixture<ServerTestEnvironment>
         await using var db = _env.Database.CreateContext();
         var saved = db.PlayerStates.Single(s => s.AccountId == moverId);
         Assert.True(WorldPos.FromCell(saved.CellX, saved.CellY, saved.CellZ, saved.PosX, saved.PosY, saved.PosZ).DistanceTo(target) < 0.01);
+        Assert.DoesNotContain("ship-of-owner", saved.DataJson);
     }
 
     [Fact]

@@ -912,7 +912,7 @@ namespace VelteDor.Server.Net
                 _storageRepository.PlayerActiveStorage.TryGetValue(accountKey, out var activeStorage);
 
                 var shipStorage = _storageRepository.ShipStorageMap
-                    .Where(kvp => true)
+                    .Where(kvp => kvp.Value.Any(session.KnownStorageIds.Contains))
                     .ToDictionary(kvp => kvp.Key, kvp => kvp.Value); 
                 
                 // Only storage names the session knows are saved.

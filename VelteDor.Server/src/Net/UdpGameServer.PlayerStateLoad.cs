@@ -87,6 +87,8 @@ public partial class UdpGameServer : IDisposable
                 // Storage contents are pushed into the shared repository before names are added,
                 // so the names below refer to storages it already holds.
                 _storageRepository.SetStateFromPersistence(session.AccountId.ToString(), activeStorage, storages, items);
+                // The account's ship storages are its own, so its saves keep their ship entries.
+                foreach (var shipStorages in storages.Values) session.KnownStorageIds.UnionWith(shipStorages);
                 if (storageNames != null)
                 {
                     foreach (var kvp in storageNames)

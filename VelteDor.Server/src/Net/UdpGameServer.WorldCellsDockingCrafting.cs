@@ -559,7 +559,8 @@ public partial class UdpGameServer : IDisposable
                         session.AccountId,
                         itemsForSave,
                         activeStr ?? "",
-                        _storageRepository.ShipStorageMap.ToDictionary(entry => entry.Key, entry => new List<string>(entry.Value)),
+                        _storageRepository.ShipStorageMap.Where(entry => entry.Value.Any(session.KnownStorageIds.Contains))
+                            .ToDictionary(entry => entry.Key, entry => new List<string>(entry.Value)),
                         namesForSave,
                         session.StarterPackageClaimed);
                 }
