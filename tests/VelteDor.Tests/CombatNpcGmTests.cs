@@ -10,6 +10,7 @@ using VelteDor.Shared.Gameplay;
 using VelteDor.Shared.Items;
 using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Messages;
+using VelteDor.Shared.Protocol.Serialization;
 using VelteDor.Shared.World;
 using Xunit;
 using DbItem = VelteDor.Data.Entities.ItemDefinition;
@@ -21,6 +22,7 @@ public class CombatNpcGmTests
     private const int LaserId = 900;
     private const int CellId = 901;
     private const int DrillId = 902;
+    private const int PulseId = 903;
     private const int Sector = 1;
 
     /// <summary>Adds the test weapon, ammunition and drill to the process-wide item catalogue.</summary>
@@ -44,7 +46,8 @@ public class CombatNpcGmTests
         db.ItemDefinitions.AddRange(
             new DbItem { DefinitionId = LaserId, Name = "Test Laser", ModuleStatsJson = "{\"BaseDamage\":40,\"FireRate\":10}" },
             new DbItem { DefinitionId = CellId, Name = "Test Cell", Type = "Ammunition" },
-            new DbItem { DefinitionId = DrillId, Name = "Test Drill", ModuleStatsJson = "{\"HarvestSpeed\":5}" });
+            new DbItem { DefinitionId = DrillId, Name = "Test Drill", ModuleStatsJson = "{\"HarvestSpeed\":5}" },
+            new DbItem { DefinitionId = PulseId, Name = "Test Pulse", Subtype = "BeamWeapon", ModuleStatsJson = "{\"FireRate\":10}" });
         for (int ore = 17; ore <= 65; ore++)
             db.ItemDefinitions.Add(new DbItem { DefinitionId = ore, Name = $"Element {ore}" });
         await db.SaveChangesAsync();
@@ -98,14 +101,21 @@ public class CombatNpcGmTests
         actions.BindCombatRegistries(sessions, structures, entities);
         actions.BindCombatDamage(combat);
 
-        var pilot = Pilot(sessions, 7, accountId, "Test Laser,0,0,0,0,0,0", 5001);
-        pilot.LoadedAmmoByModule["Test Laser|0"] = CellId;
+        var pilot = Pilot(sessions, 7, accountId, "Test Laser,0,0,0,0,0,0|Test Pulse,0,0,1,0,0,0", 5001);
+        pilot.LoadedAmmoByModule["Test Laser|0"] = DrillId;
+        pilot.LoadedAmmoByModule["Test Pulse|1"] = CellId;
         var npc = SpawnNpc(entities, WorldPos.FromMeters(0, 0, 100));
-        ShipActionResult Fire(uint id, int tick) => actions.ProcessRequest(pilot, new ShipActionRequest
+        ShipActionResult Fire(uint id, int tick, string module = "Test Laser") => actions.ProcessRequest(pilot, new ShipActionRequest
         {
-            RequestId = id, Action = ShipActionType.WeaponFire, ModuleName = "Test Laser",
+            RequestId = id, Action = ShipActionType.WeaponFire, ModuleName = module,
             TargetEntityId = npc.EntityId, AmmoDefinitionId = CellId,
         }, tick, 30);
+
+        // A refused shot spends nothing: with no accepted ammunition loaded, or with a hit that deals no damage.
+        Assert.Equal(ShipActionError.NoAmmo, Fire(101, 5).Error);
+        Assert.Equal(ShipActionError.InvalidAction, Fire(102, 5, "Test Pulse").Error);
+        Assert.Equal(1000f, pilot.CurrentEnergy);
+        pilot.LoadedAmmoByModule["Test Laser|0"] = CellId;
 
         CombatSafeZone.AddCenter(npc.Position, 10.0);
         Assert.Equal(ShipActionError.InSafeZone, Fire(100, 5).Error);
@@ -125,6 +135,25 @@ public class CombatNpcGmTests
 
         await using var db = tdb.CreateContext();
         Assert.Equal(8, await db.InventoryStacks.Where(s => s.StorageId == cargo && s.DefinitionId == CellId).SumAsync(s => s.Units));
+    }
+
+    [Fact]
+    public void AShotAtAnNpcIsDrawnToTheNpc()
+    {
+        var sessions = new SessionRegistry();
+        var entities = new GmSpawnedEntityRegistry();
+        var shots = new WeaponShotBroadcastService();
+        byte[]? sent = null;
+        shots.BindSessions(sessions);
+        shots.BindBroadcast((_, bytes) => { sent = bytes; return Task.CompletedTask; });
+        shots.BindTargets(new GmStructureRegistry(), entities);
+        var pilot = Pilot(sessions, 11, Guid.NewGuid(), "Test Laser,0,0,0,0,0,0", 5005);
+        var npc = SpawnNpc(entities, WorldPos.FromMeters(0, 0, 120));
+
+        shots.BroadcastShots(pilot, npc.EntityId, CellId, [0], []);
+
+        Assert.True(PacketCodec.TryDecode(sent!, out _, out object message));
+        Assert.True(((WeaponShotBroadcast)message).TargetPosition.DistanceTo(npc.Position) < 1e-3);
     }
 
     [Fact]

@@ -363,6 +363,7 @@ public partial class UdpGameServer : IDisposable
 
             _weaponShotBroadcastService = new WeaponShotBroadcastService();
             _weaponShotBroadcastService.BindSessions(_sessions);
+            _weaponShotBroadcastService.BindTargets(_gmStructureRegistry, _gmSpawnedEntityRegistry);
             _weaponShotBroadcastService.BindBroadcast((origin, data) => BroadcastToZone(origin, data));
             _weaponShotBroadcastService.BindSectorBroadcast((k, data) => BroadcastToZone(k, data));
             _shipActionService.BindShotBroadcast(_weaponShotBroadcastService);

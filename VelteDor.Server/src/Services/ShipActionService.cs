@@ -372,12 +372,6 @@ namespace VelteDor.Server.Services
                 int loaded = RocketMagazineService.GetRounds(session, moduleKey);
                 requestedClusterCount = Math.Clamp(loaded, 1, requestedClusterCount);
             }
-            float energyCost = ModuleStatsEnergy.ActiveCostMj(weapon);
-            if (energyCost <= 0f)
-                energyCost = DefaultSkillEnergyMj;
-            if (!TrySpendEnergy(session, energyCost))
-                return Fail(request.RequestId, session, ShipActionError.InsufficientEnergy);
-
             // GM Saitama: every round hits and the target's whole pool is dealt as damage.
             uint hitMask;
             int actualHits;
@@ -401,18 +395,6 @@ namespace VelteDor.Server.Services
             string ammoName = ResolveAmmoName(ammoId);
             if (!weapon.AcceptsAmmunitionName(ammoName))
                 return Fail(request.RequestId, session, ShipActionError.NoAmmo);
-            if (!usesMagazine && !TryConsumeAmmo(session, ammoId, requestedClusterCount, request.RequestId))
-                return Fail(request.RequestId, session, ShipActionError.NoAmmo);
-            float fireWindow = 1f / Math.Max(weapon.FireRate, 0.01f);
-            AddWeaponHeat(session, weapon, fireWindow, requestedClusterCount);
-            byte roundsLoaded = SpendMagazineRounds(
-                session,
-                weapon,
-                moduleKey,
-                requestedClusterCount,
-                serverTick,
-                tickRateHz);
-
             bool useMissile = _rockets != null && RocketProjectileService.IsProjectileAmmo(ammoProjectile);
             CombatHitReport hit = SnapshotCombatTarget(request.TargetEntityId);
             float damage;
@@ -438,6 +420,28 @@ namespace VelteDor.Server.Services
                 if (damage <= 0f)
                     return Fail(request.RequestId, session, ShipActionError.InvalidAction);
             }
+
+            // Energy, ammunition, heat and rounds are spent only once the shot is known to land or fly.
+            float energyCost = ModuleStatsEnergy.ActiveCostMj(weapon);
+            if (energyCost <= 0f)
+                energyCost = DefaultSkillEnergyMj;
+            if (!TrySpendEnergy(session, energyCost))
+                return Fail(request.RequestId, session, ShipActionError.InsufficientEnergy);
+
+            if (!usesMagazine && !TryConsumeAmmo(session, ammoId, requestedClusterCount, request.RequestId))
+            {
+                session.CurrentEnergy += energyCost;
+                return Fail(request.RequestId, session, ShipActionError.NoAmmo);
+            }
+            float fireWindow = 1f / Math.Max(weapon.FireRate, 0.01f);
+            AddWeaponHeat(session, weapon, fireWindow, requestedClusterCount);
+            byte roundsLoaded = SpendMagazineRounds(
+                session,
+                weapon,
+                moduleKey,
+                requestedClusterCount,
+                serverTick,
+                tickRateHz);
 
             if (useMissile)
             {

@@ -16,8 +16,17 @@ namespace VelteDor.Server.Services
         private SessionRegistry? _sessions;
         private Func<PlayerSession, byte[], Task>? _broadcastToZone;
         private Func<int, byte[], Task>? _broadcastToSector;
+        private GmStructureRegistry? _gmStructures;
+        private GmSpawnedEntityRegistry? _gmSpawnedEntities;
 
         public void BindSessions(SessionRegistry sessions) => _sessions = sessions;
+
+        /// <summary>Wires the NPC and structure registries, where a shot at a non-player target finds its impact point.</summary>
+        public void BindTargets(GmStructureRegistry structures, GmSpawnedEntityRegistry spawnedEntities)
+        {
+            _gmStructures = structures;
+            _gmSpawnedEntities = spawnedEntities;
+        }
         
         public void BindBroadcast(Func<PlayerSession, byte[], Task> broadcastToZone)
             => _broadcastToZone = broadcastToZone;
@@ -81,10 +90,9 @@ namespace VelteDor.Server.Services
             // tous les tirs d'un même volley). Le client reconstitue les gerbes
             // d'étincelles à partir de cette position.
             var targetSession = _sessions.GetSessionByPlayerId(targetEntityId);
-            // The target is only looked up among player sessions. When it is not a player (an NPC,
-            // for example) the impact point falls back to the first barrel, so the bolt starts and
-            // ends at the muzzle.
-            var impactPos = targetSession?.WorldPosition ?? barrelOrigins[0];
+            // A target that is no player is looked up among the NPCs, then the structures; only an
+            // unknown target leaves the impact point at the first barrel.
+            var impactPos = targetSession?.WorldPosition ?? ResolveEntityPosition(targetEntityId) ?? barrelOrigins[0];
 
             var msg = new WeaponShotBroadcast
             {
@@ -100,6 +108,15 @@ namespace VelteDor.Server.Services
             // Fire-and-forget: the send task is discarded and never awaited, so a failure inside
             // the zone broadcast never reaches this caller.
             _ = _broadcastToZone(attacker, bytes);
+        }
+
+        private WorldPos? ResolveEntityPosition(int entityId)
+        {
+            if (_gmSpawnedEntities != null && _gmSpawnedEntities.TryGet(entityId, out var npc) && npc != null)
+                return npc.Position;
+            if (_gmStructures != null && _gmStructures.TryGet(entityId, out var structure) && structure != null)
+                return structure.Position;
+            return null;
         }
 
         /// <summary>
