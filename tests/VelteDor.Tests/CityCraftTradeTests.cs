@@ -143,6 +143,11 @@ public class CityCraftTradeTests
 
         Assert.Equal(1, await tdb.UnitsAsync(cargo, Engine));
         Assert.Equal((10, 4, 1), (await tdb.UnitsAsync(cargo, Iron), await tdb.UnitsAsync(cargo, Aluminum), await tdb.UnitsAsync(cargo, Silicon)));
+
+        // Short of the last material, a craft fails and gives back the ones it took.
+        Assert.True((await inventory.ConsumeItemAsync(account, cargo, Silicon, 1, Guid.NewGuid(), "Test")).Success);
+        Assert.False((await crafting.CraftModuleAsync(account, Engine, 1, Guid.NewGuid(), "SP0000009", session)).Success);
+        Assert.Equal((10, 4), (await tdb.UnitsAsync(cargo, Iron), await tdb.UnitsAsync(cargo, Aluminum)));
     }
 
     [Fact]
@@ -195,6 +200,29 @@ public class CityCraftTradeTests
         Assert.Contains(roster, s => s.ShipSlotId == built.CreatedShipSlotId && s.DisplayName == "Scout");
         Assert.Equal(0, await tdb.UnitsAsync(storage, Engine));
         Assert.Null(await repository.GetManufactureSessionAsync(account));
+    }
+
+    [Fact]
+    public async Task Blueprint_BuiltInOneCallWithTheRosterFull_GivesBackItsModulesAndBlueprint()
+    {
+        using var tdb = await NewDatabaseAsync();
+        var inventory = new DbInventoryService(tdb.Factory);
+        var account = await NewPilotAsync(tdb, 208, "Hugo");
+        var storage = await NewStationStorageAsync(inventory, account);
+        await GiveAsync(inventory, account, storage, (Hull, 1), (Engine, 1), (BlueprintRegistryKeys.EmptyBlueprintDefinitionId, 1));
+        const string dna = "~n:Scout|Shuttle One,0,0,0,0,0,0|Basic Engine,0,0,-1,0,0,0";
+        var registry = new BlueprintRegistryService(tdb.Factory);
+        var repository = new PlayerStateRepository(tdb.Factory);
+        var builder = new ShipBlueprintBuildService(tdb.Factory, inventory, registry, repository, new AccountShipService(repository, inventory));
+        var saved = await inventory.SaveEmptyBlueprintAsync(account, await registry.RegisterOrGetAsync(dna), dna, Guid.NewGuid());
+        Assert.True(saved.Success, saved.Error);
+        await repository.SaveShipRosterAsync(account, Enumerable.Range(1, 20).Select(i => new AccountShipRecord { ShipSlotId = i, ShipVisualDna = dna }).ToList());
+
+        var built = await builder.BuildFromBlueprintStackAsync(account, saved.ResultStackId, Station, Guid.NewGuid());
+
+        Assert.False(built.Success);
+        Assert.Equal((1, 1, 1), (await tdb.UnitsAsync(storage, Engine), await tdb.UnitsAsync(storage, Hull),
+            await tdb.UnitsAsync(storage, BlueprintRegistryKeys.FilledBlueprintDefinitionId)));
     }
 
     [Fact]
@@ -284,6 +312,14 @@ public class CityCraftTradeTests
         Assert.True(taken.Success, taken.Error);
         Assert.Equal(3, await tdb.UnitsAsync(cargo, Iron));
         Assert.Null(spawner.LootBoxes.TryGetByStructureEntityId(box.StructureEntityId));
+
+        // Of two like stacks, the one looted by its index is the one that leaves the box.
+        var pair = spawner.SpawnLootBox(WorldPos.FromMeters(0, 0, 0), 1, 401, [new() { DefinitionId = Iron, Units = 2 }, new() { DefinitionId = Iron, Units = 4 }])!;
+        var second = await looting.TryLootAsync(new PlayerSession { PlayerId = 401, AccountId = owner, IsReady = true },
+            new LootBoxInteractRequest { LootBoxEntityId = pair.StructureEntityId, LootAll = false, StackIndex = 1 });
+        Assert.True(second.Success, second.Error);
+        Assert.Equal(2, Assert.Single(second.RemainingStacks).Units);
+        Assert.Equal(3 + 4, await tdb.UnitsAsync(cargo, Iron));
     }
 
     [Fact]

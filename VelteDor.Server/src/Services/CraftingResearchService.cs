@@ -228,6 +228,16 @@ public class CraftingResearchService
         }
 
         var materialIndex = 0;
+        // What this craft has taken, given back if a later material or the module add fails. The
+        // refund ids are derived like the consume ids, so a retried failure refunds only once.
+        var consumed = new List<(Guid StorageId, int DefinitionId, int Quantity)>();
+        async Task RefundConsumedAsync()
+        {
+            for (var i = 0; i < consumed.Count; i++)
+                await _inventoryService.AddItemAsync(accountId, consumed[i].StorageId, consumed[i].DefinitionId, consumed[i].Quantity,
+                    ClientRequestId.DeterministicGuid($"{requestId}:refund:{i}"), "ModuleCraft_Refund");
+        }
+
         foreach (var material in materials)
         {
             // Each material's request id is derived from the craft's requestId and its position,
@@ -242,9 +252,11 @@ public class CraftingResearchService
                 "ModuleCraft");
             if (!consumeResult.Success && !consumeResult.WasAlreadyApplied)
             {
+                await RefundConsumedAsync();
                 fail.ErrorMessage = consumeResult.Error ?? "Insufficient materials.";
                 return fail;
             }
+            consumed.Add((storageId, material.DefinitionId, material.Quantity));
         }
 
         // The crafted module goes to the same storage resolution as the materials: the account's
@@ -263,6 +275,7 @@ public class CraftingResearchService
             ModuleCraftScaleUtility.BuildMetaTag(scaleIndex));
         if (!addResult.Success && !addResult.WasAlreadyApplied)
         {
+            await RefundConsumedAsync();
             fail.ErrorMessage = addResult.Error ?? "Failed to add crafted module.";
             return fail;
         }

@@ -294,13 +294,9 @@ public sealed class LootBoxInteractionService
 
     private static void RemoveStackFromBox(ActiveLootBoxRecord box, LootItemStack stack)
     {
-        // Matched by definition, tag and custom data, with null equal to empty; the first match
-        // loses the units, which may be a different stack than the one granted if two are
-        // identical.
-        var existing = box.Contents.FirstOrDefault(
-            c => c.DefinitionId == stack.DefinitionId
-                 && string.Equals(c.MetaTag ?? string.Empty, stack.MetaTag ?? string.Empty, StringComparison.Ordinal)
-                 && string.Equals(c.CustomData ?? string.Empty, stack.CustomData ?? string.Empty, StringComparison.Ordinal));
+        // The granted stack itself loses the units, so of two identical stacks the one looted
+        // leaves the box.
+        var existing = box.Contents.FirstOrDefault(c => ReferenceEquals(c, stack));
         if (existing is null)
             return;
 

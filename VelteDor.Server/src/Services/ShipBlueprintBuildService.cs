@@ -248,13 +248,15 @@ public class ShipBlueprintBuildService
 
     /// <summary>
     /// Consumes the required modules, storage by storage. Returns the error that stopped it, or
-    /// null once every module is consumed.
+    /// null once every module is consumed. Each stack taken from is added to
+    /// <paramref name="consumed"/> with the units taken.
     /// </summary>
     private async Task<string?> ConsumeRequiredModulesAsync(
         GameAuthDbContext db,
         Guid accountId,
         List<Guid> storageIds,
-        Dictionary<string, int> required)
+        Dictionary<string, int> required,
+        List<InventoryStack>? consumed = null)
     {
         foreach (var (moduleName, countNeeded) in required)
         {
@@ -293,6 +295,8 @@ public class ShipBlueprintBuildService
                         return $"Failed to consume {moduleName}: {consume.Error}";
 
                     remaining -= take;
+                    row.Units = take;
+                    consumed?.Add(row);
                 }
             }
 
@@ -394,7 +398,8 @@ public class ShipBlueprintBuildService
         }
 
         // Consume modules.
-        if (await ConsumeRequiredModulesAsync(db, accountId, storageIds, required) is { } consumeError)
+        var consumedModules = new List<InventoryStack>();
+        if (await ConsumeRequiredModulesAsync(db, accountId, storageIds, required, consumedModules) is { } consumeError)
             return Fail(consumeError);
 
         // Consume the blueprint itself.
@@ -411,7 +416,14 @@ public class ShipBlueprintBuildService
         // Register ship on account.
         var (success, error, summary) = await _accountShipService.CreateFromBlueprintDnaAsync(accountId, dna);
         if (!success || summary is null)
+        {
+            // No ship was made: the modules and the blueprint go back to the stacks' storages.
+            foreach (var module in consumedModules)
+                await _inventoryService.AddItemAsync(accountId, module.StorageId, module.DefinitionId, module.Units, Guid.NewGuid(), "BlueprintBuild_Refund", module.CustomData, module.MetaTag);
+            if (!consumeBp.WasAlreadyApplied)
+                await _inventoryService.AddItemAsync(accountId, blueprint.StorageId, blueprint.DefinitionId, 1, Guid.NewGuid(), "BlueprintBuild_Refund", blueprint.CustomData, blueprint.MetaTag);
             return Fail(error ?? "Could not add ship to your roster.");
+        }
 
         var displayName = string.IsNullOrWhiteSpace(summary.DisplayName)
             ? ShipVisualDNA.GetDisplayName(dna)
