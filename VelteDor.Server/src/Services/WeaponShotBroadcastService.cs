@@ -90,8 +90,9 @@ namespace VelteDor.Server.Services
             // tous les tirs d'un même volley). Le client reconstitue les gerbes
             // d'étincelles à partir de cette position.
             var targetSession = _sessions.GetSessionByPlayerId(targetEntityId);
-            // A target that is no player is looked up among the NPCs, then the structures; only an
-            // unknown target leaves the impact point at the first barrel.
+            // A target that is no player is looked up among the structures, then the NPCs, in the
+            // order the combat code uses; only an unknown target leaves the impact point at the
+            // first barrel.
             var impactPos = targetSession?.WorldPosition ?? ResolveEntityPosition(targetEntityId) ?? barrelOrigins[0];
 
             var msg = new WeaponShotBroadcast
@@ -112,10 +113,10 @@ namespace VelteDor.Server.Services
 
         private WorldPos? ResolveEntityPosition(int entityId)
         {
-            if (_gmSpawnedEntities != null && _gmSpawnedEntities.TryGet(entityId, out var npc) && npc != null)
-                return npc.Position;
             if (_gmStructures != null && _gmStructures.TryGet(entityId, out var structure) && structure != null)
                 return structure.Position;
+            if (_gmSpawnedEntities != null && _gmSpawnedEntities.TryGet(entityId, out var npc) && npc != null)
+                return npc.Position;
             return null;
         }
 
